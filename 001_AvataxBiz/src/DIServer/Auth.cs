@@ -1,0 +1,81 @@
+namespace Avatax.Biz.DIServer
+{
+    public class Auth
+    {
+        /// <summary>
+        /// Reads the stored settings, then sends their login envelope; a failed settings read is
+        /// returned as is, so no login is attempted.
+        /// </summary>
+        public static Argns.Common.FunctionResult Login ()
+        {
+            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            try
+            {
+                funcResult = Settings.DIServerSettingsGet ();
+                if ( !funcResult.succeed ) return funcResult;
+            Avatax.Biz.Models.DIServerSettingsModel dIServerSetting = funcResult.returnObject as Avatax.Biz.Models.DIServerSettingsModel;
+                // The session comes from the settings' own SOAP login document, so the database
+                // name and type on the session match what the server was asked to log into.
+                funcResult = DIServerGetSession (dIServerSetting, dIServerSetting.SOAPGet ());
+                return funcResult;
+            }
+            catch ( System.Exception err )
+            {
+                funcResult.SetFailed (err);
+                return funcResult;
+            }
+        }
+        /// <summary>
+        /// Only a response without a fault or error element yields a session; the session id is
+        /// read by local name so any namespace prefix on the response works.
+        /// </summary>
+        static Argns.Common.FunctionResult DIServerGetSession ( Avatax.Biz.Models.DIServerSettingsModel settings, System.Xml.XmlDocument soapLogin )
+        {
+            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            try
+            {
+                SBODI_Server.Node SAPServer = new SBODI_Server.Node ();
+
+                System.Xml.XmlDocument responseDoc = new System.Xml.XmlDocument ();
+
+                responseDoc.LoadXml ( SOAPHelpers.IntercatWithDIServer (soapLogin).OuterXml );
+
+                funcResult = SOAPHelpers.HasErrors ( responseDoc );
+                if ( !funcResult.succeed ) return funcResult;
+
+                Avatax.Biz.DIServer.Session dIServerSession = new Session ();
+                // SelectSingleNode returns null when the response has no SessionID, so InnerText
+                // then throws and the catch turns it into a failed result.
+                dIServerSession.SessionID = responseDoc.SelectSingleNode ( "//*[local-name()='SessionID']" ).InnerText;
+                dIServerSession.DataBaseType = settings.DataBaseType;
+                dIServerSession.DatabaseName = settings.DatabaseName;
+
+                funcResult.SetSucceed ( dIServerSession );
+                return funcResult;
+            }
+            catch ( System.Exception err )
+            {
+                funcResult.SetFailed ( err );
+                return funcResult;
+            }
+        }
+        /// <summary>
+        /// A null session counts as already logged out and returns success without calling the
+        /// server.
+        /// </summary>
+        public static Argns.Common.FunctionResult Logout ( Session session )
+        {
+            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ( true );
+            try
+            {
+                if ( session != null ) return Avatax.Biz.DIServer.Methods.Logout ( session );
+                return funcResult;
+            }
+            catch ( System.Exception err )
+            {
+                funcResult.SetFailed ( err );
+                return funcResult;
+            }
+        }
+    }
+}

@@ -1,0 +1,286 @@
+using Valrabex.AvataxLogic.Models;
+using Valrabex.AvataxLogic.Models.Enums;
+using Valrabex.Common;
+using System;
+using System.Linq;
+using System.Xml;
+
+namespace Avatax.Biz.DIServer
+{
+    /// <summary>
+    /// Adds a retail delivery fee line to an item document shipped to Colorado or Minnesota,
+    /// editing the DI Server XML in place.
+    /// </summary>
+    static class DIServerCustomProcesses
+    {
+        /// <summary>
+        /// Returns the same XmlDocument on success, changed only when the fee applies; any
+        /// exception becomes a failed result instead of being thrown.
+        /// </summary>
+        public static FunctionResult RetailDeliveryFee(Session DIServerSession, XmlDocument xmlDoc, AvataxSettings avataxSettings)
+        {
+            var result = new FunctionResult();
+            try
+            {
+                // Assumes the document has a CardCode node; without one this throws and is
+                // reported as a failure.
+                result = DataDIServer.BusinessPartnerGet(DIServerSession, xmlDoc.SelectSingleNode("//*[local-name()='CardCode']").InnerText, avataxSettings);
+                if (!result.succeed) return result;
+                var bp = result.returnObject as BusinessPartnerModel;
+                result = RetailDeliveryFeeApplies(DIServerSession, xmlDoc, avataxSettings, bp);
+                if (!result.succeed) return result;
+                var retVal = (RetVal)result.returnObject;
+                if (!retVal.Result)
+                {
+                    result.SetSucceed(xmlDoc);
+                    return result;
+                }
+                XmlNode nodeDocument;
+                // In UDF mode the fee also needs the configured header UDF to read "Y"; other
+                // modes add the fee as soon as the state check passes.
+                switch (avataxSettings.RetailDeliveryFeeMode)
+                {
+                    case RetailDeliveryFeeModeType.UDF:
+                        {
+                            nodeDocument = xmlDoc.SelectSingleNode(".//*[local-name()='Document']");
+                            // This first read only checks that the UDF exists on the header, so a
+                            // missing UDF gives a clear settings message instead of a generic
+                            // exception.
+                            try
+                            {
+                                var udfValue = DataDIServer.GetDirectNodeValue(nodeDocument, avataxSettings.RetailDeliveryFeeUDF);
+                            }
+                            catch (Exception)
+                            {
+                                result.SetFailed(string.Format("Retail Delivery Fee configured UDF to check is {0}, but the UDF is not defined as a document header UDF", avataxSettings.RetailDeliveryFeeUDF));
+                                return result;
+                            }
+                            // Comparison trims and ignores case, so " y " counts as "Y"; any other
+                            // value leaves the document unchanged.
+                            if (DataDIServer.GetDirectNodeValue(nodeDocument, avataxSettings.RetailDeliveryFeeUDF).ToString().Trim().ToUpper() != "Y")
+                            {
+                                result.SetSucceed(xmlDoc);
+                                return result;
+                            }
+                            break;
+                        }
+                }
+
+                result = RetailDeliveryFeeItemAdd(xmlDoc, avataxSettings, bp);
+                return result;
+            }
+            catch (Exception exc)
+            {
+                Avatax.Biz.Common.Log.Error(exc);
+                result.SetFailed(exc);
+                return result;
+            }
+        }
+        /// <summary>
+        /// Returns a RetVal whose Result says whether the fee applies and whose Value names the
+        /// matching state; checks run from header ship-to state, then the AIS state, then per-line
+        /// shipping addresses, and the first match wins.
+        /// </summary>
+        private static FunctionResult RetailDeliveryFeeApplies(Session DIServerSession, XmlDocument xmlDoc, AvataxSettings avataxSettings, BusinessPartnerModel bp)
+        {
+            var result = new FunctionResult();
+            try
+            {
+                // Service documents and a fee mode of None never carry the fee.
+                if (DataDIServer.GetNodeValue(xmlDoc, "DocType") != "dDocument_Items" || avataxSettings.RetailDeliveryFeeMode == RetailDeliveryFeeModeType.None)
+                {
+                    result.SetSucceed(new RetVal() { Result = false, Value = "" });
+                    return result;
+                }
+                var nodeDocumentDataCollection = xmlDoc.SelectSingleNode("//*[local-name()='AddressExtension']");
+                // Colorado is checked before Minnesota, so with both enabled the first enabled
+                // match decides the Value.
+                if (avataxSettings.RetailDeliveryFeeColoradoEnabled && DataDIServer.GetNodeValue(nodeDocumentDataCollection, "ShipToState").ToString().ToUpper() == "CO")
+                {
+                    result.SetSucceed(new RetVal() { Result = true, Value = "Colorado" });
+                    return result;
+                }
+                if (avataxSettings.RetailDeliveryFeeMinnesotaEnabled && DataDIServer.GetNodeValue(nodeDocumentDataCollection, "ShipToState").ToString().ToUpper() == "MN")
+                {
+                    result.SetSucceed(new RetVal() { Result = true, Value = "Minnesota" });
+                    return result;
+                }
+                // The AIS state on the document is consulted only after the header ship-to state
+                // fails to match.
+                if (avataxSettings.UseAISintegration)
+                {
+                    string aisState = DataDIServer.GetNodeValue(xmlDoc, "U_AISState");
+                    if (avataxSettings.RetailDeliveryFeeColoradoEnabled && aisState.ToUpper() == "CO")
+                    {
+                        result.SetSucceed(new RetVal() { Result = true, Value = "Colorado" });
+                        return result;
+                    }
+                    if (avataxSettings.RetailDeliveryFeeMinnesotaEnabled && aisState.ToUpper() == "MN")
+                    {
+                        result.SetSucceed(new RetVal() { Result = true, Value = "Minnesota" });
+                        return result;
+                    }
+                }
+                if (xmlDoc.SelectSingleNode("//*[local-name()='DocumentLines']") == null)
+                {
+                    result.SetSucceed(new RetVal() { Result = false, Value = "" });
+                    return result;
+                }
+                // The lines are copied into a separate document so these searches cannot change
+                // the XML that gets posted.
+                var nodeDocumentLines = new XmlDocument().ImportNode(xmlDoc.SelectSingleNode("//*[local-name()='DocumentLines']"), true);
+                var nodeDocumentLinesdocDataCollection = nodeDocumentLines.SelectNodes(".//*[local-name()='DocumentLine']");
+                for (int i = 0; i < nodeDocumentLinesdocDataCollection.Count; i++)
+                {
+                    var shipType = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "U_VALRABEX_SHPTYPE");
+                    var shipToCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "ShipToCode");
+                    // Lines without a ship type are skipped; only the "address" ship type is
+                    // resolved against the business partner's shipping addresses.
+                    if (shipType == null) continue;
+                    switch (shipType.Trim().ToLower())
+                    {
+                        case "address":
+                            {
+                                if (!string.IsNullOrEmpty(shipToCode) && bp.BPAddresses.Where(x => x.AddressType == SapAddress.AddressTypeEnum.Shipping && x.AddressName == shipToCode).Count() > 0)
+                                {
+
+                                    // SingleOrDefault throws if two shipping addresses share this
+                                    // name; the catch below turns that into a failed result.
+                                    var address = bp.BPAddresses.Where(x => x.AddressType == SapAddress.AddressTypeEnum.Shipping && x.AddressName == shipToCode).SingleOrDefault();
+                                    if (avataxSettings.RetailDeliveryFeeColoradoEnabled && address.State.ToUpper() == "CO")
+                                    {
+                                        result.SetSucceed(new RetVal() { Result = true, Value = "Colorado" });
+                                        return result;
+                                    }
+                                    if (avataxSettings.RetailDeliveryFeeMinnesotaEnabled && address.State.ToUpper() == "MN")
+                                    {
+                                        result.SetSucceed(new RetVal() { Result = true, Value = "Minnesota" });
+                                        return result;
+                                    }
+
+                                }
+
+                                break;
+
+                            }
+                    }
+                }
+                result.SetSucceed(new RetVal() { Result = false, Value = "" });
+                return result;
+            }
+            catch (Exception exc)
+            {
+                Avatax.Biz.Common.Log.Error(exc);
+                result.SetFailed(exc);
+                return result;
+            }
+        }
+        /// <summary>
+        /// Reuses an existing fee line when the fee item is already on the document; otherwise
+        /// appends a new line numbered one above the highest LineNum found.
+        /// </summary>
+        private static FunctionResult RetailDeliveryFeeItemAdd(XmlDocument xmlDoc, AvataxSettings avataxSettings, BusinessPartnerModel bp)
+        {
+            var result = new FunctionResult();
+            try
+            {
+                if (string.IsNullOrEmpty(avataxSettings.RetailDeliveryFeeItem))
+                {
+                    result.SetFailed("Retail Delivery Fee Item is not defined in Avatax Settings. You must configure the item");
+                    return result;
+                }
+                var nodeDocumentLines = xmlDoc.SelectSingleNode("//*[local-name()='DocumentLines']");
+                // Assumes DocumentLines exists; RetailDeliveryFeeApplies can return true from a
+                // header or AIS match even when it is missing, and the null access then fails
+                // through the catch.
+                var nodeDocumentLinesdocDataCollection = nodeDocumentLines.SelectNodes(".//*[local-name()='DocumentLine']");
+                var bFoundRetailDeliveryFeeItem = false;
+                XmlNode nodeDocLineRetailDeliveryFeeDataCollection = null;
+                var lineNumber = 0;
+                var warehouseCode = "";
+                for (var i = 0; i < nodeDocumentLinesdocDataCollection.Count; i++)
+                {
+                    if (DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "ItemCode").ToString().ToLower() == avataxSettings.RetailDeliveryFeeItem.ToLower())
+                    {
+                        bFoundRetailDeliveryFeeItem = true;
+                        nodeDocLineRetailDeliveryFeeDataCollection = nodeDocumentLinesdocDataCollection[i];
+                    }
+                    // Non-numeric LineNum values are ignored; with lines 0, 3, 1 the new line gets
+                    // LineNum 4.
+                    if (int.TryParse(DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "LineNum"), out int compareLineNum))
+                        if (compareLineNum > lineNumber) lineNumber = compareLineNum;
+                    var shipType = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "U_VALRABEX_SHPTYPE");
+                    var shipToCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "ShipToCode");
+                    // The first line shipping to a CO or MN address sets the warehouse; later
+                    // lines still count toward the line number but no longer change the warehouse.
+                    if (!string.IsNullOrEmpty(warehouseCode) || shipType == null) continue;
+                    switch (shipType.Trim().ToLower())
+                    {
+                        case "address":
+                            {
+                                if (!string.IsNullOrEmpty(shipToCode) && bp.BPAddresses.Where(x => x.AddressType == SapAddress.AddressTypeEnum.Shipping && x.AddressName == shipToCode).Count() > 0)
+                                {
+                                    var address = bp.BPAddresses.Where(x => x.AddressType == SapAddress.AddressTypeEnum.Shipping && x.AddressName == shipToCode).SingleOrDefault();
+                                    if (address.State.ToUpper() == "CO" || address.State.ToUpper() == "MN")
+                                        warehouseCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "WarehouseCode");
+                                }
+                                break;
+                            }
+                    }
+                }
+                // Falls back to the first line's warehouse; a document with no lines throws here
+                // and is reported as failed.
+                if (string.IsNullOrEmpty(warehouseCode))
+                    warehouseCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[0], "WarehouseCode");
+
+                // An existing fee line keeps its own warehouse and line number; only quantity,
+                // factors, discount, type, tax code and total are set to the fee values.
+                if (bFoundRetailDeliveryFeeItem)
+                {
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Quantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "InventoryQuantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor1", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor2", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor3", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor4", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "DiscountPercent", "0");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineType", "dlt_Regular");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "TaxCode", avataxSettings.AvataxTaxCode);
+                    // LineTotal of 0 is sent, so the fee amount is left to later tax processing
+                    // instead of a price typed here.
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineTotal", "0");
+
+                }
+                else
+                {
+                    // Created in the DocumentLines namespace so XPath lookups by local name and
+                    // the DI Server schema both treat it like the existing lines.
+                    nodeDocLineRetailDeliveryFeeDataCollection = xmlDoc.CreateElement("DocumentLine", nodeDocumentLines.NamespaceURI);
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineNum", (lineNumber + 1).ToString());
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "ItemCode", avataxSettings.RetailDeliveryFeeItem);
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Quantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "InventoryQuantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor1", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor2", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor3", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor4", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "WarehouseCode", warehouseCode);
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "DiscountPercent", "0");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineType", "dlt_Regular");
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "TaxCode", avataxSettings.AvataxTaxCode);
+                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineTotal", "0");
+
+                    nodeDocumentLines.AppendChild(nodeDocLineRetailDeliveryFeeDataCollection);
+                }
+                result.SetSucceed(xmlDoc);
+                return result;
+            }
+            catch (Exception exc)
+            {
+                Avatax.Biz.Common.Log.Error(exc);
+                result.SetFailed(exc);
+                return result;
+            }
+        }
+    }
+}
