@@ -7,11 +7,9 @@ using Hangfire;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System.Dynamic;
-using Common = Valrabex.Common.Common;
 
 using Avalara.AvaTax.RestClient;
 using Valrabex.AvataxLogic.Models;
-using Valrabex.AvataxLogic.Models.AvaTaxAPI;
 using Valrabex.AvataxLogic.Models.Enums;
 using Avatax.Biz.Models;
 

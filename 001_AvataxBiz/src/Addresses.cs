@@ -1,12 +1,9 @@
-using Valrabex.AvataxLogic;
-using Valrabex.AvataxLogic.Interfaces.Common;
 using Valrabex.AvataxLogic.Models;
 using Valrabex.AvataxLogic.Models.ServiceLayer;
 using Valrabex.Common;
 using Avatax.Biz.DIServer;
 using Avatax.Biz.Models;
 using Avatax.Biz.ServiceLayer;
-using Avatax.Biz.SQLServer;
 using Avalara.AvaTax.RestClient;
 using System;
 using System.Collections.Generic;

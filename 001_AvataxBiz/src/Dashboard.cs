@@ -52,10 +52,10 @@ namespace Avatax.Biz
                 var colDocRun = (IMongoCollection<DocGenRun>)fr.returnObject;
 
                 // Status is compared as text because enums are stored as strings in the database.
-                var filter = Builders<DocGenRun>.Filter.Eq("Status",DocGenRunModel.StatusEnum.Scheduled.ToString());
+                var filter = Builders<DocGenRun>.Filter.Eq("Status",DocGenRunModel.DocGenRunProcessStatus.Scheduled.ToString());
                 model.RunScheduleCount = colDocRun.CountDocuments(filter);
 
-                filter = Builders<DocGenRun>.Filter.Eq("Status", DocGenRunModel.StatusEnum.InProcess.ToString());
+                filter = Builders<DocGenRun>.Filter.Eq("Status", DocGenRunModel.DocGenRunProcessStatus.InProcess.ToString());
                 model.RunInProcessCount = colDocRun.CountDocuments(filter);
 
                 //Avatax data

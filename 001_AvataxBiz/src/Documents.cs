@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Argns.Common;
-using Argns.AvataxLogic.Models.Enums;
+using Valrabex.Common;
+using Valrabex.AvataxLogic.Models.Enums;
 using SAPbobsCOM;
 using Avatax.Biz.Models;
 using System.Xml;

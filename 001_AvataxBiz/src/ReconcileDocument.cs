@@ -1,4 +1,4 @@
-using Argns.Common;
+using Valrabex.Common;
 using Avatax.Biz.Models;
 using MongoDB.Driver;
 using System;
@@ -65,7 +65,7 @@ namespace Avatax.Biz
                 {
                     case "13":
                     case "oInvoices":
-                        DocType = Argns.AvataxLogic.Models.Enums.SapDocType.Invoice;
+                        DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.Invoice;
                         DocTypeDesc = "A/R Invoice";
                         // Only the value "C" of Cancelled marks a cancellation document, and it
                         // flips all three amounts to negative. For example, a DocTotal of 100 is
@@ -80,7 +80,7 @@ namespace Avatax.Biz
                         break;
                     case "14":
                     case "oCreditMemos":
-                        DocType = Argns.AvataxLogic.Models.Enums.SapDocType.CreditMemo;
+                        DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.CreditMemo;
                         DocTypeDesc = "A/R Credit Memo";
                         // Ordinary credit memos are stored negative, and their cancellations keep
                         // the positive values read from the ERP. So a credit memo of 50 is stored
@@ -98,7 +98,7 @@ namespace Avatax.Biz
                         break;
                     case "203":
                     case "oDownPayments":
-                        DocType = Argns.AvataxLogic.Models.Enums.SapDocType.DownPayment;
+                        DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.DownPayment;
                         DocTypeDesc = "A/R Down Payment";
                         break;
                 }
@@ -145,15 +145,15 @@ namespace Avatax.Biz
             switch (node1.SelectSingleNode("//*[local-name()='ObjType']").InnerText)
             {
                 case "13":
-                    DocType = Argns.AvataxLogic.Models.Enums.SapDocType.Invoice;
+                    DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.Invoice;
                     DocTypeDesc = "A/R Invoice";
                     break;
                 case "14":
-                    DocType = Argns.AvataxLogic.Models.Enums.SapDocType.CreditMemo;
+                    DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.CreditMemo;
                     DocTypeDesc = "A/R Credit Memo";
                     break;
                 case "203":
-                    DocType = Argns.AvataxLogic.Models.Enums.SapDocType.DownPayment;
+                    DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.DownPayment;
                     DocTypeDesc = "A/R Down Payment";
                     break;
             }

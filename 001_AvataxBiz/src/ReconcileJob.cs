@@ -661,7 +661,7 @@ namespace Avatax.Biz
                                 // The Reconcile mode recalculates tax; Adjust below adjusts the
                                 // existing transaction. Both use the same inputs, and a failure
                                 // marks only this document and moves on to the next.
-                                fr = DIServer.DIServerAvataxCalculation.CalculateTax(session, true, true, true, reconcileJob.ValidateTaxCode, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, xmlDoc, DIServer.DataDIServer.GetDocumentDiscountTotal(xmlDoc));
+                                fr = DIServer.DIServerAvataxCalculation.CalculateTax(session, true, true, true, reconcileJob.ValidateTaxCode, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, xmlDoc, DIServer.DataDIServer.GetDocumentDiscountTotal(xmlDoc), null);
                                 if (!fr.succeed)
                                 {
                                     reconcileDoc.SetResultError(fr.error);
@@ -670,7 +670,7 @@ namespace Avatax.Biz
                                 taxCalculation = fr.returnObject as Valrabex.AvataxLogic.Models.TaxCalculationModel;
                                 break;
                             case ReconcileModeType.Adjust:
-                                fr = DIServer.DIServerAvataxCalculation.AdjustTransaction(session, true, true, true, reconcileJob.ValidateTaxCode, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, xmlDoc, DIServer.DataDIServer.GetDocumentDiscountTotal(xmlDoc));
+                                fr = DIServer.DIServerAvataxCalculation.AdjustTransaction(session, true, true, true, reconcileJob.ValidateTaxCode, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, xmlDoc, DIServer.DataDIServer.GetDocumentDiscountTotal(xmlDoc), null);
                                 if (!fr.succeed)
                                 {
                                     reconcileDoc.SetResultError(fr.error);
@@ -750,7 +750,7 @@ namespace Avatax.Biz
                 // calculating. Localization is always US on this path.
                 Settings.SetAvataxLogicGlobalSettings();
                 avataxSettings.SetAvataxLogicSettings();
-                Valrabex.AvataxLogic.Globals.SapCompanyLocalization = CompanyLocalization.US;
+                Valrabex.AvataxLogic.Globals.SapCompanyLocalization = Valrabex.AvataxLogic.Models.Enums.CompanyLocalization.US;
 
                 // Freights are loaded into a cache once per run, before the loop, so each document
                 // calculation can use them.

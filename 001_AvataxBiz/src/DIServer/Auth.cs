@@ -6,14 +6,14 @@ namespace Avatax.Biz.DIServer
         /// Reads the stored settings, then sends their login envelope; a failed settings read is
         /// returned as is, so no login is attempted.
         /// </summary>
-        public static Argns.Common.FunctionResult Login ()
+        public static Valrabex.Common.FunctionResult Login ()
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 funcResult = Settings.DIServerSettingsGet ();
                 if ( !funcResult.succeed ) return funcResult;
-            Avatax.Biz.Models.DIServerSettingsModel dIServerSetting = funcResult.returnObject as Avatax.Biz.Models.DIServerSettingsModel;
+            global::Avatax.Biz.Models.DIServerSettingsModel dIServerSetting = funcResult.returnObject as global::Avatax.Biz.Models.DIServerSettingsModel;
                 // The session comes from the settings' own SOAP login document, so the database
                 // name and type on the session match what the server was asked to log into.
                 funcResult = DIServerGetSession (dIServerSetting, dIServerSetting.SOAPGet ());
@@ -29,9 +29,9 @@ namespace Avatax.Biz.DIServer
         /// Only a response without a fault or error element yields a session; the session id is
         /// read by local name so any namespace prefix on the response works.
         /// </summary>
-        static Argns.Common.FunctionResult DIServerGetSession ( Avatax.Biz.Models.DIServerSettingsModel settings, System.Xml.XmlDocument soapLogin )
+        static Valrabex.Common.FunctionResult DIServerGetSession ( global::Avatax.Biz.Models.DIServerSettingsModel settings, System.Xml.XmlDocument soapLogin )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 SBODI_Server.Node SAPServer = new SBODI_Server.Node ();
@@ -43,7 +43,7 @@ namespace Avatax.Biz.DIServer
                 funcResult = SOAPHelpers.HasErrors ( responseDoc );
                 if ( !funcResult.succeed ) return funcResult;
 
-                Avatax.Biz.DIServer.Session dIServerSession = new Session ();
+                global::Avatax.Biz.DIServer.Session dIServerSession = new Session ();
                 // SelectSingleNode returns null when the response has no SessionID, so InnerText
                 // then throws and the catch turns it into a failed result.
                 dIServerSession.SessionID = responseDoc.SelectSingleNode ( "//*[local-name()='SessionID']" ).InnerText;
@@ -63,12 +63,12 @@ namespace Avatax.Biz.DIServer
         /// A null session counts as already logged out and returns success without calling the
         /// server.
         /// </summary>
-        public static Argns.Common.FunctionResult Logout ( Session session )
+        public static Valrabex.Common.FunctionResult Logout ( Session session )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ( true );
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ( true );
             try
             {
-                if ( session != null ) return Avatax.Biz.DIServer.Methods.Logout ( session );
+                if ( session != null ) return global::Avatax.Biz.DIServer.Methods.Logout ( session );
                 return funcResult;
             }
             catch ( System.Exception err )

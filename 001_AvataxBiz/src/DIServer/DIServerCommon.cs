@@ -77,7 +77,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                Avatax.Biz.Common.Log.Error(exc);
+                global::Avatax.Biz.Common.Log.Error(exc);
                 return new FunctionResult(exc);
             }
         }

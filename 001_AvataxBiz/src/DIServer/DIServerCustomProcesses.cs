@@ -71,7 +71,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                Avatax.Biz.Common.Log.Error(exc);
+                global::Avatax.Biz.Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }
@@ -170,7 +170,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                Avatax.Biz.Common.Log.Error(exc);
+                global::Avatax.Biz.Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }
@@ -277,7 +277,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                Avatax.Biz.Common.Log.Error(exc);
+                global::Avatax.Biz.Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }

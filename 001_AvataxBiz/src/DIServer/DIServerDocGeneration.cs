@@ -325,7 +325,7 @@ namespace Avatax.Biz.DIServer
                     run.SetStatusDesc(string.Format("Calulating tax for new document"));
                     // First tax call, made with commit set, before the document is posted. Its
                     // result is stored on every merged document and later gives TaxTotal.
-                    fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, commit: true, doById: false, normalizeCalcJson: false, temporalDate: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDocument: targetDoc, totalDiscount: totalDiscount);
+                    fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, setResultToTarget: true, setOnlyUDFs: false, commit: true, validateAvataxCode: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDoc: targetDoc, totalDiscount: totalDiscount, overrideTaxDate: null);
 
                     // Exit if calculated failed
                     if (!fr.succeed)
@@ -422,7 +422,7 @@ namespace Avatax.Biz.DIServer
                         // the posted document. Draft targets skip it.
                         if (fr.succeed && !run.Params.Draft)
                             // SETs FINAL TAX CALCULATION TO AVALARA
-                            fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, commit: false, doById: false, normalizeCalcJson: true, temporalDate: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDocument: targetDoc, totalDiscount: totalDiscount);
+                            fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, setResultToTarget: false, setOnlyUDFs: false, commit: false, validateAvataxCode: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDoc: targetDoc, totalDiscount: totalDiscount, overrideTaxDate: null);
 
                         if (fr.succeed)
                         { 

@@ -174,7 +174,7 @@ namespace Avatax.Biz.DIServer
                         run.SetStatusDesc($"Calulating tax for document");
                         // The tax calculation edits doc.SAPXmlDoc, which is the same XML that is
                         // sent to SAP in the update below.
-                        fr = DIServerAvataxCalculation.CalculateTax(DIServerSession, true, false, false, true, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, doc.SAPXmlDoc);
+                        fr = DIServerAvataxCalculation.CalculateTax(DIServerSession, true, false, false, true, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, doc.SAPXmlDoc, DataDIServer.GetDocumentDiscountTotal(doc.SAPXmlDoc), null);
                         if (!fr.succeed)
                         {
                             doc.SetResultError(fr.error);

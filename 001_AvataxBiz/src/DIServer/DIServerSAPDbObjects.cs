@@ -1,4 +1,4 @@
-using Argns.Common;
+using Valrabex.Common;
 using Avatax.Biz.Models;
 using System;
 using System.Collections.Generic;

@@ -1,15 +1,12 @@
 using Valrabex.Common;
-using VALRABEX;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Avatax.Biz.Models;
-using Avatax.Biz.Models.Enums;
 using Valrabex.Common.Functions;
 using System.Xml.Linq;
 using Valrabex.AvataxLogic.Models;
-using Avatax.Biz.Models.Globus;
 using Avalara.AvaTax.RestClient;
 using Valrabex.AvataxLogic.Models.Enums;
 

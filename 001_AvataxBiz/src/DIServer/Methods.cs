@@ -20,9 +20,9 @@ namespace Avatax.Biz.DIServer
         /// Builds the envelope by string concatenation, so the session id is inserted without XML
         /// escaping.
         /// </summary>
-        public static Argns.Common.FunctionResult Logout ( Session session )
+        public static Valrabex.Common.FunctionResult Logout ( Session session )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 string soap = "<?xml version=\"1.0\" encoding=\"UTF-16\"?>" +
@@ -55,9 +55,9 @@ namespace Avatax.Biz.DIServer
         /// The caller's document is embedded through InnerXml, which drops its root-level XML
         /// declaration, and the envelope is sent as a single Interact call rather than a batch.
         /// </summary>
-        public static Argns.Common.FunctionResult AddObject ( Session session, System.Xml.XmlDocument xml )
+        public static Valrabex.Common.FunctionResult AddObject ( Session session, System.Xml.XmlDocument xml )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 string soap = "<?xml version=\"1.0\" encoding=\"UTF-16\"?>" +
@@ -91,9 +91,9 @@ namespace Avatax.Biz.DIServer
         /// Closes one document picked by object type and DocEntry; both values go into the XML
         /// unescaped, so they must already be valid element text.
         /// </summary>
-        public static Argns.Common.FunctionResult CloseObject ( Session session, string objectType, string docEntry )
+        public static Valrabex.Common.FunctionResult CloseObject ( Session session, string objectType, string docEntry )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 string objContent =
@@ -135,10 +135,10 @@ namespace Avatax.Biz.DIServer
         /// The field argument becomes an element name, so it must be a valid XML name or CreateNode
         /// throws and the request is logged before failing.
         /// </summary>
-        public static Argns.Common.FunctionResult GetByField ( Session session, string objectType, string field, string key )
+        public static Valrabex.Common.FunctionResult GetByField ( Session session, string objectType, string field, string key )
         {
             System.Xml.XmlDocument managedSOAP = new System.Xml.XmlDocument ();
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 System.Xml.XmlNode body = SOAPHelpers.BuildSAPSOAPObjectEnvelopesStructure ( managedSOAP, session );
@@ -177,9 +177,9 @@ namespace Avatax.Biz.DIServer
         /// Fetches a document through a DI service by DocEntry; the enum name is sent verbatim as
         /// the service name, so renaming a member changes the request.
         /// </summary>
-        public static Argns.Common.FunctionResult ServiceGetByDocEntry ( Session session, Methods.DiService service, string docEntry )
+        public static Valrabex.Common.FunctionResult ServiceGetByDocEntry ( Session session, Methods.DiService service, string docEntry )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 System.Xml.XmlDocument managedSOAP = new System.Xml.XmlDocument ();
@@ -218,9 +218,9 @@ namespace Avatax.Biz.DIServer
         /// General form of the service read: paramsNodeName wraps a single parameter element named
         /// paramField holding paramValue.
         /// </summary>
-        public static Argns.Common.FunctionResult ServiceGet ( Session session, Methods.DiService service, string paramsNodeName, string paramField, string paramValue )
+        public static Valrabex.Common.FunctionResult ServiceGet ( Session session, Methods.DiService service, string paramsNodeName, string paramField, string paramValue )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 System.Xml.XmlDocument managedSOAP = new System.Xml.XmlDocument ();
@@ -260,9 +260,9 @@ namespace Avatax.Biz.DIServer
         /// request is logged only when logDeep is "true" in any case, or when the server reports an
         /// error.
         /// </summary>
-        public static Argns.Common.FunctionResult ServiceUpdate ( Session session, Methods.DiService service, System.Xml.XmlDocument xml )
+        public static Valrabex.Common.FunctionResult ServiceUpdate ( Session session, Methods.DiService service, System.Xml.XmlDocument xml )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 string soap = "<env:Envelope xmlns:env=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
@@ -307,9 +307,9 @@ namespace Avatax.Biz.DIServer
         /// The service name element comes before the caller's content, so the document XML must
         /// hold only the elements that follow Service.
         /// </summary>
-        public static Argns.Common.FunctionResult ServiceAddDocument ( Session session, Methods.DiService service, System.Xml.XmlDocument xml )
+        public static Valrabex.Common.FunctionResult ServiceAddDocument ( Session session, Methods.DiService service, System.Xml.XmlDocument xml )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
                 string soap = "<env:Envelope xmlns:env=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
@@ -343,9 +343,9 @@ namespace Avatax.Biz.DIServer
         /// The query text is set through InnerText, so XML escaping is applied by the document, but
         /// the SQL itself is passed through unchanged.
         /// </summary>
-        public static Argns.Common.FunctionResult Query ( Session session, string query )
+        public static Valrabex.Common.FunctionResult Query ( Session session, string query )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
 
             System.Xml.XmlDocument managedSOAP = new System.Xml.XmlDocument ();
             try

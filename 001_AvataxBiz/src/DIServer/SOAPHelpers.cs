@@ -71,9 +71,9 @@ namespace Avatax.Biz.DIServer
         /// Checks both the SOAP fault form and a plain Error element; either adds text, and any
         /// text at all marks the result failed with the full response attached.
         /// </summary>
-        public static Argns.Common.FunctionResult HasErrors ( System.Xml.XmlDocument xmlDoc )
+        public static Valrabex.Common.FunctionResult HasErrors ( System.Xml.XmlDocument xmlDoc )
         {
-            Argns.Common.FunctionResult funcResult = new Argns.Common.FunctionResult ();
+            Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             string error = "";
             // A plain text search, so only a fault written with the env prefix is seen; the parts
             // are then read by local name.

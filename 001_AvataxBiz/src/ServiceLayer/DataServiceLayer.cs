@@ -3,7 +3,6 @@ using Valrabex.ServiceLayer;
 using Valrabex.ServiceLayer.Models;
 using Avatax.Biz.Models;
 using Valrabex.AvataxLogic.Models;
-using Avatax.Biz.HardCodes;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -126,7 +126,7 @@ namespace Avatax.WebApi.Controllers {
                 // a non-numeric skip or take throws in Convert.ToInt32. Both end in the catch,
                 // with the exception message as the error. For example, skip "20" and take "10"
                 // pass as 20 and 10.
-                r = User.Find(json["filters"]["id"].ToString(), Convert.ToInt32(json["filters"]["skip"].ToString()), Convert.ToInt32(json["filters"]["take"].ToString()));
+                r = Biz.User.Find(json["filters"]["id"].ToString(), Convert.ToInt32(json["filters"]["skip"].ToString()), Convert.ToInt32(json["filters"]["take"].ToString()));
                 wd.value = r.returnObject;
                 wd.succeed = r.succeed;
                 wd.error = r.error;
@@ -151,7 +151,7 @@ namespace Avatax.WebApi.Controllers {
                 FunctionResult r;
                 // The session token goes along so User.Get can apply the caller's session, while
                 // Find is called without it.
-                r = User.Get(sessionToken, json["id"].ToString());
+                r = Biz.User.Get(sessionToken, json["id"].ToString());
                 wd.value = r.returnObject;
                 wd.succeed = r.succeed;
                 wd.error = r.error;
@@ -248,7 +248,7 @@ namespace Avatax.WebApi.Controllers {
                 }
                 FunctionResult r;
                 // Delete reports value true on failure as well, so succeed decides the outcome.
-                r = User.Delete(sessionToken, json["id"].ToString());
+                r = Biz.User.Delete(sessionToken, json["id"].ToString());
                 wd.value = true;
                 wd.succeed = r.succeed;
                 wd.error = r.error;
@@ -326,7 +326,7 @@ namespace Avatax.WebApi.Controllers {
                 // Only "params" is checked here. A missing "password" or "newPassword" throws on
                 // ToString, and the exception message comes back in the envelope instead of a
                 // translated parameterMissing text.
-                r = User.PasswordChange(sessionToken, json["password"].ToString(), json["newPassword"].ToString());
+                r = Biz.User.PasswordChange(sessionToken, json["password"].ToString(), json["newPassword"].ToString());
                 wd.value = true;
                 wd.succeed = r.succeed;
                 wd.error = r.error;

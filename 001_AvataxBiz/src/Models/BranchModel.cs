@@ -1,0 +1,9 @@
+
+namespace Avatax.Biz.Models
+{
+    public class BranchModel
+    {
+        public int BranchId { get; set; }
+        public string BranchName { get; set; }
+    }
+}

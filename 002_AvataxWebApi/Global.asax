@@ -1,0 +1,1 @@
+<%@ Application Inherits="Avatax.WebApi.App" Language="C#" %>

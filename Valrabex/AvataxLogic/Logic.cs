@@ -1,0 +1,84 @@
+using System;
+using System.Threading.Tasks;
+using Avalara.AvaTax.RestClient;
+using Newtonsoft.Json.Linq;
+using SAPbobsCOM;
+using Valrabex.AvataxLogic.Models;
+using Valrabex.Common;
+
+namespace Valrabex.AvataxLogic
+{
+    public static class AvataxHelpers
+    {
+        public static string ReponseGetInvoiceMessage(TransactionModel response, string lineNumber)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public static class TaxBiz
+    {
+        public static FunctionResult AuditDocument(string companyCode, string transactionCode, DocumentType documentType, AvaTaxClient client)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public static class TaxBizServiceLayer
+    {
+        public static Task<FunctionResult> CalculateAndSaveTax(int docEntry, BoObjectTypes objectType, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, string s1, bool b7, bool b8)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<FunctionResult> CalculateAndSaveTaxToJson(JObject document, BoObjectTypes objectType, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, string s1, bool b7, bool b8)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool SapDocIsForTaxCalculation(JObject document, bool b1)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<FunctionResult> ReconcileDocument(JObject document, BoObjectTypes objectType, bool cancelled, bool b1, bool b2, string s1, bool b3)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<FunctionResult> AdjustDocument(JObject document, BoObjectTypes objectType, bool cancelled, bool b1, bool b2, string s1, bool b3)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public static class DataServiceLayer
+    {
+        public static Task<FunctionResult> FreightsCacheLoad()
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<FunctionResult> ShipViaLbsiParamsGet()
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public static class DocGenWizardServiceLayer
+    {
+        public static JObject GetNewDocument() { throw new NotImplementedException(); }
+        public static FunctionResult SetTargetHeader(DocGenTargetModel target, JObject targetDoc, DocGenBaseDocModelServiceLayer baseDoc) { throw new NotImplementedException(); }
+        public static FunctionResult SetDocumentDates(DocGenTargetModel target, JObject targetDoc, DocGenBaseDocModelServiceLayer baseDoc) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> CopyHeader(DocGenProcessModelServiceLayer process, DocGenTargetModel target, JObject targetDoc, DocGenBaseDocModelServiceLayer baseDoc) { throw new NotImplementedException(); }
+        public static FunctionResult CopyAddressExtension(JObject sourceDoc, JObject targetDoc) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> DocumentIsToConsolidate(DocGenProcessModelServiceLayer process, JObject firstDoc, JObject otherDoc) { throw new NotImplementedException(); }
+        public static FunctionResult CopyLines(DocGenBaseDocModelServiceLayer baseDoc, JObject targetDoc, DocGenProcessModelServiceLayer process) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> CopyExpenses(DocGenBaseDocModelServiceLayer baseDoc, JObject targetDoc, DocGenProcessModelServiceLayer process, bool isHeader, bool additional) { throw new NotImplementedException(); }
+        public static FunctionResult CopyUdfToFreight(DocGenBaseDocModelServiceLayer baseDoc, JObject targetDoc, string udfName, int freightCode) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> CopyDownPayments(DocGenProcessModelServiceLayer process, DocGenTargetModel target, JObject targetDoc) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> PostDocument(DocGenProcessModelServiceLayer process, JObject targetDoc, DocGenTargetModel target) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> CloseDocument(string endpoint, int docEntry) { throw new NotImplementedException(); }
+        public static Task<FunctionResult> DeleteDocument(string endpoint, int docEntry) { throw new NotImplementedException(); }
+    }
+}

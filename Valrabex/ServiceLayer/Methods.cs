@@ -1,0 +1,149 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Valrabex.Common;
+using Valrabex.ServiceLayer.Models;
+
+namespace Valrabex.ServiceLayer.Models
+{
+    /// <summary>A Service Layer session: its cookie, whom it belongs to and when it lapses.</summary>
+    public class SessionData
+    {
+        public string SessionId { get; set; }
+        public string Cookie { get; set; }
+        public string CompanyDB { get; set; }
+        public string UserName { get; set; }
+        public string URI { get; set; }
+        public DateTime Expires { get; set; }
+    }
+
+    public class LoginReq
+    {
+        public string CompanyDB { get; set; }
+        public string Password { get; set; }
+        public string UserName { get; set; }
+    }
+
+    public class ServiceLayerSettingsModel
+    {
+        public string URI { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public string CompanyDB { get; set; }
+        public string HeaderKey1 { get; set; }
+        public string HeaderValue1 { get; set; }
+        public string HeaderKey2 { get; set; }
+        public string HeaderValue2 { get; set; }
+    }
+}
+
+namespace Valrabex.ServiceLayer
+{
+    /// <summary>Calls to SAP Business One's Service Layer (REST, OData) over one session.</summary>
+    public static class Methods
+    {
+        private static readonly HttpClient client = new HttpClient();
+
+        /// <summary>
+        /// Hands back the given session while it is alive and belongs to the same company and user,
+        /// otherwise logs in and hands back a new one.
+        /// </summary>
+        public static async Task<FunctionResult> GetConnection(ServiceLayerSettingsModel settings, SessionData session, LoginReq login)
+        {
+            var fr = new FunctionResult();
+            if (session != null && session.Expires > DateTime.Now && session.URI == settings.URI
+                && session.CompanyDB == login.CompanyDB && session.UserName == login.UserName)
+            {
+                fr.SetSucceed(session);
+                return fr;
+            }
+            fr = await Send(settings, null, HttpMethod.Post, "Login", JsonConvert.SerializeObject(login));
+            if (!fr.succeed) return fr;
+            var reply = (Tuple<string, string>)fr.returnObject;
+            var json = JObject.Parse(reply.Item1);
+            var timeout = json["SessionTimeout"] == null ? 30 : (int)json["SessionTimeout"];
+            fr.SetSucceed(new SessionData
+            {
+                SessionId = json["SessionId"].ToString(),
+                Cookie = reply.Item2,
+                CompanyDB = login.CompanyDB,
+                UserName = login.UserName,
+                URI = settings.URI,
+                Expires = DateTime.Now.AddMinutes(timeout - 1)
+            });
+            return fr;
+        }
+
+        public static Task<FunctionResult> Get(ServiceLayerSettingsModel settings, SessionData session, string query)
+        {
+            return Call(settings, session, HttpMethod.Get, query, null);
+        }
+
+        public static Task<FunctionResult> Post(ServiceLayerSettingsModel settings, SessionData session, string path, string body)
+        {
+            return Call(settings, session, HttpMethod.Post, path, body);
+        }
+
+        public static Task<FunctionResult> Patch(ServiceLayerSettingsModel settings, SessionData session, string path, string body)
+        {
+            return Call(settings, session, new HttpMethod("PATCH"), path, body);
+        }
+
+        private static async Task<FunctionResult> Call(ServiceLayerSettingsModel settings, SessionData session, HttpMethod method, string path, string body)
+        {
+            var fr = await Send(settings, session, method, path, body);
+            if (fr.succeed) fr.returnObject = ((Tuple<string, string>)fr.returnObject).Item1;
+            return fr;
+        }
+
+        // Sends one request; a success carries the reply text and the session cookie it set, a
+        // failure the service's error message.
+        private static async Task<FunctionResult> Send(ServiceLayerSettingsModel settings, SessionData session, HttpMethod method, string path, string body)
+        {
+            var fr = new FunctionResult();
+            try
+            {
+                var request = new HttpRequestMessage(method, settings.URI.TrimEnd('/') + "/" + path);
+                if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+                if (session != null) request.Headers.Add("Cookie", session.Cookie);
+                if (!string.IsNullOrEmpty(settings.HeaderKey1)) request.Headers.TryAddWithoutValidation(settings.HeaderKey1, settings.HeaderValue1);
+                if (!string.IsNullOrEmpty(settings.HeaderKey2)) request.Headers.TryAddWithoutValidation(settings.HeaderKey2, settings.HeaderValue2);
+                using (var response = await client.SendAsync(request))
+                {
+                    var text = await response.Content.ReadAsStringAsync();
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        fr.SetFailed(ErrorMessage(text, response.ReasonPhrase));
+                        return fr;
+                    }
+                    var cookies = response.Headers.Contains("Set-Cookie")
+                        ? string.Join("; ", System.Linq.Enumerable.Select(response.Headers.GetValues("Set-Cookie"), c => c.Split(';')[0]))
+                        : null;
+                    fr.SetSucceed(Tuple.Create(text, cookies));
+                    return fr;
+                }
+            }
+            catch (Exception ex)
+            {
+                fr.SetFailed(ex);
+                return fr;
+            }
+        }
+
+        private static string ErrorMessage(string text, string fallback)
+        {
+            try
+            {
+                var message = JObject.Parse(text)["error"]["message"];
+                return message.Type == JTokenType.Object ? message["value"].ToString() : message.ToString();
+            }
+            catch (Exception)
+            {
+                return string.IsNullOrEmpty(text) ? fallback : text;
+            }
+        }
+    }
+}
