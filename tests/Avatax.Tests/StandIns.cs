@@ -1,0 +1,85 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+namespace Avatax.Tests
+{
+    /// <summary>
+    /// Starts the stand-ins on free ports for the whole test run and points the app settings at them.
+    /// </summary>
+    public class StandIns : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        private readonly Process mongo;
+
+        public StandIns()
+        {
+            int port = FreePort();
+            mongo = StartNode("stubs/mongo/server.js", "--port " + port + " --seed stubs/mongo/seed.json", port);
+            SetSetting("mongoDbConnString", "mongodb://127.0.0.1:" + port);
+        }
+
+        // Mono builds AppSettings anew from its cached configuration on every read, so the setting
+        // is changed in that configuration.
+        public static void SetSetting(string key, string value)
+        {
+            object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            config.AppSettings.Settings[key].Value = value;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static Process StartNode(string script, string arguments, int port)
+        {
+            var process = Process.Start(new ProcessStartInfo("node", script + " " + arguments)
+            {
+                WorkingDirectory = Root,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (var client = new TcpClient()) { client.Connect(IPAddress.Loopback, port); return process; }
+                }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new InvalidOperationException(script + " did not start");
+        }
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Avatax.sln"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        public void Dispose()
+        {
+            if (!mongo.HasExited) mongo.Kill();
+        }
+    }
+
+    [CollectionDefinition("Api")]
+    public class ApiCollection : ICollectionFixture<StandIns> { }
+}
