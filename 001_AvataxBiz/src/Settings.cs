@@ -180,8 +180,8 @@ namespace Avatax.Biz
         }
 
         /// <summary>
-        /// Unlike the other readers, this never inserts a document; if none exists, res is null and
-        /// the catch reports a failure.
+        /// Unlike the other readers, this never inserts a document; if none exists, the defaults
+        /// are returned.
         /// </summary>
         public static FunctionResult Get()
         {
@@ -193,7 +193,7 @@ namespace Avatax.Biz
                 var collection = (IMongoCollection<Settings>)fr.returnObject;
 
                 var filter = Builders<Settings>.Filter.Eq(x => x.Id, "1");
-                var res = collection.Find(filter).FirstOrDefault();
+                var res = collection.Find(filter).FirstOrDefault() ?? new Settings();
 
                 // Fills empty sections with default models so callers can read sett.ServiceLayer
                 // and DIServerSettings without null checks.

@@ -51,7 +51,7 @@ namespace Avatax.Biz
                 IMongoCollection<Token> col = (IMongoCollection<Token>)r.returnObject;
                 var filter = Builders<Token>.Filter.Eq("sub", this.sub);
                 DeleteResult xxx = col.DeleteMany(filter);
-                col.InsertOneAsync(this);
+                col.InsertOneAsync(this).Wait();
                 r.SetSucceed(this);
                 return r;
             }

@@ -210,12 +210,12 @@ namespace Avatax.Biz
                     return r;
                 }
                 var user = finded.FirstOrDefault();
-                if (user.Password != Security.Crypt.GetHash(password, Security.Crypt.HashType.SHA1, true))
+                if (user.Password != Security.Crypt.GetHash(password.ToLower(), Security.Crypt.HashType.SHA1, true))
                 {
                     r.SetFailed(string.Format(Lang.Translate("wrongActualPassword", token.lng)));
                     return r;
                 }
-                user.Password = Security.Crypt.GetHash(newPassword, Security.Crypt.HashType.SHA1, true);
+                user.Password = Security.Crypt.GetHash(newPassword.ToLower(), Security.Crypt.HashType.SHA1, true);
                 filter = Builders<User>.Filter.Eq("_id", user.Id);
                 var update = Builders<User>.Update.Set("Password", user.Password);
                 var result = col.UpdateOne(filter, update);

@@ -16,6 +16,11 @@ namespace Avatax.Tests
         // Posts a body to a controller of the API as the program registers it, in memory.
         public static JObject Post(string controller, string body, string jwt = null)
         {
+            return JObject.Parse(PostText(controller, body, jwt));
+        }
+
+        public static string PostText(string controller, string body, string jwt = null)
+        {
             var config = new HttpConfiguration();
             WebApiConfig.Register(config);
             using (var server = new HttpServer(config))
@@ -23,7 +28,7 @@ namespace Avatax.Tests
             {
                 if (jwt != null) client.DefaultRequestHeaders.Add("Authorization", "Bearer " + jwt);
                 var reply = client.PostAsync("http://localhost/" + controller, new StringContent(body, Encoding.UTF8, "application/json")).Result;
-                return JObject.Parse(reply.Content.ReadAsStringAsync().Result);
+                return reply.Content.ReadAsStringAsync().Result;
             }
         }
 

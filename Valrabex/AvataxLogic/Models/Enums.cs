@@ -1,39 +1,40 @@
 namespace Valrabex.AvataxLogic.Models.Enums
 {
-    /// <summary>
-    /// SAP document types. The callers spell some types several ways; each extra spelling is an
-    /// alias of the same member.
-    /// </summary>
+    // The callers spell some members several ways; each extra spelling is an alias of the same
+    // value. A value is written out (JSON, MongoDB) under the name that a binary search over the
+    // declared values finds, so within each group the canonical spelling stands where that search
+    // lands.
+
+    /// <summary>SAP document types.</summary>
     public enum SapDocType
     {
-        SalesOrder, Order = SalesOrder, SalesOrders = SalesOrder,
-        Delivery, DeliveryNote = Delivery, DeliveryNotes = Delivery,
-        Return, ReturnRequest = Return,
-        ARInvoice, ArInvoice = ARInvoice, AR_Invoice = ARInvoice, Invoice = ARInvoice, SalesInvoice = ARInvoice, invoice = ARInvoice,
-        Quotation,
-        Draft,
-        ARCreditMemo, ArCreditMemo = ARCreditMemo, CreditMemo = ARCreditMemo, CreditNote = ARCreditMemo,
-        CredinNote = ARCreditMemo, credit = ARCreditMemo,
-        ARReserveInvoice, ArReserveInvoice = ARReserveInvoice,
-        DownPayment, downPayment = DownPayment
+        Order = 0, SalesOrders = 0, SalesOrder = 0,
+        DeliveryNote = 1, DeliveryNotes = 1, Delivery = 1,
+        Return = 2, ReturnRequest = 2,
+        ArInvoice = 3, AR_Invoice = 3, Invoice = 3, SalesInvoice = 3, ARInvoice = 3, invoice = 3,
+        Quotation = 4,
+        Draft = 5,
+        ArCreditMemo = 6, CreditMemo = 6, CreditNote = 6, ARCreditMemo = 6, CredinNote = 6, credit = 6,
+        ARReserveInvoice = 7, ArReserveInvoice = 7,
+        DownPayment = 8, downPayment = 8
     }
 
     /// <summary>How the program reaches SAP; HanaServiceLayer and Service_Layer_SAP_Cloud name the Service Layer.</summary>
     public enum AppSapInterface
     {
-        ServiceLayer, HanaServiceLayer = ServiceLayer, Service_Layer_SAP_Cloud = ServiceLayer,
-        DIServer, DiServer = DIServer
+        HanaServiceLayer = 0, Service_Layer_SAP_Cloud = 0, ServiceLayer = 0,
+        DIServer = 1, DiServer = 1
     }
 
     public enum CompanyLocalization
     {
-        USA, US = USA,
-        EUROPE, EU = EUROPE,
-        OTHER, GLOBAL = OTHER,
-        Argentina
+        USA = 0, US = 0,
+        EU = 1, EUROPE = 1,
+        GLOBAL = 2, OTHER = 2,
+        Argentina = 3
     }
 
-    public enum RetailDeliveryFeeModeType { Disabled, None = Disabled, ItemLine, UDF }
+    public enum RetailDeliveryFeeModeType { None = 0, Disabled = 0, ItemLine = 1, UDF = 2 }
 
     public enum DocDateModeType { none, DocumentDate }
 

@@ -48,8 +48,8 @@ namespace Valrabex.AvataxLogic.Models
 
     public class SapAddress
     {
-        /// <summary>Bill-to or ship-to; the callers' other spellings are aliases.</summary>
-        public enum AddressTypeEnum { Bill, BillTo = Bill, Ship, ShipTo = Ship, Shipping = Ship }
+        /// <summary>Bill-to or ship-to; the callers' other spellings are aliases (ordered as in Enums.cs).</summary>
+        public enum AddressTypeEnum { Bill = 0, BillTo = 0, Ship = 1, ShipTo = 1, Shipping = 1 }
 
         public string AddressName { get; set; }
         public string Street { get; set; }
