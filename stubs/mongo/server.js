@@ -61,6 +61,13 @@ function unview(v) {
   for (const k of Object.keys(v)) if (v[k] !== undefined) o[k] = unview(v[k]);
   return o;
 }
+function unviewLike(v, orig) { // unview, but keep the original BSON value wherever the value did not change
+  if (orig !== undefined && keyStr(v) === keyStr(view(orig))) return orig;
+  if (!isDoc(v) || !isDoc(orig)) return unview(v);
+  const o = {};
+  for (const k of Object.keys(v)) if (v[k] !== undefined) o[k] = unviewLike(v[k], orig[k]);
+  return o;
+}
 const num = (v, def) => (v === undefined || v === null ? def : Number(view(v)));
 const truthy = (v) => { const x = view(v); return x !== undefined && x !== null && x !== false && x !== 0; };
 function clone(v) {
@@ -221,7 +228,7 @@ function project(d, spec) {
   if (!d || !spec || !Object.keys(spec).length) return d;
   const ents = Object.entries(spec);
   if (ents.some(([k, v]) => k.includes('$') || isDoc(v) || typeof v === 'string')) { // operators / expressions: mingo on the view
-    return unview(new mingo.Query({}, MOPTS).find([view(d)], view(spec)).all()[0]);
+    return idFirst(unviewLike(new mingo.Query({}, MOPTS).find([view(d)], view(spec)).all()[0], d));
   }
   const others = ents.filter(([k]) => k !== '_id');
   const idOn = spec._id === undefined || truthy(spec._id);
@@ -282,7 +289,7 @@ function applyUpdate(doc, u, inserting) {
   if (Array.isArray(u)) { // aggregation pipeline update
     const out = new mingo.Aggregator(view(u), MOPTS).run([view(doc)])[0] || {};
     if ('_id' in doc && !veq(out._id, doc._id)) throw err(66, "Performing an update on the path '_id' would modify the immutable field '_id'");
-    return idFirst(unview(out));
+    return idFirst(unviewLike(out, doc));
   }
   if (isReplacement(u)) {
     if ('_id' in u && '_id' in doc && !veq(u._id, doc._id)) throw err(66, "Performing an update on the path '_id' would modify the immutable field '_id'");
@@ -574,7 +581,8 @@ const CMDS = {
     const rest = pipeline.slice(i, target ? -1 : undefined);
     if (rest.length) {
       const opts = { ...MOPTS, collectionResolver: (n) => (getColl(db, n, false)?.docs || []).map(view) };
-      docs = new mingo.Aggregator(view(rest), opts).run(docs.map(view)).map(unview);
+      const byId = new Map(docs.map((d) => [keyStr(V(d)._id), d]));
+      docs = new mingo.Aggregator(view(rest), opts).run(docs.map(view)).map((o) => unviewLike(o, byId.get(keyStr(o._id))));
     }
     if (target) {
       const tname = typeof target === 'string' ? target : target.coll || target.into?.coll || target.into;
