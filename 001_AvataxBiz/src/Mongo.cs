@@ -101,10 +101,9 @@ namespace Avatax.Biz
         //Register Mongo Class     
         private static void RegisterMongoClass<TClass>()  
         {
-            // BsonClassMap throws when a type is registered twice, so this check makes repeat
-            // calls harmless.
-            if (!BsonClassMap.IsClassMapRegistered(typeof(TClass)))
-                BsonClassMap.RegisterClassMap<TClass>(cm =>
+            // BsonClassMap throws when a type is registered twice; TryRegisterClassMap makes repeat
+            // calls harmless, also when the first jobs connect at the same time.
+                BsonClassMap.TryRegisterClassMap<TClass>(cm =>
                 {
                     cm.AutoMap();
                     // Extra fields stored in the database but missing from the class are ignored
