@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalara.AvaTax.RestClient;
 using Newtonsoft.Json.Linq;
@@ -10,17 +11,33 @@ namespace Valrabex.AvataxLogic
 {
     public static class AvataxHelpers
     {
+        /// <summary>The first invoice message the tax service gave for the line, or "".</summary>
         public static string ReponseGetInvoiceMessage(TransactionModel response, string lineNumber)
         {
-            throw new NotImplementedException();
+            if (response.invoiceMessages == null) return "";
+            var message = response.invoiceMessages.FirstOrDefault(x => x.lineNumbers != null && x.lineNumbers.Contains(lineNumber));
+            return message == null ? "" : message.content;
         }
     }
 
     public static class TaxBiz
     {
+        /// <summary>
+        /// The transaction the tax service holds for the document; fails with the service's message
+        /// when it holds none.
+        /// </summary>
         public static FunctionResult AuditDocument(string companyCode, string transactionCode, DocumentType documentType, AvaTaxClient client)
         {
-            throw new NotImplementedException();
+            var fr = new FunctionResult();
+            try
+            {
+                fr.SetSucceed(client.AuditTransaction(companyCode, transactionCode, documentType));
+            }
+            catch (AvaTaxError ex)
+            {
+                fr.SetFailed(ex.error.error.message);
+            }
+            return fr;
         }
     }
 
