@@ -140,7 +140,7 @@ namespace Avatax.Biz
             CardName = node1.SelectSingleNode("//*[local-name()='CardName']").InnerText;
             GroupName = node1.SelectSingleNode("//*[local-name()='GroupName']").InnerText;
             SAPTotalAmount = Convert.ToDouble(node1.SelectSingleNode("//*[local-name()='DocTotal']").InnerText);
-            SAPTaxTotal = Convert.ToDouble(node1.SelectSingleNode("//*[local-name()='U_ARGNS_TAXSATAX']").InnerText);
+            SAPTaxTotal = Convert.ToDouble(node1.SelectSingleNode("//*[local-name()='U_VALRABEX_TAXSATAX']").InnerText);
             Comments = node1.SelectSingleNode("//*[local-name()='Comments']").InnerText;
             switch (node1.SelectSingleNode("//*[local-name()='ObjType']").InnerText)
             {

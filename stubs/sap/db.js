@@ -35,6 +35,8 @@ const dayOf = (v) => { const d = isoDate(v); return d === null ? null : Number(d
 
 // SQL Server and HANA constructs that SQLite does not parse, rewritten outside string literals.
 function rewrite(sql) {
+  const top = sql.match(/^\s*SELECT\s+TOP\s+(\d+)\s+/i);
+  if (top) sql = 'SELECT ' + sql.slice(top[0].length) + ' LIMIT ' + top[1];
   return sql.split(/('(?:[^']|'')*')/).map((part, i) => i % 2 ? part : part
     .replace(/\bCONVERT\s*\(\s*(N?VARCHAR|N?CHAR)\s*(\(\s*\d+\s*\))?\s*,/gi, "CONVERT('VARCHAR',")
     .replace(/\bCONVERT\s*\(\s*(DATETIME|DATE)\s*,/gi, "CONVERT('DATETIME',")

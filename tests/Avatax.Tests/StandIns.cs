@@ -16,13 +16,16 @@ namespace Avatax.Tests
     public class StandIns : IDisposable
     {
         public static readonly string Root = FindRoot();
-        private readonly Process mongo;
+        private readonly Process mongo, sap;
 
         public StandIns()
         {
             int port = FreePort();
             mongo = StartNode("stubs/mongo/server.js", "--port " + port + " --seed stubs/mongo/seed.json", port);
             SetSetting("mongoDbConnString", "mongodb://127.0.0.1:" + port);
+            port = FreePort();
+            sap = StartNode("stubs/sap/server.js", "--port " + port, port);
+            SetSetting("sapDiServerUrl", "http://127.0.0.1:" + port + "/dis");
         }
 
         // Mono builds AppSettings anew from its cached configuration on every read, so the setting
@@ -77,6 +80,7 @@ namespace Avatax.Tests
         public void Dispose()
         {
             if (!mongo.HasExited) mongo.Kill();
+            if (!sap.HasExited) sap.Kill();
         }
     }
 

@@ -29,7 +29,7 @@ namespace Avatax.Biz.DIServer
                 Session session = res.returnObject as Session;
 
                 // The entity use code table has to exist before UdfCRD1 runs, because
-                // CRD1.ARGNS_ENTITYCODE links to it. It must also exist before EUCPopulate inserts
+                // CRD1.VALRABEX_ENTITYCODE links to it. It must also exist before EUCPopulate inserts
                 // rows into it.
                 res = UdtEUC(session);
                 if (!res.succeed)
@@ -93,7 +93,7 @@ namespace Avatax.Biz.DIServer
                 // and "EucAdd" queries.
                 UserTablesModel udt = new UserTablesModel()
                 {
-                    TableName = "ARGNS_ATX_EUC",
+                    TableName = "VALRABEX_ATX_EUC",
                     TableDescription = "Avatax Entity Use Code",
                     TableType = SAPbobsCOM.BoUTBTableType.bott_NoObject,
                     Archivable = SAPbobsCOM.BoYesNoEnum.tNO,
@@ -125,7 +125,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXCODE",
+                    Name = "VALRABEX_TAXCODE",
                     Description = "AvaTax TaxCode",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -157,7 +157,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_VATID",
+                    Name = "VALRABEX_VATID",
                     Description = "AvaTax VAT ID",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -168,7 +168,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_DFLTCMPNY",
+                    Name = "VALRABEX_DFLTCMPNY",
                     Description = "AvaTax Default Company",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -182,7 +182,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_CERT_ID",
+                    Name = "VALRABEX_CERT_ID",
                     Description = "CertCapture Customer Id",
                     Size = 4,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -210,14 +210,14 @@ namespace Avatax.Biz.DIServer
             string TabName = "CRD1";
             try
             {
-                // LinkedTable makes this field a choice from ARGNS_ATX_EUC, which is why UdtEUC
+                // LinkedTable makes this field a choice from VALRABEX_ATX_EUC, which is why UdtEUC
                 // runs before this method.
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_ENTITYCODE",
+                    Name = "VALRABEX_ENTITYCODE",
                     Description = "Avatax Entity/Use Code",
-                    LinkedTable = "ARGNS_ATX_EUC",
+                    LinkedTable = "VALRABEX_ATX_EUC",
                     Size = 20,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
                 };
@@ -228,7 +228,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_CODOVERRIDE",
+                    Name = "VALRABEX_CODOVERRIDE",
                     Description = "Default Override Taxcode",
                     Size = 20,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -241,7 +241,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_VALDATE",
+                    Name = "VALRABEX_VALDATE",
                     Description = "AvaTax Validation",
                     Type = SAPbobsCOM.BoFieldTypes.db_Date
                 };
@@ -252,7 +252,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_ADDEXCODE",
+                    Name = "VALRABEX_ADDEXCODE",
                     Description = "AvaTax Exempt Number",
                     Size = 20,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -266,7 +266,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_EXEMPT",
+                    Name = "VALRABEX_EXEMPT",
                     Description = "AvaTax Address Exempt",
                     Size = 3,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha,
@@ -293,7 +293,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LAT",
+                    Name = "VALRABEX_LAT",
                     Description = "AvaTax Address Latitude",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -304,7 +304,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LON",
+                    Name = "VALRABEX_LON",
                     Description = "AvaTax Address Longitude",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -335,7 +335,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LAT",
+                    Name = "VALRABEX_LAT",
                     Description = "AvaTax Address Latitude",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -346,7 +346,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LON",
+                    Name = "VALRABEX_LON",
                     Description = "AvaTax Address Longitude",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -377,7 +377,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXCODE",
+                    Name = "VALRABEX_TAXCODE",
                     Description = "AvaTax TaxCode",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -410,7 +410,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXCDAT",
+                    Name = "VALRABEX_TAXCDAT",
                     Description = "AvaTax Calculation Date",
                     Type = SAPbobsCOM.BoFieldTypes.db_Date
                 };
@@ -421,7 +421,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXODAT",
+                    Name = "VALRABEX_TAXODAT",
                     Description = "AvaTax Override Date",
                     Type = SAPbobsCOM.BoFieldTypes.db_Date
                 };
@@ -434,7 +434,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXSATAX",
+                    Name = "VALRABEX_TAXSATAX",
                     Description = "AvaTax Sales Tax",
                     Type = SAPbobsCOM.BoFieldTypes.db_Float,
                     SubType = SAPbobsCOM.BoFldSubTypes.st_Price
@@ -446,7 +446,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_FGTCHR",
+                    Name = "VALRABEX_FGTCHR",
                     Description = "Freight charge",
                     Type = SAPbobsCOM.BoFieldTypes.db_Float,
                     SubType = SAPbobsCOM.BoFldSubTypes.st_Price
@@ -460,7 +460,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_ATCRE",
+                    Name = "VALRABEX_ATCRE",
                     Description = "AvaTax Created",
                     Size = 1,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha,
@@ -485,7 +485,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_ATCAL",
+                    Name = "VALRABEX_ATCAL",
                     Description = "AvaTax Calculated",
                     Size = 1,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha,
@@ -510,7 +510,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LAT",
+                    Name = "VALRABEX_LAT",
                     Description = "AvaTax Address Latitude",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -521,7 +521,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LON",
+                    Name = "VALRABEX_LON",
                     Description = "AvaTax Address Longitude",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -532,7 +532,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_LOCATION",
+                    Name = "VALRABEX_LOCATION",
                     Description = "AvaTax Company Location",
                     Size = 32,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -543,7 +543,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_OVERRIDE",
+                    Name = "VALRABEX_OVERRIDE",
                     Description = "Override Tax Code",
                     Size = 12,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -576,7 +576,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXRATE",
+                    Name = "VALRABEX_TAXRATE",
                     Description = "AvaTax Rate",
                     Type = SAPbobsCOM.BoFieldTypes.db_Float,
                     SubType = SAPbobsCOM.BoFldSubTypes.st_Rate
@@ -591,7 +591,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_SHPTYPE",
+                    Name = "VALRABEX_SHPTYPE",
                     Description = "AvaTax Ship-To Type",
                     Size = 15,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha,
@@ -632,7 +632,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXTAXT",
+                    Name = "VALRABEX_TAXTAXT",
                     Description = "AvaTax Tax Total",
                     Type = SAPbobsCOM.BoFieldTypes.db_Float,
                     SubType = SAPbobsCOM.BoFldSubTypes.st_Price
@@ -644,7 +644,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXCODE",
+                    Name = "VALRABEX_TAXCODE",
                     Description = "AvaTax TaxCode",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -656,7 +656,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXCODOVER",
+                    Name = "VALRABEX_TAXCODOVER",
                     Description = "Override Tax Code",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -688,7 +688,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXRATE",
+                    Name = "VALRABEX_TAXRATE",
                     Description = "AvaTax Rate",
                     Type = SAPbobsCOM.BoFieldTypes.db_Float,
                     SubType = SAPbobsCOM.BoFldSubTypes.st_Rate
@@ -700,7 +700,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXTAXT",
+                    Name = "VALRABEX_TAXTAXT",
                     Description = "AvaTax Tax Total",
                     Type = SAPbobsCOM.BoFieldTypes.db_Float,
                     SubType = SAPbobsCOM.BoFldSubTypes.st_Price
@@ -712,7 +712,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_TAXCODE",
+                    Name = "VALRABEX_TAXCODE",
                     Description = "AvaTax TaxCode",
                     Size = 25,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -724,7 +724,7 @@ namespace Avatax.Biz.DIServer
                 udf = new UserFieldsModel()
                 {
                     TableName = TabName,
-                    Name = "ARGNS_ORIADDR",
+                    Name = "VALRABEX_ORIADDR",
                     Description = "AvaTax Tax Code",
                     Size = 23,
                     Type = SAPbobsCOM.BoFieldTypes.db_Alpha
@@ -747,7 +747,7 @@ namespace Avatax.Biz.DIServer
 
         #region EUC
         /// <summary>
-        /// Inserts the twelve standard entity use codes A to L into ARGNS_ATX_EUC. Each code is
+        /// Inserts the twelve standard entity use codes A to L into VALRABEX_ATX_EUC. Each code is
         /// checked on its own, so codes that already exist are kept as they are and only missing
         /// ones are added.
         /// </summary>

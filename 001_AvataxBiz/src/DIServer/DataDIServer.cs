@@ -495,7 +495,7 @@ namespace Avatax.Biz.DIServer
                 }
                 if (!string.IsNullOrEmpty(filters.AddressName))
                 {
-                    query += string.Format(DbQueries.Get(session.DataBaseType, "FilterString"), "CRD1", "AddressName", EscapeSqlValue(filters.AddressName));
+                    query += string.Format(DbQueries.Get(session.DataBaseType, "FilterString"), "CRD1", "Address", EscapeSqlValue(filters.AddressName));
                 }
                 if (!string.IsNullOrEmpty(filters.Street))
                 {
