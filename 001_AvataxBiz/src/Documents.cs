@@ -418,18 +418,15 @@ namespace Avatax.Biz
                     query += String.Format(DbQueries.Get(session.DataBaseType, "FilterString"), table, "Canceled", "N");
                 if (filters.Filter1 != null && filters.Filter1.Trim() != "")
                 {
-                    filters.Filter1 = String.Format(filters.Filter1, table);
-                    query += String.Format(" and {0} ", filters.Filter1);
+                    query += String.Format(" and {0} ", String.Format(filters.Filter1, table));
                 }
                 if (filters.Filter2 != null && filters.Filter2.Trim() != "")
                 {
-                    filters.Filter2 = String.Format(filters.Filter2, table);
-                    query += String.Format(" and {0} ", filters.Filter2);
+                    query += String.Format(" and {0} ", String.Format(filters.Filter2, table));
                 }
                 if (filters.Filter3 != null && filters.Filter3.Trim() != "")
                 {
-                    filters.Filter3 = String.Format(filters.Filter3, table);
-                    query += String.Format(" and {0} ", filters.Filter3);
+                    query += String.Format(" and {0} ", String.Format(filters.Filter3, table));
                 }
                 if (query.Length>4 && query.Substring(query.Length - 4, 4) == "and ") //Trim the last 'and'
                     query = query.Substring(0, query.Length - 4);

@@ -25,10 +25,10 @@ namespace Avatax.Tests
             Ok(Call("settings", "save", new { data = new { Id = "1", SapInterface = "ServiceLayer" } }, jwt));
         }
 
-        private void UseDiServer(string password)
+        internal void UseDiServer(string password, string dataBaseType = "dst_MSSQL2012")
         {
             Ok(Call("settings", "save", new { data = new { Id = "1", SapInterface = "DIServer" } }, jwt));
-            Ok(Call("settings", "diServerSettingsSave", new { item = new { DatabaseServer = "127.0.0.1", DatabaseName = "SBODEMOUS", DataBaseType = "dst_MSSQL2012",
+            Ok(Call("settings", "diServerSettingsSave", new { item = new { DatabaseServer = "127.0.0.1", DatabaseName = "SBODEMOUS", DataBaseType = dataBaseType,
                 CompanyUsername = "manager", CompanyPassword = password, LicenseServer = "127.0.0.1", LicenseServerPort = "40000" } }, jwt));
         }
 
@@ -166,6 +166,7 @@ namespace Avatax.Tests
             Assert.Equal(new[] { "A/R Invoice 1" }, docs(new { FindARInvoices = true, BpName = "Pine" }));
             Assert.Equal(new[] { "A/R Credit Memo 2", "A/R Down Payment 1" }, docs(new { FindARCreditMemos = true, FindARDownPaymentInvoices = true, BpGroup = "101" }));
             Assert.Equal(new[] { "A/R Invoice 2" }, docs(new { FindARInvoices = true, Filter1 = "{0}.DocStatus = 'C'" }));
+            Assert.Equal(new[] { "A/R Invoice 1", "A/R Invoice 2", "A/R Credit Memo 2" }, docs(new { FindARInvoices = true, FindARCreditMemos = true, Filter1 = "{0}.DocTotal > 50" }));
         }
 
         [Fact]
@@ -184,6 +185,24 @@ namespace Avatax.Tests
             Assert.Equal(new[] { "C50000/Toronto Office/S" }, find(new { TaxCode = "EXEMPT", Country = "CA" }));
             Assert.Equal(new[] { "C30000/Warehouse/S" }, find(new { AddressName = "Warehouse", Street = "33rd" }));
             Assert.Equal(11, find(new { NotValidatedSince = "2025-01-01" }).Length);
+        }
+    }
+
+    [Collection("Api")]
+    public class DiServerHanaTests : IDisposable
+    {
+        private readonly DiServerTests sqlServer = new DiServerTests();
+
+        public void Dispose() { sqlServer.Dispose(); }
+
+        [Fact]
+        public void HanaQueriesFindTheSameRows()
+        {
+            sqlServer.UseDiServer("manager1", "dst_HANADB");
+            sqlServer.DocumentsFindNarrowsByEachFilter();
+            sqlServer.DocumentsForReconcileFindNarrowsByEachFilter();
+            sqlServer.BpAddressesFindNarrowsByEachFilter();
+            sqlServer.TaxSettingsGetCarriesTheSapLists();
         }
     }
 
