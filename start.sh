@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the program on 127.0.0.1: the MongoDB stand-in, the web app under fastcgi-mono-server4,
+# Starts the program on 127.0.0.1: the MongoDB and SAP Business One stand-ins, the web app under fastcgi-mono-server4,
 # and nginx in front on port 8080. "./start.sh stop" stops them. Logs and data go to run/.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -8,7 +8,7 @@ run="$root/run"
 mkdir -p "$run/nginx"
 
 stop() {
-  for name in nginx fastcgi mongo; do
+  for name in nginx fastcgi mongo sap; do
     if [ -f "$run/$name.pid" ]; then
       kill "$(cat "$run/$name.pid")" 2>/dev/null || true
       rm -f "$run/$name.pid"
@@ -26,6 +26,8 @@ dotnet build Avatax.sln -v q -nologo > "$run/build.log"
 
 node stubs/mongo/server.js --port 27117 --seed stubs/mongo/seed.json --data "$run/mongo-data.json" > "$run/mongo.log" 2>&1 &
 echo $! > "$run/mongo.pid"
+node stubs/sap/server.js --port 50100 > "$run/sap.log" 2>&1 &
+echo $! > "$run/sap.pid"
 
 export MONO_IOMAP=all
 fastcgi-mono-server4 /applications=/:"$root/002_AvataxWebApi/" /socket=tcp:127.0.0.1:9100 > "$run/fastcgi.log" 2>&1 &
