@@ -133,7 +133,7 @@ namespace Avatax.Tests
             Assert.Equal("Retail", (string)one["GroupName"]);
             Assert.Equal(498.0, (double)one["DocTotal"]);
             Assert.Equal(new DateTime(2025, 1, 25), (DateTime)one["BaseDocDueDate"]);
-            Func<object, string[]> orders = f => docs(JObject.FromObject(new { FindSalesOrders = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }).Merge2(f));
+            Func<object, string[]> orders = f => docs(JObject.FromObject(new { FindSalesOrders = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }).With(f));
             Assert.Equal(new[] { "Sales Order 2", "Sales Order 3" }, orders(new { PostingDateFrom = "2025-02-01" }));
             Assert.Equal(new[] { "Sales Order 1", "Sales Order 2" }, orders(new { PostingDateTo = "2025-02-03" }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { PostingDoM = 3 }));
@@ -152,7 +152,7 @@ namespace Avatax.Tests
         [Fact]
         public void DocumentsForReconcileFindNarrowsByEachFilter()
         {
-            Func<object, string[]> docs = f => Find("documentsForReconcileFind", JObject.FromObject(new { DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }).Merge2(f))
+            Func<object, string[]> docs = f => Find("documentsForReconcileFind", JObject.FromObject(new { DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }).With(f))
                 .Select(d => (string)d["DocTypeDesc"] + " " + (string)d["DocNum"]).ToArray();
             Assert.Equal(new[] { "A/R Invoice 1", "A/R Invoice 2", "A/R Invoice 3", "A/R Credit Memo 1", "A/R Credit Memo 2", "A/R Down Payment 1" },
                 docs(new { FindARInvoices = true, FindCancellationARInvoices = true, FindARCreditMemos = true, FindARDownPaymentInvoices = true }));
@@ -208,7 +208,7 @@ namespace Avatax.Tests
 
     internal static class JsonMerge
     {
-        public static JObject Merge2(this JObject target, object more)
+        public static JObject With(this JObject target, object more)
         {
             target.Merge(JObject.FromObject(more));
             return target;
