@@ -1,5 +1,5 @@
 // MongoDB server stand-in for local runs and tests of this project; not MongoDB.
-// Speaks the wire protocol the way MongoDB.Driver 2.30 and Hangfire.Mongo use it (OP_QUERY handshake,
+// Speaks the wire protocol the way MongoDB.Driver and Hangfire.Mongo use it (OP_QUERY handshake,
 // then OP_MSG), keeps databases in memory (optionally persisted to an EJSON file) and uses mingo for
 // query matching and aggregation. Listens on 127.0.0.1 only.
 'use strict';
