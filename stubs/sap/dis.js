@@ -118,6 +118,39 @@ function businessPartnerXml(db, cardCode) {
     }).join('') + '</BPAddresses>';
 }
 
+// BusinessPartnersService's BusinessPartner: the partner's fields and its addresses as BPAddresses/BPAddress.
+function businessPartnerServiceXml(db, cardCode) {
+  const bp = data.all(db, 'SELECT * FROM OCRD WHERE CardCode = ?', [cardCode])[0];
+  if (!bp) throw new Fault(-2028, `No matching records found (OCRD ${cardCode})`);
+  const addresses = data.all(db, 'SELECT * FROM CRD1 WHERE CardCode = ? ORDER BY AdresType, LineNum', [cardCode]);
+  return '<BusinessPartner>' + rowXml(bp) + '<BPAddresses>' + addresses.map(({ CardCode, Address, AdresType, LineNum, ...rest }) => '<BPAddress>' +
+    el('AddressName', Address) + el('AddressType', AdresType === 'B' ? 'bo_BillTo' : 'bo_ShipTo') + el('BPCode', CardCode) + el('RowNum', LineNum) + rowXml(rest) + '</BPAddress>').join('') +
+    '</BPAddresses></BusinessPartner>';
+}
+
+// { column: value } of a node's leaf children named like the table's columns, but the keys.
+const leafColumns = (db, node, table, keys) => Object.fromEntries(kids(node).filter((k) => !kids(k).length && !keys.includes(k.localName) &&
+  data.columns(db, table).includes(k.localName)).map((k) => [k.localName, k.textContent === '' ? null : k.textContent]));
+
+function updateRow(db, table, row, where) {
+  const set = Object.keys(row), keys = Object.keys(where);
+  if (set.length) db.run(`UPDATE ${data.q(table)} SET ${set.map((c) => data.q(c) + ' = ?').join(', ')} WHERE ${keys.map((c) => data.q(c) + ' = ?').join(' AND ')}`,
+    [...set.map((c) => row[c]), ...keys.map((c) => where[c])]);
+}
+
+// Update on BusinessPartnersService: the partner's fields, and its addresses matched by name and type (others added).
+function updateBusinessPartner(db, bpNode) {
+  const CardCode = text(bpNode, 'CardCode');
+  if (!data.all(db, 'SELECT 1 FROM OCRD WHERE CardCode = ?', [CardCode || '']).length) throw new Fault(-2028, `No matching records found (OCRD ${CardCode})`);
+  updateRow(db, 'OCRD', leafColumns(db, bpNode, 'OCRD', ['CardCode']), { CardCode });
+  for (const a of kids(child(bpNode, 'BPAddresses')).filter((n) => n.localName === 'BPAddress')) {
+    const key = { CardCode, Address: text(a, 'AddressName'), AdresType: text(a, 'AddressType') === 'bo_BillTo' ? 'B' : 'S' };
+    const row = leafColumns(db, a, 'CRD1', ['CardCode', 'Address', 'AdresType', 'LineNum']);
+    if (data.all(db, 'SELECT 1 FROM CRD1 WHERE CardCode = ? AND Address = ? AND AdresType = ?', Object.values(key)).length) updateRow(db, 'CRD1', row, key);
+    else data.insert(db, 'CRD1', { ...row, ...key, LineNum: data.all(db, 'SELECT IFNULL(MAX(LineNum) + 1, 0) AS n FROM CRD1 WHERE CardCode = ?', [CardCode])[0].n });
+  }
+}
+
 function warehouseXml(db, code) {
   const w = data.all(db, 'SELECT * FROM OWHS WHERE WhsCode = ?', [code])[0];
   if (!w) throw new Fault(-2028, `No matching records found (OWHS ${code})`);
@@ -247,7 +280,7 @@ function command(db, cmd, sessionId) {
       throw new Fault(-5002, `Object not supported: ${object}`);
     }
     case 'GetByParams': {
-      if (text(cmd, 'Service') === 'BusinessPartnersService') return dis('GetByParamsResponse', '<BusinessPartner>' + businessPartnerXml(db, text(child(cmd, 'BusinessPartnerParams'), 'CardCode')) + '</BusinessPartner>');
+      if (text(cmd, 'Service') === 'BusinessPartnersService') return dis('GetByParamsResponse', businessPartnerServiceXml(db, text(child(cmd, 'BusinessPartnerParams'), 'CardCode')));
       return dis('GetByParamsResponse', documentXml(db, serviceTable(cmd), text(child(cmd, 'DocumentParams'), 'DocEntry')));
     }
     case 'Add': {
@@ -255,6 +288,7 @@ function command(db, cmd, sessionId) {
       return dis('AddResponse', '<DocumentParams>' + el('DocEntry', docEntry) + '</DocumentParams>');
     }
     case 'Update':
+      if (text(cmd, 'Service') === 'BusinessPartnersService') { updateBusinessPartner(db, child(cmd, 'BusinessPartner')); return dis('UpdateResponse', ''); }
       updateDocument(db, serviceTable(cmd), child(cmd, 'Document'));
       return dis('UpdateResponse', '');
     case 'AddObject':
