@@ -164,7 +164,10 @@ namespace Avatax.Biz
                     .Set(x => x.ValidCity, ValidCity)
                     .Set(x => x.ValidZipCode, ValidZipCode)
                     .Set(x => x.ValidState, ValidState)
-                    .Set(x => x.ValidCountry, ValidCountry);
+                    .Set(x => x.ValidCountry, ValidCountry)
+                    .Set(x => x.ValidCounty, ValidCounty)
+                    .Set(x => x.ValidLatitude, ValidLatitude)
+                    .Set(x => x.ValidLongitude, ValidLongitude);
 
                 AddressValidationItem item = col.FindOneAndUpdate(f, u);
                 fr.SetSucceed();

@@ -724,12 +724,12 @@ namespace Avatax.Biz
 
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, id);
                 AddressValidationJob job = coll.Find(filter).FirstOrDefault();
-                // A Hangfire id is only accepted while the job is Scheduled or Stopped. A job that
-                // was unscheduled or has already started meanwhile does not get a new id. If no
-                // document matches the id, this throws and is reported as a failure.
-                if(job.Status != AddressValidationJobProcessStatus.Scheduled && job.Status != AddressValidationJobProcessStatus.Stopped)
+                // A Hangfire id is only accepted while the job is Scheduled, InProcess (a stalled
+                // run enqueued again) or Stopped. A job that was unscheduled meanwhile does not get
+                // a new id. If no document matches the id, this throws and is reported as a failure.
+                if(job.Status != AddressValidationJobProcessStatus.Scheduled && job.Status != AddressValidationJobProcessStatus.InProcess && job.Status != AddressValidationJobProcessStatus.Stopped)
                 {
-                    fr.SetFailed("Job is not in status Scheduled or Stopped");
+                    fr.SetFailed("Job is not in status Scheduled, In Process or Stopped");
                     return fr;
                 }
                 var update = Builders<AddressValidationJob>.Update.Set(x => x.JobId, hangfireJobId);
@@ -1039,13 +1039,13 @@ namespace Avatax.Biz
                 job.SetStatusDesc("Initializing job");
 
                 fr = await AvataxSettings.Get();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { job.SetResultError(fr.error); return fr; }
 
                 dynamic res = fr.returnObject as ExpandoObject;
                 AvataxSettings avataxSettings = res.Settings as AvataxSettings;
 
                 fr = Settings.SapInterfaceModeGet();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { job.SetResultError(fr.error); return fr; }
                 AppSapInterface mode = (AppSapInterface)fr.returnObject;
 
                 if(mode == AppSapInterface.DIServer)
@@ -1063,13 +1063,12 @@ namespace Avatax.Biz
                 }
 
                 fr = AvataxCommon.AvataxClientGet(avataxSettings);
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { job.SetResultError(fr.error); return fr; }
                 AvaTaxClient avataxClient = (AvaTaxClient)fr.returnObject;
 
 
                 // The job is marked InProcess only after settings, the SAP session and the AvaTax
-                // client are ready. Early failures of AvataxSettings.Get or the client return
-                // without changing the job status.
+                // client are ready; a failure before that ends the job in Error.
                 fr = job.SetInProcess();
                 if (!fr.succeed)
                 {
@@ -1141,6 +1140,8 @@ namespace Avatax.Biz
                                     fr = await Addresses.BpAddressUpdateServiceLayer(avataxSettings, item, job.Params.UpdateAvataxTaxCode, job.Params.UpdateEntityUseCode, job.Params.EntityUseCode);
                                     break;
                             }
+                            // A write-back that failed without marking the item (partner or address not found) is an error too.
+                            if (!fr.succeed) { item.Status = AddressValidationItemModel.ValidationStatus.Error; item.Result = fr.error; }
                         }
                         item.UpdateResult();
                         // Stats are recounted from the items collection after every item. The job

@@ -185,6 +185,7 @@ namespace Avatax.Biz
                 item.ValidState = validAddress.region;
                 item.ValidStreet = validAddress.line1;
                 item.ValidZipCode = validAddress.postalCode;
+                item.ValidCounty = item.County;
                 // A null coordinate becomes an empty string here.
                 item.ValidLatitude = validAddress.latitude.ToString();
                 item.ValidLongitude = validAddress.longitude.ToString();
@@ -221,7 +222,7 @@ namespace Avatax.Biz
                         new BusinessPartnerAddress()
                         {
                             AddressName = item.AddressName,
-                            AddressType = item.AddressType == "S" ? "bo_ShipTo" : "bo_BillTo" ,
+                            AddressType = item.AddressType == "S" || item.AddressType == "bo_ShipTo" ? "bo_ShipTo" : "bo_BillTo" ,
                             BPCode = item.BPCode,
                             City = item.ValidCity,
                             Country = item.ValidCountry,

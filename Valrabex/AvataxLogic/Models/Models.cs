@@ -197,6 +197,8 @@ namespace Valrabex.AvataxLogic.Models.ServiceLayer
         public List<BusinessPartnerAddress> BPAddresses { get; set; }
     }
 
+    // Unset fields are left out of the PATCH body, so SAP keeps their values.
+    [Newtonsoft.Json.JsonObject(ItemNullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
     public class BusinessPartnerAddress
     {
         public string AddressName { get; set; }
