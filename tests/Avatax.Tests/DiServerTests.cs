@@ -13,7 +13,7 @@ namespace Avatax.Tests
     [Collection("Api")]
     public class DiServerTests : IDisposable
     {
-        private readonly string jwt = Login();
+        internal readonly string jwt = Login();
 
         public DiServerTests()
         {

@@ -1,0 +1,186 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using Avatax.Biz;
+using Hangfire;
+using Hangfire.Mongo;
+using Hangfire.Mongo.Migration.Strategies;
+using Hangfire.Mongo.Migration.Strategies.Backup;
+using MongoDB.Driver;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static Avatax.Tests.ApiTests;
+
+namespace Avatax.Tests
+{
+    /// <summary>
+    /// Address-validation jobs in DI Server mode. The jobs write to the partners, so each test has a SAP stand-in
+    /// of its own. A job is saved over C10000's two Seattle addresses and C50000's Toronto ship-to (outside the US).
+    /// </summary>
+    [Collection("Api")]
+    public class AddressJobTests : IDisposable
+    {
+        private readonly string jwt;
+        private readonly string sharedSap = ConfigurationManager.AppSettings["sapDiServerUrl"];
+        private readonly Process sap;
+        private readonly DiServerTests di;
+
+        public AddressJobTests()
+        {
+            int port = StandIns.FreePort();
+            sap = StandIns.StartNode("stubs/sap/server.js", "--port " + port, port);
+            StandIns.SetSetting("sapDiServerUrl", "http://127.0.0.1:" + port + "/dis");
+            di = new DiServerTests();
+            jwt = di.jwt;
+            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1", AvataxTaxCode = "AVATAX" } }, jwt));
+            BackgroundJobs.UseStorage();
+        }
+
+        public void Dispose()
+        {
+            di.Dispose();
+            StandIns.SetSetting("sapDiServerUrl", sharedSap);
+            sap.Kill();
+        }
+
+        private static JToken Ok(JObject reply)
+        {
+            Assert.True((bool)reply["succeed"], (string)reply["error"]);
+            return reply["value"];
+        }
+
+        private JToken Addresses(object filters) => Ok(Call("addresses", "bpAddressesFind", new { filters }, jwt));
+
+        private JToken Job(string id) => Ok(Call("addresses", "getOneWithItemsStats", new { id }, jwt))["Job"];
+
+        private string Counts(string id) => string.Join(" ", Ok(Call("addresses", "getOneWithItemsStats", new { id }, jwt))["Stats"]
+            .Select(s => s["Status"] + ":" + s["Count"]).OrderBy(s => s, StringComparer.Ordinal));
+
+        private void SaveJob(string id)
+        {
+            var items = (JArray)Addresses(new { BpCode = "C10000", City = "Seattle" });
+            items.Add(Addresses(new { BpCode = "C50000", AddressType = "S" }).Single());
+            var job = new { Id = id, Params = new { UpdateAvataxTaxCode = true, UpdateEntityUseCode = true, EntityUseCode = "G" } };
+            Ok(Call("addresses", "saveJobWithItems", new { job, items }, jwt));
+        }
+
+        // Schedules the job, lets the recurring "Address validation processing" job pick it up, and gives its Hangfire id.
+        private string ScheduleAndPickUp(string id)
+        {
+            Ok(Call("addresses", "schedule", new { item = new { Id = id, ScheduleDate = DateTime.Now.AddMinutes(-1) } }, jwt));
+            Assert.True(AddressValidationJob.ProcessJobs().succeed);
+            return (string)Job(id)["JobId"];
+        }
+
+        [Fact]
+        public void SavedJobIsFoundWithItsItemsAndDeleted()
+        {
+            SaveJob("addr-keep");
+            var found = Ok(Call("addresses", "find", new { filters = new { id = "addr-keep", creationFromDate = DateTime.Today.ToString("yyyy-MM-dd"), creationToDate = "",
+                scheduleFromDate = "", scheduleToDate = "", status = "Pending", skip = "0", take = "10" } }, jwt)).Single();
+            Assert.Equal(3, (int)found["ItemsTotalCount"]);
+            var saved = Ok(Call("addresses", "getOneWithItems", new { id = "addr-keep" }, jwt));
+            Assert.Equal(new[] { "C10000/Main Office/B", "C10000/Seattle Store/S", "C50000/Toronto Office/S" },
+                saved["Items"].Select(i => i["BPCode"] + "/" + i["AddressName"] + "/" + i["AddressType"]).OrderBy(a => a, StringComparer.Ordinal));
+            Assert.Equal("Pending:3", Counts("addr-keep"));
+
+            Ok(Call("addresses", "saveJobWithItems", new { job = saved["Job"], items = saved["Items"].Take(2) }, jwt));
+            Assert.Equal(2, Ok(Call("addresses", "itemsGet", new { jobId = "addr-keep", status = "Pending" }, jwt)).Count());
+            Ok(Call("addresses", "delete", new { ids = new[] { "addr-keep" } }, jwt));
+            Assert.Equal(JTokenType.Null, Job("addr-keep").Type);
+            Assert.Empty(Ok(Call("addresses", "itemsGet", new { jobId = "addr-keep", status = "any" }, jwt)));
+        }
+
+        [Fact]
+        public void ScheduledJobValidatesTheAddressesAndWritesThemBack()
+        {
+            SaveJob("addr-run");
+            BackgroundJobs.Perform(ScheduleAndPickUp("addr-run"));
+            Assert.Equal("Completed", (string)Job("addr-run")["Status"]);
+            Assert.Equal("Error:1 Succeed:2", Counts("addr-run"));
+            foreach (var a in Addresses(new { BpCode = "C10000", City = "Seattle" }))
+            {
+                Assert.Equal(new[] { "47.610150", "-122.334430", "AVATAX", "G" }, new[] { "U_VALRABEX_LAT", "U_VALRABEX_LON", "TaxCode", "U_VALRABEX_ENTITYCODE" }.Select(f => (string)a[f]));
+                Assert.Equal(DateTime.Today, (DateTime)a["U_VALRABEX_VALDATE"]);
+            }
+            var succeed = Ok(Call("addresses", "itemsGet", new { jobId = "addr-run", status = "Succeed" }, jwt));
+            Assert.All(succeed, i => Assert.Equal("47.610150 King Validated and updated", i["ValidLatitude"] + " " + i["ValidCounty"] + " " + i["Result"]));
+
+            Ok(Call("addresses", "itemsResetOnError", new { id = "addr-run" }, jwt));
+            Assert.Equal("Pending:1 Succeed:2", Counts("addr-run"));
+            BackgroundJobs.Perform(ScheduleAndPickUp("addr-run"));
+            var error = Ok(Call("addresses", "itemsGet", new { jobId = "addr-run", status = "Error" }, jwt)).Single();
+            Assert.Equal("Toronto Office Not US address. Validation is available only for US addresses.", error["AddressName"] + " " + error["Result"]);
+
+            Ok(Call("addresses", "itemsResetToPending", new { id = "addr-run" }, jwt));
+            Assert.Equal("Pending:3", Counts("addr-run"));
+            Assert.Equal(0, (int)Job("addr-run")["ItemsSucceedCount"]);
+            ScheduleAndPickUp("addr-run");
+            Assert.False((bool)Call("addresses", "delete", new { ids = new[] { "addr-run" } }, jwt)["succeed"]);
+            Ok(Call("addresses", "stop", new { id = "addr-run" }, jwt));
+            Assert.Equal("Pending ", Job("addr-run")["Status"] + " " + Job("addr-run")["JobId"]);
+            Ok(Call("addresses", "delete", new { ids = new[] { "addr-run" } }, jwt));
+        }
+
+        [Fact]
+        public void JobThatCannotStartEndsInError()
+        {
+            SaveJob("addr-fail");
+            di.UseDiServer("wrong");
+            BackgroundJobs.Perform(ScheduleAndPickUp("addr-fail"));
+            var job = Job("addr-fail");
+            Assert.Equal("Error ", job["Status"] + " " + job["JobId"]);
+            Assert.Contains("wrong company user name or password", (string)job["Error"]);
+            Ok(Call("addresses", "delete", new { ids = new[] { "addr-fail" } }, jwt));
+        }
+
+        [Fact]
+        public void StalledJobRunsAgainUnderItsNewHangfireId()
+        {
+            SaveJob("addr-stall");
+            string first = ScheduleAndPickUp("addr-stall");
+            var jobs = (IMongoCollection<AddressValidationJob>)MongoCollections.GetCollection(MongoCollections.dbColEnum.addressValidationJob).returnObject;
+            jobs.UpdateOne(j => j.Id == "addr-stall", Builders<AddressValidationJob>.Update
+                .Set(j => j.Status, AddressValidationJob.AddressValidationJobProcessStatus.InProcess).Set(j => j.LastProcessDate, DateTime.Now.AddMinutes(-10)));
+            Assert.True(AddressValidationJob.ProcessJobs().succeed);
+            string second = (string)Job("addr-stall")["JobId"];
+            Assert.NotEqual(first, second);
+            BackgroundJobs.Perform(second);
+            Assert.Equal("Completed", (string)Job("addr-stall")["Status"]);
+            Ok(Call("addresses", "delete", new { ids = new[] { "addr-stall" } }, jwt));
+        }
+    }
+
+    /// <summary>
+    /// Background jobs in tests: Hangfire's storage on the MongoDB stand-in, set once, and an enqueued job
+    /// performed here with its stored arguments, as a Hangfire worker would.
+    /// </summary>
+    internal static class BackgroundJobs
+    {
+        private static bool storage;
+
+        public static void UseStorage()
+        {
+            if (storage) return;
+            storage = true;
+            GlobalConfiguration.Configuration.UseMongoStorage(ConfigurationManager.AppSettings["mongoDbConnString"], ConfigurationManager.AppSettings["mongoDbName"],
+                new MongoStorageOptions
+                {
+                    CheckQueuedJobsStrategy = CheckQueuedJobsStrategy.TailNotificationsCollection,
+                    MigrationOptions = new MongoMigrationOptions { MigrationStrategy = new DropMongoMigrationStrategy(), BackupStrategy = new NoneMongoBackupStrategy() }
+                });
+        }
+
+        public static void Perform(string hangfireJobId)
+        {
+            using (var connection = JobStorage.Current.GetConnection())
+            {
+                var job = connection.GetJobData(hangfireJobId).Job;
+                var result = job.Method.Invoke(job.Method.IsStatic ? null : Activator.CreateInstance(job.Type), job.Args.ToArray());
+                (result as Task)?.Wait();
+            }
+        }
+    }
+}
