@@ -13,7 +13,7 @@ namespace Avatax.Tests
     [Collection("Api")]
     public class DiServerTests : IDisposable
     {
-        private readonly string jwt = Login();
+        internal readonly string jwt = Login();
 
         public DiServerTests()
         {
@@ -74,7 +74,7 @@ namespace Avatax.Tests
         public void DataListsComeFromTheCompany()
         {
             var freights = Ok(Call("data", "additionalExpensesGet", new { }, jwt));
-            Assert.Equal(new[] { "Freight", "Insurance", "Handling" }, Values(freights, "ExpnsName"));
+            Assert.Equal(new[] { "Freight", "Insurance", "Handling", "Sales Tax" }, Values(freights, "ExpnsName"));
             Assert.Equal("SALES", (string)freights[2]["OcrCode"]);
             var groups = Ok(Call("data", "bpGroupsGet", new { }, jwt));
             Assert.Equal(new[] { "100", "101" }, Values(groups, "GroupCode"));
@@ -93,7 +93,7 @@ namespace Avatax.Tests
         public void ChooseFromListGivesTheCustomers()
         {
             var bps = Ok(Call("businessPartners", "chooseFromList", new { }, jwt));
-            Assert.Equal(new[] { "C10000", "C20000", "C30000", "C40000", "C50000" }, Values(bps, "CardCode"));
+            Assert.Equal(new[] { "C10000", "C20000", "C30000", "C40000", "C50000", "C60000" }, Values(bps, "CardCode"));
             Assert.Equal("Lone Star Tools", (string)bps[3]["CardName"]);
         }
 
@@ -111,7 +111,7 @@ namespace Avatax.Tests
             var v = Ok(Call("avataxSettings", "get", new { }, jwt));
             Assert.True((bool)v["Settings"]["SapCompanyUsesBranches"]);
             Assert.Equal(new[] { "Seattle Branch", "Austin Branch" }, Values(v["Settings"]["FreightByBranch"], "BranchName"));
-            Assert.Equal(3, v["Freights"].Count());
+            Assert.Equal(4, v["Freights"].Count());
             Assert.Equal(new[] { "AVATAX", "EXEMPT", "SEATTLE" }, Values(v["SalesTaxes"], "Code"));
             Assert.Equal(new[] { "State", "County", "City" }, v["SalesTaxes"][2]["STA"].Select(s => (string)s["TypeName"]));
             Assert.Equal(new[] { "O1", "X0" }, Values(v["VatGroups"], "Code"));
@@ -127,20 +127,20 @@ namespace Avatax.Tests
             Func<object, string[]> docs = f => Find("documentsFind", f).Select(d => (string)d["BaseDocTypeDesc"] + " " + (string)d["BaseDocNum"]).ToArray();
             var all = new { FindQuotations = true, FindSalesOrders = true, FindDeliveries = true, FindReturns = true, FindARInvoices = true, FindDraft = true, FindDraftType = "13",
                 DocNumFrom = 0, DocNumTo = 0, BpCode = "", BpName = "", BpGroup = "" };
-            Assert.Equal(new[] { "Quotation 1", "Quotation 2", "Sales Order 1", "Sales Order 2", "Sales Order 3", "Delivery 1", "Delivery 2", "Return 1", "A/R Invoice 1", "A/R Invoice 1" }, docs(all));
+            Assert.Equal(new[] { "Quotation 1", "Quotation 2", "Quotation 3", "Sales Order 1", "Sales Order 2", "Sales Order 3", "Sales Order 5", "Delivery 1", "Delivery 2", "Return 1", "A/R Invoice 1", "A/R Invoice 1" }, docs(all));
             var one = Find("documentsFind", new { FindSalesOrders = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" })[0];
             Assert.Equal("C10000", (string)one["CardCode"]);
             Assert.Equal("Retail", (string)one["GroupName"]);
             Assert.Equal(498.0, (double)one["DocTotal"]);
             Assert.Equal(new DateTime(2025, 1, 25), (DateTime)one["BaseDocDueDate"]);
             Func<object, string[]> orders = f => docs(JObject.FromObject(new { FindSalesOrders = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }).With(f));
-            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3" }, orders(new { PostingDateFrom = "2025-02-01" }));
+            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5" }, orders(new { PostingDateFrom = "2025-02-01" }));
             Assert.Equal(new[] { "Sales Order 1", "Sales Order 2" }, orders(new { PostingDateTo = "2025-02-03" }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { PostingDoM = 3 }));
             Assert.Equal(new[] { "Sales Order 3" }, orders(new { DeliveryDateFrom = "2025-03-01" }));
             Assert.Equal(new[] { "Sales Order 1" }, orders(new { DeliveryDateTo = "2025-02-01" }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { DeliveryDoM = 20 }));
-            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3" }, orders(new { DocNumFrom = 2 }));
+            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5" }, orders(new { DocNumFrom = 2 }));
             Assert.Equal(new[] { "Sales Order 1", "Sales Order 2" }, orders(new { DocNumTo = 2 }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { BpCode = "C20000" }));
             Assert.Equal(new[] { "Sales Order 3" }, orders(new { BpName = "Star" }));
@@ -174,7 +174,7 @@ namespace Avatax.Tests
         {
             Func<object, string[]> find = f => Ok(Call("addresses", "bpAddressesFind", new { filters = f }, jwt))
                 .Select(a => (string)a["BPCode"] + "/" + (string)a["AddressName"] + "/" + (string)a["AddressType"]).OrderBy(a => a, StringComparer.Ordinal).ToArray();
-            Assert.Equal(11, find(new { }).Length);
+            Assert.Equal(13, find(new { }).Length);
             var first = Ok(Call("addresses", "bpAddressesFind", new { filters = new { BpCode = "C10000", AddressType = "S", City = "Seattle" } }, jwt)).Single();
             Assert.Equal("400 Pine St", (string)first["Street"]);
             Assert.Equal("Retail", (string)first["GroupName"]);
@@ -184,7 +184,7 @@ namespace Avatax.Tests
             Assert.Equal(new[] { "C10000/LA Kiosk/S", "C20000/Dock/S" }, find(new { BpType = "C", AddressType = "S", ZipCode = "90012" }));
             Assert.Equal(new[] { "C50000/Toronto Office/S" }, find(new { TaxCode = "EXEMPT", Country = "CA" }));
             Assert.Equal(new[] { "C30000/Warehouse/S" }, find(new { AddressName = "Warehouse", Street = "33rd" }));
-            Assert.Equal(11, find(new { NotValidatedSince = "2025-01-01" }).Length);
+            Assert.Equal(13, find(new { NotValidatedSince = "2025-01-01" }).Length);
         }
     }
 
