@@ -6,6 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Hangfire;
+using Hangfire.Mongo;
+using Hangfire.Mongo.Migration.Strategies;
+using Hangfire.Mongo.Migration.Strategies.Backup;
+using Hangfire.Server;
 using Xunit;
 
 namespace Avatax.Tests
@@ -23,6 +28,13 @@ namespace Avatax.Tests
             int port = FreePort();
             mongo = StartNode("stubs/mongo/server.js", "--port " + port + " --seed stubs/mongo/seed.json", port);
             SetSetting("mongoDbConnString", "mongodb://127.0.0.1:" + port);
+            // Hangfire keeps its jobs in the MongoDB stand-in as the app does (HangfireBootstrapper), so the
+            // program's Enqueue and Delete work; no Hangfire server runs: a test performs a job with PerformJob.
+            GlobalConfiguration.Configuration.UseMongoStorage("mongodb://127.0.0.1:" + port, ConfigurationManager.AppSettings["mongoDbName"], new MongoStorageOptions
+            {
+                CheckQueuedJobsStrategy = CheckQueuedJobsStrategy.TailNotificationsCollection,
+                MigrationOptions = new MongoMigrationOptions { MigrationStrategy = new DropMongoMigrationStrategy(), BackupStrategy = new NoneMongoBackupStrategy() }
+            });
             port = FreePort();
             sap = StartNode("stubs/sap/server.js", "--port " + port, port);
             SetSetting("sapDiServerUrl", "http://127.0.0.1:" + port + "/dis");
@@ -35,6 +47,18 @@ namespace Avatax.Tests
             object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
             config.AppSettings.Settings[key].Value = value;
+        }
+
+        // Performs a job the program enqueued as a Hangfire worker does: the stored method and arguments,
+        // through Hangfire's own performer (an async job is awaited); returns the job's result.
+        public static object PerformJob(string jobId)
+        {
+            using (var connection = JobStorage.Current.GetConnection())
+            {
+                var data = connection.GetJobData(jobId);
+                var job = new BackgroundJob(jobId, data.Job, data.CreatedAt);
+                return new BackgroundJobPerformer().Perform(new PerformContext(JobStorage.Current, connection, job, new JobCancellationToken(false)));
+            }
         }
 
         public static int FreePort()

@@ -1174,7 +1174,7 @@ namespace Avatax.Biz.DIServer
                             lineReq.ref2 = "Body" + DataDIServer.GetNodeValue(docLinesChilds[i], "LineNum");
                             lineReq.itemCode = itemDescription;
                             lineReq.description = lineReq.itemCode;
-                            lineReq.number = req.lines.Count().ToString();
+                            lineReq.number = (req.lines.Count() + 1).ToString();
                             lineReq.quantity = addExpenseAmount;
                             lineReq.amount = Convert.ToDecimal(DataDIServer.GetNodeValue(docLinesChilds[i], "LineTotal"));
                             lineReq.exemptionCode = req.exemptionNo;
@@ -1248,7 +1248,7 @@ namespace Avatax.Biz.DIServer
 
                 // Validating expense lines. If there's any expense with tax code, we load document
                 XmlNode docLinesAE;
-                docLinesAE = line.SelectSingleNode("//*[local-name()='DocumentLineAdditionalExpenses']");
+                docLinesAE = line.SelectSingleNode(".//*[local-name()='DocumentLineAdditionalExpenses']");
                 if (docLinesAE != null)
                 {
                     foreach (XmlNode docAE in docLinesAE.ChildNodes)
@@ -1318,7 +1318,7 @@ namespace Avatax.Biz.DIServer
                         LineItemModel freightLine = new LineItemModel();
                         freightLine.addresses = new Avalara.AvaTax.RestClient.AddressesModel();
                         freightLine.itemCode = additionalExpense.ExpnsName;
-                        freightLine.description = DataDIServer.GetNodeValue(docLineAEs[i], "Line AddExp");
+                        freightLine.description = DataDIServer.GetNodeValue(docLineAEs[i], "Remarks");
                         freightLine.number = Convert.ToString(req.lines.Count() + 1);
                         freightLine.quantity = addExpenseAmount;
                         freightLine.amount = Convert.ToDecimal(DataDIServer.GetNodeValue(docLineAEs[i], "LineTotal"));
@@ -1478,7 +1478,7 @@ namespace Avatax.Biz.DIServer
                     return result;
                 }
                 List<string> excludeAE = (from x in freightsToExclude select x.ExpnsCode).ToList();
-                foreach (XmlNode docAEChild in docNodeAE.ChildNodes)
+                foreach (XmlNode docAEChild in docNodeAE.ChildNodes.Cast<XmlNode>().ToList())
                 {
                     string expenseCode = DataDIServer.GetNodeValue(docAEChild, "ExpenseCode");
                     if (excludeAE.Contains(expenseCode))
@@ -1595,8 +1595,7 @@ namespace Avatax.Biz.DIServer
                     DataDIServer.AppendChildNode(targetDoc, taxLn, "LineType", "dlt_Regular");
                     taxLines.AppendChild(taxLn);
                 }
-                // rslt is returned without SetSucceed, so it keeps the default state of a new
-                // FunctionResult.
+                rslt.SetSucceed();
                 return rslt;
             }
             catch (Exception ex)

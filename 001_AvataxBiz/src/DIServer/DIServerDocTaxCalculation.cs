@@ -135,23 +135,21 @@ namespace Avatax.Biz.DIServer
                         DIServerSession = fr.returnObject as Session;
 
 
+                        if (doc.BaseIsDraft) objectType = Methods.DiService.DraftsService; else
+                            switch (doc.BaseDocType)
+                            {
+                                case SapDocType.SalesInvoice: { objectType = Methods.DiService.InvoicesService; break; }
+                                case SapDocType.DeliveryNote: { objectType = Methods.DiService.DeliveryNotesService; break; }
+                                case SapDocType.SalesOrder: { objectType = Methods.DiService.OrdersService; break; }
+                                case SapDocType.Quotation: { objectType = Methods.DiService.QuotationsService; break; }
+                                case SapDocType.Return: { objectType = Methods.DiService.ReturnsService; break; }
+                            }
+
                         //Validate the XML document
                         if (doc.SAPXmlDoc == null)
                         {
                             //Get the SAP document
                             run.SetStatusDesc($"Getting SAP Document {doc.BaseDocTypeDesc} Num {doc.BaseDocNum}");
-
-                            // objectType is only assigned here, so when the XML is already cached
-                            // it keeps the value from the previous document and the update below
-                            // uses that service.
-                            if (doc.BaseIsDraft) objectType = Methods.DiService.DraftsService; else
-                                switch (doc.BaseDocType)
-                                {
-                                    case SapDocType.SalesInvoice: { objectType = Methods.DiService.InvoicesService; break; }
-                                    case SapDocType.DeliveryNote: { objectType = Methods.DiService.DeliveryNotesService; break; }
-                                    case SapDocType.SalesOrder: { objectType = Methods.DiService.OrdersService; break; }
-                                    case SapDocType.Quotation: { objectType = Methods.DiService.QuotationsService; break; }
-                                }
 
                             // On a failed fetch the document is marked in error and skipped, but
                             // its session is not logged out before continuing.

@@ -659,9 +659,7 @@ namespace Avatax.Biz.DIServer
                 // empty one, gives false.
                 bp.VatLiable = GetNodeValue(node, "VatLiable") == "vLiable" ? true : false;
                 bp.ExemptNum = GetNodeValue(node, "ExemptNum");
-                // This line writes E_Mail into ExemptNum, so the ExemptNum value read on the line
-                // above does not survive.
-                bp.ExemptNum = GetNodeValue(node, "E_Mail");
+                bp.Email = GetNodeValue(node, "E_Mail");
                 bp.VATId = GetNodeValue(node, settings.BusinessPartnerIdNoField);
 
                 // Every descendant whose qualified name begins with "U_" is added as a user field

@@ -61,11 +61,11 @@ namespace Avatax.Biz.Logic
                 var sapInterfaceMode = (AppSapInterface)result.returnObject;
                 foreach (DocGenRun run in runs)
                 {
-                    // Only the cloud Service Layer mode routes to the DIServer handlers; every
-                    // other mode, including any added later, falls to the Service Layer handlers.
+                    // Only the DI Server mode routes to the DIServer handlers; every other mode,
+                    // including any added later, falls to the Service Layer handlers.
                     switch (sapInterfaceMode)
                     {
-                        case AppSapInterface.Service_Layer_SAP_Cloud:
+                        case AppSapInterface.DIServer:
                             {
                                 switch (run.ProcessMode)
                                 {
