@@ -323,9 +323,10 @@ namespace Avatax.Biz.DIServer
                     // SETs DOCUMENT TAX CALCULATION -----------------------------------------------------
                     targetDoc = DataDIServer.RemoveXmlns(targetDoc.OuterXml);
                     run.SetStatusDesc(string.Format("Calulating tax for new document"));
-                    // First tax call, made with commit set, before the document is posted. Its
-                    // result is stored on every merged document and later gives TaxTotal.
-                    fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, setResultToTarget: true, setOnlyUDFs: false, commit: true, validateAvataxCode: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDoc: targetDoc, totalDiscount: totalDiscount, overrideTaxDate: null);
+                    // First tax call, without commit, before the document is posted: the tax is
+                    // written into it. Its result is stored on every merged document and later
+                    // gives TaxTotal.
+                    fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, setResultToTarget: true, setOnlyUDFs: false, commit: false, validateAvataxCode: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDoc: targetDoc, totalDiscount: totalDiscount, overrideTaxDate: null);
 
                     // Exit if calculated failed
                     if (!fr.succeed)
@@ -418,11 +419,11 @@ namespace Avatax.Biz.DIServer
                         // can refer to the posted document.
                         DataDIServer.AppendChildNode(targetDoc, baseNode, "DocEntry", newGeneratedDoc.DocEntry.ToString());
                         DataDIServer.AppendChildNode(targetDoc, baseNode, "DocNum", newGeneratedDoc.DocNum.ToString());
-                        // Second tax call, made without commit and with normalised JSON, against
-                        // the posted document. Draft targets skip it.
+                        // Second tax call, the commit to the tax service, against the posted
+                        // document (its DocNum is the transaction code). Draft targets skip it.
                         if (fr.succeed && !run.Params.Draft)
                             // SETs FINAL TAX CALCULATION TO AVALARA
-                            fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, setResultToTarget: false, setOnlyUDFs: false, commit: false, validateAvataxCode: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDoc: targetDoc, totalDiscount: totalDiscount, overrideTaxDate: null);
+                            fr = DIServerAvataxCalculation.CalculateTax(DIServerSession: DIServerSession, setResultToTarget: false, setOnlyUDFs: false, commit: true, validateAvataxCode: true, avataxSettings: avataxSettings, adminInfo: adminInfo, sapCompanyInfo: sapCompanyInfo, freightsToExclude: freightsToExclude, targetDoc: targetDoc, totalDiscount: totalDiscount, overrideTaxDate: null);
 
                         if (fr.succeed)
                         { 
