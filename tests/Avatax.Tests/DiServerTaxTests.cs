@@ -65,6 +65,7 @@ namespace Avatax.Tests
         [Fact]
         public void TaxCalculationRunWritesTheTaxIntoEachDocument()
         {
+            // Quotation 3 carries SAP's own tax code only; Return 1 has DocEntry 1 as order 1 has.
             SaveRun("taxrun", "Sales Order 3", "Sales Order 5", "Quotation 3", "Return 1");
             var item = new { Id = "taxrun", ScheduleDate = DateTime.Now };
             Func<JToken> run = () => Ok(Call("docGenRun", "getOneWithDocuments", new { id = "taxrun" }, jwt));
