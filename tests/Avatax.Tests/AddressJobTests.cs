@@ -2,12 +2,8 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
-using System.Threading.Tasks;
 using Avatax.Biz;
 using Hangfire;
-using Hangfire.Mongo;
-using Hangfire.Mongo.Migration.Strategies;
-using Hangfire.Mongo.Migration.Strategies.Backup;
 using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -35,7 +31,6 @@ namespace Avatax.Tests
             di = new DiServerTests();
             jwt = di.jwt;
             Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1", AvataxTaxCode = "AVATAX" } }, jwt));
-            BackgroundJobs.UseStorage();
         }
 
         public void Dispose()
@@ -97,7 +92,7 @@ namespace Avatax.Tests
         public void ScheduledJobValidatesTheAddressesAndWritesThemBack()
         {
             SaveJob("addr-run");
-            BackgroundJobs.Perform(ScheduleAndPickUp("addr-run"));
+            StandIns.PerformJob(ScheduleAndPickUp("addr-run"));
             Assert.Equal("Completed", (string)Job("addr-run")["Status"]);
             Assert.Equal("Error:1 Succeed:2", Counts("addr-run"));
             foreach (var a in Addresses(new { BpCode = "C10000", City = "Seattle" }))
@@ -110,7 +105,7 @@ namespace Avatax.Tests
 
             Ok(Call("addresses", "itemsResetOnError", new { id = "addr-run" }, jwt));
             Assert.Equal("Pending:1 Succeed:2", Counts("addr-run"));
-            BackgroundJobs.Perform(ScheduleAndPickUp("addr-run"));
+            StandIns.PerformJob(ScheduleAndPickUp("addr-run"));
             var error = Ok(Call("addresses", "itemsGet", new { jobId = "addr-run", status = "Error" }, jwt)).Single();
             Assert.Equal("Toronto Office Not US address. Validation is available only for US addresses.", error["AddressName"] + " " + error["Result"]);
 
@@ -129,7 +124,7 @@ namespace Avatax.Tests
         {
             SaveJob("addr-fail");
             di.UseDiServer("wrong");
-            BackgroundJobs.Perform(ScheduleAndPickUp("addr-fail"));
+            StandIns.PerformJob(ScheduleAndPickUp("addr-fail"));
             var job = Job("addr-fail");
             Assert.Equal("Error ", job["Status"] + " " + job["JobId"]);
             Assert.Contains("wrong company user name or password", (string)job["Error"]);
@@ -147,40 +142,9 @@ namespace Avatax.Tests
             Assert.True(AddressValidationJob.ProcessJobs().succeed);
             string second = (string)Job("addr-stall")["JobId"];
             Assert.NotEqual(first, second);
-            BackgroundJobs.Perform(second);
+            StandIns.PerformJob(second);
             Assert.Equal("Completed", (string)Job("addr-stall")["Status"]);
             Ok(Call("addresses", "delete", new { ids = new[] { "addr-stall" } }, jwt));
-        }
-    }
-
-    /// <summary>
-    /// Background jobs in tests: Hangfire's storage on the MongoDB stand-in, set once, and an enqueued job
-    /// performed here with its stored arguments, as a Hangfire worker would.
-    /// </summary>
-    internal static class BackgroundJobs
-    {
-        private static bool storage;
-
-        public static void UseStorage()
-        {
-            if (storage) return;
-            storage = true;
-            GlobalConfiguration.Configuration.UseMongoStorage(ConfigurationManager.AppSettings["mongoDbConnString"], ConfigurationManager.AppSettings["mongoDbName"],
-                new MongoStorageOptions
-                {
-                    CheckQueuedJobsStrategy = CheckQueuedJobsStrategy.TailNotificationsCollection,
-                    MigrationOptions = new MongoMigrationOptions { MigrationStrategy = new DropMongoMigrationStrategy(), BackupStrategy = new NoneMongoBackupStrategy() }
-                });
-        }
-
-        public static void Perform(string hangfireJobId)
-        {
-            using (var connection = JobStorage.Current.GetConnection())
-            {
-                var job = connection.GetJobData(hangfireJobId).Job;
-                var result = job.Method.Invoke(job.Method.IsStatic ? null : Activator.CreateInstance(job.Type), job.Args.ToArray());
-                (result as Task)?.Wait();
-            }
         }
     }
 }
