@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -45,7 +46,9 @@ namespace Valrabex.ServiceLayer
     /// <summary>Calls to SAP Business One's Service Layer (REST, OData) over one session.</summary>
     public static class Methods
     {
-        private static readonly HttpClient client = new HttpClient();
+        // The session's cookie goes out with each call as given; a cookie store of the client
+        // itself would put the last login's cookie in its place.
+        private static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseCookies = false });
 
         /// <summary>
         /// Hands back the given session while it is alive and belongs to the same company and user,
@@ -77,9 +80,37 @@ namespace Valrabex.ServiceLayer
             return fr;
         }
 
-        public static Task<FunctionResult> Get(ServiceLayerSettingsModel settings, SessionData session, string query)
+        /// <summary>
+        /// A collection comes in pages (odata.nextLink); its callers read only "value", so the pages
+        /// are fetched and joined into one reply.
+        /// </summary>
+        public static async Task<FunctionResult> Get(ServiceLayerSettingsModel settings, SessionData session, string query)
         {
-            return Call(settings, session, HttpMethod.Get, query, null);
+            var fr = await Call(settings, session, HttpMethod.Get, query, null);
+            if (!fr.succeed || !fr.returnObject.ToString().TrimStart().StartsWith("{")) return fr;
+            var json = Parse(fr.returnObject.ToString());
+            if (NextLink(json) == null) return fr;
+            for (var page = json; NextLink(page) != null;)
+            {
+                var more = await Call(settings, session, HttpMethod.Get, NextLink(page), null);
+                if (!more.succeed) return more;
+                page = Parse(more.returnObject.ToString());
+                ((JArray)json["value"]).Merge(page["value"]);
+            }
+            json.Remove("odata.nextLink");
+            json.Remove("@odata.nextLink");
+            fr.SetSucceed(json.ToString(Formatting.None));
+            return fr;
+        }
+
+        private static JObject Parse(string text)
+        {
+            return JObject.Load(new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None });
+        }
+
+        private static string NextLink(JObject page)
+        {
+            return (string)(page["odata.nextLink"] ?? page["@odata.nextLink"]);
         }
 
         public static Task<FunctionResult> Post(ServiceLayerSettingsModel settings, SessionData session, string path, string body)
