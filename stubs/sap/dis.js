@@ -305,3 +305,5 @@ function handle(db, soap) {
 }
 
 module.exports = { handle };
+// Shared with the Service Layer side (sl.js), which speaks the same property names in JSON.
+Object.assign(module.exports, { fields, fieldTypes, subTypes, addDocument, updateDocument });
