@@ -44,7 +44,7 @@ namespace Avatax.Biz
             Country = json["BusinessPartners/BPAddresses"]["Country"].JTokenToStr();
             State = json["BusinessPartners/BPAddresses"]["State"].JTokenToStr();
             TaxCode = json["BusinessPartners/BPAddresses"]["TaxCode"].JTokenToStr();
-            AddressType = json["BusinessPartners/BPAddresses"]["AddressType"].JTokenToStr();
+            AddressType = json["BusinessPartners/BPAddresses"]["AddressType"].JTokenToStr() == "bo_ShipTo" ? "S" : "B";
             // A missing or non-numeric RowNum throws instead of defaulting.
             RowNum = Convert.ToInt32(json["BusinessPartners/BPAddresses"]["RowNum"].ToString());
             TaasEnabled = json["BusinessPartners/BPAddresses"]["TaasEnabled"].JTokenToStr();

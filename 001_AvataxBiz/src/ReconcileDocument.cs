@@ -47,7 +47,7 @@ namespace Avatax.Biz
                     DocDueDate = DocDate;
                 }
                 DocSapStatus = json[document]["DocumentStatus"].ToString();
-                SAPCancelled = json[document]["Cancelled"].ToString() == "Y";
+                SAPCancelled = json[document]["Cancelled"].ToString() == "tYES";
                 Cancelled = json[document]["Cancelled"].ToString();
                 CardCode = json[document]["CardCode"].ToString();
                 CardName = json[document]["CardName"].ToString();
@@ -56,7 +56,7 @@ namespace Avatax.Biz
                 GroupName = bpGroups.Where(x => x.GroupCode == json["BusinessPartners"]["GroupCode"].ToString()).FirstOrDefault().GroupName;
                 SAPTotalAmount = Convert.ToDouble(json[document]["DocTotal"].ToString());
                 // An empty tax field counts as 0, but any other non-numeric value throws.
-                SAPTaxTotal = json[document]["U_ARGNS_TAXSATAX"].ToString() == "" ? 0 : Convert.ToDouble(json[document]["U_ARGNS_TAXSATAX"].ToString());
+                SAPTaxTotal = json[document]["U_VALRABEX_TAXSATAX"].ToString() == "" ? 0 : Convert.ToDouble(json[document]["U_VALRABEX_TAXSATAX"].ToString());
                 SAPDiscount = Convert.ToDouble(json[document]["TotalDiscount"].ToString());
                 Comments = json[document]["Comments"].ToString();
                 // Both the numeric object code and the SDK enum name are accepted for each type.
@@ -79,7 +79,7 @@ namespace Avatax.Biz
                         }
                         break;
                     case "14":
-                    case "oCreditMemos":
+                    case "oCreditNotes":
                         DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.CreditMemo;
                         DocTypeDesc = "A/R Credit Memo";
                         // Ordinary credit memos are stored negative, and their cancellations keep

@@ -132,7 +132,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"Branches");
+				var query = string.Format(@"BusinessPlaces");
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -141,8 +141,8 @@ namespace Avatax.Biz.ServiceLayer
 				foreach (var item in array)
 				{
 					ret.Add(new BranchModel {
-						BranchId = int.Parse(item["Code"].ToString()),
-						BranchName = item["Name"].ToString()
+						BranchId = int.Parse(item["BPLID"].ToString()),
+						BranchName = item["BPLName"].ToString()
 					});
 				}
 				
@@ -255,10 +255,10 @@ namespace Avatax.Biz.ServiceLayer
 				
 				string filterQuery = string.Format("&$filter={0}/CardCode eq BusinessPartners/CardCode and ", document);
 				
-				// canceled chooses between only cancellation documents and everything except
-				// cancellation documents. The two sets never overlap.
-				if (canceled) filterQuery += string.Format(@"{0}/CancelStatus eq 'csCancellation' and ", document);
-				else filterQuery += string.Format(@"{0}/CancelStatus ne 'csCancellation' and ", document);
+				// canceled chooses between only canceled documents and only documents not canceled,
+				// as the DI Server find does (Canceled Y or N). The two sets never overlap.
+				if (canceled) filterQuery += string.Format(@"{0}/CancelStatus eq 'csYes' and ", document);
+				else filterQuery += string.Format(@"{0}/CancelStatus eq 'csNo' and ", document);
 				
 				if (filters.PostingDateFrom != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate ge '{1}' and ", document, filters.PostingDateFrom.ToString("yyyy-MM-dd"));
 				if (filters.PostingDateTo != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate le '{1}' and ", document, filters.PostingDateTo.ToString("yyyy-MM-dd"));
@@ -270,11 +270,7 @@ namespace Avatax.Biz.ServiceLayer
 				
 				if (filters.Filter1 != null && filters.Filter1.Trim() != "") 
 				{
-					// This writes the formatted Filter1 back into the caller's filters object. A
-					// second call with the same object formats an already formatted string, which
-					// no longer has a {0} to replace.
-					filters.Filter1 = string.Format(filters.Filter1, document);
-					filterQuery += string.Format(@"{0} and ", filters.Filter1);
+					filterQuery += string.Format(@"{0} and ", string.Format(filters.Filter1, document));
 				}
 				// Unlike DocumentFind, Filter2 and Filter3 are added as-is, without substituting
 				// the document name.
