@@ -339,3 +339,5 @@ function handle(db, soap) {
 }
 
 module.exports = { handle };
+// Shared with the Service Layer side (sl.js), which speaks the same property names in JSON.
+Object.assign(module.exports, { fields, fieldTypes, subTypes, addDocument, updateDocument });
