@@ -159,7 +159,7 @@ namespace Avatax.Tests
             SameRows("addresses", "bpAddressesFind", new { filters = new { BpCode = "C50000", TaxCode = "EXEMPT", Country = "CA", ZipCode = "M5H", NotValidatedSince = "2025-01-01" } }, fields);
             // Two rows a page: the client follows the next links and sends the settings' header.
             UseServiceLayer("manager1", "Prefer", "odata.maxpagesize=2");
-            Assert.Equal(11, Ok(Call("addresses", "bpAddressesFind", new { filters = new { } }, jwt)).Count());
+            Assert.Equal(13, Ok(Call("addresses", "bpAddressesFind", new { filters = new { } }, jwt)).Count());
         }
     }
 }
