@@ -99,7 +99,8 @@ function documentXml(db, table, docEntry) {
   const rows = (t) => data.all(db, `SELECT * FROM ${data.q(t)} WHERE DocEntry = ? ORDER BY LineNum`, [doc.DocEntry]);
   return '<Document>' + fromColumns(doc, fields.header) +
     '<AddressExtension>' + ['Street', 'Block', 'City', 'ZipCode', 'County', 'State', 'Country'].map((f) => el('ShipTo' + f, ship[f])).join('') + '</AddressExtension>' +
-    '<DocumentLines>' + rows(lines).map((l) => '<DocumentLine>' + fromColumns(l, fields.line) + el('LineType', 'dlt_Regular') + '</DocumentLine>').join('') + '</DocumentLines>' +
+    '<DocumentLines>' + rows(lines).map((l) => '<DocumentLine>' + fromColumns(l, fields.line) + el('LineType', 'dlt_Regular') +
+      '<DocumentLineAdditionalExpenses/><LineTaxJurisdictions/></DocumentLine>').join('') + '</DocumentLines>' +
     '<DocumentAdditionalExpenses>' + rows(expenses).map((e) => '<DocumentAdditionalExpense>' + fromColumns(e, fields.expense) + '</DocumentAdditionalExpense>').join('') +
     '</DocumentAdditionalExpenses><DocumentSpecialLines/></Document>';
 }

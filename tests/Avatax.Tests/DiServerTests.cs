@@ -127,20 +127,20 @@ namespace Avatax.Tests
             Func<object, string[]> docs = f => Find("documentsFind", f).Select(d => (string)d["BaseDocTypeDesc"] + " " + (string)d["BaseDocNum"]).ToArray();
             var all = new { FindQuotations = true, FindSalesOrders = true, FindDeliveries = true, FindReturns = true, FindARInvoices = true, FindDraft = true, FindDraftType = "13",
                 DocNumFrom = 0, DocNumTo = 0, BpCode = "", BpName = "", BpGroup = "" };
-            Assert.Equal(new[] { "Quotation 1", "Quotation 2", "Quotation 3", "Sales Order 1", "Sales Order 2", "Sales Order 3", "Sales Order 5", "Delivery 1", "Delivery 2", "Return 1", "A/R Invoice 1", "A/R Invoice 1" }, docs(all));
+            Assert.Equal(new[] { "Quotation 1", "Quotation 2", "Quotation 3", "Sales Order 1", "Sales Order 2", "Sales Order 3", "Sales Order 5", "Sales Order 6", "Delivery 1", "Delivery 2", "Return 1", "A/R Invoice 1", "A/R Invoice 1" }, docs(all));
             var one = Find("documentsFind", new { FindSalesOrders = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" })[0];
             Assert.Equal("C10000", (string)one["CardCode"]);
             Assert.Equal("Retail", (string)one["GroupName"]);
             Assert.Equal(498.0, (double)one["DocTotal"]);
             Assert.Equal(new DateTime(2025, 1, 25), (DateTime)one["BaseDocDueDate"]);
             Func<object, string[]> orders = f => docs(JObject.FromObject(new { FindSalesOrders = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }).With(f));
-            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5" }, orders(new { PostingDateFrom = "2025-02-01" }));
+            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5", "Sales Order 6" }, orders(new { PostingDateFrom = "2025-02-01" }));
             Assert.Equal(new[] { "Sales Order 1", "Sales Order 2" }, orders(new { PostingDateTo = "2025-02-03" }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { PostingDoM = 3 }));
             Assert.Equal(new[] { "Sales Order 3" }, orders(new { DeliveryDateFrom = "2025-03-01" }));
             Assert.Equal(new[] { "Sales Order 1" }, orders(new { DeliveryDateTo = "2025-02-01" }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { DeliveryDoM = 20 }));
-            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5" }, orders(new { DocNumFrom = 2 }));
+            Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5", "Sales Order 6" }, orders(new { DocNumFrom = 2 }));
             Assert.Equal(new[] { "Sales Order 1", "Sales Order 2" }, orders(new { DocNumTo = 2 }));
             Assert.Equal(new[] { "Sales Order 2" }, orders(new { BpCode = "C20000" }));
             Assert.Equal(new[] { "Sales Order 3" }, orders(new { BpName = "Star" }));
