@@ -305,8 +305,7 @@ namespace Avatax.Biz
         }
 
         /// <summary>
-        /// Upserts the run by Id. The replace is not awaited, so success is reported before the
-        /// write finishes, and write errors are not caught here.
+        /// Upserts the run by Id.
         /// </summary>
         public static FunctionResult Save(Token token, DocGenRun doc)
         {
@@ -328,7 +327,7 @@ namespace Avatax.Biz
                 doc.ByUser = token.sub;
 
                 FilterDefinition<DocGenRun> filter = Builders<DocGenRun>.Filter.Eq("Id", doc.Id);
-                col.ReplaceOneAsync(filter, doc, new ReplaceOptions { IsUpsert = true });
+                col.ReplaceOneAsync(filter, doc, new ReplaceOptions { IsUpsert = true }).Wait();
 
                 fr.SetSucceed();
                 return fr;
@@ -351,9 +350,8 @@ namespace Avatax.Biz
             FunctionResult fr = new FunctionResult();
             try
             {
-                // false is passed here, so the checkStatus argument of this method has no effect,
-                // and runs that are Scheduled or InProcess can be saved.
-                fr = ValidateBeforeSave(run, documents,false);
+                // Runs that are Scheduled or InProcess can be saved only when checkStatus is false.
+                fr = ValidateBeforeSave(run, documents,checkStatus);
                 if (!fr.succeed) return fr;
 
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRun);
@@ -860,8 +858,9 @@ namespace Avatax.Biz
         }
 
         /// <summary>
-        /// Records the Hangfire job id for a run. It is allowed only while the run is Scheduled or
-        /// Stopped, so a job is never attached to a run that has finished or that another job owns.
+        /// Records the Hangfire job id for a run. It is allowed only while the run is Scheduled,
+        /// InProcess (a stalled run enqueued again) or Stopped, so a job is never attached to a run
+        /// that has finished.
         /// </summary>
         public static FunctionResult SetJobId(string id, string jobId)
         {
@@ -877,9 +876,9 @@ namespace Avatax.Biz
 
                 // If no run has this id, run is null, the status check throws, and the catch
                 // returns a failed result.
-                if (run.Status != DocGenRunProcessStatus.Scheduled && run.Status != DocGenRunProcessStatus.Stopped)
+                if (run.Status != DocGenRunProcessStatus.Scheduled && run.Status != DocGenRunProcessStatus.InProcess && run.Status != DocGenRunProcessStatus.Stopped)
                 {
-                    fr.SetFailed("Run is not in status Scheduled or Stopped");
+                    fr.SetFailed("Run is not in status Scheduled, In Process or Stopped");
                     return fr;
                 }
 

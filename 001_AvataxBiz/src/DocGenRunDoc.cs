@@ -222,7 +222,8 @@ namespace Avatax.Biz
                     .Set("TargetDocType", this.TargetDocType)
                     .Set("TargetDocEntry", this.TargetDocEntry)
                     .Set("TargetDocDate", this.TargetDocDate)
-                    .Set("TargetDocNum", this.TargetDocNum);
+                    .Set("TargetDocNum", this.TargetDocNum)
+                    .Set("TaxTotal", this.TaxTotal);
 
                 var result = dar.FindOneAndUpdate<DocGenRunDoc>(filter, update);
 

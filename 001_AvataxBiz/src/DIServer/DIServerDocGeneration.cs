@@ -32,7 +32,7 @@ namespace Avatax.Biz.DIServer
 
                 run.SetStatusDesc("Getting Avatax settings");
                 fr = await AvataxSettings.Get();
-                if (!fr.succeed) { return fr; }
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 dynamic res = fr.returnObject as System.Dynamic.ExpandoObject;
 
                 AvataxSettings avataxSettings = res.Settings as AvataxSettings;
@@ -60,17 +60,17 @@ namespace Avatax.Biz.DIServer
 
                 // Getting from DI Server AdminInfo data
                 fr = DataDIServer.AdminInfoGet(DIServerSession);
-                if (!fr.succeed) { return fr;  }
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr;  }
                 AdminInfoModel adminInfo = fr.returnObject as AdminInfoModel;
 
                 // Getting from DI Server SAPCompany data
                 fr = DataDIServer.SapCompanyInfoGetDIServer(DIServerSession);
-                if (!fr.succeed) { return fr; }
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 SapCompanyInfoModel sapCompanyInfo = fr.returnObject as SapCompanyInfoModel;
 
                 // Getting from DI Server AdditionalExpenses data
                 fr = DataDIServer.AdditionalExpensesGetAll(DIServerSession);
-                if (!fr.succeed) { return fr;  }
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr;  }
                 List<AdditionalExpenseModel> additionalExpenses = fr.returnObject as List<AdditionalExpenseModel>;
 
                 run.SetStatusDesc("Initializing run documents");
@@ -118,6 +118,10 @@ namespace Avatax.Biz.DIServer
                             case Valrabex.AvataxLogic.Models.Enums.SapDocType.Return:
                                 diservice = Methods.DiService.ReturnsService;
                                 break;
+
+                            case Valrabex.AvataxLogic.Models.Enums.SapDocType.Quotation:
+                                diservice = Methods.DiService.QuotationsService;
+                                break;
                         }
 
                     fr = Methods.ServiceGetByDocEntry(DIServerSession, diservice, doc.BaseDocEntry.ToString());
@@ -127,6 +131,9 @@ namespace Avatax.Biz.DIServer
                         continue;
                     }
                     doc.SAPXmlDoc = fr.returnObject as XmlDocument;
+                    // SAP names the object type (oOrders); the base type of the copied lines and the
+                    // closing read its number (17).
+                    DataDIServer.SetNodeValue(doc.SAPXmlDoc, "DocObjectCode", ((int)Enum.Parse(typeof(SAPbobsCOM.BoObjectTypes), DataDIServer.GetNodeValue(doc.SAPXmlDoc, "DocObjectCode"))).ToString());
                 }
                 // The session used to fetch the documents is closed here. Each processing pass
                 // logs in and out again on its own.
@@ -175,9 +182,10 @@ namespace Avatax.Biz.DIServer
                         if (first)
                         {
                             // Merging is only flagged when some other pending document is judged
-                            // mergeable with this one. In that case firstDoc becomes the reference
-                            // for the checks on later documents.
+                            // mergeable with this one. firstDoc is the reference for the checks on
+                            // later documents of this pass.
                             multipleDocs = false;
+                            firstDoc = doc.SAPXmlDoc;
 
                             foreach (DocGenRunDoc checkDoc in pendingDocs)
                             {
@@ -187,7 +195,6 @@ namespace Avatax.Biz.DIServer
                                 if (!fr.succeed) { doc.SetResultError(fr.error); }
                                 if (Convert.ToBoolean(fr.returnObject))
                                 {
-                                    firstDoc = doc.SAPXmlDoc;
                                     multipleDocs = true;
                                 }
                             }
@@ -370,7 +377,7 @@ namespace Avatax.Biz.DIServer
 
                     run.SetStatusDesc(string.Format("Posting document to SAP"));
 
-                    if (System.Configuration.ConfigurationManager.AppSettings["logDeep"].ToString().ToLower() == "true") { Common.Log.Info(targetDoc.OuterXml); }
+                    if (string.Equals(System.Configuration.ConfigurationManager.AppSettings["logDeep"], "true", StringComparison.OrdinalIgnoreCase)) { Common.Log.Info(targetDoc.OuterXml); }
 
                     // Try to add document to SAP
 
@@ -396,6 +403,10 @@ namespace Avatax.Biz.DIServer
 
                             case Valrabex.AvataxLogic.Models.Enums.SapDocType.CredinNote:
                                 diservice = Methods.DiService.CreditNotesService;
+                                break;
+
+                            case Valrabex.AvataxLogic.Models.Enums.SapDocType.Return:
+                                diservice = Methods.DiService.ReturnsService;
                                 break;
                         }
 
@@ -857,6 +868,8 @@ namespace Avatax.Biz.DIServer
                     DataDIServer.SetNodeValue(newNode, "Quantity", DataDIServer.GetNodeValue(node, "RemainingOpenQuantity"));
 
                     targetNode.AppendChild(newNode);
+                    // Lines merged from several source documents are numbered in the target's order.
+                    DataDIServer.SetNodeValue(newNode, "LineNum", (targetNode.ChildNodes.Count - 1).ToString());
 
                     // Add extra nodes for new document if isn't a draft
 
@@ -900,7 +913,7 @@ namespace Avatax.Biz.DIServer
                 foreach (XmlNode baseLine in baseNode.ChildNodes)
                 {
                     XmlNode newNode = targetDoc.ImportNode(baseLine, true);
-                    int lineNum = targetNode.ChildNodes.Count-1;
+                    int lineNum = targetNode.ChildNodes.Count;
                     DataDIServer.SetMultipleNodesValues(newNode, "LineNum", lineNum.ToString());
                     targetNode.AppendChild(newNode);
                 }
@@ -944,19 +957,19 @@ namespace Avatax.Biz.DIServer
                     docTotal += Convert.ToDouble(DataDIServer.GetNodeValue(node, "LineTotal"));
 
                     // Getting linebased freigths total
-                    XmlNode lineAdditionalExpenses = node.SelectSingleNode("//*[local-name()='DocumentLineAdditionalExpenses']");
+                    XmlNode lineAdditionalExpenses = node.SelectSingleNode(".//*[local-name()='DocumentLineAdditionalExpenses']");
                     foreach (XmlNode childNode in lineAdditionalExpenses.ChildNodes)
                     {
                         docTotal += Convert.ToDouble(DataDIServer.GetNodeValue(childNode, "LineTotal"));
 
                         // Getting taxes for based freigth
-                        XmlNode expenseTaxNode = childNode.SelectSingleNode("//*[local-name()='LineExpenseTaxJurisdictions']");
+                        XmlNode expenseTaxNode = childNode.SelectSingleNode(".//*[local-name()='LineExpenseTaxJurisdictions']");
                         foreach (XmlNode child2Node in expenseTaxNode.ChildNodes)
                             docTotal += Convert.ToDouble(DataDIServer.GetNodeValue(child2Node, "TaxAmount")) +
                            Convert.ToDouble(DataDIServer.GetNodeValue(child2Node, "ExternalCalcTaxAmount"));
                     }
                     // Getting line taxes total
-                    XmlNode lineTaxNode = node.SelectSingleNode("//*[local-name()='LineTaxJurisdictions']");
+                    XmlNode lineTaxNode = node.SelectSingleNode(".//*[local-name()='LineTaxJurisdictions']");
                     foreach (XmlNode childNode in lineTaxNode.ChildNodes)
                         docTotal += Convert.ToDouble(DataDIServer.GetNodeValue(childNode, "TaxAmount")) +
                            Convert.ToDouble(DataDIServer.GetNodeValue(childNode, "ExternalCalcTaxAmount"));
@@ -973,7 +986,7 @@ namespace Avatax.Biz.DIServer
                         docTotal += Convert.ToDouble(DataDIServer.GetNodeValue(childNode, "LineTotal"));
 
                         // Getting taxes for based freigth
-                        XmlNode expenseTaxNode = childNode.SelectSingleNode("//*[local-name()='DocExpenseTaxJurisdictions']");
+                        XmlNode expenseTaxNode = childNode.SelectSingleNode(".//*[local-name()='DocExpenseTaxJurisdictions']");
                         if (expenseTaxNode != null)
                             foreach (XmlNode child2Node in expenseTaxNode.ChildNodes)
                                 docTotal += Convert.ToDouble(DataDIServer.GetNodeValue(child2Node, "TaxAmount")) +
@@ -1108,8 +1121,12 @@ namespace Avatax.Biz.DIServer
                     return "oInvoices"; 
                 case "15":
                     return "oDeliveryNotes"; 
+                case "16":
+                    return "oReturns";
                 case "17":
                     return "oOrders";
+                case "23":
+                    return "oQuotations";
                 case "112":
                     return "oDrafts";
             }
@@ -1492,7 +1509,11 @@ namespace Avatax.Biz.DIServer
                     return fr;
                 }
 
-                fr.SetSucceed(false);
+                // With any consolidation option on, documents of one partner merge; the ship-to and
+                // the customer reference must match too when their options are on.
+                Func<string, bool> same = field => DataDIServer.GetDirectNodeValue(firstDoc.SelectSingleNode("//*[local-name()='Document']"), field) == DataDIServer.GetDirectNodeValue(secondDoc.SelectSingleNode("//*[local-name()='Document']"), field);
+                fr.SetSucceed((runParams.ConsolidateDefault || runParams.ConsolidateBP || runParams.ConsolidateShipTo || runParams.ConsolidateNumAtCard) && same("CardCode")
+                    && (!runParams.ConsolidateShipTo || same("ShipToCode")) && (!runParams.ConsolidateNumAtCard || same("NumAtCard")));
                 return fr;
             }
             catch (Exception ex)

@@ -599,6 +599,7 @@ namespace Avatax.Biz.DIServer
                 switch (docType)
                 {
                     case SapDocType.Invoice: table = "OINV"; break;
+                    case SapDocType.DownPayment: table = "OINV"; break;
                     case SapDocType.DeliveryNotes: table = "ODLN"; break;
                     case SapDocType.SalesOrders: table = "ORDR"; break;
                     case SapDocType.ReturnRequest: table = "ORDN"; break;

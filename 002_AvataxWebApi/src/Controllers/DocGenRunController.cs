@@ -468,8 +468,8 @@ namespace Avatax.WebApi.Controllers
             }
         }
         /// <summary>
-        /// Resets a single document by params.id through DocGenRunDoc, not the run, so the id here
-        /// is a document id.
+        /// Resets the run's documents in Error to Pending; params.id is the run's id (DocGenRunDoc
+        /// filters the documents on DocGenRunId).
         /// </summary>
         private IHttpActionResult DocumentsResetOnError(JObject json)
         {
