@@ -1139,9 +1139,8 @@ namespace Avatax.Biz
             {
                 DocGenRun run = new DocGenRun();
                 // The id is the source id plus a local timestamp, e.g. "nightly" at 14:05:09 on 3
-                // Mar 2024 gives "nightly240303020509". The "hh" format is a 12-hour clock, so 2
-                // AM and 2 PM give the same digits.
-                run.Id = $"{autoDocGenRun.Id}{DateTime.Now.ToLocalTime().ToString("yyMMddhhmmss")}";
+                // Mar 2024 gives "nightly240303140509".
+                run.Id = $"{autoDocGenRun.Id}{DateTime.Now.ToLocalTime().ToString("yyMMddHHmmss")}";
                 run.Params = autoDocGenRun.Params;
                 run.CreationDate = DateTime.Now;
                 run.ScheduleDate = DateTime.Now;

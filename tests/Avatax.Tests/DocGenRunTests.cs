@@ -179,5 +179,47 @@ namespace Avatax.Tests
             Assert.Empty(find(new { }));
             Assert.Empty(Ok(Call("docGenRun", "documentsGet", new { runId = "keep", status = "any" }, jwt)));
         }
+
+        [Fact]
+        public void SchedulesAreKeptFoundCopiedAndDeleted()
+        {
+            Ok(Call("autoDocGenRun", "add", new { item = new { Id = "Nightly", Enabled = true } }, jwt));
+            Assert.Equal("A user is already registered with the id 'nightly'", (string)Call("autoDocGenRun", "add", new { item = new { Id = "nightly" } }, jwt)["error"]);
+            Ok(Call("autoDocGenRun", "save", new { item = new { Id = "nightly", Enabled = false, Occurs = "Every", RunEvery = 2, RunEveryType = "Hours", Params = new { TargetDocType = "Delivery" } } }, jwt));
+            Ok(Call("autoDocGenRun", "duplicate", new { sourceId = "nightly", newId = "weekly" }, jwt));
+            var copy = Ok(Call("autoDocGenRun", "getOne", new { id = "weekly" }, jwt));
+            Assert.Equal("Every 2 Hours Delivery", copy["Occurs"] + " " + copy["RunEvery"] + " " + copy["RunEveryType"] + " " + copy["Params"]["TargetDocType"]);
+            Func<string, string[]> find = enabled => Ok(Call("autoDocGenRun", "find", new { filters = new { id = "ly$", enabled, skip = "0", take = "10" } }, jwt)).Select(a => (string)a["Id"]).OrderBy(a => a).ToArray();
+            Assert.Equal(new[] { "nightly", "weekly" }, find(""));
+            Assert.Empty(find("true"));
+            Ok(Call("autoDocGenRun", "delete", new { id = "nightly" }, jwt));
+            Assert.Equal(new[] { "weekly" }, find("false"));
+        }
+
+        [Fact]
+        public void DueScheduleBecomesARunThatIsProcessed()
+        {
+            object filters(string bpCode) => new { FindSalesOrders = true, DocNumFrom = 0, BpCode = bpCode, BpName = "", BpGroup = "" };
+            object schedule(string id, bool enabled, string bpCode) => new { item = new { Id = id, Enabled = enabled, Occurs = "Once", RunAt = DateTime.Now.AddMinutes(-1), Params = new { TargetDocType = "Delivery", ConsolidateDefault = true }, Filters = filters(bpCode) } };
+            Ok(Call("autoDocGenRun", "save", schedule("pine", true, "C10000"), jwt));
+            Ok(Call("autoDocGenRun", "save", schedule("nobody", true, "C99999"), jwt));
+            Ok(Call("autoDocGenRun", "save", schedule("off", false, "C40000"), jwt));
+            Assert.True(new AutoDocGenRun().Process().Result.succeed);
+
+            Func<string, string[]> runs = id => Ok(Call("docGenRun", "find", new { filters = new { id = "^" + id, creationFromDate = "", creationToDate = "", scheduleFromDate = "", scheduleToDate = "", status = "any", skip = "0", take = "10" } }, jwt)).Select(r => (string)r["Id"]).ToArray();
+            string run = runs("pine").Single();
+            Assert.StartsWith("pine" + DateTime.Now.ToString("yyMMddHH"), run);
+            Assert.Equal("Scheduled Pending:2", Run(run)["Status"] + " " + Stats(run));
+            Assert.True(new Processor(null).Process().succeed);
+            StandIns.PerformJob((string)Run(run)["JobId"]);
+            Assert.Equal("Completed Succeed:2", Run(run)["Status"] + " " + Stats(run));
+
+            Func<string, string> last = id => { var a = Ok(Call("autoDocGenRun", "getOne", new { id }, jwt)); return ((DateTime)a["LastRun"]).Date.ToString("yyyy-MM-dd") + " " + a["Error"]; };
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd") + " Succeed", last("pine"));
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd") + " No documents to process found", last("nobody"));
+            Assert.Empty(runs("nobody"));
+            Assert.Equal("0001-01-01 ", last("off"));
+            Assert.Empty(runs("off"));
+        }
     }
 }
