@@ -61,6 +61,18 @@ const entities = {
     }
   },
   BusinessPlaces: { table: 'OBPL', key: ['BPLID'], props: { BPLID: 'BPLId', BPLName: 'BPLName', Disabled: ['Disabled', yesNo], DefaultWarehouseID: 'DflWhs' } },
+  Items: {
+    table: 'OITM', key: ['ItemCode'], props: {
+      ItemCode: 'ItemCode', ItemName: 'ItemName', ItemsGroupCode: 'ItmsGrpCod', SWW: 'SWW', InventoryItem: ['InvntItem', yesNo], SalesItem: ['SellItem', yesNo]
+    }
+  },
+  ItemGroups: { table: 'OITB', key: ['Number'], props: { Number: 'ItmsGrpCod', GroupName: 'ItmsGrpNam' } },
+  Warehouses: {
+    table: 'OWHS', key: ['WarehouseCode'], props: {
+      WarehouseCode: 'WhsCode', WarehouseName: 'WhsName', Street: 'Street', Block: 'Block', City: 'City', County: 'County', State: 'State',
+      ZipCode: 'ZipCode', Country: 'Country', BusinessPlaceID: 'BPLid'
+    }
+  },
   SalesTaxAuthoritiesTypes: { table: 'OSTT', key: ['Numerator'], props: { Numerator: 'AbsId', Name: 'Name' } },
   SalesTaxAuthorities: { table: 'OSTA', key: ['Code', 'Type'], props: { Code: 'Code', Name: 'Name', Type: 'Type', Rate: 'Rate' } },
   SalesTaxCodes: {
