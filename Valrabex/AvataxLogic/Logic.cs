@@ -41,41 +41,8 @@ namespace Valrabex.AvataxLogic
         }
     }
 
-    public static class TaxBizServiceLayer
+    public static partial class DataServiceLayer
     {
-        public static Task<FunctionResult> CalculateAndSaveTax(int docEntry, BoObjectTypes objectType, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, string s1, bool b7, bool b8)
-        {
-            throw new NotImplementedException();
-        }
-
-        public static Task<FunctionResult> CalculateAndSaveTaxToJson(JObject document, BoObjectTypes objectType, bool b1, bool b2, bool b3, bool b4, bool b5, bool b6, string s1, bool b7, bool b8)
-        {
-            throw new NotImplementedException();
-        }
-
-        public static bool SapDocIsForTaxCalculation(JObject document, bool b1)
-        {
-            throw new NotImplementedException();
-        }
-
-        public static Task<FunctionResult> ReconcileDocument(JObject document, BoObjectTypes objectType, bool cancelled, bool b1, bool b2, string s1, bool b3)
-        {
-            throw new NotImplementedException();
-        }
-
-        public static Task<FunctionResult> AdjustDocument(JObject document, BoObjectTypes objectType, bool cancelled, bool b1, bool b2, string s1, bool b3)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    public static class DataServiceLayer
-    {
-        public static Task<FunctionResult> FreightsCacheLoad()
-        {
-            throw new NotImplementedException();
-        }
-
         public static Task<FunctionResult> ShipViaLbsiParamsGet()
         {
             throw new NotImplementedException();
