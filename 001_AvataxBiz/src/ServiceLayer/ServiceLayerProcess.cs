@@ -37,7 +37,7 @@ namespace Avatax.Biz.ServiceLayer
 
                 run.SetStatusDesc("Getting Avatax settings");
                 fr = AvataxSettings.GetBasicSettings();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 if (fr.returnObject == null)
                 {
                     fr.SetFailed("No avatax settings found. Configure it from avatax settings");
@@ -51,12 +51,12 @@ namespace Avatax.Biz.ServiceLayer
                 avataxSettings.SetAvataxLogicSettings();
 
                 fr = await DataServiceLayer.GetSession();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 // The session is stored globally and used by the later Service Layer calls.
                 Valrabex.AvataxLogic.Globals.serviceLayerSession = fr.returnObject as Valrabex.ServiceLayer.Models.SessionData;
 
                 fr = await DataServiceLayer.AdminInfoGet();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 AdminInfoModel adminInfo = fr.returnObject as AdminInfoModel;
                 // Currency and decimal precision come from the company's admin info. They are
                 // stored in static settings shared by the tax logic.
@@ -100,7 +100,7 @@ namespace Avatax.Biz.ServiceLayer
                         doc.UpdateStatus();
                         // The tax call's outcome is recorded per document. A failed document does
                         // not stop the run.
-                        fr = await TaxBizServiceLayer.CalculateAndSaveTax(doc.BaseDocEntry, doc.SAPBaseDocType, false, false, true, false, true, false, "0", true, true);
+                        fr = await TaxBizServiceLayer.CalculateAndSaveTax(doc.BaseDocEntry, doc.BaseIsDraft ? SAPbobsCOM.BoObjectTypes.oDrafts : doc.SAPBaseDocType, false, false, true, false, true, false, "0", true, true);
                         if (!fr.succeed)
                         {
                             doc.SetResultError(fr.error);
@@ -109,8 +109,6 @@ namespace Avatax.Biz.ServiceLayer
                         else
                         {
                             TaxCalculationModel taxCalculation = fr.returnObject as TaxCalculationModel;
-                            if (fr.succeed)
-                            {
                                 doc.SetTaxResult(taxCalculation);
                                 doc.TargetDocEntry = doc.BaseDocEntry;
                                 doc.TargetDocNum = doc.BaseDocNum;
@@ -140,27 +138,6 @@ namespace Avatax.Biz.ServiceLayer
                                         break;
                                 }
                                 doc.UpdateResult();
-                            }
-                            else
-                            {
-                                if (fr.returnObject != null)
-                                {
-                                    string errorDesc = "Service Layer error";
-                                    XmlDocument retError = new XmlDocument();
-                                    retError.LoadXml(fr.returnObject.ToString());
-                                    // The error text is taken from the first child of the
-                                    // env:Reason element. If that element is missing, the generic
-                                    // "Service Layer error" text is kept.
-                                    XmlNode node = retError.SelectSingleNode("//*[name()='env:Reason']");
-                                    if (node != null)
-                                        if (node.ChildNodes.Count > 0)
-                                            node = node.ChildNodes[0];
-                                    if (node != null)
-                                        errorDesc = node.InnerText;
-                                    doc.SetResultError("SAP DI Server: " + errorDesc);
-                                }
-                                else doc.SetResultError(fr.error);
-                            }
                             run.UpdateDocumentStats();
                         }
                     }
