@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
+using Avalara.AvaTax.RestClient;
 using Avatax.Biz.Logic;
 using Newtonsoft.Json.Linq;
 using Valrabex.ServiceLayer.Models;
@@ -13,8 +14,9 @@ namespace Avatax.Tests
 {
     /// <summary>
     /// Tax of one document and tax-calculation runs in Service Layer mode, the checks of DiServerTaxTests:
-    /// the same company and rates, the tax in the "Sales Tax" expense (4). The runs write into the documents,
-    /// so each test has a SAP stand-in of its own.
+    /// the same company and rates, the tax in the "Sales Tax" expense (4); and an invoice reconciled and
+    /// adjusted through a reconcile job. The jobs write into the documents, so each test has a SAP stand-in
+    /// of its own.
     /// </summary>
     [Collection("Api")]
     public class ServiceLayerTaxTests : IDisposable
@@ -114,6 +116,25 @@ namespace Avatax.Tests
             Assert.True(new Processor(null).Process().succeed);
             StandIns.PerformJob((string)run()["Run"]["JobId"]);
             Assert.Equal("Error: Login failed: wrong company user name or password", run()["Run"]["Status"] + ": " + run()["Run"]["Error"]);
+        }
+
+        [Fact]
+        public void ReconcileAndAdjustCommitTheTaxAndWriteItIntoTheInvoice()
+        {
+            var invoice = Ok(Call("documents", "documentsForReconcileFind", new { filters = new { FindARInvoices = true, DocNumFrom = 1, DocNumTo = 1, BpCode = "", BpName = "", BpGroup = "" } }, jwt));
+            Ok(Call("reconcileJob", "saveWithDocuments", new { item = new { Id = "sl-reconcile" }, documents = invoice }, jwt));
+            var client = new AvaTaxClient("tests", "1", "tests", AvaTaxEnvironment.Sandbox).WithSecurity(1100, "KEY1");
+            foreach (var mode in new[] { "Reconcile", "Adjust" })
+            {
+                Ok(Call("reconcileJob", "reconcile", new { jobId = "sl-reconcile", mode, documentIds = new JArray(invoice.Select(d => d["Id"])).ToString() }, jwt));
+                StandIns.PerformJob((string)Ok(Call("reconcileJob", "getOne", new { id = "sl-reconcile" }, jwt))["HangFireJobId"]);
+                var doc = Ok(Call("reconcileJob", "getOneWithDocuments", new { id = "sl-reconcile" }, jwt))["Documents"].Single();
+                Assert.Equal("Reconciled SalesInvoice Committed 24.84", doc["Status"] + " " + doc["AvataxDocType"] + " " + doc["AvataxDocStatus"] + " " + doc["AvataxTotalTax"]);
+                // Seattle: 240 at 10.35 %, written into SAP and held by the tax service, adjusted the second time.
+                Assert.Equal(24.84m, (decimal)SapDocument("Invoices(1)")["U_VALRABEX_TAXSATAX"]);
+                var held = client.GetTransactionByCode("DEMO", "1", DocumentType.SalesInvoice);
+                Assert.Equal("24.84 " + (mode == "Adjust" ? "Other" : "NotAdjusted"), held.totalTax + " " + held.adjustmentReason);
+            }
         }
     }
 }
