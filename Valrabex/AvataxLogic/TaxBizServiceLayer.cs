@@ -102,6 +102,7 @@ namespace Valrabex.AvataxLogic
         public static async Task<FunctionResult> CalculateAndSaveTax(int docEntry, BoObjectTypes objectType, bool commit, bool setOnlyUDFs, bool setResultToTarget, bool cancelled,
             bool updateSapDocument, bool adjust, string unsavedDocumentCode, bool loadFreights, bool validateAvataxCode)
         {
+            if (!endpoints.ContainsKey(objectType)) return new FunctionResult(false, string.Format("{0} is not a document the Service Layer gives", objectType));
             var fr = await DataServiceLayer.Call("GET", string.Format("{0}({1})", endpoints[objectType], docEntry));
             if (!fr.succeed) return fr;
             return await CalculateAndSaveTaxToJson((JObject)fr.returnObject, objectType, commit, setOnlyUDFs, setResultToTarget, cancelled,
