@@ -12,8 +12,9 @@ using static Avatax.Tests.ApiTests;
 namespace Avatax.Tests
 {
     /// <summary>
-    /// Address-validation jobs in DI Server mode. The jobs write to the partners, so each test has a SAP stand-in
-    /// of its own. A job is saved over C10000's two Seattle addresses and C50000's Toronto ship-to (outside the US).
+    /// Address-validation jobs in DI Server mode (the scheduled run in Service Layer mode too). The jobs write to the
+    /// partners, so each test has a SAP stand-in of its own. A job is saved over C10000's two Seattle addresses and
+    /// C50000's Toronto ship-to (outside the US).
     /// </summary>
     [Collection("Api")]
     public class AddressJobTests : IDisposable
@@ -53,11 +54,11 @@ namespace Avatax.Tests
         private string Counts(string id) => string.Join(" ", Ok(Call("addresses", "getOneWithItemsStats", new { id }, jwt))["Stats"]
             .Select(s => s["Status"] + ":" + s["Count"]).OrderBy(s => s, StringComparer.Ordinal));
 
-        private void SaveJob(string id)
+        private void SaveJob(string id, bool updateTaxCode = true)
         {
             var items = (JArray)Addresses(new { BpCode = "C10000", City = "Seattle" });
             items.Add(Addresses(new { BpCode = "C50000", AddressType = "S" }).Single());
-            var job = new { Id = id, Params = new { UpdateAvataxTaxCode = true, UpdateEntityUseCode = true, EntityUseCode = "G" } };
+            var job = new { Id = id, Params = new { UpdateAvataxTaxCode = updateTaxCode, UpdateEntityUseCode = true, EntityUseCode = "G" } };
             Ok(Call("addresses", "saveJobWithItems", new { job, items }, jwt));
         }
 
@@ -88,18 +89,25 @@ namespace Avatax.Tests
             Assert.Empty(Ok(Call("addresses", "itemsGet", new { jobId = "addr-keep", status = "any" }, jwt)));
         }
 
-        [Fact]
-        public void ScheduledJobValidatesTheAddressesAndWritesThemBack()
+        // In Service Layer mode the job leaves the tax codes as they are: Main Office has none.
+        [Theory]
+        [InlineData("DIServer")]
+        [InlineData("ServiceLayer")]
+        public void ScheduledJobValidatesTheAddressesAndWritesThemBack(string mode)
         {
-            SaveJob("addr-run");
+            if (mode == "ServiceLayer") ServiceLayerTests.Use(jwt);
+            SaveJob("addr-run", mode == "DIServer");
             StandIns.PerformJob(ScheduleAndPickUp("addr-run"));
             Assert.Equal("Completed", (string)Job("addr-run")["Status"]);
             Assert.Equal("Error:1 Succeed:2", Counts("addr-run"));
-            foreach (var a in Addresses(new { BpCode = "C10000", City = "Seattle" }))
+            var written = Addresses(new { BpCode = "C10000", City = "Seattle" }).OrderBy(a => (string)a["AddressName"]);
+            foreach (var a in written)
             {
-                Assert.Equal(new[] { "47.610150", "-122.334430", "AVATAX", "G" }, new[] { "U_VALRABEX_LAT", "U_VALRABEX_LON", "TaxCode", "U_VALRABEX_ENTITYCODE" }.Select(f => (string)a[f]));
+                Assert.Equal(new[] { "47.610150", "-122.334430", "G", "King" }, new[] { "U_VALRABEX_LAT", "U_VALRABEX_LON", "U_VALRABEX_ENTITYCODE", "County" }.Select(f => (string)a[f]));
                 Assert.Equal(DateTime.Today, (DateTime)a["U_VALRABEX_VALDATE"]);
             }
+            Assert.Equal(mode == "DIServer" ? "Main Office/B/AVATAX Seattle Store/S/AVATAX" : "Main Office/B/ Seattle Store/S/AVATAX",
+                string.Join(" ", written.Select(a => a["AddressName"] + "/" + a["AddressType"] + "/" + a["TaxCode"])));
             var succeed = Ok(Call("addresses", "itemsGet", new { jobId = "addr-run", status = "Succeed" }, jwt));
             Assert.All(succeed, i => Assert.Equal("47.610150 King Validated and updated", i["ValidLatitude"] + " " + i["ValidCounty"] + " " + i["Result"]));
 

@@ -27,7 +27,10 @@ namespace Avatax.Tests
             Ok(Call("settings", "save", new { data = new { Id = "1", SapInterface = "ServiceLayer" } }, jwt));
         }
 
-        private void UseServiceLayer(string password, string headerKey = null, string headerValue = null)
+        private void UseServiceLayer(string password, string headerKey = null, string headerValue = null) => Use(jwt, password, headerKey, headerValue);
+
+        // Saves the Service Layer settings of the SAP stand-in that the setting sapDiServerUrl names.
+        internal static void Use(string jwt, string password = "manager1", string headerKey = null, string headerValue = null)
         {
             var url = ConfigurationManager.AppSettings["sapDiServerUrl"].Replace("/dis", "/b1s/v1");
             Ok(Call("settings", "save", new { data = new { Id = "1", SapInterface = "ServiceLayer", ServiceLayer = new {
