@@ -324,6 +324,7 @@ namespace Avatax.Biz
 
                 FilterDefinition<ReconcileJob> filterJob = Builders<ReconcileJob>.Filter.Eq("Id", id);
                 var job = colJob.Find(filterJob).FirstOrDefault();
+                job.SetMatching();
 
                 // Only documents that Match put into the Matching status are picked up, so
                 // documents outside the requested set keep their earlier results.
@@ -425,15 +426,17 @@ namespace Avatax.Biz
                     else
                     {
                         doc.ExistsInAvatax = "N";
+                        doc.Status = ReconcileDocStatus.Error;
+                        doc.Result = fr.error;
                     }
-                    // This update is written for every document. Status "Matched", Result and the
-                    // ERP values are stored whether or not the audit succeeded. When the audit
-                    // failed, the Avatax fields keep what was read (Match reset them to empty or
-                    // zero), and ExistsInAvatax is "N".
+                    // This update is written for every document, with the ERP values. When the
+                    // audit failed, the document is in Error with the tax service's message, the
+                    // Avatax fields keep what was read (Match reset them to empty or zero), and
+                    // ExistsInAvatax is "N".
                     FilterDefinition<ReconcileDocument> filterDoc = Builders<ReconcileDocument>.Filter.Eq("Id", doc.Id);
                     var updateDoc = Builders<ReconcileDocument>.Update
-                        .Set("Status", ReconcileDocStatus.Matched)
-                        .Set("Result", "Matched")
+                        .Set("Status", doc.Status)
+                        .Set("Result", doc.Result)
                         .Set("RefreshTs", DateTime.Now)
                         .Set("AvataxDocType", doc.AvataxDocType)
                         .Set("AvataxDocStatus", doc.AvataxDocStatus)
@@ -452,7 +455,7 @@ namespace Avatax.Biz
                         ;
                     colDocs.UpdateOne(filterDoc, updateDoc);
                 }
-                job.UpdateDocumentStats(docs);
+                job.UpdateDocumentStats();
                 var updateJob = Builders<ReconcileJob>.Update
                     .Set("Status", JobProcessStatus.Matched);
                 colJob.UpdateOne(filterJob, updateJob);
@@ -465,6 +468,11 @@ namespace Avatax.Biz
                 Common.Log.Error(ex);
                 fr.SetFailed(ex);
                 return fr;
+            }
+            finally
+            {
+                // A failure ends the job in Error rather than leaving it Matching.
+                if (!fr.succeed) new ReconcileJob { Id = id }.SetResultError(fr.error);
             }
         }
 
@@ -686,6 +694,12 @@ namespace Avatax.Biz
                         if (taxCalculation.Succeed)
                         {
                             fr = DIServer.Methods.ServiceUpdate(session, diService, xmlDoc);
+                            if (!fr.succeed)
+                            {
+                                reconcileDoc.SetResultError(fr.error);
+                                continue;
+                            }
+                            reconcileDoc.SAPTaxTotal = Convert.ToDouble(DIServer.DataDIServer.GetNodeValue(xmlDoc, "U_VALRABEX_TAXSATAX"));
                             reconcileDoc.AvataxDocType = taxCalculation.Response.type.ToString();
                             reconcileDoc.AvataxDocStatus = taxCalculation.Response.status.ToString();
                             reconcileDoc.AvataxTaxable = Convert.ToDouble(taxCalculation.Response.totalTaxable);
@@ -701,11 +715,9 @@ namespace Avatax.Biz
                         {
                             reconcileDoc.SetResultError(taxCalculation.Result);
                         }
-                        // Counts are refreshed in memory after each processed document. Documents
-                        // skipped by continue do not trigger a refresh.
-                        reconcileJob.DocumentStatsSet(reconcileDocuments);
                     }
                 }
+                reconcileJob.UpdateDocumentStats();
 
                 reconcileJob.SetSucceed();
                 fr.SetSucceed();
@@ -785,7 +797,7 @@ namespace Avatax.Biz
                             docType = BoObjectTypes.oCreditNotes;
                             break;
                         case Valrabex.AvataxLogic.Models.Enums.SapDocType.downPayment:
-                            objectEndpoint = "DownPaymentInvoices";
+                            objectEndpoint = "DownPayments";
                             docType = BoObjectTypes.oDownPayments;
                             break;
                         default:
@@ -843,9 +855,8 @@ namespace Avatax.Biz
                         reconcileDoc.SetResultError(taxCalculation.Result);
                     }
                 }
-                // Counts are written to the job once, after the loop. On the DIServer path they
-                // are only set in memory.
-                reconcileJob.UpdateDocumentStats(reconcileDocuments);
+                // Counts are written to the job once, after the loop, over all its documents.
+                reconcileJob.UpdateDocumentStats();
 
                 reconcileJob.SetSucceed();
                 fr.SetSucceed();
@@ -999,7 +1010,7 @@ namespace Avatax.Biz
                 job.ByUser = token.sub;
 
                 FilterDefinition<ReconcileJob> filter = Builders<ReconcileJob>.Filter.Eq("Id", job.Id);
-                collection.ReplaceOneAsync(filter, job, new ReplaceOptions { IsUpsert = true });
+                collection.ReplaceOne(filter, job, new ReplaceOptions { IsUpsert = true });
 
                 fr.SetSucceed();
                 return fr;
@@ -1401,6 +1412,23 @@ namespace Avatax.Biz
                 fr.SetFailed(ex);
                 return fr;
             }
+        }
+
+        /// <summary>
+        /// The recurring "Reconcile processing" job: every job GetReadyToProcess gives has all its
+        /// documents matched, as Match does for chosen ones (Match stores the new Hangfire id).
+        /// </summary>
+        public static FunctionResult ProcessJobs()
+        {
+            FunctionResult fr = GetReadyToProcess();
+            if (!fr.succeed) return fr;
+            foreach (ReconcileJob job in (List<ReconcileJob>)fr.returnObject)
+            {
+                fr = DocumentsGet(job.Id);
+                if (fr.succeed) fr = Match(job.Id, ((List<ReconcileDocument>)fr.returnObject).Select(x => x.Id).ToList());
+                if (!fr.succeed) return fr;
+            }
+            return fr;
         }
 
         public static FunctionResult SetHangFireJobId(string id, string jobId)

@@ -78,6 +78,9 @@ namespace Avatax.WebApi
         App.log.Info("Scheduling Hangfire Job for address validation");
         RecurringJob.AddOrUpdate("Address validation processing", ()=> 
         AddressValidationJob.ProcessJobs(), Cron.Minutely);
+
+        App.log.Info("Scheduling Hangfire Job for reconcile jobs");
+        RecurringJob.AddOrUpdate("Reconcile processing", () => ReconcileJob.ProcessJobs(), Cron.Minutely);
       
       }
     }
