@@ -263,10 +263,11 @@ namespace Avatax.Biz
                 var job = colJob.Find(filterJob).FirstOrDefault();
                 // Enqueued only after the documents are flagged Matching, because MatchDocuments
                 // selects by that status. The returned Hangfire id is stored so Stop and the
-                // stuck-job check can delete it.
+                // stuck-job check can delete it; that check's clock starts now.
                 string newJob = BackgroundJob.Enqueue(() => MatchDocuments(jobId));
                 var updateJob = Builders<ReconcileJob>.Update
                     .Set("HangFireJobId", newJob)
+                    .Set("LastProcessDate", DateTime.Now.ToLocalTime())
                     .Set("Status", JobProcessStatus.Matching);
                 colJob.UpdateOne(filterJob, updateJob);
 
@@ -349,6 +350,7 @@ namespace Avatax.Biz
                 // Documents are processed newest DocEntry first.
                 foreach (ReconcileDocument doc in docs.OrderByDescending(x => x.DocEntry))
                 {
+                    job.SetLastProcessDate();
                     // The tax-service transaction code is derived from DocNum. For DocNum 1234: an
                     // invoice or credit is "1234", a down payment is "DP1234", and a cancelled
                     // ("C") invoice or credit is "C1234". The code must match the one used when
@@ -507,6 +509,7 @@ namespace Avatax.Biz
                 string newJob = BackgroundJob.Enqueue(() => ReconcileJobDocuments(jobId, mode));
                 var updateJob = Builders<ReconcileJob>.Update
                     .Set("HangFireJobId", newJob)
+                    .Set("LastProcessDate", DateTime.Now.ToLocalTime())
                     .Set("Status", JobProcessStatus.Reconciling);
                 colJob.UpdateOne(filterJob, updateJob);
 
@@ -632,6 +635,7 @@ namespace Avatax.Biz
                             return fr;
                         }
                     }
+                    reconcileJob.SetLastProcessDate();
 
                     // The service type is only changed for the three known document types. Any
                     // other type reuses the service from the previous iteration, or the invoices
@@ -783,6 +787,7 @@ namespace Avatax.Biz
                             return fr;
                         }
                     }
+                    reconcileJob.SetLastProcessDate();
 
                     // Get doc
                     BoObjectTypes docType;

@@ -7,6 +7,8 @@ using System.Xml;
 using Avalara.AvaTax.RestClient;
 using Avatax.Biz;
 using Avatax.Biz.DIServer;
+using Hangfire;
+using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Avatax.Tests.ApiTests;
@@ -163,6 +165,23 @@ namespace Avatax.Tests
             job = Run("recon", "match", null, ids["A/R Invoice 2"]);
             invoice = job["Documents"].Single(d => Name(d) == "A/R Invoice 2");
             Assert.Equal("Matched 3 1 1 0 Matched Y", Counts(job) + " " + invoice["Status"] + " " + invoice["TaxMatch"]);
+        }
+
+        [Fact]
+        public void StalledMatchRunsAgainUnderItsNewHangfireId()
+        {
+            var ids = SaveJob("recon-stall", Invoices);
+            Ok(Call("reconcileJob", "match", new { jobId = "recon-stall", documentIds = ids.Values }, jwt));
+            string first = (string)Job("recon-stall")["Job"]["HangFireJobId"];
+            Assert.True(ReconcileJob.ProcessJobs().succeed);
+            Assert.Equal(first, (string)Job("recon-stall")["Job"]["HangFireJobId"]);
+            var jobs = (IMongoCollection<ReconcileJob>)MongoCollections.GetCollection(MongoCollections.dbColEnum.reconcileJob).returnObject;
+            jobs.UpdateOne(j => j.Id == "recon-stall", Builders<ReconcileJob>.Update.Set(j => j.LastProcessDate, DateTime.Now.AddMinutes(-10)));
+            Assert.True(ReconcileJob.ProcessJobs().succeed);
+            string second = (string)Job("recon-stall")["Job"]["HangFireJobId"];
+            using (var connection = JobStorage.Current.GetConnection()) Assert.Equal("Deleted", connection.GetJobData(first).State);
+            StandIns.PerformJob(second);
+            Assert.Equal("Matched 3 0 0 3", Counts(Job("recon-stall")));
         }
 
         [Theory]
