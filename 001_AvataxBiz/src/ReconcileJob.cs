@@ -263,10 +263,11 @@ namespace Avatax.Biz
                 var job = colJob.Find(filterJob).FirstOrDefault();
                 // Enqueued only after the documents are flagged Matching, because MatchDocuments
                 // selects by that status. The returned Hangfire id is stored so Stop and the
-                // stuck-job check can delete it.
+                // stuck-job check can delete it; that check's clock starts now.
                 string newJob = BackgroundJob.Enqueue(() => MatchDocuments(jobId));
                 var updateJob = Builders<ReconcileJob>.Update
                     .Set("HangFireJobId", newJob)
+                    .Set("LastProcessDate", DateTime.Now.ToLocalTime())
                     .Set("Status", JobProcessStatus.Matching);
                 colJob.UpdateOne(filterJob, updateJob);
 
@@ -324,6 +325,7 @@ namespace Avatax.Biz
 
                 FilterDefinition<ReconcileJob> filterJob = Builders<ReconcileJob>.Filter.Eq("Id", id);
                 var job = colJob.Find(filterJob).FirstOrDefault();
+                job.SetMatching();
 
                 // Only documents that Match put into the Matching status are picked up, so
                 // documents outside the requested set keep their earlier results.
@@ -348,6 +350,7 @@ namespace Avatax.Biz
                 // Documents are processed newest DocEntry first.
                 foreach (ReconcileDocument doc in docs.OrderByDescending(x => x.DocEntry))
                 {
+                    job.SetLastProcessDate();
                     // The tax-service transaction code is derived from DocNum. For DocNum 1234: an
                     // invoice or credit is "1234", a down payment is "DP1234", and a cancelled
                     // ("C") invoice or credit is "C1234". The code must match the one used when
@@ -425,15 +428,17 @@ namespace Avatax.Biz
                     else
                     {
                         doc.ExistsInAvatax = "N";
+                        doc.Status = ReconcileDocStatus.Error;
+                        doc.Result = fr.error;
                     }
-                    // This update is written for every document. Status "Matched", Result and the
-                    // ERP values are stored whether or not the audit succeeded. When the audit
-                    // failed, the Avatax fields keep what was read (Match reset them to empty or
-                    // zero), and ExistsInAvatax is "N".
+                    // This update is written for every document, with the ERP values. When the
+                    // audit failed, the document is in Error with the tax service's message, the
+                    // Avatax fields keep what was read (Match reset them to empty or zero), and
+                    // ExistsInAvatax is "N".
                     FilterDefinition<ReconcileDocument> filterDoc = Builders<ReconcileDocument>.Filter.Eq("Id", doc.Id);
                     var updateDoc = Builders<ReconcileDocument>.Update
-                        .Set("Status", ReconcileDocStatus.Matched)
-                        .Set("Result", "Matched")
+                        .Set("Status", doc.Status)
+                        .Set("Result", doc.Result)
                         .Set("RefreshTs", DateTime.Now)
                         .Set("AvataxDocType", doc.AvataxDocType)
                         .Set("AvataxDocStatus", doc.AvataxDocStatus)
@@ -452,7 +457,7 @@ namespace Avatax.Biz
                         ;
                     colDocs.UpdateOne(filterDoc, updateDoc);
                 }
-                job.UpdateDocumentStats(docs);
+                job.UpdateDocumentStats();
                 var updateJob = Builders<ReconcileJob>.Update
                     .Set("Status", JobProcessStatus.Matched);
                 colJob.UpdateOne(filterJob, updateJob);
@@ -465,6 +470,11 @@ namespace Avatax.Biz
                 Common.Log.Error(ex);
                 fr.SetFailed(ex);
                 return fr;
+            }
+            finally
+            {
+                // A failure ends the job in Error rather than leaving it Matching.
+                if (!fr.succeed) new ReconcileJob { Id = id }.SetResultError(fr.error);
             }
         }
 
@@ -499,6 +509,7 @@ namespace Avatax.Biz
                 string newJob = BackgroundJob.Enqueue(() => ReconcileJobDocuments(jobId, mode));
                 var updateJob = Builders<ReconcileJob>.Update
                     .Set("HangFireJobId", newJob)
+                    .Set("LastProcessDate", DateTime.Now.ToLocalTime())
                     .Set("Status", JobProcessStatus.Reconciling);
                 colJob.UpdateOne(filterJob, updateJob);
 
@@ -624,6 +635,7 @@ namespace Avatax.Biz
                             return fr;
                         }
                     }
+                    reconcileJob.SetLastProcessDate();
 
                     // The service type is only changed for the three known document types. Any
                     // other type reuses the service from the previous iteration, or the invoices
@@ -686,6 +698,12 @@ namespace Avatax.Biz
                         if (taxCalculation.Succeed)
                         {
                             fr = DIServer.Methods.ServiceUpdate(session, diService, xmlDoc);
+                            if (!fr.succeed)
+                            {
+                                reconcileDoc.SetResultError(fr.error);
+                                continue;
+                            }
+                            reconcileDoc.SAPTaxTotal = Convert.ToDouble(DIServer.DataDIServer.GetNodeValue(xmlDoc, "U_VALRABEX_TAXSATAX"));
                             reconcileDoc.AvataxDocType = taxCalculation.Response.type.ToString();
                             reconcileDoc.AvataxDocStatus = taxCalculation.Response.status.ToString();
                             reconcileDoc.AvataxTaxable = Convert.ToDouble(taxCalculation.Response.totalTaxable);
@@ -701,11 +719,9 @@ namespace Avatax.Biz
                         {
                             reconcileDoc.SetResultError(taxCalculation.Result);
                         }
-                        // Counts are refreshed in memory after each processed document. Documents
-                        // skipped by continue do not trigger a refresh.
-                        reconcileJob.DocumentStatsSet(reconcileDocuments);
                     }
                 }
+                reconcileJob.UpdateDocumentStats();
 
                 reconcileJob.SetSucceed();
                 fr.SetSucceed();
@@ -771,6 +787,7 @@ namespace Avatax.Biz
                             return fr;
                         }
                     }
+                    reconcileJob.SetLastProcessDate();
 
                     // Get doc
                     BoObjectTypes docType;
@@ -785,7 +802,7 @@ namespace Avatax.Biz
                             docType = BoObjectTypes.oCreditNotes;
                             break;
                         case Valrabex.AvataxLogic.Models.Enums.SapDocType.downPayment:
-                            objectEndpoint = "DownPaymentInvoices";
+                            objectEndpoint = "DownPayments";
                             docType = BoObjectTypes.oDownPayments;
                             break;
                         default:
@@ -843,9 +860,8 @@ namespace Avatax.Biz
                         reconcileDoc.SetResultError(taxCalculation.Result);
                     }
                 }
-                // Counts are written to the job once, after the loop. On the DIServer path they
-                // are only set in memory.
-                reconcileJob.UpdateDocumentStats(reconcileDocuments);
+                // Counts are written to the job once, after the loop, over all its documents.
+                reconcileJob.UpdateDocumentStats();
 
                 reconcileJob.SetSucceed();
                 fr.SetSucceed();
@@ -999,7 +1015,7 @@ namespace Avatax.Biz
                 job.ByUser = token.sub;
 
                 FilterDefinition<ReconcileJob> filter = Builders<ReconcileJob>.Filter.Eq("Id", job.Id);
-                collection.ReplaceOneAsync(filter, job, new ReplaceOptions { IsUpsert = true });
+                collection.ReplaceOne(filter, job, new ReplaceOptions { IsUpsert = true });
 
                 fr.SetSucceed();
                 return fr;
@@ -1401,6 +1417,23 @@ namespace Avatax.Biz
                 fr.SetFailed(ex);
                 return fr;
             }
+        }
+
+        /// <summary>
+        /// The recurring "Reconcile processing" job: every job GetReadyToProcess gives has all its
+        /// documents matched, as Match does for chosen ones (Match stores the new Hangfire id).
+        /// </summary>
+        public static FunctionResult ProcessJobs()
+        {
+            FunctionResult fr = GetReadyToProcess();
+            if (!fr.succeed) return fr;
+            foreach (ReconcileJob job in (List<ReconcileJob>)fr.returnObject)
+            {
+                fr = DocumentsGet(job.Id);
+                if (fr.succeed) fr = Match(job.Id, ((List<ReconcileDocument>)fr.returnObject).Select(x => x.Id).ToList());
+                if (!fr.succeed) return fr;
+            }
+            return fr;
         }
 
         public static FunctionResult SetHangFireJobId(string id, string jobId)
