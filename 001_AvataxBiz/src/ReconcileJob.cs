@@ -844,6 +844,7 @@ namespace Avatax.Biz
 
                     if (taxCalculation.Succeed)
                     { 
+                        reconcileDoc.SAPTaxTotal = Convert.ToDouble(docJson["U_VALRABEX_TAXSATAX"]);
                         reconcileDoc.AvataxDocType = taxCalculation.Response.type.ToString();
                         reconcileDoc.AvataxDocStatus = taxCalculation.Response.status.ToString();
                         reconcileDoc.AvataxTaxable = Convert.ToDouble(taxCalculation.Response.totalTaxable);

@@ -129,7 +129,7 @@ namespace Avatax.Tests
                 Ok(Call("reconcileJob", "reconcile", new { jobId = "sl-reconcile", mode, documentIds = new JArray(invoice.Select(d => d["Id"])).ToString() }, jwt));
                 StandIns.PerformJob((string)Ok(Call("reconcileJob", "getOne", new { id = "sl-reconcile" }, jwt))["HangFireJobId"]);
                 var doc = Ok(Call("reconcileJob", "getOneWithDocuments", new { id = "sl-reconcile" }, jwt))["Documents"].Single();
-                Assert.Equal("Reconciled SalesInvoice Committed 24.84", doc["Status"] + " " + doc["AvataxDocType"] + " " + doc["AvataxDocStatus"] + " " + doc["AvataxTotalTax"]);
+                Assert.Equal("Reconciled SalesInvoice Committed 24.84 Y", doc["Status"] + " " + doc["AvataxDocType"] + " " + doc["AvataxDocStatus"] + " " + doc["AvataxTotalTax"] + " " + doc["TaxMatch"]);
                 // Seattle: 240 at 10.35 %, written into SAP and held by the tax service, adjusted the second time.
                 Assert.Equal(24.84m, (decimal)SapDocument("Invoices(1)")["U_VALRABEX_TAXSATAX"]);
                 var held = client.GetTransactionByCode("DEMO", "1", DocumentType.SalesInvoice);
