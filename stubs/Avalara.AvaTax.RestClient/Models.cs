@@ -253,18 +253,9 @@ namespace Avalara.AvaTax.RestClient
         public decimal? longitude { get; set; }
     }
 
-    public class ValidatedAddressInfo : AvaTaxModelBase
+    public class ValidatedAddressInfo : AddressInfo
     {
         public string addressType { get; set; }
-        public string line1 { get; set; }
-        public string line2 { get; set; }
-        public string line3 { get; set; }
-        public string city { get; set; }
-        public string region { get; set; }
-        public string country { get; set; }
-        public string postalCode { get; set; }
-        public decimal? latitude { get; set; }
-        public decimal? longitude { get; set; }
     }
 
     public class AvaTaxMessage : AvaTaxModelBase
