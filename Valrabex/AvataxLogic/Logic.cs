@@ -43,26 +43,30 @@ namespace Valrabex.AvataxLogic
 
     public static partial class DataServiceLayer
     {
-        public static Task<FunctionResult> ShipViaLbsiParamsGet()
+        /// <summary>
+        /// The ShipVia (LBSi) add-on's parameters (its table @LBSI_SVPARAMS), read through a saved SQL query that
+        /// is added on first use, as the business layer reads the company's localization.
+        /// </summary>
+        public static async Task<FunctionResult> ShipViaLbsiParamsGet()
         {
-            throw new NotImplementedException();
+            const string code = "ValrabexShipViaLbsiParams";
+            var fr = await Call("GET", string.Format("SQLQueries('{0}')", code));
+            if (!fr.succeed)
+            {
+                fr = await Call("POST", "SQLQueries", new JObject { ["SqlCode"] = code, ["SqlName"] = "ShipVia LBSi parameters",
+                    ["SqlText"] = "SELECT T0.\"U_Add_Freight\", T0.\"U_Add_HandChg\", T0.\"U_GFB\" FROM \"@LBSI_SVPARAMS\" T0" }.ToString());
+                if (!fr.succeed) return fr;
+            }
+            fr = await Call("GET", string.Format("SQLQueries('{0}')/List", code));
+            if (!fr.succeed) return fr;
+            var row = ((JObject)fr.returnObject)["value"].First();
+            fr.SetSucceed(new ShipViaLbsiParamsModel
+            {
+                AddFreight = row["U_Add_Freight"].JTokenToStr().Trim().ToUpper() == "Y",
+                AddHandlingCharges = row["U_Add_HandChg"].JTokenToStr().Trim().ToUpper() == "Y",
+                GetFreightOn = row["U_GFB"].JTokenToStr().Trim()
+            });
+            return fr;
         }
-    }
-
-    public static class DocGenWizardServiceLayer
-    {
-        public static JObject GetNewDocument() { throw new NotImplementedException(); }
-        public static FunctionResult SetTargetHeader(DocGenTargetModel target, JObject targetDoc, DocGenBaseDocModelServiceLayer baseDoc) { throw new NotImplementedException(); }
-        public static FunctionResult SetDocumentDates(DocGenTargetModel target, JObject targetDoc, DocGenBaseDocModelServiceLayer baseDoc) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> CopyHeader(DocGenProcessModelServiceLayer process, DocGenTargetModel target, JObject targetDoc, DocGenBaseDocModelServiceLayer baseDoc) { throw new NotImplementedException(); }
-        public static FunctionResult CopyAddressExtension(JObject sourceDoc, JObject targetDoc) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> DocumentIsToConsolidate(DocGenProcessModelServiceLayer process, JObject firstDoc, JObject otherDoc) { throw new NotImplementedException(); }
-        public static FunctionResult CopyLines(DocGenBaseDocModelServiceLayer baseDoc, JObject targetDoc, DocGenProcessModelServiceLayer process) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> CopyExpenses(DocGenBaseDocModelServiceLayer baseDoc, JObject targetDoc, DocGenProcessModelServiceLayer process, bool isHeader, bool additional) { throw new NotImplementedException(); }
-        public static FunctionResult CopyUdfToFreight(DocGenBaseDocModelServiceLayer baseDoc, JObject targetDoc, string udfName, int freightCode) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> CopyDownPayments(DocGenProcessModelServiceLayer process, DocGenTargetModel target, JObject targetDoc) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> PostDocument(DocGenProcessModelServiceLayer process, JObject targetDoc, DocGenTargetModel target) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> CloseDocument(string endpoint, int docEntry) { throw new NotImplementedException(); }
-        public static Task<FunctionResult> DeleteDocument(string endpoint, int docEntry) { throw new NotImplementedException(); }
     }
 }

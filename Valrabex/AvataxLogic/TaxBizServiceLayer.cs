@@ -25,7 +25,7 @@ namespace Valrabex.AvataxLogic
     {
         private static Dictionary<string, AdditionalExpenseModel> freights;
 
-        /// <summary>GET or POST (returnObject the answer's JObject) or PATCH of a Service Layer path.</summary>
+        /// <summary>GET or POST (returnObject the answer's JObject, when it has one), PATCH or DELETE of a Service Layer path.</summary>
         internal static async Task<FunctionResult> Call(string verb, string path, string body = null)
         {
             try
@@ -37,8 +37,9 @@ namespace Valrabex.AvataxLogic
                 var session = Globals.serviceLayerSession = (SessionData)fr.returnObject;
                 fr = verb == "GET" ? await ServiceLayer.Methods.Get(sett, session, path)
                     : verb == "POST" ? await ServiceLayer.Methods.Post(sett, session, path, body)
+                    : verb == "DELETE" ? await ServiceLayer.Methods.Delete(sett, session, path)
                     : await ServiceLayer.Methods.Patch(sett, session, path, body);
-                if (fr.succeed && verb != "PATCH")
+                if (fr.succeed && verb != "PATCH" && fr.returnObject.ToString() != "")
                     fr.returnObject = JObject.Load(new JsonTextReader(new StringReader(fr.returnObject.ToString())) { DateParseHandling = DateParseHandling.None });
                 return fr;
             }
@@ -477,7 +478,7 @@ namespace Valrabex.AvataxLogic
         }
 
         // The expenses that carry tax results: the settings' tax freights, and those of the branches.
-        private static List<string> Excluded()
+        internal static List<string> Excluded()
         {
             var codes = (AvataxSettings.FreighsToExclude ?? new List<AdditionalExpenseModel>()).Select(x => x.ExpnsCode).ToList();
             if (AvataxSettings.UseFreightByBranch && AvataxSettings.FreightByBranch != null) codes.AddRange(AvataxSettings.FreightByBranch.Select(x => x.FreightCode));

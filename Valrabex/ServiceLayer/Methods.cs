@@ -123,6 +123,11 @@ namespace Valrabex.ServiceLayer
             return Call(settings, session, new HttpMethod("PATCH"), path, body);
         }
 
+        public static Task<FunctionResult> Delete(ServiceLayerSettingsModel settings, SessionData session, string path)
+        {
+            return Call(settings, session, HttpMethod.Delete, path, null);
+        }
+
         private static async Task<FunctionResult> Call(ServiceLayerSettingsModel settings, SessionData session, HttpMethod method, string path, string body)
         {
             var fr = await Send(settings, session, method, path, body);

@@ -2,7 +2,8 @@
 // (REST, OData) under /b1s/v1, on the same company database as the DI Server side (dis.js). It
 // answers Login/Logout, entity sets and single entities, $crossjoin with $expand, $filter, $select,
 // $orderby, $top, $skip (pages of 20, or the Prefer odata.maxpagesize), POST and PATCH of documents,
-// PATCH of business partners, CompanyService_GetAdminInfo/GetCompanyInfo and SQLQueries.
+// a document's Close, DELETE of drafts, PATCH of business partners, CompanyService_GetAdminInfo/GetCompanyInfo
+// and SQLQueries.
 const crypto = require('crypto');
 const { DOMParser } = require('@xmldom/xmldom');
 const data = require('./db');
@@ -111,12 +112,26 @@ for (const [set, table] of Object.entries(documentSets)) {
   const lines = { table: data.docs.lines[i], key: ['LineNum'], props: dis.fields.line };
   const expenses = { table: data.docs.expenses[i], key: ['LineNum'], props: dis.fields.expense };
   entities[set] = {
-    table, key: ['DocEntry'], props: header, document: true, children: {
+    table, key: ['DocEntry'], props: header, document: true, lines: lines.table, expenses: expenses.table, children: {
       DocumentLines: (db, r) => list(db, lines, 'DocEntry = ?', [r.DocEntry]),
       DocumentAdditionalExpenses: (db, r) => list(db, expenses, 'DocEntry = ?', [r.DocEntry]),
       AddressExtension: addressExtension
     }
   };
+}
+
+// Lines added with a base line (BaseType, BaseEntry, BaseLine) take their quantity off it; a base line with
+// nothing left is closed, and a base document whose lines are all closed is closed, as SAP Business One does.
+const baseTables = { 23: 'OQUT', 17: 'ORDR', 15: 'ODLN', 16: 'ORDN', 13: 'OINV', 14: 'ORIN', 203: 'ODPI' };
+function drawFromBases(db, lines) {
+  for (const l of lines || []) {
+    const table = baseTables[l.BaseType], baseLines = data.docs.lines[data.docs.headers.indexOf(table)];
+    if (!table || l.BaseEntry == null || l.BaseLine == null) continue;
+    db.run(`UPDATE ${data.q(baseLines)} SET OpenQty = MAX(OpenQty - ?, 0), LineStatus = CASE WHEN OpenQty - ? <= 0 THEN 'C' ELSE LineStatus END
+      WHERE DocEntry = ? AND LineNum = ?`, [Number(l.Quantity || 0), Number(l.Quantity || 0), l.BaseEntry, l.BaseLine]);
+    db.run(`UPDATE ${data.q(table)} SET DocStatus = 'C' WHERE DocEntry = ? AND NOT EXISTS (SELECT 1 FROM ${data.q(baseLines)} WHERE DocEntry = ? AND LineStatus = 'O')`,
+      [l.BaseEntry, l.BaseEntry]);
+  }
 }
 
 // A row as the entity's JSON: the selected properties, or all with the U_ fields and children.
@@ -340,7 +355,7 @@ function handle(db, req, res, text, url) {
       }
     }
     const entity = entities[set];
-    if (!entity || action) throw new Failure(404, -1, `Resource not found for the segment '${path}'`);
+    if (!entity || (action && !(action === 'Close' && entity.document && req.method === 'POST'))) throw new Failure(404, -1, `Resource not found for the segment '${path}'`);
     const keyCol = column(entity.props[entity.key[0]]);
     const one = () => {
       const raw = data.all(db, `SELECT * FROM ${data.q(entity.table)} WHERE ${data.q(keyCol)} = ?`, [key])[0];
@@ -352,8 +367,20 @@ function handle(db, req, res, text, url) {
       return send(res, 200, page(req, path, opts, items));
     }
     if (req.method === 'GET') return send(res, 200, shape(db, entity, one(), selectList(opts.$select)));
+    if (action === 'Close') {
+      one();
+      db.run(`UPDATE ${data.q(entity.table)} SET DocStatus = 'C' WHERE DocEntry = ?`, [key]);
+      db.run(`UPDATE ${data.q(entity.lines)} SET LineStatus = 'C', OpenQty = 0 WHERE DocEntry = ?`, [key]);
+      return send(res, 204);
+    }
+    if (req.method === 'DELETE' && key !== undefined && set === 'Drafts') {
+      one();
+      for (const t of [entity.table, entity.lines, entity.expenses]) db.run(`DELETE FROM ${data.q(t)} WHERE DocEntry = ?`, [key]);
+      return send(res, 204);
+    }
     if (req.method === 'POST' && key === undefined && entity.document) {
       const docEntry = dis.addDocument(db, entity.table, documentNode(body));
+      if (set !== 'Drafts') drawFromBases(db, body.DocumentLines);
       return send(res, 201, shape(db, entity, data.all(db, `SELECT * FROM ${data.q(entity.table)} WHERE DocEntry = ?`, [docEntry])[0]));
     }
     if (req.method === 'PATCH' && key !== undefined && entity.document) {

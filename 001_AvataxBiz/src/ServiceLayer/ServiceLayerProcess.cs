@@ -165,11 +165,11 @@ namespace Avatax.Biz.ServiceLayer
             try
             {
                 fr = await DataServiceLayer.GetSession();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 Valrabex.AvataxLogic.Globals.serviceLayerSession = fr.returnObject as Valrabex.ServiceLayer.Models.SessionData;
 
                 fr = Settings.Get();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 Settings settings = fr.returnObject as Settings;
 
                 fr = run.SetInProcess();
@@ -231,7 +231,7 @@ namespace Avatax.Biz.ServiceLayer
 
                 run.SetStatusDesc("Loading settings");
                 fr = AvataxSettings.GetBasicSettings();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 if (fr.returnObject == null)
                 {
                     fr.SetFailed("No avatax settings found. Configure it from avatax settings");
@@ -243,7 +243,7 @@ namespace Avatax.Biz.ServiceLayer
                 avataxSettings.SetAvataxLogicSettings();
 
                 fr = await DataServiceLayer.AdminInfoGet();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 AdminInfoModel adminInfo = fr.returnObject as AdminInfoModel;
                 Valrabex.AvataxLogic.AvataxSettings.MainCurrency = adminInfo.MainCurrency;
                 Valrabex.AvataxLogic.AvataxSettings.SystemCurrency = adminInfo.SystemCurrency;
@@ -253,7 +253,7 @@ namespace Avatax.Biz.ServiceLayer
                 Valrabex.AvataxLogic.Globals.SapLocalCurrency = adminInfo.MainCurrency;
 
                 fr = await DataServiceLayer.CompanyInfoGet();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 SapCompanyInfoModel sapCompanyInfo = fr.returnObject as SapCompanyInfoModel;
                 Valrabex.AvataxLogic.Globals.SapCompanyLocalization = Valrabex.AvataxLogic.Globals.CompanyLocalization.COMPANY_LOCALIZATION_OTHER;
 
@@ -329,8 +329,7 @@ namespace Avatax.Biz.ServiceLayer
                     }
 
                     // One draft among the pending documents marks the whole consolidation as
-                    // draft-to-real. This later decides whether base documents are closed or
-                    // deleted, for every document in the group.
+                    // draft-to-real. Whether a base is closed or deleted follows its own draft flag.
                     if (pendingDocs.Where(x => x.BaseIsDraft).Count() > 0) process.DraftToReal = true;
                     else process.DraftToReal = false;
 
@@ -418,6 +417,10 @@ namespace Avatax.Biz.ServiceLayer
                         doc.BaseEndpointSL = "Invoices";
                         break;
                     case SAPbobsCOM.BoObjectTypes.oCreditNotes:
+                        doc.BaseEndpointSL = "CreditNotes";
+                        break;
+                    case SAPbobsCOM.BoObjectTypes.oQuotations:
+                        doc.BaseEndpointSL = "Quotations";
                         break;
                 }
 
@@ -540,7 +543,8 @@ namespace Avatax.Biz.ServiceLayer
                         BaseDocEntry = doc.BaseDocEntry,
                         DocJson = doc.SAPJsonDoc,
                         DocType = doc.BaseDocTypeDesc,
-                        Processed = false
+                        Processed = false,
+                        IsDraft = doc.BaseIsDraft
                     };
                     // Every consolidated document must share the header document's currency. A
                     // mismatch fails the whole run, not just this document.
@@ -622,7 +626,7 @@ namespace Avatax.Biz.ServiceLayer
                 bool docIsForTaxCalculation = TaxBizServiceLayer.SapDocIsForTaxCalculation(targetDoc, true);
                 if (docIsForTaxCalculation)
                 {
-                    fr = await TaxBizServiceLayer.CalculateAndSaveTaxToJson(targetDoc, SAPbobsCOM.BoObjectTypes.oOrders,
+                    fr = await TaxBizServiceLayer.CalculateAndSaveTaxToJson(targetDoc, targetParams.TargetDoc,
                         false, false, true, false, false, false, "1", true, true);
                     if (!fr.succeed)
                     {
@@ -645,6 +649,8 @@ namespace Avatax.Biz.ServiceLayer
                         fr.SetSucceed();
                         return fr;
                     }
+                    TaxCalculationModel taxCalculation = fr.returnObject as TaxCalculationModel;
+                    processingDocs.ForEach(x => { x.SetTaxResult(taxCalculation); x.TaxTotal = Convert.ToDouble(taxCalculation.Response.totalTax); });
                 }
 
                 // Down payments are copied after tax calculation and before posting.
@@ -704,16 +710,16 @@ namespace Avatax.Biz.ServiceLayer
 
                 // Base documents are closed only when they were not drafts and the target itself
                 // is not a draft.
-                if (!process.DraftToReal && process.CloseBaseDocs && !targetParams.IsDraft)
+                if (process.CloseBaseDocs && !targetParams.IsDraft)
                 {
-                    foreach (DocGenRunDoc pd in processingDocs)
+                    foreach (DocGenRunDoc pd in processingDocs.Where(x => !x.BaseIsDraft))
                         await DocGenWizardServiceLayer.CloseDocument(pd.BaseEndpointSL, pd.BaseDocEntry);
                 }
                 // Source drafts are deleted only when a real, non-draft target was posted and
                 // draft deletion was not turned off.
-                if (process.DraftToReal && !targetParams.IsDraft && process.DeleteDraft)
+                if (!targetParams.IsDraft && process.DeleteDraft)
                 {
-                    foreach (DocGenRunDoc pd in processingDocs)
+                    foreach (DocGenRunDoc pd in processingDocs.Where(x => x.BaseIsDraft))
                         await DocGenWizardServiceLayer.DeleteDocument(pd.BaseEndpointSL, pd.BaseDocEntry);
                 }
 

@@ -157,7 +157,7 @@ namespace Valrabex.AvataxLogic.Models
         public bool CopyAvataxFreights { get; set; }
         public bool DraftToReal { get; set; }
         public string UseShpdGoodsAct { get; set; }
-        public StatusLabel LabelStatus { get; set; }
+        public StatusLabel LabelStatus { get; set; } = new StatusLabel();
 
         public class StatusLabel
         {
@@ -186,6 +186,7 @@ namespace Valrabex.AvataxLogic.Models
         public JObject DocJson { get; set; }
         public string DocType { get; set; }
         public bool Processed { get; set; }
+        public bool IsDraft { get; set; }
     }
 }
 
