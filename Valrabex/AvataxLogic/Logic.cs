@@ -59,7 +59,8 @@ namespace Valrabex.AvataxLogic
             }
             fr = await Call("GET", string.Format("SQLQueries('{0}')/List", code));
             if (!fr.succeed) return fr;
-            var row = ((JObject)fr.returnObject)["value"].First();
+            var row = ((JObject)fr.returnObject)["value"].FirstOrDefault();
+            if (row == null) return new FunctionResult(false, "No ShipVia LBSi parameters (@LBSI_SVPARAMS) found");
             fr.SetSucceed(new ShipViaLbsiParamsModel
             {
                 AddFreight = row["U_Add_Freight"].JTokenToStr().Trim().ToUpper() == "Y",
