@@ -20,15 +20,11 @@ namespace Avatax.Tests
     public class AddressJobTests : IDisposable
     {
         private readonly string jwt;
-        private readonly string sharedSap = ConfigurationManager.AppSettings["sapDiServerUrl"];
-        private readonly Process sap;
+        private readonly OwnSap sap = new OwnSap();
         private readonly DiServerTests di;
 
         public AddressJobTests()
         {
-            int port = StandIns.FreePort();
-            sap = StandIns.StartNode("stubs/sap/server.js", "--port " + port, port);
-            StandIns.SetSetting("sapDiServerUrl", "http://127.0.0.1:" + port + "/dis");
             di = new DiServerTests();
             jwt = di.jwt;
             Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1", AvataxTaxCode = "AVATAX" } }, jwt));
@@ -37,15 +33,9 @@ namespace Avatax.Tests
         public void Dispose()
         {
             di.Dispose();
-            StandIns.SetSetting("sapDiServerUrl", sharedSap);
-            sap.Kill();
+            sap.Dispose();
         }
 
-        private static JToken Ok(JObject reply)
-        {
-            Assert.True((bool)reply["succeed"], (string)reply["error"]);
-            return reply["value"];
-        }
 
         private JToken Addresses(object filters) => Ok(Call("addresses", "bpAddressesFind", new { filters }, jwt));
 

@@ -39,6 +39,19 @@ namespace Avatax.Tests
             return Post(controller, body.ToString(), jwt);
         }
 
+        public static JToken Ok(JObject reply)
+        {
+            Assert.True((bool)reply["succeed"], (string)reply["error"]);
+            return reply["value"];
+        }
+
+        // The tax settings the tax, run and reconcile tests use: the tax goes into the "Sales Tax" expense (4).
+        public static void SaveTaxSettings(string jwt, string company = "DEMO")
+        {
+            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1",
+                CompanyCode = company, AvataxTaxCode = "AVATAX", AvataxExemptTaxCode = "EXEMPT", ExemptionMode = "SAP", Freight = "4" } }, jwt));
+        }
+
         public static string Login(string email = AdminEmail, string password = AdminPassword)
         {
             var reply = Call("auth", "login", new { email, password });

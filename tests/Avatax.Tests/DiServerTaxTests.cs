@@ -24,17 +24,11 @@ namespace Avatax.Tests
         {
             jwt = di.jwt;
             Ok(Call("settings", "diServerCheckSapDbObjects", new { }, jwt));
-            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1",
-                CompanyCode = "DEMO", AvataxTaxCode = "AVATAX", AvataxExemptTaxCode = "EXEMPT", ExemptionMode = "SAP", Freight = "4" } }, jwt));
+            SaveTaxSettings(jwt);
         }
 
         public void Dispose() { di.Dispose(); }
 
-        private static JToken Ok(JObject reply)
-        {
-            Assert.True((bool)reply["succeed"], (string)reply["error"]);
-            return reply["value"];
-        }
 
         private static string Name(JToken doc) { return (string)doc["BaseDocTypeDesc"] + " " + (string)doc["BaseDocNum"]; }
 

@@ -32,11 +32,6 @@ namespace Avatax.Tests
                 CompanyUsername = "manager", CompanyPassword = password, LicenseServer = "127.0.0.1", LicenseServerPort = "40000" } }, jwt));
         }
 
-        private static JToken Ok(JObject reply)
-        {
-            Assert.True((bool)reply["succeed"], (string)reply["error"]);
-            return reply["value"];
-        }
 
         private static string[] Values(JToken list, string field)
         {

@@ -25,35 +25,25 @@ namespace Avatax.Tests
     public class ReconcileJobTests : IDisposable
     {
         private static readonly string[] Invoices = { "A/R Invoice 1", "A/R Invoice 2", "A/R Down Payment 1" };
-        private readonly string jwt, company, sharedSap = ConfigurationManager.AppSettings["sapDiServerUrl"];
-        private readonly Process sap;
+        private readonly string jwt, company;
+        private readonly OwnSap sap = new OwnSap();
         private readonly DiServerTests di;
 
         public ReconcileJobTests()
         {
-            int port = StandIns.FreePort();
-            sap = StandIns.StartNode("stubs/sap/server.js", "--port " + port, port);
-            StandIns.SetSetting("sapDiServerUrl", "http://127.0.0.1:" + port + "/dis");
             di = new DiServerTests();
             jwt = di.jwt;
-            company = "RECON" + port;
+            company = "RECON" + sap.Port;
             Ok(Call("settings", "diServerCheckSapDbObjects", new { }, jwt));
-            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1",
-                CompanyCode = company, AvataxTaxCode = "AVATAX", AvataxExemptTaxCode = "EXEMPT", ExemptionMode = "SAP", Freight = "4" } }, jwt));
+            SaveTaxSettings(jwt, company);
         }
 
         public void Dispose()
         {
             di.Dispose();
-            StandIns.SetSetting("sapDiServerUrl", sharedSap);
-            sap.Kill();
+            sap.Dispose();
         }
 
-        private static JToken Ok(JObject reply)
-        {
-            Assert.True((bool)reply["succeed"], (string)reply["error"]);
-            return reply["value"];
-        }
 
         private static string Name(JToken doc) => doc["DocTypeDesc"] + " " + doc["DocNum"];
 

@@ -22,33 +22,22 @@ namespace Avatax.Tests
     public class ServiceLayerTaxTests : IDisposable
     {
         private readonly string jwt = Login();
-        private readonly string sharedSap = ConfigurationManager.AppSettings["sapDiServerUrl"];
-        private readonly Process sap;
+        private readonly OwnSap sap = new OwnSap();
         private readonly ServiceLayerSettingsModel sl;
 
         public ServiceLayerTaxTests()
         {
-            int port = StandIns.FreePort();
-            sap = StandIns.StartNode("stubs/sap/server.js", "--port " + port, port);
-            StandIns.SetSetting("sapDiServerUrl", "http://127.0.0.1:" + port + "/dis");
-            sl = new ServiceLayerSettingsModel { URI = "http://127.0.0.1:" + port + "/b1s/v1", CompanyDB = "SBODEMOUS", UserName = "manager", Password = "manager1" };
+            sl = sap.ServiceLayer;
             Ok(Call("settings", "save", new { data = new { Id = "1", SapInterface = "ServiceLayer", ServiceLayer = sl } }, jwt));
-            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1",
-                CompanyCode = "DEMO", AvataxTaxCode = "AVATAX", AvataxExemptTaxCode = "EXEMPT", ExemptionMode = "SAP", Freight = "4" } }, jwt));
+            SaveTaxSettings(jwt);
         }
 
         public void Dispose()
         {
             Ok(Call("settings", "save", new { data = new { Id = "1", SapInterface = "ServiceLayer" } }, jwt));
-            StandIns.SetSetting("sapDiServerUrl", sharedSap);
-            sap.Kill();
+            sap.Dispose();
         }
 
-        private static JToken Ok(JObject reply)
-        {
-            Assert.True((bool)reply["succeed"], (string)reply["error"]);
-            return reply["value"];
-        }
 
         private static string Name(JToken doc) { return ((bool)doc["BaseIsDraft"] ? "Draft " : "") + doc["BaseDocTypeDesc"] + " " + doc["BaseDocNum"]; }
 

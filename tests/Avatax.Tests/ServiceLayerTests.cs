@@ -37,11 +37,6 @@ namespace Avatax.Tests
                 URI = url, CompanyDB = "SBODEMOUS", UserName = "manager", Password = password, HeaderKey1 = headerKey, HeaderValue1 = headerValue } } }, jwt));
         }
 
-        private static JToken Ok(JObject reply)
-        {
-            Assert.True((bool)reply["succeed"], (string)reply["error"]);
-            return reply["value"];
-        }
 
         // The same call in DI Server mode; the Service Layer settings are saved again after.
         private JToken InDiServer(string controller, string method, object parameters)

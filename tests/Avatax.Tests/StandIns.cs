@@ -108,6 +108,31 @@ namespace Avatax.Tests
         }
     }
 
+    /// <summary>
+    /// A SAP stand-in of the test's own, for tests that change the company's data; the app settings point at it
+    /// until it is disposed.
+    /// </summary>
+    public class OwnSap : IDisposable
+    {
+        private readonly string shared = ConfigurationManager.AppSettings["sapDiServerUrl"];
+        private readonly Process process;
+        public readonly int Port = StandIns.FreePort();
+        public readonly Valrabex.ServiceLayer.Models.ServiceLayerSettingsModel ServiceLayer;
+
+        public OwnSap()
+        {
+            process = StandIns.StartNode("stubs/sap/server.js", "--port " + Port, Port);
+            StandIns.SetSetting("sapDiServerUrl", "http://127.0.0.1:" + Port + "/dis");
+            ServiceLayer = new Valrabex.ServiceLayer.Models.ServiceLayerSettingsModel { URI = "http://127.0.0.1:" + Port + "/b1s/v1", CompanyDB = "SBODEMOUS", UserName = "manager", Password = "manager1" };
+        }
+
+        public void Dispose()
+        {
+            StandIns.SetSetting("sapDiServerUrl", shared);
+            process.Kill();
+        }
+    }
+
     [CollectionDefinition("Api")]
     public class ApiCollection : ICollectionFixture<StandIns> { }
 }
