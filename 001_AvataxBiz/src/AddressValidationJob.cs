@@ -302,9 +302,8 @@ namespace Avatax.Biz
             FunctionResult fr = new FunctionResult();
             try
             {
-                // Status checking is always turned off here, whatever checkStatus the caller
-                // passes. Only the at-least-one-item rule applies.
-                fr = ValidateBeforeSave(job, items, false);
+                // Jobs that are Scheduled or InProcess can be saved only when checkStatus is false.
+                fr = ValidateBeforeSave(job, items, checkStatus);
                 if (!fr.succeed) return fr;
 
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.addressValidationJob);

@@ -149,8 +149,7 @@ namespace Avatax.Biz
                 else
                     switch (doc.BaseDocType)
                     {
-                        // A type not listed leaves fr holding the freights result, so it passes
-                        // the check below and the XML cast gives null.
+                        // A type not listed fails here rather than going on without a document.
                         case SapDocType.AR_Invoice:
                             fr = Methods.ServiceGetByDocEntry(session, Methods.DiService.InvoicesService, doc.BaseDocEntry.ToString());
                             break;
@@ -168,6 +167,9 @@ namespace Avatax.Biz
                             break;
                         case SapDocType.CreditNote:
                             fr = Methods.ServiceGetByDocEntry(session, Methods.DiService.CreditNotesService, doc.BaseDocEntry.ToString());
+                            break;
+                        default:
+                            fr = new FunctionResult(false, string.Format("{0} is not a document the DI Server gives", doc.BaseDocType));
                             break;
                     }
                 

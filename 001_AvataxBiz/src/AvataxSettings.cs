@@ -266,20 +266,21 @@ namespace Avatax.Biz
 
         /// <summary>
         /// Sets SapCompanyUsesBranches on the settings it is given as a side effect. On success,
-        /// branches stays empty when the company has no branches. This method does not log out.
+        /// branches stays empty when the company has no branches. The finally block logs out.
         /// </summary>
         private static FunctionResult LoadBranchesDIServer(AvataxSettings avataxSettings, out List<BranchModel> branches, out List<AdditionalExpenseModel> freightList)
         {
             FunctionResult fr = new FunctionResult();
             branches = new List<BranchModel>();
             freightList = new List<AdditionalExpenseModel>();
+            DIServer.Session company = null;
 
             try
             {
                 fr = DIServer.Auth.Login();
                 if (!fr.succeed)
                     return fr;
-                DIServer.Session company = fr.returnObject as DIServer.Session;
+                company = fr.returnObject as DIServer.Session;
 
                 fr = DIServer.DataDIServer.AdminInfoGet(company);
                 if (!fr.succeed) return fr;
@@ -309,23 +310,28 @@ namespace Avatax.Biz
                 fr.SetFailed(ex);
                 return fr;
             }
+            finally
+            {
+                // Logout runs on every exit path, with company possibly null if login failed.
+                fr = DIServer.Auth.Logout(company);
+            }
         }
 
         /// <summary>
-        /// Logs in without logging out afterwards, unlike the sales tax, VAT group and dimension
-        /// loaders.
+        /// Logs out in its finally block, as the sales tax, VAT group and dimension loaders do.
         /// </summary>
         private static FunctionResult LoadCustomerCodeUDFFieldsDIServer(out List<CodeNameModel> ret)
         {
             FunctionResult fr = new FunctionResult();
             ret = new List<CodeNameModel>();
+            DIServer.Session company = null;
 
             try
             {
                 fr = DIServer.Auth.Login();
                 if (!fr.succeed)
                     return fr;
-                DIServer.Session company = fr.returnObject as DIServer.Session;
+                company = fr.returnObject as DIServer.Session;
 
                 fr = DIServer.DataDIServer.UdfFromTableGetList(company, "OCRD");
                 if (!fr.succeed) return fr;
@@ -340,19 +346,25 @@ namespace Avatax.Biz
                 fr.SetFailed(ex);
                 return fr;
             }
+            finally
+            {
+                // Logout runs on every exit path, with company possibly null if login failed.
+                fr = DIServer.Auth.Logout(company);
+            }
         }
 
         private static FunctionResult LoadItemUDFFieldsDIServer(out List<CodeNameModel> ret)
         {
             FunctionResult fr = new FunctionResult();
             ret = new List<CodeNameModel>();
+            DIServer.Session company = null;
 
             try
             {
                 fr = DIServer.Auth.Login();
                 if (!fr.succeed)
                     return fr;
-                DIServer.Session company = fr.returnObject as DIServer.Session;
+                company = fr.returnObject as DIServer.Session;
 
                 fr = DIServer.DataDIServer.UdfFromTableGetList(company, "OITM");
                 if (!fr.succeed) return fr;
@@ -366,6 +378,11 @@ namespace Avatax.Biz
                 Common.Log.Error(ex);
                 fr.SetFailed(ex);
                 return fr;
+            }
+            finally
+            {
+                // Logout runs on every exit path, with company possibly null if login failed.
+                fr = DIServer.Auth.Logout(company);
             }
         }
 

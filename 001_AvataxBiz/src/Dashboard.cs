@@ -44,6 +44,7 @@ namespace Avatax.Biz
                         fr = DIServer.Auth.Login(); if (!fr.succeed) return fr;
                         var sess = fr.returnObject as DIServer.Session;
                         model.SAPCompanyDb = sess.DatabaseName;
+                        DIServer.Auth.Logout(sess);
                         break;
                 }
 

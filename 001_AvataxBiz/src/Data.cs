@@ -64,14 +64,14 @@ namespace Avatax.Biz
         {
             var fr = new FunctionResult();
             var groups = new List<BpGroupModel>();
+            Session de = null;
             try
             {
-                // The session from this login is never logged out here, unlike
-                // AdditionalExpensesGetDiServer.
+                // The session from this login is logged out in the finally block.
                 fr = Auth.Login();
                 if (!fr.succeed) return fr;
 
-                var de = fr.returnObject as Session;
+                de = fr.returnObject as Session;
                 string xml = DbQueries.Get(de.DataBaseType, "BpGroupsGet");
 
                 fr = Methods.Query(de, xml);
@@ -103,6 +103,10 @@ namespace Avatax.Biz
                 Common.Log.Error(e);
                 fr.SetFailed(e);
                 return fr;
+            }
+            finally
+            {
+                Auth.Logout(de);
             }
         }
 

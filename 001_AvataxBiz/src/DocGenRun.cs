@@ -291,7 +291,8 @@ namespace Avatax.Biz
                     // source's documents.
                     x.SetId();
                 });
-                col.InsertMany(docs);
+                // InsertMany rejects an empty list, so a run without documents is copied alone.
+                if (docs.Count > 0) col.InsertMany(docs);
 
                 fr.SetSucceed();
                 return fr;

@@ -55,7 +55,7 @@ namespace Avatax.Biz
             this.CardCode = copiedNode.SelectSingleNode("//*[local-name()='CardCode']").InnerText;
             this.CardName = copiedNode.SelectSingleNode("//*[local-name()='CardName']").InnerText;
             this.GroupName = copiedNode.SelectSingleNode("//*[local-name()='GroupName']").InnerText;
-            this.DocTotal = Convert.ToDouble(copiedNode.SelectSingleNode("//*[local-name()='DocTotal']").InnerText);
+            this.DocTotal = Convert.ToDouble(copiedNode.SelectSingleNode("//*[local-name()='DocTotal']").InnerText, CultureInfo.InvariantCulture);
             this.Comments = copiedNode.SelectSingleNode("//*[local-name()='Comments']").InnerText;
             // Any ObjType other than the six listed leaves BaseDocType and BaseDocTypeDesc at
             // their defaults rather than failing.
@@ -275,7 +275,6 @@ namespace Avatax.Biz
                 if (!fr.succeed)
                     return fr;
                 IMongoCollection<DocGenRunDoc> dar = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
-                this.Status = DocGenRunDocStatus.Error;
                 var filter = Builders<DocGenRunDoc>.Filter.Eq(x => x.Id, this.Id);
                 // Only the tax fields are written. Status is not part of this update, so the
                 // stored status stays whatever it was.

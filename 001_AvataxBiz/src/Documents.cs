@@ -248,15 +248,15 @@ namespace Avatax.Biz
                 if (table.ToUpper() == "ODRF")
                     query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindObjType"), table, filters.FindDraftType);
                 if (filters.PostingDateFrom != DateTime.MinValue)
-                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDateGt"), table, filters.PostingDateFrom.ToString("MM/dd/yy"));
+                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDateGt"), table, filters.PostingDateFrom.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 if (filters.PostingDateTo != DateTime.MinValue)
-                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDateLt"), table, filters.PostingDateTo.ToString("MM/dd/yy"));
+                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDateLt"), table, filters.PostingDateTo.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 if(filters.PostingDoM >= 1 && filters.PostingDoM <= 31)
                     query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDayOfMonth"), table, "DocDate", filters.PostingDoM);
                 if (filters.DeliveryDateFrom != null && filters.DeliveryDateFrom != DateTime.MinValue)
-                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDueDateGt"), table, filters.DeliveryDateFrom?.ToString("MM/dd/yy"));
+                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDueDateGt"), table, filters.DeliveryDateFrom?.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 if (filters.DeliveryDateTo != null && filters.DeliveryDateTo != DateTime.MinValue)
-                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDueDateLt"), table, filters.DeliveryDateTo?.ToString("MM/dd/yy"));
+                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDueDateLt"), table, filters.DeliveryDateTo?.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 if(filters.DeliveryDoM >= 1 && filters.DeliveryDoM <= 31)
                     query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDayOfMonth"), table, "DocDueDate", filters.DeliveryDoM);
                 if (filters.DocNumFrom >= 0)
@@ -370,7 +370,8 @@ namespace Avatax.Biz
                     query += DocFindReconcileQueryCreate(session, filters, false, "ODPI");
                     firstQuery = false;
                 }
-                fr = DocFindQueryReconcileDocuments(session, query);
+                // With no table selected there is nothing to query, as in DocumentsFind.
+                fr = firstQuery ? new FunctionResult(true, new List<ReconcileDocument>()) : DocFindQueryReconcileDocuments(session, query);
                 if (!fr.succeed) return fr;
                 List<ReconcileDocument> docList = fr.returnObject as List<ReconcileDocument>;
                 fr.SetSucceed(docList);
@@ -399,9 +400,9 @@ namespace Avatax.Biz
             {
                 query = String.Format(DbQueries.Get(session.DataBaseType,"DocFind"), table);
                 if (filters.PostingDateFrom != DateTime.MinValue)
-                    query += String.Format(DbQueries.Get(session.DataBaseType,"DocFindDocDateGt"), table, filters.PostingDateFrom.ToString("MM/dd/yy"));
+                    query += String.Format(DbQueries.Get(session.DataBaseType,"DocFindDocDateGt"), table, filters.PostingDateFrom.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 if (filters.PostingDateTo != DateTime.MinValue)
-                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDateLt"), table, filters.PostingDateTo.ToString("MM/dd/yy"));
+                    query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocDateLt"), table, filters.PostingDateTo.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 if (filters.DocNumFrom >= 0)
                     query += String.Format(DbQueries.Get(session.DataBaseType, "DocFindDocNumGt"), table, filters.DocNumFrom);
                 if (filters.DocNumTo > 0 && filters.DocNumTo > filters.DocNumFrom)

@@ -52,18 +52,18 @@ namespace Avatax.Biz
 
                 // Load connection string and DB name
                 var settings = new Hashtable();
-                // A missing app setting adds a null value, which then fails at ToString in the
-                // private Connect.
+                // A missing app setting adds a null value, which the private Connect reports as
+                // missing settings.
                 settings.Add("connectionstring", ConfigurationManager.AppSettings["mongoDbConnString"]);
                 settings.Add("database", ConfigurationManager.AppSettings["mongoDbName"]);
+
+                // Class maps and conventions are registered before the shared handle is set, so no
+                // caller that finds the handle uses the database without them.
+                Initialize();
 
                 //Connect
                 var fr = Connect(settings);
                 if (!fr.succeed) { error = fr.error;return false; }
-
-                // Class maps and conventions are registered only after a successful first connect,
-                // and never again once the database handle is set.
-                Initialize();
 
                 return true;
             
@@ -83,7 +83,7 @@ namespace Avatax.Biz
             var fr=new FunctionResult();
             try
             {
-                if (!settings.ContainsKey("connectionstring") || !settings.ContainsKey("database")) { fr.SetFailed("MongoDB connection settings missing"); return fr; }
+                if (settings["connectionstring"] == null || settings["database"] == null) { fr.SetFailed("MongoDB connection settings missing"); return fr; }
 
                 //Connect
                 MongoClient client = new MongoClient(settings["connectionstring"].ToString());

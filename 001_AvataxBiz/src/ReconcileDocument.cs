@@ -270,7 +270,7 @@ namespace Avatax.Biz
                 if (AvataxTotalTax == total) TaxMatch = "Y"; else TaxMatch = "N";
                 total = SAPTotalAmount;
                 if (SAPCancelled) total *= -1;
-                if (AvataxTotalAmount + AvataxTotalTax == total) TotalMatch = "Y"; else TotalMatch = "N";
+                if ((decimal)AvataxTotalAmount + (decimal)AvataxTotalTax == (decimal)total) TotalMatch = "Y"; else TotalMatch = "N";
                 ExistsInAvatax = "Y";
                 RefreshTs = DateTime.Now;
                 var filter = Builders<ReconcileDocument>.Filter.Eq(x => x.Id, Id);

@@ -393,10 +393,11 @@ namespace Avatax.Biz
                             refreshDoc = fr.returnObject as ReconcileDocument;
                             break;
                     }
+                    // A document that can no longer be read from the ERP is in Error with the reason.
+                    if (!fr.succeed) { doc.SetResultError(fr.error); continue; }
 
                     // Fresh ERP totals are copied before the audit, so the comparisons below use
                     // current ERP values rather than those stored when the job was built.
-                    // refreshDoc is not checked for null or failure.
                     doc.SAPDiscount = refreshDoc.SAPDiscount;
                     doc.SAPCancelled = refreshDoc.SAPCancelled;
                     doc.SAPTaxTotal = refreshDoc.SAPTaxTotal;
@@ -419,10 +420,11 @@ namespace Avatax.Biz
                         // TaxMatch compares only the tax totals. TotalMatch below adds the Avatax
                         // tax to its amount, because the ERP total already includes tax.
                         if (doc.AvataxTotalTax == doc.SAPTaxTotal) doc.TaxMatch = "Y"; else doc.TaxMatch = "N";
-                        // Both comparisons use exact double equality, so a one-cent rounding
-                        // difference gives "N". Example: Avatax amount 100.00 plus tax 8.25 must
-                        // equal the ERP total of exactly 108.25 for TotalMatch "Y".
-                        if ((doc.AvataxTotalAmount + doc.AvataxTotalTax) == doc.SAPTotalAmount) doc.TotalMatch = "Y"; else doc.TotalMatch = "N";
+                        // Both comparisons are exact, so a one-cent rounding difference gives "N".
+                        // The sum is taken in decimal, so that amounts that add up exactly match.
+                        // Example: Avatax amount 100.00 plus tax 8.25 must equal the ERP total of
+                        // exactly 108.25 for TotalMatch "Y".
+                        if (((decimal)doc.AvataxTotalAmount + (decimal)doc.AvataxTotalTax) == (decimal)doc.SAPTotalAmount) doc.TotalMatch = "Y"; else doc.TotalMatch = "N";
                         doc.ExistsInAvatax = "Y";
                     }
                     else

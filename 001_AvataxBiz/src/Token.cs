@@ -72,7 +72,7 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<Token> col = (IMongoCollection<Token>)r.returnObject;
                 FilterDefinition<Token> filterDefinition = Builders<Token>.Filter.Eq("_id", this.id);
-                col.DeleteOneAsync(filterDefinition);
+                col.DeleteOneAsync(filterDefinition).Wait();
                 r.SetSucceed();
                 return r;
             }

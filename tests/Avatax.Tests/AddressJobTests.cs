@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Avatax.Biz;
 using Hangfire;
 using MongoDB.Driver;
@@ -74,6 +76,12 @@ namespace Avatax.Tests
 
             Ok(Call("addresses", "saveJobWithItems", new { job = saved["Job"], items = saved["Items"].Take(2) }, jwt));
             Assert.Equal(2, Ok(Call("addresses", "itemsGet", new { jobId = "addr-keep", status = "Pending" }, jwt)).Count());
+            // A scheduled job is locked against saving until it is stopped.
+            Ok(Call("addresses", "schedule", new { item = new { Id = "addr-keep", ScheduleDate = DateTime.Now.AddDays(1) } }, jwt));
+            var scheduled = Ok(Call("addresses", "getOneWithItems", new { id = "addr-keep" }, jwt));
+            Assert.Equal("Can't update a job in status In Process or Scheduled", (string)Call("addresses", "saveJobWithItems", new { job = scheduled["Job"], items = scheduled["Items"].Take(1) }, jwt)["error"]);
+            Assert.Equal(2, Ok(Call("addresses", "itemsGet", new { jobId = "addr-keep", status = "Pending" }, jwt)).Count());
+            Ok(Call("addresses", "stop", new { id = "addr-keep" }, jwt));
             Ok(Call("addresses", "delete", new { ids = new[] { "addr-keep" } }, jwt));
             Assert.Equal(JTokenType.Null, Job("addr-keep").Type);
             Assert.Empty(Ok(Call("addresses", "itemsGet", new { jobId = "addr-keep", status = "any" }, jwt)));
@@ -98,6 +106,12 @@ namespace Avatax.Tests
             }
             Assert.Equal(mode == "DIServer" ? "Main Office/B/AVATAX Seattle Store/S/AVATAX" : "Main Office/B/ Seattle Store/S/AVATAX",
                 string.Join(" ", written.Select(a => a["AddressName"] + "/" + a["AddressType"] + "/" + a["TaxCode"])));
+            // Validated today: not validated since tomorrow, but since yesterday, also where the server counts years in the Thai calendar.
+            Func<int, int> notValidatedSince = days => Addresses(new { BpCode = "C10000", City = "Seattle", NotValidatedSince = DateTime.Today.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }).Count();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try { Assert.Equal(new[] { 2, 0 }, new[] { notValidatedSince(1), notValidatedSince(-1) }); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             var succeed = Ok(Call("addresses", "itemsGet", new { jobId = "addr-run", status = "Succeed" }, jwt));
             Assert.All(succeed, i => Assert.Equal("47.610150 King Validated and updated", i["ValidLatitude"] + " " + i["ValidCounty"] + " " + i["Result"]));
 

@@ -54,6 +54,10 @@ namespace Avatax.Tests
             Assert.Equal(0m, (decimal)school["totalTax"]);
             Assert.Equal(372m, (decimal)school["totalExempt"]);
             Assert.Equal("Exempt", (string)school["exemptNo"]);
+            // No main freight code: the ShipEasy freight alone is left out of the request, and the tax is the same.
+            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1", CompanyCode = "DEMO",
+                AvataxTaxCode = "AVATAX", AvataxExemptTaxCode = "EXEMPT", ExemptionMode = "SAP", Freight = "", ShipEasyAddExpense = true, ShipEasyFreight = "4" } }, jwt));
+            Assert.Equal(125.81m, (decimal)tax("Sales Order 3")["totalTax"]);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Avatax.Tests.ApiTests;
@@ -142,6 +144,17 @@ namespace Avatax.Tests
             Assert.Equal(new[] { "Sales Order 3" }, orders(new { BpGroup = "101" }));
             Assert.Equal(new[] { "Sales Order 1", "Sales Order 3" }, orders(new { Filter1 = "{0}.DocTotal > 400", Filter2 = "{0}.NumAtCard LIKE 'PO-%'" }));
             Assert.Equal(new[] { "Sales Order 2" }, docs(new { FindDraft = true, FindDraftType = "17", DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" }));
+
+            // A server whose culture counts years in another calendar, or writes decimals with a comma, finds the same.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+                Assert.Equal(new[] { "Sales Order 2", "Sales Order 3", "Sales Order 5", "Sales Order 6" }, orders(new { PostingDateFrom = "2025-02-01" }));
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(262.94, (double)Find("documentsFind", new { FindARInvoices = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" })[0]["DocTotal"]);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -90,7 +90,7 @@ namespace Avatax.Tests
         [Fact]
         public void SavedJobIsFoundScheduledStoppedAndDeleted()
         {
-            SaveJob("recon-keep", "A/R Invoice 1", "A/R Credit Memo 1");
+            var ids = SaveJob("recon-keep", "A/R Invoice 1", "A/R Credit Memo 1");
             var found = Ok(Call("reconcileJob", "find", new { filters = new { id = "recon-keep", creationFromDate = DateTime.Today.ToString("yyyy-MM-dd"), creationToDate = "",
                 scheduleFromDate = "", scheduleToDate = "", status = "None", skip = "0", take = "10" } }, jwt)).Single();
             Assert.Equal(2, (int)found["DocTotalCount"]);
@@ -107,6 +107,13 @@ namespace Avatax.Tests
             Assert.Equal("Scheduled ", Job("recon-keep")["Job"]["Status"] + " " + Job("recon-keep")["Job"]["HangFireJobId"]);
             Ok(Call("reconcileJob", "stop", new { id = "recon-keep" }, jwt));
             Assert.Equal("None", (string)Job("recon-keep")["Job"]["Status"]);
+            Assert.Equal("Invalid request", (string)Call("reconcileJob", "reconcile", new { jobId = "recon-keep", mode = "Recalculate", documentIds = ids.Values }, jwt)["error"]);
+            // A document that can no longer be read from SAP is in Error; the match goes on with the others.
+            var docs = (IMongoCollection<ReconcileDocument>)MongoCollections.GetCollection(MongoCollections.dbColEnum.reconcileDocument).returnObject;
+            docs.UpdateOne(d => d.Id == ids["A/R Credit Memo 1"], Builders<ReconcileDocument>.Update.Set(d => d.DocEntry, 99));
+            var matched = Run("recon-keep", "match", null, ids.Values.ToArray());
+            Assert.Equal("Matched 2 0 0 2", Counts(matched));
+            Assert.Equal("Transaction not found: company '" + company + "', code '1'", (string)matched["Documents"].Single(d => Name(d) == "A/R Invoice 1")["Result"]);
             // A match that cannot start ends the job in Error.
             di.UseDiServer("wrong");
             Run("recon-keep", "match", null, "none");

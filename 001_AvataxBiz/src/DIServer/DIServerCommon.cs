@@ -44,8 +44,9 @@ namespace Avatax.Biz.DIServer
                     if (avataxSettings.ShipEasyFreight.Trim() != "")
                         singleExpense += string.Format(", {0}", avataxSettings.ShipEasyFreight);
                 }
-                // Covers the case where the main freight setting is blank and no other codes were
-                // added.
+                // A blank main freight setting leaves a leading ", " before the other codes.
+                singleExpense = singleExpense.TrimStart(',', ' ');
+                // Covers the case where no freight code is set at all.
                 if (singleExpense.Trim() == "")
                 {
                     result.SetSucceed(additionalExpenses);
@@ -89,9 +90,9 @@ namespace Avatax.Biz.DIServer
         public static XmlDocument RemoveXmlns(string xml)
         {
             XDocument doc = XDocument.Parse(xml);
-            // The root's own declarations stay; renaming each element to its local name below
-            // still drops their namespaces.
-            doc.Root.Descendants().Attributes().Where(x => x.IsNamespaceDeclaration).Remove();
+            // The root's own declarations go too, so that no default namespace is left on an
+            // element whose name, renamed to its local name below, has none.
+            doc.Root.DescendantsAndSelf().Attributes().Where(x => x.IsNamespaceDeclaration).Remove();
 
             foreach (var elem in doc.Descendants()) elem.Name = elem.Name.LocalName;
             var xmlDoc = new XmlDocument();

@@ -23,6 +23,7 @@ namespace Avatax.Biz.DIServer
             List<AdditionalExpenseModel> freightsToExclude;
             TaxCalculationModel taxCalculation;
             Methods.DiService objectType = Methods.DiService.OrdersService;
+            Session DIServerSession = null;
 
             try
             {
@@ -38,7 +39,7 @@ namespace Avatax.Biz.DIServer
                 //Get Settings for Avatax
                 run.SetStatusDesc("Getting Avatax settings");
                 fr = await AvataxSettings.Get();
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
                 dynamic res = fr.returnObject as ExpandoObject;
                 avataxSettings = res.Settings as AvataxSettings;
 
@@ -51,19 +52,19 @@ namespace Avatax.Biz.DIServer
                     return fr;
                 }
 
-                Session DIServerSession = fr.returnObject as Session;
+                DIServerSession = fr.returnObject as Session;
 
 
                 //Get Admin Info
                 fr = DataDIServer.AdminInfoGet(DIServerSession);
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); Auth.Logout(DIServerSession); return fr; }
                 adminInfo = fr.returnObject as AdminInfoModel;
 
 
 
                 //Get SAP Company info
                 fr = DataDIServer.SapCompanyInfoGetDIServer(DIServerSession);
-                if (!fr.succeed) return fr;
+                if (!fr.succeed) { run.SetResultError(fr.error); Auth.Logout(DIServerSession); return fr; }
                 sapCompanyInfo = fr.returnObject as SapCompanyInfoModel;
 
                 
@@ -73,6 +74,7 @@ namespace Avatax.Biz.DIServer
                 if (!fr.succeed)
                 {
                     run.SetResultError(fr.error);
+                    Auth.Logout(DIServerSession);
                     return fr;
                 }
                 freightsToExclude = fr.returnObject as List<AdditionalExpenseModel>;
@@ -86,6 +88,7 @@ namespace Avatax.Biz.DIServer
                 if (!fr.succeed)
                 {
                     run.SetResultError(fr.error);
+                    Auth.Logout(DIServerSession);
                     return fr;
                 }
 
@@ -151,12 +154,13 @@ namespace Avatax.Biz.DIServer
                             //Get the SAP document
                             run.SetStatusDesc($"Getting SAP Document {doc.BaseDocTypeDesc} Num {doc.BaseDocNum}");
 
-                            // On a failed fetch the document is marked in error and skipped, but
-                            // its session is not logged out before continuing.
+                            // On a failed fetch the document is marked in error and skipped, and
+                            // its session is logged out before continuing.
                             fr = Methods.ServiceGetByDocEntry(DIServerSession, objectType, doc.BaseDocEntry.ToString());
                             if (!fr.succeed)
                             {
                                 doc.SetResultError(fr.error);
+                                Auth.Logout(DIServerSession);
                                 continue;
                             }
 
@@ -177,6 +181,7 @@ namespace Avatax.Biz.DIServer
                         {
                             doc.SetResultError(fr.error);
                             run.UpdateDocumentStats();
+                            Auth.Logout(DIServerSession);
                             continue;
                         }
                         taxCalculation = fr.returnObject as TaxCalculationModel;
@@ -255,6 +260,7 @@ namespace Avatax.Biz.DIServer
                 Common.Log.Error(ex);
                 fr.SetFailed(ex);
                 run.SetResultError(fr.error);
+                Auth.Logout(DIServerSession);
                 return fr;
             }
         }

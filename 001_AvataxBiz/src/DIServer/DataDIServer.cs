@@ -18,18 +18,19 @@ namespace Avatax.Biz.DIServer
         {
             FunctionResult result = new FunctionResult();
             SapCompanyInfoModel sapCompanyInfo = new SapCompanyInfoModel();
+            Session session = null;
 
             try
             {
-                // This overload opens its own session and closes it afterward. If a query or parse
-                // step fails, Logout is not reached, so the session stays open on those paths.
+                // This overload opens its own session and closes it afterward, also when a query or
+                // parse step fails.
                 result = Auth.Login();
                 if (!result.succeed) { return result; }
 
-                Session session = (Session)result.returnObject;
+                session = (Session)result.returnObject;
 
                 result = Methods.Query(session, DbQueries.Get(session.DataBaseType, "SapCompanyInfoGet"));
-                if (!result.succeed) { return result; }
+                if (!result.succeed) { Auth.Logout(session); return result; }
 
                 XmlDocument xml = (XmlDocument)result.returnObject;
 
@@ -53,6 +54,7 @@ namespace Avatax.Biz.DIServer
             {
                 Log.Error(ex);
                 result.SetFailed(ex);
+                Auth.Logout(session);
                 return result;
             }
         }
@@ -101,6 +103,7 @@ namespace Avatax.Biz.DIServer
         {
             FunctionResult result = new FunctionResult();
             List<CodeNameModel> list = new List<CodeNameModel>();
+            Session session = null;
 
             try
             {
@@ -109,7 +112,7 @@ namespace Avatax.Biz.DIServer
 
                 string query;
 
-                Session session = (Session)result.returnObject;
+                session = (Session)result.returnObject;
                 if (string.IsNullOrEmpty(filterType))
                 {
                     query = DbQueries.Get(session.DataBaseType, "MarketingDocumentsUDFsGet");
@@ -122,7 +125,7 @@ namespace Avatax.Biz.DIServer
 
 
                 result = Methods.Query(session, query);
-                if (!result.succeed) { return result; }
+                if (!result.succeed) { Auth.Logout(session); return result; }
 
                 XmlDocument xml = (XmlDocument)result.returnObject;
                 var rows = xml.SelectNodes("//*[local-name()='row']");
@@ -146,6 +149,7 @@ namespace Avatax.Biz.DIServer
             {
                 Log.Error(ex);
                 result.SetFailed(ex);
+                Auth.Logout(session);
                 return result;
             }
         }
@@ -521,7 +525,7 @@ namespace Avatax.Biz.DIServer
                 // query template has to read that format.
                 if (filters.NotValidatedSince != DateTime.MinValue)
                 {
-                    query += string.Format(DbQueries.Get(session.DataBaseType, "WhereFilterDateLE"), "CRD1", "U_VALRABEX_VALDATE", filters.NotValidatedSince.ToString("MM/dd/yy"));
+                    query += string.Format(DbQueries.Get(session.DataBaseType, "WhereFilterDateLE"), "CRD1", "U_VALRABEX_VALDATE", filters.NotValidatedSince.ToString("MM/dd/yy", System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 result = Methods.Query(session, query);
@@ -1003,7 +1007,7 @@ namespace Avatax.Biz.DIServer
                 XmlNode row = xml.SelectSingleNode("//*[local-name()='row']");
 
                 shipViaExpenseCharge.ExpenseCode = row.SelectSingleNode(".//*[local-name()='U_ExpCode']").InnerText.Trim();
-                shipViaExpenseCharge.ExpenseCharge = Convert.ToDouble(row.SelectSingleNode(".//*[local-name()='U_ExpCharge']").InnerText.Trim());
+                shipViaExpenseCharge.ExpenseCharge = Convert.ToDouble(row.SelectSingleNode(".//*[local-name()='U_ExpCharge']").InnerText.Trim(), System.Globalization.CultureInfo.InvariantCulture);
 
                 result.SetSucceed(shipViaExpenseCharge);
 
@@ -1278,9 +1282,9 @@ namespace Avatax.Biz.DIServer
                 return 0;
             }
 
-            // Uses the current culture's number format, and empty text throws; only a missing node
-            // gives 0.
-            return double.Parse(node.InnerText);
+            // The server writes numbers with a dot whatever the culture; empty text throws, and
+            // only a missing node gives 0.
+            return double.Parse(node.InnerText, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -1308,9 +1312,9 @@ namespace Avatax.Biz.DIServer
         {
             XDocument doc = XDocument.Parse(xml);
 
-            // Only namespace declarations below the root are removed here; the loop that follows
-            // strips the namespace from every element name, the root included.
-            doc.Root.Descendants().Attributes().Where(x => x.IsNamespaceDeclaration).Remove();
+            // Namespace declarations are removed from the root and every element below it; the loop
+            // that follows strips the namespace from every element name, the root included.
+            doc.Root.DescendantsAndSelf().Attributes().Where(x => x.IsNamespaceDeclaration).Remove();
 
             foreach (var elem in doc.Descendants())
             {

@@ -32,9 +32,8 @@ namespace Avatax.Biz.DIServer
             if ( session != null )
             {
                 System.Xml.XmlNode tmpNode1 = tmpNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Header", namespaceHeader ) );
-                // Here SessionID is in the envelope namespace, while the other builder writes it
-                // with no namespace.
-                tmpNode1.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "SessionID", namespaceHeader ) ).InnerText = session.SessionID;
+                // SessionID is written unqualified, as the other builder writes it.
+                tmpNode1.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, "SessionID", null ) ).InnerText = session.SessionID;
             }
 
             tmpNode2 = tmpNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Body", namespaceHeader ) );

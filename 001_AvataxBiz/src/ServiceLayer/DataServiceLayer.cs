@@ -181,10 +181,10 @@ namespace Avatax.Biz.ServiceLayer
 				
 				// DateTime.MinValue stands for "no bound" here, so an unset date adds no clause.
 				// Dates are sent as 'yyyy-MM-dd', for example 2024-03-05.
-				if (filters.PostingDateFrom != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate ge '{1}' and ", document, filters.PostingDateFrom.ToString("yyyy-MM-dd"));
-				if (filters.PostingDateTo != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate le '{1}' and ", document, filters.PostingDateTo.ToString("yyyy-MM-dd"));
-				if (filters.DeliveryDateFrom.HasValue && filters.DeliveryDateFrom.Value != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDueDate ge '{1}' and ", document, filters.DeliveryDateFrom.Value.ToString("yyyy-MM-dd"));
-				if (filters.DeliveryDateTo.HasValue && filters.DeliveryDateTo.Value != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDueDate le '{1}' and ", document, filters.DeliveryDateTo.Value.ToString("yyyy-MM-dd"));
+				if (filters.PostingDateFrom != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate ge '{1}' and ", document, filters.PostingDateFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+				if (filters.PostingDateTo != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate le '{1}' and ", document, filters.PostingDateTo.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+				if (filters.DeliveryDateFrom.HasValue && filters.DeliveryDateFrom.Value != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDueDate ge '{1}' and ", document, filters.DeliveryDateFrom.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+				if (filters.DeliveryDateTo.HasValue && filters.DeliveryDateTo.Value != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDueDate le '{1}' and ", document, filters.DeliveryDateTo.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 				if (filters.DocNumFrom > 0) filterQuery += string.Format(@"{0}/DocNum ge {1} and ", document, filters.DocNumFrom);
 				if (filters.DocNumTo > 0) filterQuery += string.Format(@"{0}/DocNum le {1} and ", document, filters.DocNumTo);
 				// BpCode and BpName are trimmed without a null check, so the filter model must
@@ -260,8 +260,8 @@ namespace Avatax.Biz.ServiceLayer
 				if (canceled) filterQuery += string.Format(@"{0}/CancelStatus eq 'csYes' and ", document);
 				else filterQuery += string.Format(@"{0}/CancelStatus eq 'csNo' and ", document);
 				
-				if (filters.PostingDateFrom != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate ge '{1}' and ", document, filters.PostingDateFrom.ToString("yyyy-MM-dd"));
-				if (filters.PostingDateTo != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate le '{1}' and ", document, filters.PostingDateTo.ToString("yyyy-MM-dd"));
+				if (filters.PostingDateFrom != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate ge '{1}' and ", document, filters.PostingDateFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+				if (filters.PostingDateTo != DateTime.MinValue) filterQuery += string.Format(@"{0}/DocDate le '{1}' and ", document, filters.PostingDateTo.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 				if (filters.DocNumFrom > 0) filterQuery += string.Format(@"{0}/DocNum ge {1} and ", document, filters.DocNumFrom);
 				if (filters.DocNumTo > 0) filterQuery += string.Format(@"{0}/DocNum le {1} and ", document, filters.DocNumTo);
 				if (filters.BpCode.Trim() != "") filterQuery += string.Format(@"{0}/CardCode eq '{1}' and ", document, EscapeLiteral(filters.BpCode));
@@ -646,7 +646,7 @@ namespace Avatax.Biz.ServiceLayer
 				// This keeps addresses validated on or before the cutoff, plus those never
 				// validated, where the date is null. For example, with a cutoff of 2023-12-31, an
 				// address validated on 2024-01-02 is excluded.
-				if (filters.NotValidatedSince != DateTime.MinValue) filterQuery += string.Format(" and (BusinessPartners/BPAddresses/U_VALRABEX_VALDATE le '{0}' or BusinessPartners/BPAddresses/U_VALRABEX_VALDATE eq null) ", filters.NotValidatedSince.ToString("yyyy-MM-dd"));
+				if (filters.NotValidatedSince != DateTime.MinValue) filterQuery += string.Format(" and (BusinessPartners/BPAddresses/U_VALRABEX_VALDATE le '{0}' or BusinessPartners/BPAddresses/U_VALRABEX_VALDATE eq null) ", filters.NotValidatedSince.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 				
 				query  += filterQuery + string.Format(@"&$orderby=BusinessPartners/CardCode desc");
 				

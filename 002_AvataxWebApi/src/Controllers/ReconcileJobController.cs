@@ -493,7 +493,8 @@ namespace Avatax.WebApi.Controllers
 
 
                 ReconcileJobModel.ReconcileModeType mode;
-                Enum.TryParse<ReconcileJobModel.ReconcileModeType>(json["mode"].ToString(), out mode);
+                if (!Enum.TryParse<ReconcileJobModel.ReconcileModeType>(json["mode"].ToString(), out mode))
+                    return Ok(WireData.GetInvalidRequest());
                 var result = ReconcileJob.Reconcile(json["jobId"].ToString(), mode, JsonConvert.DeserializeObject<List<string>>(json["documentIds"].ToString()));
 
                 wd.value = result.returnObject;
