@@ -110,7 +110,8 @@ function businessPartnerXml(db, cardCode) {
   if (!bp) throw new Fault(-2028, `No matching records found (OCRD ${cardCode})`);
   const addresses = data.all(db, 'SELECT * FROM CRD1 WHERE CardCode = ? ORDER BY AdresType, LineNum', [cardCode]);
   const bill = addresses.find((a) => a.AdresType === 'B' && a.Address === bp.BillToDef) || {};
-  return '<BusinessPartners><row>' + rowXml(bp) + el('VatLiable', bp.VatStatus === 'Y' ? 'vLiable' : 'vExempted') +
+  const { FatherType, ...columns } = bp;
+  return '<BusinessPartners><row>' + rowXml(columns) + el('FatherType', { P: 'cPayments_sum', D: 'cDelivery_sum' }[FatherType]) + el('VatLiable', bp.VatStatus === 'Y' ? 'vLiable' : 'vExempted') +
     el('BilltoDefault', bp.BillToDef) + el('ShipToDefault', bp.ShipToDef) + el('Address', bill.Street) + el('FederalTaxID', bp.LicTradNum) +
     el('EmailAddress', bp.E_Mail) + '</row></BusinessPartners><BPAddresses>' +
     addresses.map((a) => {

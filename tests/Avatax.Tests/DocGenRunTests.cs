@@ -41,12 +41,13 @@ namespace Avatax.Tests
         }
 
 
-        private static string Name(JToken doc) { return (string)doc["BaseDocTypeDesc"] + " " + (string)doc["BaseDocNum"]; }
+        private static string Name(JToken doc) { return ((bool)doc["BaseIsDraft"] ? "Draft " : "") + (string)doc["BaseDocTypeDesc"] + " " + (string)doc["BaseDocNum"]; }
 
-        // Saves a run of the named open documents, as documentsFind gives them.
+        // Saves a run of the named open documents and draft orders, as documentsFind gives them.
         private void SaveRun(string id, object runParams, params string[] names)
         {
-            var found = Ok(Call("documents", "documentsFind", new { filters = new { FindQuotations = true, FindSalesOrders = true, FindDeliveries = true, DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" } }, jwt));
+            var found = Ok(Call("documents", "documentsFind", new { filters = new { FindQuotations = true, FindSalesOrders = true, FindDeliveries = true, FindDraft = true, FindDraftType = "17",
+                DocNumFrom = 0, BpCode = "", BpName = "", BpGroup = "" } }, jwt));
             Ok(Call("docGenRun", "saveWithDocuments", new { item = new { Id = id, Status = "Pending", Params = runParams }, documents = new JArray(found.Where(d => names.Contains(Name(d)))) }, jwt));
         }
 
@@ -116,6 +117,41 @@ namespace Avatax.Tests
             Assert.Equal("Quotation 3 Tax Code or Group AVATAX not found on any line or additional expense line in this document. Calculation will not take place", Name(error) + " " + error["Result"]);
             Assert.Equal(new[] { "7 C10000 1 23 0" }, Rows("SELECT T0.DocNum, T0.CardCode, T1.BaseEntry, T1.BaseType, T1.BaseLine FROM ORDR T0 INNER JOIN RDR1 T1 ON T1.DocEntry = T0.DocEntry WHERE T0.DocEntry > 6"));
             Assert.Equal(new[] { "1 C", "2 O", "3 O" }, Rows("SELECT DocEntry, DocStatus FROM OQUT"));
+        }
+
+        [Fact]
+        public void DocumentWhoseStepFailsIsNotPostedWithTheNextOne()
+        {
+            // The route is a text, not an amount for the freight: orders 1 and 3 both fail, and neither is posted.
+            SaveRun("route", new { TargetDocType = "Delivery", CopyUdfToFreight = true, CopyUdfToFreightBaseUdfName = "Route", CopyUdfToFreightTargetFreightCode = "1" }, "Sales Order 1", "Sales Order 3");
+            StandIns.PerformJob(ScheduleAndPickUp("route"));
+            Assert.Equal("Completed Error:2", Run("route")["Status"] + " " + Stats("route"));
+            Assert.Empty(Rows("SELECT DocEntry FROM ODLN WHERE DocEntry > 2"));
+        }
+
+        [Fact]
+        public void StepsThatDoNotApplyAreSkipped()
+        {
+            // An invoice from a draft has no base orders to draw down payments from; the ShipVia add-on adds no freight.
+            Ok(Call("avataxSettings", "save", new { data = new { Id = "1", SecurityType = "ByAccountLicense", AccountId = "1100", LicenseKey = "KEY1",
+                CompanyCode = "DEMO", AvataxTaxCode = "AVATAX", AvataxExemptTaxCode = "EXEMPT", ExemptionMode = "SAP", Freight = "4", ShipViaLbsiFreightEnabled = true } }, jwt));
+            Rows("CREATE TABLE [@LBSI_SVPARAMS] (U_Add_Freight TEXT, U_Add_HandChg TEXT, U_GFB TEXT)");
+            Rows("INSERT INTO [@LBSI_SVPARAMS] VALUES ('N', 'N', 'INV')");
+            SaveRun("skip", new { TargetDocType = "ARInvoice" }, "Draft Sales Order 2");
+            StandIns.PerformJob(ScheduleAndPickUp("skip"));
+            Assert.Equal("Completed Succeed:1", Run("skip")["Status"] + " " + Stats("skip"));
+            Assert.Equal(new[] { "5 C10000 164.26" }, Rows("SELECT DocNum, CardCode, DocTotal FROM OINV WHERE DocEntry > 4"));
+        }
+
+        [Fact]
+        public void RunByPartnerGoesToItsDeliveryConsolidationFather()
+        {
+            // Pine Coffee's orders 1 and 6 are invoiced to Angel Supply, its father for delivery consolidation.
+            Rows("UPDATE OCRD SET FatherCard = 'C20000', FatherType = 'D' WHERE CardCode = 'C10000'");
+            SaveRun("father", new { TargetDocType = "ARInvoice", ConsolidateBP = true }, "Sales Order 1", "Sales Order 6");
+            StandIns.PerformJob(ScheduleAndPickUp("father"));
+            Assert.Equal("Completed Succeed:2", Run("father")["Status"] + " " + Stats("father"));
+            Assert.Equal(new[] { "5 C20000 Angel Supply" }, Rows("SELECT DocNum, CardCode, CardName FROM OINV WHERE DocEntry > 4"));
         }
 
         [Fact]

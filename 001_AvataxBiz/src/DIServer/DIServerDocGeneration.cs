@@ -20,6 +20,7 @@ namespace Avatax.Biz.DIServer
             NewGeneratedDocModel newGeneratedDoc = default(NewGeneratedDocModel);
             Methods.DiService diservice = Methods.DiService.OrdersService;
             ShipViaLbsiParamsModel shipViaParams = null;
+            Session DIServerSession = null;
             
             try
             {
@@ -44,13 +45,14 @@ namespace Avatax.Biz.DIServer
                     run.SetResultError(fr.error);
                     return fr;
                 }
-                Session DIServerSession = fr.returnObject as Session;
+                DIServerSession = fr.returnObject as Session;
 
                 if (avataxSettings.ShipViaLbsiFreightEnabled)
                 {
                     fr = DataDIServer.ShipViaLbsiParamsGet(DIServerSession);
                     if (!fr.succeed)
                     {
+                        Auth.Logout(DIServerSession);
                         run.SetResultError(fr.error);
                         return fr;
                     }
@@ -60,23 +62,24 @@ namespace Avatax.Biz.DIServer
 
                 // Getting from DI Server AdminInfo data
                 fr = DataDIServer.AdminInfoGet(DIServerSession);
-                if (!fr.succeed) { run.SetResultError(fr.error); return fr;  }
+                if (!fr.succeed) { Auth.Logout(DIServerSession); run.SetResultError(fr.error); return fr;  }
                 AdminInfoModel adminInfo = fr.returnObject as AdminInfoModel;
 
                 // Getting from DI Server SAPCompany data
                 fr = DataDIServer.SapCompanyInfoGetDIServer(DIServerSession);
-                if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
+                if (!fr.succeed) { Auth.Logout(DIServerSession); run.SetResultError(fr.error); return fr; }
                 SapCompanyInfoModel sapCompanyInfo = fr.returnObject as SapCompanyInfoModel;
 
                 // Getting from DI Server AdditionalExpenses data
                 fr = DataDIServer.AdditionalExpensesGetAll(DIServerSession);
-                if (!fr.succeed) { run.SetResultError(fr.error); return fr;  }
+                if (!fr.succeed) { Auth.Logout(DIServerSession); run.SetResultError(fr.error); return fr;  }
                 List<AdditionalExpenseModel> additionalExpenses = fr.returnObject as List<AdditionalExpenseModel>;
 
                 run.SetStatusDesc("Initializing run documents");
                 fr = DIServerCommon.FreightsToExcludeGet(DIServerSession, avataxSettings);
                 if (!fr.succeed)
                 {
+                    Auth.Logout(DIServerSession);
                     run.SetResultError(fr.error);
                     return fr;
                 }
@@ -87,6 +90,7 @@ namespace Avatax.Biz.DIServer
                 fr = DocGenRun.DocumentsGet(run.Id, "any");
                 if (!fr.succeed)
                 {
+                    Auth.Logout(DIServerSession);
                     run.SetResultError(fr.error);
                     return fr;
                 }
@@ -160,6 +164,7 @@ namespace Avatax.Biz.DIServer
                     // before the next document is built, not partway through one.
                     if (run.Status == DocGenRunModel.DocGenRunProcessStatus.Stopped)
                     {
+                        Auth.Logout(DIServerSession);
                         run.SetResultStopped("Run stopped");
                         return fr;
                     }
@@ -256,7 +261,7 @@ namespace Avatax.Biz.DIServer
                         {
                             foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                             run.UpdateDocumentStats();
-                            continue;
+                            break;
                         }
 
                         // COPIES SPECIAL LINES---------------------------------------------------------
@@ -265,7 +270,7 @@ namespace Avatax.Biz.DIServer
                         {
                             foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                             run.UpdateDocumentStats();
-                            continue;
+                            break;
                         }
 
                         // SETs EXPENSES----------------------------------------------------------------
@@ -274,7 +279,7 @@ namespace Avatax.Biz.DIServer
                         {
                             foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                             run.UpdateDocumentStats();
-                            continue;
+                            break;
                         }
 
                         if (avataxSettings.ShipViaLbsiFreightEnabled)
@@ -285,7 +290,7 @@ namespace Avatax.Biz.DIServer
                             {
                                 foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                                 run.UpdateDocumentStats();
-                                continue;
+                                break;
                             }
                         }
 
@@ -298,7 +303,7 @@ namespace Avatax.Biz.DIServer
                             {
                                 foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                                 run.UpdateDocumentStats();
-                                continue;
+                                break;
                             }
                         }
                         if (run.Params.CopyUdf2ToFreight)
@@ -308,12 +313,11 @@ namespace Avatax.Biz.DIServer
                             {
                                 foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                                 run.UpdateDocumentStats();
-                                continue;
+                                break;
                             }
                         }
-                        // After the loop, fr holds the result of the last document handled. A
-                        // failure there, or on an earlier step that ended the loop with continue,
-                        // fails every document gathered in this pass.
+                        // A failed step above ends the loop with break, so after the loop fr still
+                        // holds the failure and every document gathered in this pass fails.
                         fr.SetSucceed();
                         
 
@@ -324,6 +328,7 @@ namespace Avatax.Biz.DIServer
                     {
                         foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                         run.UpdateDocumentStats();
+                        Auth.Logout(DIServerSession);
                         continue;
                     }
 
@@ -340,6 +345,7 @@ namespace Avatax.Biz.DIServer
                     {
                         foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                         run.UpdateDocumentStats();
+                        Auth.Logout(DIServerSession);
                         continue;
                     }
                     TaxCalculationModel taxCalculation = fr.returnObject as TaxCalculationModel;
@@ -355,6 +361,7 @@ namespace Avatax.Biz.DIServer
                     {
                         foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                         run.UpdateDocumentStats();
+                        Auth.Logout(DIServerSession);
                         continue;
                     }
 
@@ -364,6 +371,7 @@ namespace Avatax.Biz.DIServer
                     {
                         foreach (DocGenRunDoc loopDoc in processLoopDocs) { loopDoc.SetResultError(fr.error); }
                         run.UpdateDocumentStats();
+                        Auth.Logout(DIServerSession);
                         continue;
                     }
 
@@ -372,6 +380,7 @@ namespace Avatax.Biz.DIServer
                     {
                         foreach (DocGenRunDoc loopDoc in processLoopDocs) loopDoc.SetResultError(fr.error);
                         run.UpdateDocumentStats();
+                        Auth.Logout(DIServerSession);
                         continue;
                     }
 
@@ -419,17 +428,18 @@ namespace Avatax.Biz.DIServer
                         var newDoc = retAddObject as XmlDocument;
                         string docEntry = newDoc.SelectSingleNode("//*[local-name()='DocEntry']").InnerText;
                         
-                        // If reading the new document's data fails, newGeneratedDoc keeps its
-                        // earlier value. The second tax call is skipped and the documents end up
-                        // as PendingPostAvalara.
+                        // If reading the new document's data fails, the second tax call is skipped
+                        // and the documents end up as PendingPostAvalara with the new DocEntry.
                         fr = DataDIServer.GetNewDocumentData(DIServerSession, run.Params.TargetDocType, docEntry, run.Params.Draft);
                         if (fr.succeed)
+                        {
                             newGeneratedDoc = fr.returnObject as NewGeneratedDocModel;
-                        XmlNode baseNode = targetDoc.SelectSingleNode("//*[local-name()='Document']");
-                        // DocEntry and DocNum are added to the target XML so the second tax call
-                        // can refer to the posted document.
-                        DataDIServer.AppendChildNode(targetDoc, baseNode, "DocEntry", newGeneratedDoc.DocEntry.ToString());
-                        DataDIServer.AppendChildNode(targetDoc, baseNode, "DocNum", newGeneratedDoc.DocNum.ToString());
+                            XmlNode baseNode = targetDoc.SelectSingleNode("//*[local-name()='Document']");
+                            // DocEntry and DocNum are added to the target XML so the second tax call
+                            // can refer to the posted document.
+                            DataDIServer.AppendChildNode(targetDoc, baseNode, "DocEntry", newGeneratedDoc.DocEntry.ToString());
+                            DataDIServer.AppendChildNode(targetDoc, baseNode, "DocNum", newGeneratedDoc.DocNum.ToString());
+                        }
                         // Second tax call, the commit to the tax service, against the posted
                         // document (its DocNum is the transaction code). Draft targets skip it.
                         if (fr.succeed && !run.Params.Draft)
@@ -524,6 +534,7 @@ namespace Avatax.Biz.DIServer
             catch (Exception ex)
             {
                 Common.Log.Error(ex);
+                Auth.Logout(DIServerSession);
                 fr.SetFailed(ex);
                 run.SetResultError(fr.error);
 
@@ -631,15 +642,16 @@ namespace Avatax.Biz.DIServer
                 }
 
                 // When documents are merged and the run merges by business partner, the partner's
-                // data comes from the partner record, or from its father card when the value
-                // "cDelivery_sum" is found. In this case only CardCode, CardName, Address and
-                // PayToCode are set.
+                // data comes from the partner record, or from its father card when the father type
+                // is delivery consolidation ("cDelivery_sum"). In this case the partner gives only
+                // CardCode, CardName, Address and PayToCode; NumAtCard, SalesPersonCode and the
+                // header UDFs, which the tax calculation reads, come from the first document.
                 if (multipleConsolidate && runParams.ConsolidateBP)
                 {
                     FunctionResult fr = Methods.GetByField(DIServerSession, "oBusinessPartners", "CardCode", DataDIServer.GetNodeValue(baseNode, "CardCode"));
                     XmlDocument bpDocument = fr.returnObject as XmlDocument;
                     string fatherCard = DataDIServer.GetNodeValue(bpDocument, "FatherCard");
-                    if (fatherCard == "cDelivery_sum")
+                    if (DataDIServer.GetNodeValue(bpDocument, "FatherType") == "cDelivery_sum")
                     {
                         fr = Methods.GetByField(DIServerSession, "oBusinessPartners", "CardCode", fatherCard);
                         XmlDocument cardOneDocument = fr.returnObject as XmlDocument;
@@ -655,6 +667,10 @@ namespace Avatax.Biz.DIServer
                         DataDIServer.AppendChildNode(targetDocument, targetNode, "Address", DataDIServer.GetNodeValue(bpDocument, "Address"));
                         DataDIServer.AppendChildNode(targetDocument, targetNode, "PayToCode", DataDIServer.GetNodeValue(bpDocument, "BilltoDefault"));
                     }
+                    DataDIServer.AppendChildNode(targetDocument, targetNode, "NumAtCard", DataDIServer.GetNodeValue(baseNode, "NumAtCard"));
+                    DataDIServer.AppendChildNode(targetDocument, targetNode, "SalesPersonCode", DataDIServer.GetNodeValue(baseNode, "SalesPersonCode"));
+                    foreach (XmlNode udfNode in baseNode.SelectNodes("./*[starts-with(name(), 'U_')]"))
+                        DataDIServer.CopyNode(targetDocument, baseNode, targetNode, udfNode.Name);
                 }
                 else
                 {
@@ -687,8 +703,7 @@ namespace Avatax.Biz.DIServer
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "TransportationCode", DataDIServer.GetNodeValue(baseNode, "TransportationCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "UseShpdGoodsAct", DataDIServer.GetNodeValue(baseNode, "UseShpdGoodsAct"));
 
-                    // Every header UDF (a name starting with "U_") from the source is copied. This
-                    // only happens when documents are not merged by partner.
+                    // Every header UDF (a name starting with "U_") from the source is copied.
                     XmlNodeList udfNodes = baseNode.SelectNodes("./*[starts-with(name(), 'U_')]");
 
                     foreach (XmlNode udfNode in udfNodes)
@@ -1004,6 +1019,7 @@ namespace Avatax.Biz.DIServer
             catch (Exception ex)
             {
                 Common.Log.Error(ex);
+                sapDocumentInfo.DocumentTotal = docTotal;
                 return sapDocumentInfo;
             }
 
@@ -1027,7 +1043,7 @@ namespace Avatax.Biz.DIServer
                 double maxBalDueDraw = docInfo.DocumentTotal;
 
                 // A document with no line linked to a base document gets no down payments at all.
-                if (docInfo.BaseLines.Count == 0) return dpQryRslt;
+                if (docInfo.BaseLines.Count == 0) return new FunctionResult(true);
 
                 XmlNode dpNode = targetDoc.SelectSingleNode("//*[local-name()='DownPaymentsToDraw']");
                 // DownPaymentsToDraw is created on demand so rows from both the order and delivery
@@ -1325,7 +1341,7 @@ namespace Avatax.Biz.DIServer
         {
             try
             {
-                FunctionResult fr = new FunctionResult();
+                FunctionResult fr = new FunctionResult(true);
 
                 if (!shipViaParams.AddFreight) { return fr;  }
 
