@@ -341,7 +341,7 @@ namespace Valrabex.AvataxLogic
             foreach (var e in Rows(doc, "DocumentAdditionalExpenses"))
             {
                 string code = Str(e["ExpenseCode"]);
-                if (Dec(e["LineTotal"]) == 0 || !Is(e[TaxField], liable) && Is(e[TaxField], exempt) || excluded.Contains(code)) continue;
+                if (Dec(e["LineTotal"]) == 0 || !Is(e[TaxField], liable) && !Is(e[TaxField], exempt) || excluded.Contains(code)) continue;
                 var expense = DataServiceLayer.Freight(code);
                 freightTotal += Dec(e["LineTotal"]);
                 req.lines.Add(new LineItemModel

@@ -56,6 +56,55 @@ namespace Avatax.Tests
             Assert.Equal("Exempt", (string)school["exemptNo"]);
         }
 
+        // Request and answer of order 3's tax (Lone Star, Austin: lines from warehouse 02, freight 25; the default
+        // warehouse 01 is in Seattle) in a company of the test's own, after the given changes to it.
+        private JObject[] OrderThreeTax(string id, params string[] changes)
+        {
+            using (new OwnSap())
+            {
+                var session = (Session)Auth.Login().returnObject;
+                foreach (var sql in changes) Assert.True(Methods.Query(session, sql).succeed, sql);
+                Auth.Logout(session);
+                var tax = Ok(Call("avatax", "calculateDocumentTax", new { id = (string)SaveRun(id, "Sales Order 3").Single()["Id"] }, jwt));
+                return new[] { JObject.Parse((string)tax["Request"]), JObject.Parse((string)tax["Response"]) };
+            }
+        }
+
+        private static string At(JToken address) { return (string)address["region"] + "/" + (string)address["locationCode"]; }
+
+        [Fact]
+        public void DocumentExpensesGoByTheirTaxCodeFromTheirOriginWarehouse()
+        {
+            // Freight from warehouse 02; Insurance with the exempt code; Handling with SAP's own tax code.
+            var tax = OrderThreeTax("expenses", "UPDATE RDR3 SET U_VALRABEX_ORIADDR = '02' WHERE DocEntry = 3",
+                "INSERT INTO RDR3 (DocEntry, LineNum, ExpnsCode, LineTotal, TaxCode, Status) VALUES (3, 1, 2, 10, 'EXEMPT', 'O'), (3, 2, 3, 5, 'SEATTLE', 'O')");
+            Assert.Equal(new[] { "Body0  TX", "Body1  TX", "AdEx0  TX", "AdEx1 Exempt TaxCode WA" },
+                tax[0]["lines"].Select(l => l["ref2"] + " " + l["exemptionCode"] + " " + l["addresses"]["shipFrom"]["region"]));
+            Assert.Equal(125.81m, (decimal)tax[1]["totalTax"]);
+        }
+
+        [Fact]
+        public void LocationCodesOfALineOrOfTheFreightStayOnIt()
+        {
+            var settings = Ok(Call("avataxSettings", "get", new { }, jwt))["Settings"];
+            settings["DoNotSendShipToIfLocationProvided"] = true;
+            Ok(Call("avataxSettings", "save", new { data = settings }, jwt));
+            // The freight takes the reporting location HQ as its ship-to; the first line has its own locations.
+            var tax = OrderThreeTax("locations", "UPDATE ORDR SET U_VALRABEX_LOCATION = 'HQ' WHERE DocEntry = 3",
+                "UPDATE RDR1 SET U_VALRABEX_STLOCATION = 'DOCK', U_VALRABEX_SFLOCATION = 'BAY' WHERE DocEntry = 3 AND LineNum = 0");
+            SaveTaxSettings(jwt);
+            Assert.Equal(new[] { "/DOCK TX/BAY", "TX/ TX/", "/HQ WA/" }, tax[0]["lines"].Select(l => At(l["addresses"]["shipTo"]) + " " + At(l["addresses"]["shipFrom"])));
+            Assert.Equal("TX/ WA/", At(tax[0]["addresses"]["shipTo"]) + " " + At(tax[0]["addresses"]["shipFrom"]));
+            Assert.Equal(125.81m, (decimal)tax[1]["totalTax"]);
+        }
+
+        [Fact]
+        public void ServiceDocumentWithoutADefaultWarehouseIsTaxedAtItsShipTo()
+        {
+            var tax = OrderThreeTax("service", "UPDATE OADM SET DfltWhs = ''", "UPDATE ORDR SET DocType = 'S' WHERE DocEntry = 3");
+            Assert.Equal(new[] { 99m, 24.75m, 2.06m }, tax[1]["lines"].Select(l => (decimal)l["tax"]));
+        }
+
         [Fact]
         public void TaxCalculationRunWritesTheTaxIntoEachDocument()
         {

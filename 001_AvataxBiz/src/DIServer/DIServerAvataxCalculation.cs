@@ -436,8 +436,8 @@ namespace Avatax.Biz.DIServer
                 if (adminInfo.DefaultWarehouse != "")
                 {
                     // The default warehouse takes priority for the document shipFrom. If there is
-                    // none, the first loaded line's warehouse is used, which requires at least one
-                    // line.
+                    // none, the first loaded line's warehouse is used, when there is a line with
+                    // addresses (service lines have none).
                     if (gWhseAddresses.ContainsKey(adminInfo.DefaultWarehouse))
                         req.addresses.shipFrom = gWhseAddresses[adminInfo.DefaultWarehouse];
                     else
@@ -450,7 +450,7 @@ namespace Avatax.Biz.DIServer
                 }
                 else
                 {
-                    if (req.lines.Count > 0)
+                    if (req.lines.Count > 0 && req.lines[0].addresses != null)
                         req.addresses.shipFrom = req.lines[0].addresses.shipFrom;
                 }
 
@@ -793,11 +793,10 @@ namespace Avatax.Biz.DIServer
                     int expenseCode = Convert.ToInt32(DataDIServer.GetNodeValue(docAEsChilds[i], "ExpenseCode"));
                     string taxCode = DataDIServer.GetNodeValue(docAEsChilds[i], taxLiableField).Trim().ToLower();
 
-                    // An expense with the exempt code is skipped only if it does not also equal
-                    // the liable code. Every other code, including unrelated ones, still goes
-                    // through.
+                    // Only expenses with the liable or the exempt code go through; the exempt
+                    // ones are marked exempt below.
                     if (taxCode != taxLiableExp)
-                        if (taxCode == avataxSettings.AvataxExemptTaxCode.ToLower()) continue;
+                        if (taxCode != avataxSettings.AvataxExemptTaxCode.ToLower()) continue;
 
                     // Freight to be excluded
                     if ((from x in freightsToExclude where x.ExpnsCode == expenseCode.ToString() select x).Count() > 0) continue;
@@ -848,12 +847,12 @@ namespace Avatax.Biz.DIServer
                     if (taxCode == avataxSettings.AvataxExemptTaxCode.ToLower())
                         freightLine.exemptionCode = "Exempt TaxCode";
                     
-                    // shipTo is the request's own object, so changing locationCode and clearing
-                    // fields here also changes req.addresses.shipTo and every freight line.
-                    freightLine.addresses.shipTo = req.addresses.shipTo;
-                    // This overwrites any warehouse shipFrom resolved from U_VALRABEX_ORIADDR just
-                    // above.
-                    freightLine.addresses.shipFrom = req.addresses.shipFrom;
+                    // shipTo is a copy of the request's, so changing locationCode and clearing
+                    // fields here stay on this freight line.
+                    freightLine.addresses.shipTo = Newtonsoft.Json.Linq.JObject.FromObject(req.addresses.shipTo).ToObject<AddressLocationInfo>();
+                    // The document's shipFrom is used unless a warehouse shipFrom was resolved from
+                    // U_VALRABEX_ORIADDR just above.
+                    if (freightLine.addresses.shipFrom == null) freightLine.addresses.shipFrom = req.addresses.shipFrom;
                     freightLine.addresses.shipTo.locationCode = req.reportingLocationCode;
 
                     if (avataxSettings.DoNotSendShipToIfLocationProvided && !String.IsNullOrEmpty(freightLine.addresses.shipTo.locationCode))
@@ -999,9 +998,13 @@ namespace Avatax.Biz.DIServer
                             if (!String.IsNullOrEmpty(DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_SFLOCATION")))
                                 lineReq.addresses.shipFrom.locationCode = DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_SFLOCATION");
 
-                            // A line-level location overrides the document-level one.
+                            // A line-level location overrides the document-level one, on a copy of
+                            // the cached warehouse address, which other lines and the document can share.
                             if (!String.IsNullOrEmpty(DataDIServer.GetNodeValue(docLinesChilds[i], "U_VALRABEX_SFLOCATION")))
+                            {
+                                lineReq.addresses.shipFrom = Newtonsoft.Json.Linq.JObject.FromObject(lineReq.addresses.shipFrom).ToObject<AddressLocationInfo>();
                                 lineReq.addresses.shipFrom.locationCode = DataDIServer.GetNodeValue(docLinesChilds[i], "U_VALRABEX_SFLOCATION");
+                            }
 
                             //TaxCode
                             string taxCode = DataDIServer.GetNodeValue(docLinesChilds[i], "U_VALRABEX_TAXCODOVER");
@@ -1052,8 +1055,9 @@ namespace Avatax.Biz.DIServer
                                         break;
                                 }
                             }
-                            // Lines without their own ship-to share the document's shipTo object.
-                            if (lineReq.addresses.shipTo == null) lineReq.addresses.shipTo = req.addresses.shipTo;
+                            // Lines without their own ship-to get a copy of the document's shipTo, so
+                            // the location code and clearing below stay on the line.
+                            if (lineReq.addresses.shipTo == null) lineReq.addresses.shipTo = Newtonsoft.Json.Linq.JObject.FromObject(req.addresses.shipTo).ToObject<AddressLocationInfo>();
 
                             // Manually overriding shipTo locationCode
                             if (!String.IsNullOrEmpty(DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_STLOCATION")))
