@@ -1912,8 +1912,8 @@ namespace Avatax.Biz.DIServer
                     // repeat runs start from 0.
                     double newTaxRate = taxRate + Convert.ToDouble(detailJuris.Sum(x => x.rate));
                     double newTaxAmount = taxAmount + Convert.ToDouble(detailJuris.Sum(x => x.taxCalculated));
-                    DataDIServer.AppendChildNode(targetDoc, jurNode, "ExternalCalcTaxRate", newTaxRate.ToString());
-                    DataDIServer.AppendChildNode(targetDoc, jurNode, "ExternalCalcTaxAmount", newTaxAmount.ToString());
+                    DataDIServer.AppendChildNode(targetDoc, jurNode, "ExternalCalcTaxRate", newTaxRate.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    DataDIServer.AppendChildNode(targetDoc, jurNode, "ExternalCalcTaxAmount", newTaxAmount.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
                 
             } catch (Exception ex)
