@@ -669,8 +669,6 @@ namespace Avatax.Biz.DIServer
                     }
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "NumAtCard", DataDIServer.GetNodeValue(baseNode, "NumAtCard"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "SalesPersonCode", DataDIServer.GetNodeValue(baseNode, "SalesPersonCode"));
-                    foreach (XmlNode udfNode in baseNode.SelectNodes("./*[starts-with(name(), 'U_')]"))
-                        DataDIServer.CopyNode(targetDocument, baseNode, targetNode, udfNode.Name);
                 }
                 else
                 {
@@ -702,13 +700,14 @@ namespace Avatax.Biz.DIServer
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "TransportationCode", DataDIServer.GetNodeValue(baseNode, "TransportationCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "TransportationCode", DataDIServer.GetNodeValue(baseNode, "TransportationCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "UseShpdGoodsAct", DataDIServer.GetNodeValue(baseNode, "UseShpdGoodsAct"));
-
-                    // Every header UDF (a name starting with "U_") from the source is copied.
-                    XmlNodeList udfNodes = baseNode.SelectNodes("./*[starts-with(name(), 'U_')]");
-
-                    foreach (XmlNode udfNode in udfNodes)
-                        DataDIServer.CopyNode(targetDocument, baseNode, targetNode, udfNode.Name);
                 }
+
+                // Every header UDF (a name starting with "U_") from the source is copied, whether
+                // or not documents are merged by partner.
+                XmlNodeList udfNodes = baseNode.SelectNodes("./*[starts-with(name(), 'U_')]");
+
+                foreach (XmlNode udfNode in udfNodes)
+                    DataDIServer.CopyNode(targetDocument, baseNode, targetNode, udfNode.Name);
 
 
                 return new FunctionResult(true);
