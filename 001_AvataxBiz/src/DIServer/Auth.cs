@@ -13,10 +13,10 @@ namespace Avatax.Biz.DIServer
             {
                 funcResult = Settings.DIServerSettingsGet ();
                 if ( !funcResult.succeed ) return funcResult;
-            global::Avatax.Biz.Models.DIServerSettingsModel dIServerSetting = funcResult.returnObject as global::Avatax.Biz.Models.DIServerSettingsModel;
+                global::Avatax.Biz.Models.DIServerSettingsModel settings = funcResult.returnObject as global::Avatax.Biz.Models.DIServerSettingsModel;
                 // The session comes from the settings' own SOAP login document, so the database
                 // name and type on the session match what the server was asked to log into.
-                funcResult = DIServerGetSession (dIServerSetting, dIServerSetting.SOAPGet ());
+                funcResult = DIServerGetSession (settings, settings.SOAPGet ());
                 return funcResult;
             }
             catch ( System.Exception err )
@@ -34,23 +34,21 @@ namespace Avatax.Biz.DIServer
             Valrabex.Common.FunctionResult funcResult = new Valrabex.Common.FunctionResult ();
             try
             {
-                SBODI_Server.Node SAPServer = new SBODI_Server.Node ();
-
                 System.Xml.XmlDocument responseDoc = new System.Xml.XmlDocument ();
 
-                responseDoc.LoadXml ( SOAPHelpers.IntercatWithDIServer (soapLogin).OuterXml );
+                responseDoc.LoadXml ( SOAPHelpers.InteractWithDIServer (soapLogin).OuterXml );
 
                 funcResult = SOAPHelpers.HasErrors ( responseDoc );
                 if ( !funcResult.succeed ) return funcResult;
 
-                global::Avatax.Biz.DIServer.Session dIServerSession = new Session ();
+                global::Avatax.Biz.DIServer.Session session = new Session ();
                 // SelectSingleNode returns null when the response has no SessionID, so InnerText
                 // then throws and the catch turns it into a failed result.
-                dIServerSession.SessionID = responseDoc.SelectSingleNode ( "//*[local-name()='SessionID']" ).InnerText;
-                dIServerSession.DataBaseType = settings.DataBaseType;
-                dIServerSession.DatabaseName = settings.DatabaseName;
+                session.SessionID = responseDoc.SelectSingleNode ( "//*[local-name()='SessionID']" ).InnerText;
+                session.DataBaseType = settings.DataBaseType;
+                session.DatabaseName = settings.DatabaseName;
 
-                funcResult.SetSucceed ( dIServerSession );
+                funcResult.SetSucceed ( session );
                 return funcResult;
             }
             catch ( System.Exception err )

@@ -96,7 +96,7 @@ namespace Avatax.Biz.DIServer
             FunctionResult rslt = new FunctionResult();
             try
             {
-                string udfField;
+                string udfValue;
                 XmlNode docNode = xmlDoc.SelectSingleNode(".//*[local-name()='Document']");
                 // Committing is skipped when the configured UDF holds any value. A missing UDF
                 // fails the commit without the skip flag, while a filled UDF fails with it set to
@@ -105,14 +105,14 @@ namespace Avatax.Biz.DIServer
                 {
                     try
                     {
-                        udfField = DataDIServer.GetDirectNodeValue(docNode, avataxSettings.SkipCommitPostableDocumentCheckUDF);
+                        udfValue = DataDIServer.GetDirectNodeValue(docNode, avataxSettings.SkipCommitPostableDocumentCheckUDF);
                     }
                     catch (Exception)
                     {
                         rslt.SetFailed("Skip commit for postable document is enabled. But configured UDF is not found: " + avataxSettings.SkipCommitPostableDocumentCheckUDF, false);
                         return rslt;
                     }
-                    if (!String.IsNullOrEmpty(udfField))
+                    if (!String.IsNullOrEmpty(udfValue))
                     {
                         rslt.SetFailed(String.Format("Skip commit for postable document enabled. This document UDF {0} has a value. Skipping commit", avataxSettings.SkipCommitPostableDocumentCheckUDF), true);
                         return rslt;
@@ -212,7 +212,7 @@ namespace Avatax.Biz.DIServer
                     taxLiableField = "TaxCode";
 
                 // A cancelled document reverses signs and changes the transaction code below.
-                bool isCancelled = DataDIServer.GetNodeValue(targetDoc, "Cancelled").ToString() == "tYES";
+                bool isCancelled = DataDIServer.GetNodeValue(targetDoc, "Cancelled") == "tYES";
                 bool isTheDocTaxable = false;
                 XmlNode docLinesTarget;
                 docLinesTarget = targetDoc.SelectSingleNode("//*[local-name()='DocumentLines']");    
@@ -289,11 +289,9 @@ namespace Avatax.Biz.DIServer
                 if (!result.succeed) return result;
                 BusinessPartnerModel bp = result.returnObject as BusinessPartnerModel;
 
-                BusinessPartnerModel affectedBp = null;
                 if (bp.FatherCard != null && bp.FatherCard != "")
                     result = DataDIServer.BusinessPartnerGet(DIServerSession, bp.FatherCard, avataxSettings);
 
-                if (result.succeed) affectedBp = result.returnObject as BusinessPartnerModel;
                 switch (docObjCode)
                 {
                     case "15":
@@ -460,16 +458,16 @@ namespace Avatax.Biz.DIServer
                 req.date = DateTime.ParseExact(DataDIServer.GetNodeValue(docNode, "DocDate"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                 req.discount = totalDiscount;
                 // creditOrder is -1, so a discount of 25 becomes -25 when the document reverses
-                // sales: an uncommitted return or a cancelled invoice. With the types set above,
-                // the cancelled invoice case is the one the shown switch can produce.
+                // sales: a return that is not cancelled or a cancelled invoice. With the types set
+                // above, the cancelled invoice case is the one the switch can produce.
                 if ((req.type == DocumentType.ReturnInvoice && !isCancelled) || (req.type == DocumentType.SalesInvoice && isCancelled) || (req.type == DocumentType.ReturnOrder && !isCancelled))
                     req.discount = req.discount * creditOrder;
                 req.salespersonCode = DataDIServer.GetNodeValue(targetDoc, "SalesPersonCode");
-                string poddocNum = DataDIServer.GetNodeValue(targetDoc, "NumAtCard");
+                string purchaseOrderNo = DataDIServer.GetNodeValue(targetDoc, "NumAtCard");
                 // The purchase order number is cut to its first 50 characters. For example, a
                 // 60-character NumAtCard loses its last 10.
-                if (poddocNum.Length > 50) poddocNum = poddocNum.Substring(0, 50);
-                req.purchaseOrderNo = poddocNum;
+                if (purchaseOrderNo.Length > 50) purchaseOrderNo = purchaseOrderNo.Substring(0, 50);
+                req.purchaseOrderNo = purchaseOrderNo;
 
                 if (!avataxSettings.CompanyCodeFromUDF)
                     req.companyCode = avataxSettings.CompanyCode;
@@ -1235,19 +1233,18 @@ namespace Avatax.Biz.DIServer
         /// </summary>
         static bool LineMustCalculateTax(AvataxSettings avataxSettings, Models.SapCompanyInfoModel sapCompanyInfo, XmlNode line)
         {
-            FunctionResult rslt = new FunctionResult();
             try
             {
-                string taxLiableExp;
+                string taxLiableField;
                 if (sapCompanyInfo.SapCompanyLocalization == Valrabex.AvataxLogic.Models.Enums.CompanyLocalization.Argentina)
-                    taxLiableExp = "VatGroup";
+                    taxLiableField = "VatGroup";
                 else
-                    taxLiableExp = "TaxCode";
+                    taxLiableField = "TaxCode";
 
                 string taxLiableCode = avataxSettings.TaxResultToDocumentAs == Models.AvataxSettingsModel.TaxResultToDocumentAsEnum.SAPExternalTax ?
                     avataxSettings.ExternalTaxCode.ToLower() : avataxSettings.AvataxTaxCode.ToLower();
 
-                string taxCode = DataDIServer.GetNodeValue(line, taxLiableExp).ToLower();
+                string taxCode = DataDIServer.GetNodeValue(line, taxLiableField).ToLower();
                 if (taxCode == taxLiableCode || taxCode == avataxSettings.AvataxExemptTaxCode.ToLower()) return true;
 
                 // Validating expense lines. If there's any expense with tax code, we load document
@@ -1257,7 +1254,7 @@ namespace Avatax.Biz.DIServer
                 {
                     foreach (XmlNode docAE in docLinesAE.ChildNodes)
                     {
-                        taxCode = DataDIServer.GetNodeValue(docAE, taxLiableExp).ToLower();
+                        taxCode = DataDIServer.GetNodeValue(docAE, taxLiableField).ToLower();
                         if (taxCode == taxLiableCode || taxCode == avataxSettings.AvataxExemptTaxCode.ToLower()) return true;
                     }
                 }
@@ -1266,7 +1263,6 @@ namespace Avatax.Biz.DIServer
             catch (Exception ex)
             {
                 Common.Log.Error(ex);
-                rslt.SetFailed(ex);
                 return false;
             }
         }
@@ -1434,11 +1430,11 @@ namespace Avatax.Biz.DIServer
             maxLineNum = 0;
             try
             {
-                string isLineItem;
+                string lineItemField;
                 if (DataDIServer.GetNodeValue(targetDoc, "DocType") == "dDocument_Items")
-                    isLineItem = "ItemCode";
+                    lineItemField = "ItemCode";
                 else
-                    isLineItem = "ItemDescription";
+                    lineItemField = "ItemDescription";
 
                 XmlNode taxLines = targetDoc.SelectSingleNode("//*[local-name()='DocumentLines']");
                 XmlNodeList taxLinesNumChild = taxLines.SelectNodes(".//*[local-name()='DocumentLine']");
@@ -1447,7 +1443,7 @@ namespace Avatax.Biz.DIServer
                     // Lines matching the configured tax line item are detached here. LineNum is
                     // still read from the detached node, so maxLineNum also counts the removed tax
                     // line.
-                    if (DataDIServer.GetNodeValue(taxLinesNumChild[i], isLineItem).Trim().ToLower() == avataxSettings.LineItem.Trim().ToLower())
+                    if (DataDIServer.GetNodeValue(taxLinesNumChild[i], lineItemField).Trim().ToLower() == avataxSettings.LineItem.Trim().ToLower())
                         taxLinesNumChild[i].ParentNode.RemoveChild(taxLinesNumChild[i]);
 
                     // Calculate Line Number
@@ -1547,17 +1543,16 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string taxLiableCode;
+                string taxLiableField;
                 if (sapCompanyInfo.SapCompanyLocalization == Valrabex.AvataxLogic.Models.Enums.CompanyLocalization.Argentina)
-                    taxLiableCode = "VatGroup";
+                    taxLiableField = "VatGroup";
                 else
-                    taxLiableCode = "TaxCode";
+                    taxLiableField = "TaxCode";
 
                 // The total tax becomes the price of a single-quantity line, so the document total
                 // includes the tax as an ordinary line.
                 string taxNum = Convert.ToDouble(taxResponse.totalTax).ToString();
                 taxLines = targetDoc.SelectSingleNode("//*[local-name()='DocumentLines']");
-                XmlNodeList taxNumChild = taxLines.SelectNodes(".//*[local-name()='DocumentLine']");
 
                 /* Document Items*/
                 if (DataDIServer.GetNodeValue(targetDoc, "DocType") == "dDocument_Items")
@@ -1578,7 +1573,7 @@ namespace Avatax.Biz.DIServer
                     // Item Type
                     DataDIServer.AppendChildNode(targetDoc, taxLn, "LineType", "dlt_Regular");
                     //TaxCode
-                    DataDIServer.AppendChildNode(targetDoc, taxLn, taxLiableCode, avataxSettings.AvataxTaxCode);
+                    DataDIServer.AppendChildNode(targetDoc, taxLn, taxLiableField, avataxSettings.AvataxTaxCode);
                     //Tax
                     DataDIServer.AppendChildNode(targetDoc, taxLn, "LineTotal", taxNum);
                     taxLines.AppendChild(taxLn);
@@ -1589,7 +1584,7 @@ namespace Avatax.Biz.DIServer
                     taxLn = targetDoc.CreateElement("DocumentLine", taxLines.NamespaceURI);
                     DataDIServer.AppendChildNode(targetDoc, taxLn, "LineNum", (maxLineNum + 1).ToString());
                     //TaxCode
-                    DataDIServer.AppendChildNode(targetDoc, taxLn, taxLiableCode, avataxSettings.AvataxTaxCode);
+                    DataDIServer.AppendChildNode(targetDoc, taxLn, taxLiableField, avataxSettings.AvataxTaxCode);
                     //Description
                     DataDIServer.AppendChildNode(targetDoc, taxLn, "ItemDescription", avataxSettings.LineItem);
                     // Account code (Tax GL Account)
@@ -1624,7 +1619,7 @@ namespace Avatax.Biz.DIServer
                 // accepted as plain values.
                 DataDIServer.RemoveNodeAttributes(docNode.SelectSingleNode(".//*[local-name()='U_VALRABEX_ATCAL']"));
                 // The calculation date stamps today's local date as yyyy-MM-dd.
-                DataDIServer.SetNodeValue(docNode, "U_VALRABEX_TAXCDAT", Convert.ToDateTime(DateTime.Now).ToString("yyyy-MM-dd"));
+                DataDIServer.SetNodeValue(docNode, "U_VALRABEX_TAXCDAT", DateTime.Now.ToString("yyyy-MM-dd"));
                 DataDIServer.RemoveNodeAttributes(docNode.SelectSingleNode(".//*[local-name()='U_VALRABEX_TAXCDAT']"));
                 rslt.SetSucceed();
                 return rslt;
@@ -1653,20 +1648,18 @@ namespace Avatax.Biz.DIServer
                     // The trailing dot keeps line 1 from also matching the expenses of lines 10,
                     // 11 and so on. "LinAddExp1." matches "LinAddExp1.3" but not "LinAddExp12.3".
                     IEnumerable<Avalara.AvaTax.RestClient.TransactionLineModel> add = (from x in taxResponse.lines where x.ref2.StartsWith("LinAddExp" + lineNum + ".") select x);
-                    XmlNode xmlTn = xmlNd.SelectSingleNode("DocumentLine/LineNum[text()='" + taxLine.ref2.Replace("Body", "") + "']");
+                    XmlNode xmlTn = xmlNd.SelectSingleNode("DocumentLine/LineNum[text()='" + lineNum + "']");
                     if (xmlTn != null && xmlTn.ParentNode != null)
                     {
                         xmlTn = xmlTn.ParentNode;
-                        decimal taxRate = new decimal();
-                        taxRate = Convert.ToDecimal(taxLine.details.Sum(x => x.rate));
+                        decimal taxRate = Convert.ToDecimal(taxLine.details.Sum(x => x.rate));
                         // Rates are summed across all jurisdiction details and across the line's
                         // own expenses. For example, a line with state 0.06 and city 0.02, plus an
                         // expense with 0.06, stores 0.14.
                         if (add.Count() > 0) taxRate += Convert.ToDecimal(add.Sum(x => x.details.Sum(z => z.rate)));
                         XmlNode temp = DataDIServer.AppendChildNode(targetDoc, xmlTn, "U_VALRABEX_TAXRATE", taxRate.ToString());
                         DataDIServer.RemoveNodeAttributes(temp);
-                        decimal taxCalc = new decimal();
-                        taxCalc = Convert.ToDecimal(taxLine.details.Sum(x => x.taxCalculated));
+                        decimal taxCalc = Convert.ToDecimal(taxLine.details.Sum(x => x.taxCalculated));
                         if (add.Count() > 0) taxCalc += Convert.ToDecimal(add.Sum(x => x.details.Sum(z => z.taxCalculated)));
                         temp = DataDIServer.AppendChildNode(targetDoc, xmlTn, "U_VALRABEX_TAXTAXT", taxCalc.ToString());
                         DataDIServer.RemoveNodeAttributes(temp);
@@ -1685,7 +1678,7 @@ namespace Avatax.Biz.DIServer
                         // Reverse calculation rewrites price and total only on open lines. With
                         // lineAmount 90 and quantity 3, UnitPrice becomes 30 and LineTotal becomes
                         // 90. A zero quantity from the service would divide by zero here.
-                        if (DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_TAXINCL").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_REVCALC").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(xmlTn, "LineStatus").ToString() == "bost_Open")
+                        if (DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_TAXINCL").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_REVCALC").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(xmlTn, "LineStatus") == "bost_Open")
                         {
                             // NEW UNIT PRICE = LINE AMOUNT / QTY
                             DataDIServer.AppendChildNode(targetDoc, xmlTn, "UnitPrice", Convert.ToDouble(taxLine.lineAmount / taxLine.quantity).ToString());
@@ -1724,7 +1717,7 @@ namespace Avatax.Biz.DIServer
                                     DataDIServer.AppendChildNode(targetDoc, xmlTn, "U_VALRABEX_AVMSG", invMsgs.FirstOrDefault().content);
                             }
                         }
-                        if (DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_TAXINCL").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_REVCALC").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(xmlTn, "Status").ToString() == "bost_Open")
+                        if (DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_TAXINCL").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(targetDoc, "U_VALRABEX_REVCALC").ToUpper().Trim() == "Y" && DataDIServer.GetNodeValue(xmlTn, "Status") == "bost_Open")
                         {
                             DataDIServer.AppendChildNode(targetDoc, xmlTn, "LineTotal", Convert.ToDouble(taxLine.lineAmount).ToString());
                         }
@@ -1788,10 +1781,10 @@ namespace Avatax.Biz.DIServer
                     }
                 }
 
-                XmlNode docExpenses1 = targetDoc.SelectSingleNode(".//*[local-name()='DocumentAdditionalExpenses']");
-                if (docExpenses1 != null)
+                XmlNode docAdditionalExpenses = targetDoc.SelectSingleNode(".//*[local-name()='DocumentAdditionalExpenses']");
+                if (docAdditionalExpenses != null)
                 {
-                    foreach (XmlNode docExpense in docExpenses1.ChildNodes)
+                    foreach (XmlNode docExpense in docAdditionalExpenses.ChildNodes)
                     {
                         string taxCode = DataDIServer.GetNodeValue(docExpense, "TaxCode");
                         if (taxCodes.Count(x => x.Code.ToLower() == taxCode.ToLower()) < 1) continue;
@@ -1820,7 +1813,6 @@ namespace Avatax.Biz.DIServer
             string jurCode;
             bool found = false;
             XmlNode jurNode = null;
-            int newLines = 0;
 
             try
             {
@@ -1830,7 +1822,7 @@ namespace Avatax.Biz.DIServer
 
                 XmlNode jurTaxes = docLine.SelectSingleNode(".//*[local-name()='" + prefixJurisdictionNode + "TaxJurisdictions']");
                 // The jurisdictions container is created if missing. Note that it is created
-                // without the document namespace, unlike the jurisdiction nodes added inside it.
+                // without a namespace; the jurisdiction nodes added inside it take its namespace.
                 if (jurTaxes == null)
                 {
                     jurTaxes = targetDoc.CreateElement(prefixJurisdictionNode + "TaxJurisdictions");
@@ -1901,7 +1893,6 @@ namespace Avatax.Biz.DIServer
                         DataDIServer.AppendChildNode(targetDoc, jurNode, "JurisdictionCode", 
                             jurCode);
                         jurTaxes.AppendChild(jurNode);
-                        newLines++;
                     }
                     IEnumerable<Avalara.AvaTax.RestClient.TransactionLineDetailModel> detailJuris = (from x in taxDetails where x.jurisdictionType == detailJurisType select x);
                     double taxRate = DataDIServer.GetNodeValueAsDouble(jurNode, "ExternalCalcTaxRate");
@@ -2063,7 +2054,7 @@ namespace Avatax.Biz.DIServer
                         DataDIServer.SetNodeValue(taxExpenseLine, "Remarks", "");
                     }
                 }
-                // found refers to the last excluded expense seen. The whole tax is added onto that
+                // taxExpenseLine refers to the last excluded expense seen. The whole tax is added onto that
                 // line rather than creating a new one.
                 if (found)
                 {

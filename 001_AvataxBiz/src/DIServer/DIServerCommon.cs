@@ -16,20 +16,20 @@ namespace Avatax.Biz.DIServer
         /// </summary>
         public static FunctionResult FreightsToExcludeGet(Session session, AvataxSettings avataxSettings)
         {
-            var singleExpense = "";
+            var expenseCodes = "";
             var result = new FunctionResult();
             var additionalExpenses = new List<AdditionalExpenseModel>();
             try
             {
                 // Codes are joined as "a, b, c" to fill an SQL IN list in the query template.
-                singleExpense = string.Format("{0}", avataxSettings.Freight);
+                expenseCodes = string.Format("{0}", avataxSettings.Freight);
                 if (avataxSettings.DiscriminateTaxes)
                 {
-                    singleExpense += string.Format(", {0}", avataxSettings.FreightCountry);
-                    singleExpense += string.Format(", {0}", avataxSettings.FreightState);
-                    singleExpense += string.Format(", {0}", avataxSettings.FreightCity);
-                    singleExpense += string.Format(", {0}", avataxSettings.FreightCounty);
-                    singleExpense += string.Format(", {0}", avataxSettings.FreightSpecial);
+                    expenseCodes += string.Format(", {0}", avataxSettings.FreightCountry);
+                    expenseCodes += string.Format(", {0}", avataxSettings.FreightState);
+                    expenseCodes += string.Format(", {0}", avataxSettings.FreightCity);
+                    expenseCodes += string.Format(", {0}", avataxSettings.FreightCounty);
+                    expenseCodes += string.Format(", {0}", avataxSettings.FreightSpecial);
                 }
                 if (avataxSettings.UseFreightByBranch)
                 {
@@ -37,17 +37,17 @@ namespace Avatax.Biz.DIServer
                     // commas.
                     foreach (var freight in avataxSettings.FreightByBranch)
                         if (freight.FreightCode.Trim() != "")
-                            singleExpense += string.Format(", {0}", freight.FreightCode);
+                            expenseCodes += string.Format(", {0}", freight.FreightCode);
                 }
                 if (avataxSettings.ShipEasyAddExpense && !avataxSettings.ShipEasyExpenseTaxable)
                 {
                     if (avataxSettings.ShipEasyFreight.Trim() != "")
-                        singleExpense += string.Format(", {0}", avataxSettings.ShipEasyFreight);
+                        expenseCodes += string.Format(", {0}", avataxSettings.ShipEasyFreight);
                 }
                 // A blank main freight setting leaves a leading ", " before the other codes.
-                singleExpense = singleExpense.TrimStart(',', ' ');
+                expenseCodes = expenseCodes.TrimStart(',', ' ');
                 // Covers the case where no freight code is set at all.
-                if (singleExpense.Trim() == "")
+                if (expenseCodes.Trim() == "")
                 {
                     result.SetSucceed(additionalExpenses);
                     return result;
@@ -55,12 +55,12 @@ namespace Avatax.Biz.DIServer
                 // Only digits, commas and spaces may reach the query, because the list is
                 // formatted straight into the SQL text; for example "12, 15" passes and "12;x"
                 // fails.
-                if (singleExpense.Any(c => (c < '0' || c > '9') && c != ',' && c != ' '))
+                if (expenseCodes.Any(c => (c < '0' || c > '9') && c != ',' && c != ' '))
                 {
                     result.SetFailed("Freight expense codes in settings must be numeric");
                     return result;
                 }
-                var cmd = string.Format(DbQueries.Get(session.DataBaseType, "AdditionalExpensesGetIn"), singleExpense);
+                var cmd = string.Format(DbQueries.Get(session.DataBaseType, "AdditionalExpensesGetIn"), expenseCodes);
                 result = Methods.Query(session, cmd);
                 if (!result.succeed) return result;
                 var xmlDocument = result.returnObject as XmlDocument;
@@ -69,8 +69,8 @@ namespace Avatax.Biz.DIServer
                 {
                     // Each row is copied into its own node so the "//" searches below match only
                     // inside that row instead of returning the first row of the whole result.
-                    var xmlDocument2 = new XmlDocument().ImportNode(rowNode, true);
-                    additionalExpenses.Add(new AdditionalExpenseModel() { ExpnsCode = xmlDocument2.SelectSingleNode("//*[local-name()='ExpnsCode']").InnerText, ExpnsName = xmlDocument2.SelectSingleNode("//*[local-name()='ExpnsName']").InnerText });
+                    var rowCopy = new XmlDocument().ImportNode(rowNode, true);
+                    additionalExpenses.Add(new AdditionalExpenseModel() { ExpnsCode = rowCopy.SelectSingleNode("//*[local-name()='ExpnsCode']").InnerText, ExpnsName = rowCopy.SelectSingleNode("//*[local-name()='ExpnsName']").InnerText });
                 }
 
                 result.SetSucceed(additionalExpenses);
@@ -78,7 +78,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                global::Avatax.Biz.Common.Log.Error(exc);
+                Common.Log.Error(exc);
                 return new FunctionResult(exc);
             }
         }

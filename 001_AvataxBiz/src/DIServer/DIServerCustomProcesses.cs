@@ -43,12 +43,11 @@ namespace Avatax.Biz.DIServer
                     case RetailDeliveryFeeModeType.UDF:
                         {
                             nodeDocument = xmlDoc.SelectSingleNode(".//*[local-name()='Document']");
-                            // This first read only checks that the UDF exists on the header, so a
-                            // missing UDF gives a clear settings message instead of a generic
-                            // exception.
+                            // GetDirectNodeValue returns "" for a missing UDF, so this message is given
+                            // only when there is no Document node or the UDF name breaks the XPath.
                             try
                             {
-                                var udfValue = DataDIServer.GetDirectNodeValue(nodeDocument, avataxSettings.RetailDeliveryFeeUDF);
+                                DataDIServer.GetDirectNodeValue(nodeDocument, avataxSettings.RetailDeliveryFeeUDF);
                             }
                             catch (Exception)
                             {
@@ -57,7 +56,7 @@ namespace Avatax.Biz.DIServer
                             }
                             // Comparison trims and ignores case, so " y " counts as "Y"; any other
                             // value leaves the document unchanged.
-                            if (DataDIServer.GetDirectNodeValue(nodeDocument, avataxSettings.RetailDeliveryFeeUDF).ToString().Trim().ToUpper() != "Y")
+                            if (DataDIServer.GetDirectNodeValue(nodeDocument, avataxSettings.RetailDeliveryFeeUDF).Trim().ToUpper() != "Y")
                             {
                                 result.SetSucceed(xmlDoc);
                                 return result;
@@ -71,7 +70,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                global::Avatax.Biz.Common.Log.Error(exc);
+                Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }
@@ -92,15 +91,15 @@ namespace Avatax.Biz.DIServer
                     result.SetSucceed(new RetVal() { Result = false, Value = "" });
                     return result;
                 }
-                var nodeDocumentDataCollection = xmlDoc.SelectSingleNode("//*[local-name()='AddressExtension']");
+                var addressExtensionNode = xmlDoc.SelectSingleNode("//*[local-name()='AddressExtension']");
                 // Colorado is checked before Minnesota, so with both enabled the first enabled
                 // match decides the Value.
-                if (avataxSettings.RetailDeliveryFeeColoradoEnabled && DataDIServer.GetNodeValue(nodeDocumentDataCollection, "ShipToState").ToString().ToUpper() == "CO")
+                if (avataxSettings.RetailDeliveryFeeColoradoEnabled && DataDIServer.GetNodeValue(addressExtensionNode, "ShipToState").ToUpper() == "CO")
                 {
                     result.SetSucceed(new RetVal() { Result = true, Value = "Colorado" });
                     return result;
                 }
-                if (avataxSettings.RetailDeliveryFeeMinnesotaEnabled && DataDIServer.GetNodeValue(nodeDocumentDataCollection, "ShipToState").ToString().ToUpper() == "MN")
+                if (avataxSettings.RetailDeliveryFeeMinnesotaEnabled && DataDIServer.GetNodeValue(addressExtensionNode, "ShipToState").ToUpper() == "MN")
                 {
                     result.SetSucceed(new RetVal() { Result = true, Value = "Minnesota" });
                     return result;
@@ -129,11 +128,11 @@ namespace Avatax.Biz.DIServer
                 // The lines are copied into a separate document so these searches cannot change
                 // the XML that gets posted.
                 var nodeDocumentLines = new XmlDocument().ImportNode(xmlDoc.SelectSingleNode("//*[local-name()='DocumentLines']"), true);
-                var nodeDocumentLinesdocDataCollection = nodeDocumentLines.SelectNodes(".//*[local-name()='DocumentLine']");
-                for (int i = 0; i < nodeDocumentLinesdocDataCollection.Count; i++)
+                var documentLineNodes = nodeDocumentLines.SelectNodes(".//*[local-name()='DocumentLine']");
+                for (int i = 0; i < documentLineNodes.Count; i++)
                 {
-                    var shipType = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "U_VALRABEX_SHPTYPE");
-                    var shipToCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "ShipToCode");
+                    var shipType = DataDIServer.GetNodeValue(documentLineNodes[i], "U_VALRABEX_SHPTYPE");
+                    var shipToCode = DataDIServer.GetNodeValue(documentLineNodes[i], "ShipToCode");
                     // Lines without a ship type are skipped; only the "address" ship type is
                     // resolved against the business partner's shipping addresses.
                     if (shipType == null) continue;
@@ -170,7 +169,7 @@ namespace Avatax.Biz.DIServer
             }
             catch (Exception exc)
             {
-                global::Avatax.Biz.Common.Log.Error(exc);
+                Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }
@@ -193,24 +192,24 @@ namespace Avatax.Biz.DIServer
                 // Assumes DocumentLines exists; RetailDeliveryFeeApplies can return true from a
                 // header or AIS match even when it is missing, and the null access then fails
                 // through the catch.
-                var nodeDocumentLinesdocDataCollection = nodeDocumentLines.SelectNodes(".//*[local-name()='DocumentLine']");
+                var documentLineNodes = nodeDocumentLines.SelectNodes(".//*[local-name()='DocumentLine']");
                 var bFoundRetailDeliveryFeeItem = false;
-                XmlNode nodeDocLineRetailDeliveryFeeDataCollection = null;
+                XmlNode feeLineNode = null;
                 var lineNumber = 0;
                 var warehouseCode = "";
-                for (var i = 0; i < nodeDocumentLinesdocDataCollection.Count; i++)
+                for (var i = 0; i < documentLineNodes.Count; i++)
                 {
-                    if (DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "ItemCode").ToString().ToLower() == avataxSettings.RetailDeliveryFeeItem.ToLower())
+                    if (DataDIServer.GetNodeValue(documentLineNodes[i], "ItemCode").ToLower() == avataxSettings.RetailDeliveryFeeItem.ToLower())
                     {
                         bFoundRetailDeliveryFeeItem = true;
-                        nodeDocLineRetailDeliveryFeeDataCollection = nodeDocumentLinesdocDataCollection[i];
+                        feeLineNode = documentLineNodes[i];
                     }
                     // Non-numeric LineNum values are ignored; with lines 0, 3, 1 the new line gets
                     // LineNum 4.
-                    if (int.TryParse(DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "LineNum"), out int compareLineNum))
+                    if (int.TryParse(DataDIServer.GetNodeValue(documentLineNodes[i], "LineNum"), out int compareLineNum))
                         if (compareLineNum > lineNumber) lineNumber = compareLineNum;
-                    var shipType = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "U_VALRABEX_SHPTYPE");
-                    var shipToCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "ShipToCode");
+                    var shipType = DataDIServer.GetNodeValue(documentLineNodes[i], "U_VALRABEX_SHPTYPE");
+                    var shipToCode = DataDIServer.GetNodeValue(documentLineNodes[i], "ShipToCode");
                     // The first line shipping to a CO or MN address sets the warehouse; later
                     // lines still count toward the line number but no longer change the warehouse.
                     if (!string.IsNullOrEmpty(warehouseCode) || shipType == null) continue;
@@ -222,7 +221,7 @@ namespace Avatax.Biz.DIServer
                                 {
                                     var address = bp.BPAddresses.Where(x => x.AddressType == SapAddress.AddressTypeEnum.Shipping && x.AddressName == shipToCode).SingleOrDefault();
                                     if (address.State.ToUpper() == "CO" || address.State.ToUpper() == "MN")
-                                        warehouseCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[i], "WarehouseCode");
+                                        warehouseCode = DataDIServer.GetNodeValue(documentLineNodes[i], "WarehouseCode");
                                 }
                                 break;
                             }
@@ -231,53 +230,53 @@ namespace Avatax.Biz.DIServer
                 // Falls back to the first line's warehouse; a document with no lines throws here
                 // and is reported as failed.
                 if (string.IsNullOrEmpty(warehouseCode))
-                    warehouseCode = DataDIServer.GetNodeValue(nodeDocumentLinesdocDataCollection[0], "WarehouseCode");
+                    warehouseCode = DataDIServer.GetNodeValue(documentLineNodes[0], "WarehouseCode");
 
                 // An existing fee line keeps its own warehouse and line number; only quantity,
                 // factors, discount, type, tax code and total are set to the fee values.
                 if (bFoundRetailDeliveryFeeItem)
                 {
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Quantity", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "InventoryQuantity", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor1", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor2", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor3", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor4", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "DiscountPercent", "0");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineType", "dlt_Regular");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "TaxCode", avataxSettings.AvataxTaxCode);
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Quantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "InventoryQuantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor1", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor2", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor3", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor4", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "DiscountPercent", "0");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "LineType", "dlt_Regular");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "TaxCode", avataxSettings.AvataxTaxCode);
                     // LineTotal of 0 is sent, so the fee amount is left to later tax processing
                     // instead of a price typed here.
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineTotal", "0");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "LineTotal", "0");
 
                 }
                 else
                 {
                     // Created in the DocumentLines namespace so XPath lookups by local name and
                     // the DI Server schema both treat it like the existing lines.
-                    nodeDocLineRetailDeliveryFeeDataCollection = xmlDoc.CreateElement("DocumentLine", nodeDocumentLines.NamespaceURI);
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineNum", (lineNumber + 1).ToString());
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "ItemCode", avataxSettings.RetailDeliveryFeeItem);
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Quantity", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "InventoryQuantity", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor1", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor2", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor3", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "Factor4", "1");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "WarehouseCode", warehouseCode);
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "DiscountPercent", "0");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineType", "dlt_Regular");
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "TaxCode", avataxSettings.AvataxTaxCode);
-                    DataDIServer.AppendChildNode(xmlDoc, nodeDocLineRetailDeliveryFeeDataCollection, "LineTotal", "0");
+                    feeLineNode = xmlDoc.CreateElement("DocumentLine", nodeDocumentLines.NamespaceURI);
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "LineNum", (lineNumber + 1).ToString());
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "ItemCode", avataxSettings.RetailDeliveryFeeItem);
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Quantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "InventoryQuantity", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor1", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor2", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor3", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "Factor4", "1");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "WarehouseCode", warehouseCode);
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "DiscountPercent", "0");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "LineType", "dlt_Regular");
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "TaxCode", avataxSettings.AvataxTaxCode);
+                    DataDIServer.AppendChildNode(xmlDoc, feeLineNode, "LineTotal", "0");
 
-                    nodeDocumentLines.AppendChild(nodeDocLineRetailDeliveryFeeDataCollection);
+                    nodeDocumentLines.AppendChild(feeLineNode);
                 }
                 result.SetSucceed(xmlDoc);
                 return result;
             }
             catch (Exception exc)
             {
-                global::Avatax.Biz.Common.Log.Error(exc);
+                Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }

@@ -334,7 +334,7 @@ namespace Avatax.Biz.DIServer
 
                     // SETs DOCUMENT TAX CALCULATION -----------------------------------------------------
                     targetDoc = DataDIServer.RemoveXmlns(targetDoc.OuterXml);
-                    run.SetStatusDesc(string.Format("Calulating tax for new document"));
+                    run.SetStatusDesc("Calulating tax for new document");
                     // First tax call, without commit, before the document is posted: the tax is
                     // written into it. Its result is stored on every merged document and later
                     // gives TaxTotal.
@@ -384,7 +384,7 @@ namespace Avatax.Biz.DIServer
                         continue;
                     }
 
-                    run.SetStatusDesc(string.Format("Posting document to SAP"));
+                    run.SetStatusDesc("Posting document to SAP");
 
                     if (string.Equals(System.Configuration.ConfigurationManager.AppSettings["logDeep"], "true", StringComparison.OrdinalIgnoreCase)) { Common.Log.Info(targetDoc.OuterXml); }
 
@@ -410,7 +410,7 @@ namespace Avatax.Biz.DIServer
                                 diservice = Methods.DiService.OrdersService;
                                 break;
 
-                            case Valrabex.AvataxLogic.Models.Enums.SapDocType.CredinNote:
+                            case Valrabex.AvataxLogic.Models.Enums.SapDocType.CreditNote:
                                 diservice = Methods.DiService.CreditNotesService;
                                 break;
 
@@ -457,9 +457,7 @@ namespace Avatax.Biz.DIServer
                                 // base is a draft. Draft bases and draft targets stay open.
                                 if (!run.Params.Draft && !loopDoc.BaseIsDraft)
                                 {
-                                    run.SetStatusDesc(string.Format("Closing base document " + loopDoc.SAPXmlDoc.SelectSingleNode("//*[local-name()='DocNum']").InnerText));
-                                    objectType = GetDocObjectNameByCode(loopDoc.SAPXmlDoc.SelectSingleNode("//*[local-name()='DocObjectCode']").InnerText);
-                                    docEntry = loopDoc.SAPXmlDoc.SelectSingleNode("//*[local-name()='DocEntry']").InnerText;
+                                    run.SetStatusDesc("Closing base document " + loopDoc.SAPXmlDoc.SelectSingleNode("//*[local-name()='DocNum']").InnerText);
                                     Methods.CloseObject(DIServerSession, objectType, docEntry);
                                 }
                                 // SETs successful results
@@ -544,13 +542,12 @@ namespace Avatax.Biz.DIServer
 
         private static DateTime GetNextDayOfWeek(DayOfWeek dayOfWeek)
         {
-            DateTime date1 = DateTime.Today;
+            DateTime today = DateTime.Today;
             // Days until the next given weekday, counting today as a match. For example, if today
             // is Wednesday (3) and the target is Monday (1), (1 - 3 + 7) % 7 = 5 days ahead. If
             // today is already that day, 0 is added and today is returned.
-            int daysUntilNext = (((int) dayOfWeek) - ((int) date1.DayOfWeek) + 7) % 7;
-            DateTime date = date1.AddDays(daysUntilNext);
-            return date;
+            int daysUntilNext = (((int) dayOfWeek) - ((int) today.DayOfWeek) + 7) % 7;
+            return today.AddDays(daysUntilNext);
         }
 
         private static FunctionResult SetHeader(Session DIServerSession, AvataxSettings avataxSettings, DocGenRunParamsModel runParams, bool multipleConsolidate, XmlDocument baseDocument, XmlDocument targetDocument)
@@ -581,7 +578,7 @@ namespace Avatax.Biz.DIServer
                         DataDIServer.AppendChildNode(targetDocument, targetNode, "DocObjectCode", "13");
                         DataDIServer.AppendChildNode(targetDocument, targetNode, "IsIns", "tYES");
                         break;
-                    case Valrabex.AvataxLogic.Models.Enums.SapDocType.CredinNote:
+                    case Valrabex.AvataxLogic.Models.Enums.SapDocType.CreditNote:
                         DataDIServer.AppendChildNode(targetDocument, targetNode, "DocObjectCode", "14");
                         break;
                     case Valrabex.AvataxLogic.Models.Enums.SapDocType.DeliveryNote:
@@ -654,11 +651,11 @@ namespace Avatax.Biz.DIServer
                     if (DataDIServer.GetNodeValue(bpDocument, "FatherType") == "cDelivery_sum")
                     {
                         fr = Methods.GetByField(DIServerSession, "oBusinessPartners", "CardCode", fatherCard);
-                        XmlDocument cardOneDocument = fr.returnObject as XmlDocument;
-                        DataDIServer.AppendChildNode(targetDocument, targetNode, "CardCode", DataDIServer.GetNodeValue(cardOneDocument, "CardCode"));
-                        DataDIServer.AppendChildNode(targetDocument, targetNode, "CardName", DataDIServer.GetNodeValue(cardOneDocument, "CardName"));
-                        DataDIServer.AppendChildNode(targetDocument, targetNode, "Address", DataDIServer.GetNodeValue(cardOneDocument, "Address"));
-                        DataDIServer.AppendChildNode(targetDocument, targetNode, "PayToCode", DataDIServer.GetNodeValue(cardOneDocument, "BilltoDefault"));
+                        XmlDocument fatherCardDocument = fr.returnObject as XmlDocument;
+                        DataDIServer.AppendChildNode(targetDocument, targetNode, "CardCode", DataDIServer.GetNodeValue(fatherCardDocument, "CardCode"));
+                        DataDIServer.AppendChildNode(targetDocument, targetNode, "CardName", DataDIServer.GetNodeValue(fatherCardDocument, "CardName"));
+                        DataDIServer.AppendChildNode(targetDocument, targetNode, "Address", DataDIServer.GetNodeValue(fatherCardDocument, "Address"));
+                        DataDIServer.AppendChildNode(targetDocument, targetNode, "PayToCode", DataDIServer.GetNodeValue(fatherCardDocument, "BilltoDefault"));
                     }
                     else
                     {
@@ -697,7 +694,6 @@ namespace Avatax.Biz.DIServer
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "SalesPersonCode", DataDIServer.GetNodeValue(baseNode, "SalesPersonCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "ShipToCode", DataDIServer.GetNodeValue(baseNode, "ShipToCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "TrackingNumber", DataDIServer.GetNodeValue(baseNode, "TrackingNumber"));
-                    DataDIServer.AppendChildNode(targetDocument, targetNode, "TransportationCode", DataDIServer.GetNodeValue(baseNode, "TransportationCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "TransportationCode", DataDIServer.GetNodeValue(baseNode, "TransportationCode"));
                     DataDIServer.AppendChildNode(targetDocument, targetNode, "UseShpdGoodsAct", DataDIServer.GetNodeValue(baseNode, "UseShpdGoodsAct"));
                 }
@@ -1054,7 +1050,7 @@ namespace Avatax.Biz.DIServer
                 }
 
                 // Downpayments for base order
-                List<int> baseDocEntries = docInfo.BaseLines.Where(x => x.BaseType == 17).Select(x => x.BaseEntry).ToList();
+                List<int> baseDocEntries = docInfo.BaseLines.Where(x => x.BaseType == (int)SAPbobsCOM.BoObjectTypes.oOrders).Select(x => x.BaseEntry).ToList();
 
                 if (baseDocEntries.Count()>0)
                 {
@@ -1069,8 +1065,8 @@ namespace Avatax.Biz.DIServer
                     {
                         int dpDocEntry = Convert.ToInt32(DataDIServer.GetNodeValue(node, "DocEntry"));
                         if (dpDocEntry <= 0) continue;
-                        XmlElement offset = targetDoc.CreateElement("DownPaymentToDraw");
-                        DataDIServer.AppendChildNode(targetDoc, offset, "DocEntry", dpDocEntry.ToString());
+                        XmlElement downPaymentToDraw = targetDoc.CreateElement("DownPaymentToDraw");
+                        DataDIServer.AppendChildNode(targetDoc, downPaymentToDraw, "DocEntry", dpDocEntry.ToString());
                         double applyAmount;
                         // Down payments are drawn greedily against what is left of the new
                         // document's total. Each row draws the smaller of the remainder and its
@@ -1079,14 +1075,14 @@ namespace Avatax.Biz.DIServer
                         // appended, with an AmountToDraw of 0.
                         if (maxBalDueDraw <= Convert.ToDouble(DataDIServer.GetNodeValue(node, "DPtotal"))) applyAmount = maxBalDueDraw;
                         else applyAmount = Convert.ToDouble(DataDIServer.GetNodeValue(node, "DPtotal"));
-                        DataDIServer.AppendChildNode(targetDoc, offset, "AmountToDraw", applyAmount.ToString());
+                        DataDIServer.AppendChildNode(targetDoc, downPaymentToDraw, "AmountToDraw", applyAmount.ToString());
                         maxBalDueDraw = maxBalDueDraw - applyAmount;
-                        dpNode.AppendChild(offset);
+                        dpNode.AppendChild(downPaymentToDraw);
                     }
                 }
 
                 // Downpayments for base delivery
-                baseDocEntries = docInfo.BaseLines.Where(x => x.BaseType == 15).Select(x => x.BaseEntry).ToList();
+                baseDocEntries = docInfo.BaseLines.Where(x => x.BaseType == (int)SAPbobsCOM.BoObjectTypes.oDeliveryNotes).Select(x => x.BaseEntry).ToList();
 
                 if (baseDocEntries.Count() > 0)
                 {
@@ -1101,17 +1097,17 @@ namespace Avatax.Biz.DIServer
                     {
                         int dpDocEntry = Convert.ToInt32(DataDIServer.GetNodeValue(node, "DocEntry"));
                         if (dpDocEntry <= 0) { continue; }
-                        XmlElement offset = targetDoc.CreateElement("DownPaymentToDraw");
-                        DataDIServer.AppendChildNode(targetDoc, offset, "DocEntry", dpDocEntry.ToString());
+                        XmlElement downPaymentToDraw = targetDoc.CreateElement("DownPaymentToDraw");
+                        DataDIServer.AppendChildNode(targetDoc, downPaymentToDraw, "DocEntry", dpDocEntry.ToString());
                         double applyAmount;
                         // The same greedy draw as for orders. maxBalDueDraw carries over from the
                         // order pass, so delivery down payments only get what order down payments
                         // left.
                         if (maxBalDueDraw <= Convert.ToDouble(DataDIServer.GetNodeValue(node, "DPtotal"))) applyAmount = maxBalDueDraw;
                         else applyAmount = Convert.ToDouble(DataDIServer.GetNodeValue(node, "DPtotal"));
-                        DataDIServer.AppendChildNode(targetDoc, offset, "AmountToDraw", applyAmount.ToString());
+                        DataDIServer.AppendChildNode(targetDoc, downPaymentToDraw, "AmountToDraw", applyAmount.ToString());
                         maxBalDueDraw = maxBalDueDraw - applyAmount;
-                        dpNode.AppendChild(offset);
+                        dpNode.AppendChild(downPaymentToDraw);
                     }
                 }
 
@@ -1308,10 +1304,10 @@ namespace Avatax.Biz.DIServer
                             // APPLIES SHIPEASY DIMENSION-----------------------------------
                             if (avataxSettings.ShipEasyDimLocation > 0 && !string.IsNullOrEmpty(avataxSettings.ShipEasyDimLocationFromCRD1Field))
                             {
-                                string xmlNode = "DistributionRule";
+                                string distributionRuleName = "DistributionRule";
                                 // Dimension 1 maps to "DistributionRule" and dimension n > 1 maps
                                 // to "DistributionRule" + n, for example "DistributionRule3".
-                                if (avataxSettings.ShipEasyDimLocation > 1) xmlNode = xmlNode + avataxSettings.ShipEasyDimLocation.ToString();
+                                if (avataxSettings.ShipEasyDimLocation > 1) distributionRuleName = distributionRuleName + avataxSettings.ShipEasyDimLocation.ToString();
                                 string CardCode = DataDIServer.GetNodeValue(targetDoc, "CardCode");
                                 string ShiptoCode = DataDIServer.GetNodeValue(targetDoc, "ShipToCode");
                                 // The dimension value is read from a field of the partner's
@@ -1320,7 +1316,7 @@ namespace Avatax.Biz.DIServer
                                 // run first.
                                 FunctionResult fr = DataDIServer.BusinessPartnerAddressGetField(session, avataxSettings.ShipEasyDimLocationFromCRD1Field, CardCode, ShiptoCode, "S");
                                 if (!fr.succeed) { return fr; }
-                                relatedNode = DataDIServer.AppendChildNode(targetDoc, shipNode, xmlNode, fr.returnObject.ToString());
+                                relatedNode = DataDIServer.AppendChildNode(targetDoc, shipNode, distributionRuleName, fr.returnObject.ToString());
                                 DataDIServer.RemoveNodeAttributes(relatedNode);
 
 
@@ -1350,7 +1346,7 @@ namespace Avatax.Biz.DIServer
 
                 baseNode = baseDoc.SelectSingleNode("//*[local-name()='Document']");
                 // DocNum, not DocEntry, is what gets passed to the stored procedure.
-                int docEntry = Convert.ToInt32(DataDIServer.GetNodeValue(baseNode, "DocNum"));
+                int docNum = Convert.ToInt32(DataDIServer.GetNodeValue(baseNode, "DocNum"));
                 string baseDocObjectCode = DataDIServer.GetNodeValue(baseNode, "DocObjectCode");
 
                 // Freight is only added when "INV" is paired with an invoice target (13) or "DO"
@@ -1375,7 +1371,7 @@ namespace Avatax.Biz.DIServer
                 // an int: the largest value, 23:59:59.999, gives 235959999. Two calls in the same
                 // millisecond would get the same key.
                 int spSessionCode = Convert.ToInt32(DateTime.Now.ToString("HHmmssfff"));
-                fr = DataDIServer.ShipViaExecuteSPReturnHandling(session, docEntry, baseDocObjectCode, spSessionCode);
+                fr = DataDIServer.ShipViaExecuteSPReturnHandling(session, docNum, baseDocObjectCode, spSessionCode);
                 if (!fr.succeed) { return fr; }
                 
                 fr = DataDIServer.ShipViaLbsiExpenseChargeGet(session, spSessionCode);
@@ -1457,8 +1453,6 @@ namespace Avatax.Biz.DIServer
                     fr.SetSucceed();
                     return fr;
                 }
-                // The value looked up here is not read further below.
-                AdditionalExpenseModel expenseMod = additionalExpenses.Where(x => x.ExpnsCode == targetFreight).FirstOrDefault();
 
                 XmlNode targetNode = targetDoc.SelectSingleNode("//*[local-name()='DocumentAdditionalExpenses']");
                 bool exists = false;

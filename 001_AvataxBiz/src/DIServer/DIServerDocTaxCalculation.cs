@@ -8,7 +8,6 @@ using Valrabex.AvataxLogic.Models;
 using Valrabex.AvataxLogic.Models.Enums;
 using Valrabex.Common;
 using Avatax.Biz.Models;
-using Avatax.Biz.DIServer;
 
 namespace Avatax.Biz.DIServer
 {
@@ -22,7 +21,7 @@ namespace Avatax.Biz.DIServer
             SapCompanyInfoModel sapCompanyInfo;
             List<AdditionalExpenseModel> freightsToExclude;
             TaxCalculationModel taxCalculation;
-            Methods.DiService objectType = Methods.DiService.OrdersService;
+            Methods.DiService service = Methods.DiService.OrdersService;
             Session DIServerSession = null;
 
             try
@@ -108,7 +107,7 @@ namespace Avatax.Biz.DIServer
                     {
                         run.SetResultStopped("Run stopped");
                         return fr;
-                    };
+                    }
 
                     // This query is lazy and is enumerated in the foreach below; it selects by
                     // Pending status, and each document is switched to InProcess inside the loop,
@@ -138,14 +137,14 @@ namespace Avatax.Biz.DIServer
                         DIServerSession = fr.returnObject as Session;
 
 
-                        if (doc.BaseIsDraft) objectType = Methods.DiService.DraftsService; else
+                        if (doc.BaseIsDraft) service = Methods.DiService.DraftsService; else
                             switch (doc.BaseDocType)
                             {
-                                case SapDocType.SalesInvoice: { objectType = Methods.DiService.InvoicesService; break; }
-                                case SapDocType.DeliveryNote: { objectType = Methods.DiService.DeliveryNotesService; break; }
-                                case SapDocType.SalesOrder: { objectType = Methods.DiService.OrdersService; break; }
-                                case SapDocType.Quotation: { objectType = Methods.DiService.QuotationsService; break; }
-                                case SapDocType.Return: { objectType = Methods.DiService.ReturnsService; break; }
+                                case SapDocType.SalesInvoice: { service = Methods.DiService.InvoicesService; break; }
+                                case SapDocType.DeliveryNote: { service = Methods.DiService.DeliveryNotesService; break; }
+                                case SapDocType.SalesOrder: { service = Methods.DiService.OrdersService; break; }
+                                case SapDocType.Quotation: { service = Methods.DiService.QuotationsService; break; }
+                                case SapDocType.Return: { service = Methods.DiService.ReturnsService; break; }
                             }
 
                         //Validate the XML document
@@ -156,7 +155,7 @@ namespace Avatax.Biz.DIServer
 
                             // On a failed fetch the document is marked in error and skipped, and
                             // its session is logged out before continuing.
-                            fr = Methods.ServiceGetByDocEntry(DIServerSession, objectType, doc.BaseDocEntry.ToString());
+                            fr = Methods.ServiceGetByDocEntry(DIServerSession, service, doc.BaseDocEntry.ToString());
                             if (!fr.succeed)
                             {
                                 doc.SetResultError(fr.error);
@@ -173,7 +172,7 @@ namespace Avatax.Biz.DIServer
 
 
                         //Calculate the tax
-                        run.SetStatusDesc($"Calulating tax for document");
+                        run.SetStatusDesc("Calulating tax for document");
                         // The tax calculation edits doc.SAPXmlDoc, which is the same XML that is
                         // sent to SAP in the update below.
                         fr = DIServerAvataxCalculation.CalculateTax(DIServerSession, true, false, false, true, avataxSettings, adminInfo, sapCompanyInfo, freightsToExclude, doc.SAPXmlDoc, DataDIServer.GetDocumentDiscountTotal(doc.SAPXmlDoc), null);
@@ -188,9 +187,8 @@ namespace Avatax.Biz.DIServer
                         doc.SetTaxResult(taxCalculation);
 
                         //Update the document in SAP
-                        run.SetStatusDesc($"Updating SAP document");
-                        fr = Methods.ServiceUpdate(DIServerSession, objectType, doc.SAPXmlDoc);
-                        var retAddObject = fr.returnObject;
+                        run.SetStatusDesc("Updating SAP document");
+                        fr = Methods.ServiceUpdate(DIServerSession, service, doc.SAPXmlDoc);
                         if (fr.succeed)
                         {
                             // The update keeps the same document, so the target entry, number and

@@ -944,7 +944,7 @@ namespace Avatax.Biz.DIServer
                 // LinkedUDO or LinkedSystemObject would ask the service to link the field to a
                 // nameless object.
                 if (udf.LinkedTable != null)
-                    DataDIServer.AppendChildNode(xDoc, node, "LinkedTable", udf.LinkedTable.ToString());
+                    DataDIServer.AppendChildNode(xDoc, node, "LinkedTable", udf.LinkedTable);
                 // A null DefaultValue is left out. An empty string is still sent, and the ship-to
                 // type field on RIN1 relies on this to default to its blank entry.
                 if (udf.DefaultValue != null)

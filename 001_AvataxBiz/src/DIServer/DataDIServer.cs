@@ -39,7 +39,7 @@ namespace Avatax.Biz.DIServer
                 sapCompanyInfo.Localization = row.SelectSingleNode(".//*[local-name()='LawsSet']").InnerText.Trim().ToUpper();
                 // Only "Y" after trimming and upper-casing turns freight management on; anything
                 // else, an empty value included, turns it off.
-                sapCompanyInfo.ManageFreights = row.SelectSingleNode(".//*[local-name()='EnblExpns']").InnerText.Trim().ToUpper() == "Y" ? true : false;
+                sapCompanyInfo.ManageFreights = row.SelectSingleNode(".//*[local-name()='EnblExpns']").InnerText.Trim().ToUpper() == "Y";
                 sapCompanyInfo.Version = Convert.ToInt32(row.SelectSingleNode(".//*[local-name()='Version']").InnerText.Trim().ToUpper());
 
                 // Logout happens before the result is set, so the returned model depends on no
@@ -220,7 +220,7 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "BranchesGet"));
+                string query = DbQueries.Get(session.DataBaseType, "BranchesGet");
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -254,7 +254,7 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "AdditionalExpensesGetAll"));
+                string query = DbQueries.Get(session.DataBaseType, "AdditionalExpensesGetAll");
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -297,7 +297,7 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "SalesTaxGetAll"));
+                string query = DbQueries.Get(session.DataBaseType, "SalesTaxGetAll");
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -357,7 +357,7 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "OVTGTaxCodes"));
+                string query = DbQueries.Get(session.DataBaseType, "OVTGTaxCodes");
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -391,7 +391,7 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "DimensionsGet"));
+                string query = DbQueries.Get(session.DataBaseType, "DimensionsGet");
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -418,7 +418,7 @@ namespace Avatax.Biz.DIServer
             }
         }
 
-        public static FunctionResult BusinessPartnerAddressGetField(Session session, string field, string cardCode, string address, string adressType)
+        public static FunctionResult BusinessPartnerAddressGetField(Session session, string field, string cardCode, string address, string addressType)
         {
             FunctionResult result = new FunctionResult();
 
@@ -426,7 +426,7 @@ namespace Avatax.Biz.DIServer
             {
                 // The field name is put into the query as it is, with no quote escaping; only
                 // cardCode, address and address type are escaped.
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "BPAddressGetField"), field, EscapeSqlValue(cardCode), EscapeSqlValue(address), EscapeSqlValue(adressType));
+                string query = string.Format(DbQueries.Get(session.DataBaseType, "BPAddressGetField"), field, EscapeSqlValue(cardCode), EscapeSqlValue(address), EscapeSqlValue(addressType));
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -462,11 +462,11 @@ namespace Avatax.Biz.DIServer
                 // uses the "BPAddressesFind92" form.
                 if (sapCompanyInfo.Version >= 1000000)
                 {
-                    query = string.Format(DbQueries.Get(session.DataBaseType, "BPAddressesFind"));
+                    query = DbQueries.Get(session.DataBaseType, "BPAddressesFind");
                 }
                 else
                 {
-                    query = string.Format(DbQueries.Get(session.DataBaseType, "BPAddressesFind92"));
+                    query = DbQueries.Get(session.DataBaseType, "BPAddressesFind92");
                 }
 
                 // Each filter that is not empty adds one more clause to the base query, so the
@@ -662,7 +662,7 @@ namespace Avatax.Biz.DIServer
                 bp.FatherCard = GetNodeValue(node, "FatherCard");
                 // Only the exact value "vLiable" counts as liable; any other text, including an
                 // empty one, gives false.
-                bp.VatLiable = GetNodeValue(node, "VatLiable") == "vLiable" ? true : false;
+                bp.VatLiable = GetNodeValue(node, "VatLiable") == "vLiable";
                 bp.ExemptNum = GetNodeValue(node, "ExemptNum");
                 bp.Email = GetNodeValue(node, "E_Mail");
                 bp.VATId = GetNodeValue(node, settings.BusinessPartnerIdNoField);
@@ -705,7 +705,7 @@ namespace Avatax.Biz.DIServer
                             ZipCode = GetNodeValue(nodes[i], "ZipCode"),
                             ExemptionNo = GetNodeValue(nodes[i], "U_VALRABEX_ADDEXCODE"),
                             EntityUse = GetNodeValue(nodes[i], "U_VALRABEX_ENTITYCODE"),
-                            Exempt = GetNodeValue(nodes[i], "U_VALRABEX_EXEMPT").ToUpper() == "YES" ? true : false
+                            Exempt = GetNodeValue(nodes[i], "U_VALRABEX_EXEMPT").ToUpper() == "YES"
                         };
 
                         // Coordinates are read for every address when the setting asks for them,
@@ -838,7 +838,7 @@ namespace Avatax.Biz.DIServer
 
             try
             {
-                string query = string.Format(DbQueries.Get(session.DataBaseType, "OADMGet"));
+                string query = DbQueries.Get(session.DataBaseType, "OADMGet");
                 result = Methods.Query(session, query);
                 if (!result.succeed) { return result; }
 
@@ -849,7 +849,7 @@ namespace Avatax.Biz.DIServer
                 {
                     adminInfo.DefaultWarehouse = rows[0].SelectSingleNode("//*[local-name()='DfltWhs']").InnerText;
                     adminInfo.ThousandsSeparator = rows[0].SelectSingleNode("//*[local-name()='ThousSep']").InnerText;
-                    adminInfo.MltpBrnchs = rows[0].SelectSingleNode("//*[local-name()='MltpBrnchs']").InnerText.Trim().ToUpper() == "Y" ? true : false;
+                    adminInfo.MltpBrnchs = rows[0].SelectSingleNode("//*[local-name()='MltpBrnchs']").InnerText.Trim().ToUpper() == "Y";
 
                     result.SetSucceed(adminInfo);
                 }
@@ -886,7 +886,7 @@ namespace Avatax.Biz.DIServer
                 XmlNode row = xml.SelectSingleNode("//*[local-name()='row']");
 
                 sapCompanyInfo.Localization = row.SelectSingleNode(".//*[local-name()='LawsSet']").InnerText.Trim().ToUpper();
-                sapCompanyInfo.ManageFreights = row.SelectSingleNode(".//*[local-name()='EnblExpns']").InnerText.Trim().ToUpper() == "Y" ? true : false;
+                sapCompanyInfo.ManageFreights = row.SelectSingleNode(".//*[local-name()='EnblExpns']").InnerText.Trim().ToUpper() == "Y";
                 sapCompanyInfo.Version = Convert.ToInt32(row.SelectSingleNode(".//*[local-name()='Version']").InnerText.Trim().ToUpper());
 
                 // Maps the localization code to a region: CA and US become US, DE and GB become
@@ -934,8 +934,8 @@ namespace Avatax.Biz.DIServer
 
                 XmlNode row = xml.SelectSingleNode("//*[local-name()='row']");
 
-                shipViaLbsiParams.AddFreight = row.SelectSingleNode(".//*[local-name()='U_Add_Freight']").InnerText.Trim().ToUpper() == "Y" ? true : false;
-                shipViaLbsiParams.AddHandlingCharges = row.SelectSingleNode(".//*[local-name()='U_Add_HandChg']").InnerText.Trim().ToUpper() == "Y" ? true : false;
+                shipViaLbsiParams.AddFreight = row.SelectSingleNode(".//*[local-name()='U_Add_Freight']").InnerText.Trim().ToUpper() == "Y";
+                shipViaLbsiParams.AddHandlingCharges = row.SelectSingleNode(".//*[local-name()='U_Add_HandChg']").InnerText.Trim().ToUpper() == "Y";
                 shipViaLbsiParams.GetFreightOn = row.SelectSingleNode(".//*[local-name()='U_GFB']").InnerText.Trim();
 
                 result.SetSucceed(shipViaLbsiParams);
@@ -1066,8 +1066,8 @@ namespace Avatax.Biz.DIServer
                 // New nodes go under the first BO element; with no BO element, docFatherNode is
                 // null and the append throws, which comes back as a failed result.
                 docFatherNode = xml.SelectSingleNode("//*[local-name()='BO']");
-                XmlElement additionalExpensesNode = xml.CreateElement(nodeName, docFatherNode.NamespaceURI);
-                docFatherNode.AppendChild(additionalExpensesNode);
+                XmlElement newNode = xml.CreateElement(nodeName, docFatherNode.NamespaceURI);
+                docFatherNode.AppendChild(newNode);
 
                 result.SetSucceed();
 
@@ -1304,7 +1304,7 @@ namespace Avatax.Biz.DIServer
         }
 
         /// <summary>
-        /// Remove all xml attributes including the namespace from all the xml nodes
+        /// Remove the namespace declarations and prefixes from all the xml nodes
         /// </summary>
         /// <param name="xml"></param>
         /// <returns></returns>
@@ -1335,18 +1335,18 @@ namespace Avatax.Biz.DIServer
         /// </summary>
         public static decimal GetDocumentDiscountTotal(XmlNode xmlDoc)
         {
-            // The Document node is imported into its own XmlDocument so the '//' lookup for
-            // DiscountPercent runs against this copy alone, not the full source document.
+            // The Document node is imported into its own XmlDocument before DiscountPercent is
+            // read.
             XmlNode doc = new XmlDocument().ImportNode(xmlDoc.SelectSingleNode("//*[local-name()='Document']"), true);
 
-            decimal discountPercentege = Convert.ToDecimal(GetNodeValue(doc, "DiscountPercent"));
+            decimal discountPercentage = Convert.ToDecimal(GetNodeValue(doc, "DiscountPercent"));
 
             decimal linesTotalSum = GetLinesTotalSum(xmlDoc);
 
             // Applies the header discount percent to the summed line totals, e.g. lines summing to
             // 250.00 with DiscountPercent 10 give 25.00. A missing DiscountPercent gives an empty
             // string, which Convert.ToDecimal rejects with an exception.
-            return (linesTotalSum * discountPercentege) / 100;
+            return (linesTotalSum * discountPercentage) / 100;
         }
 
         public static decimal GetLinesTotalSum(XmlNode xmlDoc)
@@ -1357,15 +1357,13 @@ namespace Avatax.Biz.DIServer
             {
                 decimal lineTotal;
 
-                // The lines are imported into a fresh XmlDocument so the '//' search inside
-                // GetNodeValue stays within this copy instead of reaching back into the whole
-                // source document.
-                XmlNode docLinesFat = new XmlDocument().ImportNode(xmlDoc.SelectSingleNode("//*[local-name()='DocumentLines']"), true);
+                // The lines are imported into a fresh XmlDocument before their totals are read.
+                XmlNode documentLines = new XmlDocument().ImportNode(xmlDoc.SelectSingleNode("//*[local-name()='DocumentLines']"), true);
 
                 // Only direct children of the imported DocumentLines element are summed; a
                 // LineTotal that fails decimal.TryParse (empty or non-numeric) adds nothing, so a
                 // document with no lines or no parsable totals sums to 0.
-                foreach (XmlNode xmlNode in docLinesFat.ChildNodes)
+                foreach (XmlNode xmlNode in documentLines.ChildNodes)
                 {
                     if (decimal.TryParse(GetNodeValue(xmlNode, "LineTotal"), out lineTotal))
                         result += lineTotal;

@@ -145,9 +145,9 @@ namespace Avatax.Biz.DIServer
 
                 // The operation element goes in the DIS namespace while its children have none,
                 // matching the hand-written envelopes in this class.
-                System.Xml.XmlNode getBykey = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "GetByKey", "http://www.sap.com/SBO/DIS" ) );
-                getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "Object", null ) ).InnerText = objectType;
-                getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, field, null ) ).InnerText = key;
+                System.Xml.XmlNode getByKey = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "GetByKey", "http://www.sap.com/SBO/DIS" ) );
+                getByKey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "Object", null ) ).InnerText = objectType;
+                getByKey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, field, null ) ).InnerText = key;
 
 
                 SBODI_Server.Node SAPServer = new SBODI_Server.Node ();
@@ -186,9 +186,9 @@ namespace Avatax.Biz.DIServer
 
                 System.Xml.XmlNode body = SOAPHelpers.BuildSAPSOAPObjectEnvelopesStructure ( managedSOAP, session );
 
-                System.Xml.XmlNode getBykey = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "GetByParams", "http://www.sap.com/SBO/DIS" ) );
-                getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "Service", null ) ).InnerText = service.ToString ();
-                System.Xml.XmlNode docParams = getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "DocumentParams", null ) );
+                System.Xml.XmlNode getByParams = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "GetByParams", "http://www.sap.com/SBO/DIS" ) );
+                getByParams.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "Service", null ) ).InnerText = service.ToString ();
+                System.Xml.XmlNode docParams = getByParams.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "DocumentParams", null ) );
                 docParams.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "DocEntry", null ) ).InnerText = docEntry;
 
 
@@ -227,9 +227,9 @@ namespace Avatax.Biz.DIServer
 
                 System.Xml.XmlNode body = SOAPHelpers.BuildSAPSOAPObjectEnvelopesStructure ( managedSOAP, session );
 
-                System.Xml.XmlNode getBykey = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "GetByParams", "http://www.sap.com/SBO/DIS" ) );
-                getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "Service", null ) ).InnerText = service.ToString ();
-                System.Xml.XmlNode docParams = getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, paramsNodeName, null ) );
+                System.Xml.XmlNode getByParams = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "GetByParams", "http://www.sap.com/SBO/DIS" ) );
+                getByParams.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "Service", null ) ).InnerText = service.ToString ();
+                System.Xml.XmlNode docParams = getByParams.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, paramsNodeName, null ) );
                 docParams.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, paramField, null ) ).InnerText = paramValue;
 
 
@@ -352,8 +352,8 @@ namespace Avatax.Biz.DIServer
             {
                 System.Xml.XmlNode body = SOAPHelpers.BuildSAPSOAPObjectEnvelopesStructure ( managedSOAP, session );
 
-                System.Xml.XmlNode getBykey = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "ExecuteSQL", "http://www.sap.com/SBO/DIS" ) );
-                getBykey.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "DoQuery", null ) ).InnerText = query;
+                System.Xml.XmlNode executeSql = body.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "dis", "ExecuteSQL", "http://www.sap.com/SBO/DIS" ) );
+                executeSql.AppendChild ( managedSOAP.CreateNode ( System.Xml.XmlNodeType.Element, "DoQuery", null ) ).InnerText = query;
 
 
                 SBODI_Server.Node SAPServer = new SBODI_Server.Node ();

@@ -16,28 +16,26 @@ namespace Avatax.Biz.DIServer
         /// </summary>
         public static System.Xml.XmlNode BuildSAPSOAPBaseObjectStructure ( System.Xml.XmlDocument prmXMLDoc, Session session = null, bool isBatchEnvelope = false )
         {
-            System.Xml.XmlNode tmpNode;
-            System.Xml.XmlNode tmpNode2;
+            System.Xml.XmlNode envelopeNode;
 
             if ( isBatchEnvelope )
             {
-                System.Xml.XmlNode tmpNode0 = prmXMLDoc.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Envelopes", namespaceHeader ) );
-                tmpNode = tmpNode0.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Envelope", namespaceHeader ) );
+                System.Xml.XmlNode envelopesNode = prmXMLDoc.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Envelopes", namespaceHeader ) );
+                envelopeNode = envelopesNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Envelope", namespaceHeader ) );
             }
             else
             {
-                tmpNode = prmXMLDoc.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Envelope", namespaceHeader ) );
+                envelopeNode = prmXMLDoc.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Envelope", namespaceHeader ) );
             }
 
             if ( session != null )
             {
-                System.Xml.XmlNode tmpNode1 = tmpNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Header", namespaceHeader ) );
+                System.Xml.XmlNode headerNode = envelopeNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Header", namespaceHeader ) );
                 // SessionID is written unqualified, as the other builder writes it.
-                tmpNode1.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, "SessionID", null ) ).InnerText = session.SessionID;
+                headerNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, "SessionID", null ) ).InnerText = session.SessionID;
             }
 
-            tmpNode2 = tmpNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Body", namespaceHeader ) );
-            return tmpNode2;
+            return envelopeNode.AppendChild ( prmXMLDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Body", namespaceHeader ) );
         }
 
         /// <summary>
@@ -52,14 +50,12 @@ namespace Avatax.Biz.DIServer
             System.Xml.XmlNode env_Header = XmlNodoEnvelope.AppendChild ( xmlDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Header", namespaceHeader ) );
             // No namespace is given, so SessionID is written unqualified, as the hand-built
             // envelopes in Methods also do.
-            System.Xml.XmlNode dis_SessionID = env_Header.AppendChild ( xmlDoc.CreateNode ( System.Xml.XmlNodeType.Element, "SessionID", null ) );
-            dis_SessionID.InnerText = session.SessionID;
+            System.Xml.XmlNode sessionIdNode = env_Header.AppendChild ( xmlDoc.CreateNode ( System.Xml.XmlNodeType.Element, "SessionID", null ) );
+            sessionIdNode.InnerText = session.SessionID;
             //BODY
-            System.Xml.XmlNode XmlNodoEnv_Body = ( XmlNodoEnvelope.AppendChild ( xmlDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Body", namespaceHeader ) ) );
-
-            return XmlNodoEnv_Body;
+            return XmlNodoEnvelope.AppendChild ( xmlDoc.CreateNode ( System.Xml.XmlNodeType.Element, envPrefix, "Body", namespaceHeader ) );
         }
-        public static System.Xml.XmlDocument IntercatWithDIServer ( System.Xml.XmlDocument xmlSoap )
+        public static System.Xml.XmlDocument InteractWithDIServer ( System.Xml.XmlDocument xmlSoap )
         {
             System.Xml.XmlDocument result = new System.Xml.XmlDocument ();
             SBODI_Server.Node SAPServer = new SBODI_Server.Node ();
