@@ -80,8 +80,8 @@ namespace Avatax.Biz
                 IMongoCollection<AddressValidationJob> coll = (IMongoCollection<AddressValidationJob>)fr.returnObject;
 
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, id);
-                AddressValidationJob ava = coll.Find(filter).FirstOrDefault();
-                fr.SetSucceed(ava);
+                AddressValidationJob job = coll.Find(filter).FirstOrDefault();
+                fr.SetSucceed(job);
             }
             catch (Exception ex)
             {
@@ -107,12 +107,12 @@ namespace Avatax.Biz
                 IMongoCollection<AddressValidationJob> coll = (IMongoCollection<AddressValidationJob>)fr.returnObject;
 
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, id);
-                AddressValidationJob cap = coll.Find(filter).FirstOrDefault();
+                AddressValidationJob job = coll.Find(filter).FirstOrDefault();
 
                 // The result is a dynamic object with Job and Items. Job is null when the id is
                 // unknown, while Items is still queried and returned, possibly empty.
                 dynamic res = new ExpandoObject();
-                res.Job = cap;
+                res.Job = job;
 
                 fr = ItemsGet(id, "any");
                 if (!fr.succeed) return fr;
@@ -138,10 +138,10 @@ namespace Avatax.Biz
                 IMongoCollection<AddressValidationJob> coll = (IMongoCollection<AddressValidationJob>)fr.returnObject;
 
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, id);
-                AddressValidationJob cap = coll.Find(filter).FirstOrDefault();
+                AddressValidationJob job = coll.Find(filter).FirstOrDefault();
 
                 dynamic res = new ExpandoObject();
-                res.Job = cap;
+                res.Job = job;
 
                 fr = GetJobItemsStats(id);
                 if (!fr.succeed) return fr;
@@ -219,7 +219,7 @@ namespace Avatax.Biz
                 coll.DeleteMany(filter);
 
                 var itemFilter = Builders<AddressValidationItem>.Filter.In(x => x.JobId, ids);
-                DeleteResult result = itemsColl.DeleteMany(itemFilter);
+                itemsColl.DeleteMany(itemFilter);
 
                 fr.SetSucceed();
             }
@@ -286,7 +286,7 @@ namespace Avatax.Biz
 
                 // This is an upsert on Id, so saving an unknown id creates the job and a known id
                 // overwrites the whole document.
-                var replaceResult = coll.ReplaceOne(filter, job, ro);
+                coll.ReplaceOne(filter, job, ro);
                 fr.SetSucceed();
             }
             catch (Exception ex)
@@ -329,7 +329,7 @@ namespace Avatax.Biz
                 ReplaceOptions ro = new ReplaceOptions();
                 ro.IsUpsert = true;
 
-                var replaceResult = coll.ReplaceOne(filter, job, ro);
+                coll.ReplaceOne(filter, job, ro);
 
                 //Save items
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.addressValidationItems);
@@ -344,7 +344,7 @@ namespace Avatax.Biz
                 // insertion, so items added below are not affected by it.
                 var filterItems = Builders<AddressValidationItem>.Filter.Eq(x => x.JobId, job.Id) &
                       Builders<AddressValidationItem>.Filter.Nin(x => x.Id, items.Where(x => x.Id != "").Select(x => x.Id).ToList());
-                DeleteResult result = itemsColl.DeleteMany(filterItems);
+                itemsColl.DeleteMany(filterItems);
 
                 // Items with a blank id are treated as new and get an id before insertion. Items
                 // with an existing id are kept as stored and are not updated.
@@ -590,17 +590,17 @@ namespace Avatax.Biz
             {
                 fr = GetOne(id);
                 if (!fr.succeed) return fr;
-                AddressValidationJob ava = fr.returnObject as AddressValidationJob;
+                AddressValidationJob job = fr.returnObject as AddressValidationJob;
 
                 //Delete hangfire background job
-                if (ava.JobId != null && ava.JobId.Trim() != "") BackgroundJob.Delete(ava.JobId);
+                if (job.JobId != null && job.JobId.Trim() != "") BackgroundJob.Delete(job.JobId);
 
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.addressValidationJob);
                 if (!fr.succeed) return fr;
                 IMongoCollection<AddressValidationJob> coll = (IMongoCollection<AddressValidationJob>)fr.returnObject;
 
                 //Update job status
-                if (ava.Status == AddressValidationJobProcessStatus.InProcess)
+                if (job.Status == AddressValidationJobProcessStatus.InProcess)
                 {
                     FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, id) & Builders<AddressValidationJob>.Filter.Eq(x => x.Status, AddressValidationJobProcessStatus.InProcess);
 
@@ -608,9 +608,9 @@ namespace Avatax.Biz
                         .Set(x => x.Status, AddressValidationJobProcessStatus.Stopped)
                         .Set(x => x.StatusDesc, "Process stopped")
                         .Set(x => x.LastProcessDate, DateTime.Now);
-                    UpdateResult updateResult = coll.UpdateOne(filter, update);
+                    coll.UpdateOne(filter, update);
                 }
-                if (ava.Status == AddressValidationJobProcessStatus.Scheduled)
+                if (job.Status == AddressValidationJobProcessStatus.Scheduled)
                 {
                     FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, id) & Builders<AddressValidationJob>.Filter.Eq(x => x.Status, AddressValidationJobProcessStatus.Scheduled);
 
@@ -618,7 +618,7 @@ namespace Avatax.Biz
                         .Set(x => x.Status, AddressValidationJobProcessStatus.Pending)
                         .Set(x => x.StatusDesc, "Pending")
                         .Set(x => x.LastProcessDate, DateTime.Now);
-                    UpdateResult updateResult = coll.UpdateOne(filter, update);
+                    coll.UpdateOne(filter, update);
                 }
                 fr.SetSucceed();
             }
@@ -687,22 +687,22 @@ namespace Avatax.Biz
 
                 //1.-Find scheduled jobs to start up
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Lte(x => x.ScheduleDate, DateTime.Now.ToLocalTime()) & Builders<AddressValidationJob>.Filter.Eq(x => x.Status, AddressValidationJobProcessStatus.Scheduled) & Builders<AddressValidationJob>.Filter.Eq(x => x.JobId, "");
-                List<AddressValidationJob> adsOut = coll.Find(filter).ToList();
+                List<AddressValidationJob> readyJobs = coll.Find(filter).ToList();
 
                 //2.- Find jobs that stopped processing
                 DateTime lastDateLimit = DateTime.Now.AddMinutes(-5);
                 filter = Builders<AddressValidationJob>.Filter.Lte(x => x.ScheduleDate, DateTime.Now.ToLocalTime()) & Builders<AddressValidationJob>.Filter.Eq(x => x.Status, AddressValidationJobProcessStatus.InProcess) & Builders<AddressValidationJob>.Filter.Ne(x => x.JobId, "") & Builders<AddressValidationJob>.Filter.Lt(x => x.LastProcessDate, lastDateLimit);
-                List<AddressValidationJob> adsInError = coll.Find(filter).ToList();
+                List<AddressValidationJob> staleJobs = coll.Find(filter).ToList();
                 //Remove hangfire jobs
-                foreach (AddressValidationJob job in adsInError) BackgroundJob.Delete(job.JobId);
+                foreach (AddressValidationJob job in staleJobs) BackgroundJob.Delete(job.JobId);
 
                 // Stale jobs are returned together with newly due ones and re-enqueued the same
                 // way. Their items keep their statuses, so only items still Pending are processed
                 // again.
-                adsOut.AddRange(adsInError);
+                readyJobs.AddRange(staleJobs);
 
 
-                fr.SetSucceed(adsOut);
+                fr.SetSucceed(readyJobs);
             }
             catch (Exception ex)
             {
@@ -818,8 +818,8 @@ namespace Avatax.Biz
 
                 // Every terminal state clears JobId, so the job can be scheduled again and is not
                 // seen as a stale InProcess run.
-                UpdateDefinition<AddressValidationJob> update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime()).Set(x => x.RunEndDate, DateTime.Now.ToLocalTime()).Set(x => x.Status, AddressValidationJobProcessStatus.Error).Set(x => x.JobId, "").Set(x => x.StatusDesc, "Error").Set(x => x.Error, error); ;
-                UpdateResult updateResult = coll.UpdateOne(filter, update);
+                UpdateDefinition<AddressValidationJob> update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime()).Set(x => x.RunEndDate, DateTime.Now.ToLocalTime()).Set(x => x.Status, AddressValidationJobProcessStatus.Error).Set(x => x.JobId, "").Set(x => x.StatusDesc, "Error").Set(x => x.Error, error);
+                coll.UpdateOne(filter, update);
 
                 fr.SetSucceed();
             }
@@ -843,8 +843,8 @@ namespace Avatax.Biz
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, Id);
                 AddressValidationJob job = coll.Find(filter).FirstOrDefault();
 
-                UpdateDefinition<AddressValidationJob> update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime()).Set(x => x.RunEndDate, DateTime.Now.ToLocalTime()).Set(x => x.Status, AddressValidationJobProcessStatus.Stopped).Set(x => x.JobId, "").Set(x => x.StatusDesc, "Process stopped").Set(x=>x.Error, msg); ;
-                UpdateResult updateResult = coll.UpdateOne(filter, update);
+                UpdateDefinition<AddressValidationJob> update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime()).Set(x => x.RunEndDate, DateTime.Now.ToLocalTime()).Set(x => x.Status, AddressValidationJobProcessStatus.Stopped).Set(x => x.JobId, "").Set(x => x.StatusDesc, "Process stopped").Set(x=>x.Error, msg);
+                coll.UpdateOne(filter, update);
 
                 fr.SetSucceed();
             }
@@ -868,8 +868,8 @@ namespace Avatax.Biz
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, Id);
                 AddressValidationJob job = coll.Find(filter).FirstOrDefault();
 
-                UpdateDefinition<AddressValidationJob> update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime()).Set(x => x.RunEndDate, DateTime.Now.ToLocalTime()).Set(x => x.Status, AddressValidationJobProcessStatus.Completed).Set(x => x.JobId, "").Set(x => x.StatusDesc, "Process completed").Set(x=>x.Error, ""); ;
-                UpdateResult updateResult = coll.UpdateOne(filter, update);
+                UpdateDefinition<AddressValidationJob> update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime()).Set(x => x.RunEndDate, DateTime.Now.ToLocalTime()).Set(x => x.Status, AddressValidationJobProcessStatus.Completed).Set(x => x.JobId, "").Set(x => x.StatusDesc, "Process completed").Set(x=>x.Error, "");
+                coll.UpdateOne(filter, update);
 
                 fr.SetSucceed();
             }
@@ -894,7 +894,7 @@ namespace Avatax.Biz
                 FilterDefinition<AddressValidationJob> filter = Builders<AddressValidationJob>.Filter.Eq(x => x.Id, Id);
 
                 var update = Builders<AddressValidationJob>.Update.Set(x => x.LastProcessDate, DateTime.Now.ToLocalTime());
-                UpdateResult updateResult = coll.UpdateOne(filter, update);
+                coll.UpdateOne(filter, update);
 
                 fr.SetSucceed();
             }
@@ -944,7 +944,7 @@ namespace Avatax.Biz
 
                 var update = Builders<AddressValidationItem>.Update.Set(x => x.Status, AddressValidationItemModel.ValidationStatus.Pending).Set(x => x.Result, "");
 
-                UpdateResult updateResult = coll.UpdateMany(filter, update);
+                coll.UpdateMany(filter, update);
                 // The counters are recomputed so the job document reflects the reset. Any failure
                 // from this step is overwritten by SetSucceed.
                 fr = UpdateItemsStats(jobId);
@@ -972,7 +972,7 @@ namespace Avatax.Biz
 
                 var update = Builders<AddressValidationItem>.Update.Set(x => x.Status, AddressValidationItemModel.ValidationStatus.Pending).Set(x => x.Result, "");
 
-                UpdateResult updateResult = coll.UpdateMany(filter, update);
+                coll.UpdateMany(filter, update);
                 fr = UpdateItemsStats(jobId);
                 fr.SetSucceed();
             }
@@ -991,7 +991,7 @@ namespace Avatax.Biz
         public static FunctionResult ProcessJobs()
         {
             FunctionResult fr = new FunctionResult();
-            string hangfirejobid = "";
+            string hangfireJobId = "";
             try
             {
 
@@ -1007,12 +1007,12 @@ namespace Avatax.Biz
                     // Hangfire serializes the job object into the enqueued call, so JobExecute
                     // works on a copy taken at this moment and reloads status from the database
                     // where it needs it.
-                    hangfirejobid = Hangfire.BackgroundJob.Enqueue(() => JobExecute(job));
+                    hangfireJobId = Hangfire.BackgroundJob.Enqueue(() => JobExecute(job));
                     // Recording the Hangfire id marks the job as picked up. GetReadyToProcess
                     // selects scheduled jobs only when JobId is empty, which keeps the next poll
                     // from enqueuing it twice. If this call fails, the result is ignored and the
                     // job can be enqueued again.
-                    SetHangfireJobId(job.Id, hangfirejobid);
+                    SetHangfireJobId(job.Id, hangfireJobId);
                 }
 
                 fr.SetSucceed();

@@ -25,7 +25,7 @@ namespace Avatax.Biz
             {
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRun);
                 if (!fr.succeed) return fr;
-                IMongoCollection<DocGenRun> x = (IMongoCollection<DocGenRun>)fr.returnObject;
+                IMongoCollection<DocGenRun> col = (IMongoCollection<DocGenRun>)fr.returnObject;
                 
                 FilterDefinition<DocGenRun> filter = Builders<DocGenRun>.Filter.Exists("_id", true);
                 // The id goes into the pattern as is, so any regex characters in it act as regex
@@ -50,7 +50,7 @@ namespace Avatax.Biz
                 }
 
                 SortDefinition<DocGenRun> sort = Builders<DocGenRun>.Sort.Descending("CreationDate");
-                var fluent = x.Find(filter).Sort(sort);
+                var fluent = col.Find(filter).Sort(sort);
                 if (skip > 0) fluent = fluent.Skip(skip);
                 if (limit > 0) fluent = fluent.Limit(limit);
 
@@ -76,12 +76,12 @@ namespace Avatax.Biz
             {
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRun);
                 if (!fr.succeed) return fr;
-                IMongoCollection<DocGenRun> x = (IMongoCollection<DocGenRun>)fr.returnObject;
+                IMongoCollection<DocGenRun> col = (IMongoCollection<DocGenRun>)fr.returnObject;
 
                 FilterDefinition<DocGenRun> filter = Builders<DocGenRun>.Filter.Eq(r => r.Id, id);
-                DocGenRun dg = x.Find(filter).FirstOrDefault();
+                DocGenRun run = col.Find(filter).FirstOrDefault();
 
-                fr.SetSucceed(dg);
+                fr.SetSucceed(run);
                 return fr;
             }
             catch (Exception ex)
@@ -98,13 +98,13 @@ namespace Avatax.Biz
             {
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRun);
                 if (!fr.succeed) return fr;
-                IMongoCollection<DocGenRun> x = (IMongoCollection<DocGenRun>)fr.returnObject;
+                IMongoCollection<DocGenRun> col = (IMongoCollection<DocGenRun>)fr.returnObject;
 
                 FilterDefinition<DocGenRun> filter = Builders<DocGenRun>.Filter.Eq(r => r.Id, id);
-                DocGenRun dg = x.Find(filter).FirstOrDefault();
+                DocGenRun run = col.Find(filter).FirstOrDefault();
 
                 dynamic resultDynamic = new System.Dynamic.ExpandoObject();
-                resultDynamic.Run = dg;
+                resultDynamic.Run = run;
 
                 fr = DocumentsGet(id);
                 if (!fr.succeed) return fr;
@@ -129,13 +129,13 @@ namespace Avatax.Biz
             {
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRun);
                 if (!fr.succeed) return fr;
-                IMongoCollection<DocGenRun> x = (IMongoCollection<DocGenRun>)fr.returnObject;
+                IMongoCollection<DocGenRun> col = (IMongoCollection<DocGenRun>)fr.returnObject;
 
                 FilterDefinition<DocGenRun> filter = Builders<DocGenRun>.Filter.Eq(r => r.Id, id);
-                DocGenRun dg = x.Find(filter).FirstOrDefault();
+                DocGenRun run = col.Find(filter).FirstOrDefault();
 
                 dynamic resultDynamic = new System.Dynamic.ExpandoObject();
-                resultDynamic.Run = dg;
+                resultDynamic.Run = run;
 
                 fr = GetRunDocStats(id);
                 if (!fr.succeed) return fr;
@@ -215,7 +215,7 @@ namespace Avatax.Biz
                 col.DeleteMany(filter);
 
                 FilterDefinition<DocGenRunDoc> filterDoc = Builders<DocGenRunDoc>.Filter.In("DocGenRunId", ids);
-                var result = colDoc.DeleteMany(filterDoc);
+                colDoc.DeleteMany(filterDoc);
 
                 fr.SetSucceed();
                 return fr;
@@ -410,7 +410,7 @@ namespace Avatax.Biz
                 FilterDefinition<DocGenRunDoc> filterDoc = Builders<DocGenRunDoc>.Filter.Eq("DocGenRunId", run.Id)
                                                 & Builders<DocGenRunDoc>.Filter.Nin("Id", documents.Where(x=>x.Id!="").Select(x=>x.Id).ToList());
 
-                var result = colDoc.DeleteMany(filterDoc);
+                colDoc.DeleteMany(filterDoc);
 
                 // y se añaden los que son nuevos
                 var lst = documents.Where(x => x.Id.Trim() == "").ToList();
@@ -419,11 +419,11 @@ namespace Avatax.Biz
                 if (lst.Count > 0)
                 {
                     lst.ForEach(x => x.SetId());
-                    Common.Log.Info(string.Format("ID created for new documents"));
+                    Common.Log.Info("ID created for new documents");
 
                     colDoc.InsertMany(lst);
 
-                    Common.Log.Info($"Data inserted");
+                    Common.Log.Info("Data inserted");
                 }
 
                 fr.SetSucceed();
@@ -719,7 +719,7 @@ namespace Avatax.Biz
                         .Set("Status", DocGenRunProcessStatus.Stopped.ToString())
                         .Set("StatusDesc", "Process stopped");
 
-                    var updResult = col.UpdateOne(filter, update);
+                    col.UpdateOne(filter, update);
                 }
 
                 if (run.Status == DocGenRunProcessStatus.Scheduled)
@@ -733,7 +733,7 @@ namespace Avatax.Biz
                         .Set("Status", DocGenRunProcessStatus.Pending.ToString())
                         .Set("StatusDesc", "Pending"); 
 
-                    var updResult = col.UpdateOne(filter, update);
+                    col.UpdateOne(filter, update);
                 }
 
 
@@ -759,7 +759,7 @@ namespace Avatax.Biz
             {
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRunDocuments);
                 if (!fr.succeed) return fr;
-                IMongoCollection<DocGenRunDoc> x = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
+                IMongoCollection<DocGenRunDoc> col = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
 
                 FilterDefinition<DocGenRunDoc> filter = Builders<DocGenRunDoc>.Filter.Eq("DocGenRunId", runId);
 
@@ -767,7 +767,7 @@ namespace Avatax.Biz
 
 
 
-                List<DocGenRunDoc> docs = x.Find(filter).ToList();
+                List<DocGenRunDoc> docs = col.Find(filter).ToList();
 
                 fr.SetSucceed(docs);
                 return fr;
@@ -786,11 +786,11 @@ namespace Avatax.Biz
             {
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRunDocuments);
                 if (!fr.succeed) return fr;
-                IMongoCollection<DocGenRunDoc> x = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
+                IMongoCollection<DocGenRunDoc> col = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
 
                 FilterDefinition<DocGenRunDoc> filter = Builders<DocGenRunDoc>.Filter.Eq("Id", docId);
 
-                DocGenRunDoc doc = x.Find(filter).FirstOrDefault();
+                DocGenRunDoc doc = col.Find(filter).FirstOrDefault();
 
                 fr.SetSucceed(doc);
                 return fr;

@@ -264,9 +264,9 @@ namespace Avatax.Biz
                 // Enqueued only after the documents are flagged Matching, because MatchDocuments
                 // selects by that status. The returned Hangfire id is stored so Stop and the
                 // stuck-job check can delete it; that check's clock starts now.
-                string newJob = BackgroundJob.Enqueue(() => MatchDocuments(jobId));
+                string hangFireJobId = BackgroundJob.Enqueue(() => MatchDocuments(jobId));
                 var updateJob = Builders<ReconcileJob>.Update
-                    .Set("HangFireJobId", newJob)
+                    .Set("HangFireJobId", hangFireJobId)
                     .Set("LastProcessDate", DateTime.Now.ToLocalTime())
                     .Set("Status", JobProcessStatus.Matching);
                 colJob.UpdateOne(filterJob, updateJob);
@@ -433,7 +433,8 @@ namespace Avatax.Biz
                         doc.Status = ReconcileDocStatus.Error;
                         doc.Result = fr.error;
                     }
-                    // This update is written for every document, with the ERP values. When the
+                    // This update is written for every document read from the ERP, with the ERP
+                    // values. When the
                     // audit failed, the document is in Error with the tax service's message, the
                     // Avatax fields keep what was read (Match reset them to empty or zero), and
                     // ExistsInAvatax is "N".
@@ -508,9 +509,9 @@ namespace Avatax.Biz
                 var updateDocs = Builders<ReconcileDocument>.Update.Set("Status", ReconcileDocStatus.Reconciling).Set("Result", "").Set("RefreshTs", DateTime.MinValue);
                 colDocs.UpdateMany(filterDocs, updateDocs);
 
-                string newJob = BackgroundJob.Enqueue(() => ReconcileJobDocuments(jobId, mode));
+                string hangFireJobId = BackgroundJob.Enqueue(() => ReconcileJobDocuments(jobId, mode));
                 var updateJob = Builders<ReconcileJob>.Update
-                    .Set("HangFireJobId", newJob)
+                    .Set("HangFireJobId", hangFireJobId)
                     .Set("LastProcessDate", DateTime.Now.ToLocalTime())
                     .Set("Status", JobProcessStatus.Reconciling);
                 colJob.UpdateOne(filterJob, updateJob);
@@ -882,15 +883,15 @@ namespace Avatax.Biz
         private static void ClearDocumentNonUpdatableValues(XmlDocument xml)
         {
             try { 
-                List<string> removeNodes = new List<string>() { "DocEntry", "U_VALRABEX_TAXCDAT", "U_VALRABEX_TAXSATAX", "U_VALRABEX_FGTCHR", "U_VALRABEX_ATCAL" };
+                List<string> nodesToKeep = new List<string>() { "DocEntry", "U_VALRABEX_TAXCDAT", "U_VALRABEX_TAXSATAX", "U_VALRABEX_FGTCHR", "U_VALRABEX_ATCAL" };
                 XmlNodeList nodes = (xml.SelectSingleNode("//*[local-name()='Document']")).ChildNodes;
                 // Walks backwards because removing a child shifts the live ChildNodes list; a
                 // forward loop would skip the node after each removal. Only children named in
-                // removeNodes survive: every other child of Document is removed, and listed ones
+                // nodesToKeep survive: every other child of Document is removed, and listed ones
                 // are kept.
-                for (int node = (nodes.Count - 1); node >= 0; node--)
+                for (int i = (nodes.Count - 1); i >= 0; i--)
                 {
-                    if (!removeNodes.Contains(nodes[node].Name)) nodes[node].ParentNode.RemoveChild(nodes[node]);
+                    if (!nodesToKeep.Contains(nodes[i].Name)) nodes[i].ParentNode.RemoveChild(nodes[i]);
                 }
             }
             catch (Exception ex)
@@ -954,11 +955,11 @@ namespace Avatax.Biz
                 IMongoCollection<ReconcileDocument> collectionDocs = (IMongoCollection<ReconcileDocument>)fr.returnObject;
 
                 FilterDefinition<ReconcileJob> filter = Builders<ReconcileJob>.Filter.In("Id", ids);
-                var response = collection.DeleteMany(filter);
+                collection.DeleteMany(filter);
 
                 // Documents belong to their job through JobId and are deleted with it.
                 FilterDefinition<ReconcileDocument> filterDocs = Builders<ReconcileDocument>.Filter.In("JobId", ids);
-                var responseDocs = collectionDocs.DeleteMany(filterDocs);
+                collectionDocs.DeleteMany(filterDocs);
 
                 fr.SetSucceed();
                 return fr;
@@ -1077,7 +1078,7 @@ namespace Avatax.Biz
                 // The document set is fully replaced: old documents for the job are deleted, then
                 // the given list is inserted. An empty list leaves the job with no documents.
                 // InsertMany is skipped for an empty list.
-                DeleteResult deleteResult = collectionDoc.DeleteMany(filterDoc);
+                collectionDoc.DeleteMany(filterDoc);
                 if(documents.Count>0) collectionDoc.InsertMany(documents);
 
                 fr.SetSucceed();
@@ -1333,9 +1334,8 @@ namespace Avatax.Biz
                 IMongoCollection<ReconcileDocument> collection = (IMongoCollection<ReconcileDocument>)fr.returnObject;
 
                 FilterDefinition<ReconcileDocument> filter = Builders<ReconcileDocument>.Filter.Eq("JobId", jobId);
-                // "any" returns all statuses. Any other value must be an exact
-                // JobProcessStatus-style name of ReconcileDocStatus (Enum.Parse is case-sensitive
-                // here). An unknown name throws and comes back as a failed result.
+                // "any" returns all statuses. Any other value must be an exact member name of
+                // ReconcileDocStatus (Enum.Parse is case-sensitive here). An unknown name throws and comes back as a failed result.
                 if (status.Trim().ToLower() != "any") 
                     filter = filter &Builders<ReconcileDocument>.Filter.Eq("Status", (ReconcileDocStatus)Enum.Parse(typeof(ReconcileDocStatus), status));
 
@@ -1400,16 +1400,16 @@ namespace Avatax.Biz
                 // stuck. Their Hangfire job is deleted and they are returned with the ready jobs
                 // so they run again. Long steps must therefore refresh LastProcessDate
                 // (SetLastProcessDate or SetStatusDesc) more often than every 5 minutes.
-                DateTime stucked = DateTime.Now.AddMinutes(-5);
+                DateTime stuckBefore = DateTime.Now.AddMinutes(-5);
                 filter = Builders<ReconcileJob>.Filter.Lte("ScheduleDate", DateTime.Now.ToLocalTime())
                     & (Builders<ReconcileJob>.Filter.Eq("Status", JobProcessStatus.Matching)
                     | Builders<ReconcileJob>.Filter.Eq("Status", JobProcessStatus.Reconciling))
                     & Builders<ReconcileJob>.Filter.Ne("HangFireJobId", "")
-                    & Builders<ReconcileJob>.Filter.Lt("LastProcessDate", stucked);
-                List<ReconcileJob> stuckedJobs = collection.Find(filter).ToList();
-                foreach (ReconcileJob job in stuckedJobs) BackgroundJob.Delete(job.HangFireJobId);
+                    & Builders<ReconcileJob>.Filter.Lt("LastProcessDate", stuckBefore);
+                List<ReconcileJob> stuckJobs = collection.Find(filter).ToList();
+                foreach (ReconcileJob job in stuckJobs) BackgroundJob.Delete(job.HangFireJobId);
 
-                jobs.AddRange(stuckedJobs);
+                jobs.AddRange(stuckJobs);
 
                 fr.SetSucceed(jobs);
                 return fr;
@@ -1439,7 +1439,7 @@ namespace Avatax.Biz
             return fr;
         }
 
-        public static FunctionResult SetHangFireJobId(string id, string jobId)
+        public static FunctionResult SetHangFireJobId(string id, string hangFireJobId)
         {
             FunctionResult fr = new FunctionResult();
 
@@ -1461,7 +1461,7 @@ namespace Avatax.Biz
                     fr.SetFailed("Job is not in status Scheduled or None");
                     return fr;
                 }
-                var update = Builders<ReconcileJob>.Update.Set("HangFireJobId", jobId);
+                var update = Builders<ReconcileJob>.Update.Set("HangFireJobId", hangFireJobId);
                 var response = collection.UpdateOne(filter, update);
                 // Only a null response fails here. Zero matched documents is still reported as
                 // success.
