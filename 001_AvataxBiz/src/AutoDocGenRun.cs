@@ -93,9 +93,9 @@ namespace Avatax.Biz
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.autoDocGenRun); if (!fr.succeed) return fr;
                 var col = (IMongoCollection<AutoDocGenRun>)fr.returnObject;
 
-                var result = Builders<AutoDocGenRun>.Filter.Eq(x => x.Id, id);
+                var filter = Builders<AutoDocGenRun>.Filter.Eq(x => x.Id, id);
                 // Returns success with a null document when the id does not exist.
-                var doc = col.Find(result).FirstOrDefault();
+                var doc = col.Find(filter).FirstOrDefault();
 
                 fr.SetSucceed(doc);
                 return fr;
@@ -126,10 +126,10 @@ namespace Avatax.Biz
 
                 //Check id
                 var filter = Builders<AutoDocGenRun>.Filter.Eq("_id", this.Id);
-                var doc = col.Find(filter);
+                var find = col.Find(filter);
                 // The check and the insert below are separate calls, so two concurrent adds can
                 // both pass; the unique _id index then makes one of them throw.
-                long exists = doc.CountDocuments();
+                long exists = find.CountDocuments();
                 // The message format gets the id as its {0} argument.
                 if (exists > 0) { fr.SetFailed(string.Format(Lang.Translate("idExists", token.lng), this.Id)); return fr; }
 

@@ -30,11 +30,11 @@ namespace Avatax.Biz
                 if (!fr.succeed) return fr;
                 var col = (IMongoCollection<AvataxSettings>)fr.returnObject;
                 var filter = Builders<AvataxSettings>.Filter.Eq(x => x.Id, "1");
-                var r = col.Find(filter).FirstOrDefault();
+                var avataxSettings = col.Find(filter).FirstOrDefault();
 
-                if (r == null) r = new AvataxSettings(); 
+                if (avataxSettings == null) avataxSettings = new AvataxSettings(); 
 
-                fr.SetSucceed(r);
+                fr.SetSucceed(avataxSettings);
                 return fr;
             }
             catch (Exception ex)
@@ -564,19 +564,19 @@ namespace Avatax.Biz
                 if (!fr.succeed) return fr;
                 var col = (IMongoCollection<AvataxSettings>)fr.returnObject;
                 var filter = Builders<AvataxSettings>.Filter.Eq(x => x.Id, "1");
-                // If no settings document exists yet, r is null and that null is passed on to
-                // build the client.
-                var r = col.Find(filter).FirstOrDefault();
+                // If no settings document exists yet, avataxSettings is null and that null is
+                // passed on to build the client.
+                var avataxSettings = col.Find(filter).FirstOrDefault();
 
 
-                fr = AvataxCommon.AvataxClientGet(r);
+                fr = AvataxCommon.AvataxClientGet(avataxSettings);
                 if (!fr.succeed) return fr;
                 var client = fr.returnObject as AvaTaxClient;
 
-                var cr = client.Ping();
+                var pingResult = client.Ping();
 
-                if (cr.authenticated.HasValue) if (Convert.ToBoolean(cr.authenticated)) fr.SetSucceed($"Connection succeed"); else fr.SetFailed($"Cannot authenticate, check your credentials");
-                    else fr.SetFailed($"Cannot authenticate, check your credentials");
+                if (pingResult.authenticated.HasValue) if (Convert.ToBoolean(pingResult.authenticated)) fr.SetSucceed("Connection succeed"); else fr.SetFailed("Cannot authenticate, check your credentials");
+                    else fr.SetFailed("Cannot authenticate, check your credentials");
 
                 return fr;
             }

@@ -206,7 +206,7 @@ namespace Avatax.Biz
         /// <param name="query">SQL query to find docs</param>
         /// <param name="draftTable">TRUE if query for Drafts, otherwise FALSE</param>
         /// <param name="docList">List the found docs are added to</param>
-        /// <returns>List of DocGenRunDoc objects representing docs in XML format</returns>
+        /// <returns>Success with no value; the found docs are added to docList</returns>
         private static FunctionResult DocFindQueryDocuments(Biz.DIServer.Session session, string query, bool draftTable, ref List<DocGenRunDoc> docList)
         {
             FunctionResult fr = new FunctionResult();
@@ -307,7 +307,7 @@ namespace Avatax.Biz
                         fr = await DocumentsForReconcileFindServiceLayer(filters);
                         break;
                     case AppSapInterface.DIServer:
-                        fr = DocumentsForReconcileFindDIService(filters);
+                        fr = DocumentsForReconcileFindDIServer(filters);
                         break;
                 }
                 return fr;
@@ -325,7 +325,7 @@ namespace Avatax.Biz
         /// </summary>
         /// <param name="filters">Object with filters selected from the GUI</param>
         /// <returns>List of ReconcileDocument</returns>
-        private static FunctionResult DocumentsForReconcileFindDIService(ReconcileFindFiltersModel filters)
+        private static FunctionResult DocumentsForReconcileFindDIServer(ReconcileFindFiltersModel filters)
         {
             FunctionResult fr = new FunctionResult();
             bool firstQuery = true;
@@ -372,9 +372,6 @@ namespace Avatax.Biz
                 }
                 // With no table selected there is nothing to query, as in DocumentsFind.
                 fr = firstQuery ? new FunctionResult(true, new List<ReconcileDocument>()) : DocFindQueryReconcileDocuments(session, query);
-                if (!fr.succeed) return fr;
-                List<ReconcileDocument> docList = fr.returnObject as List<ReconcileDocument>;
-                fr.SetSucceed(docList);
                 return fr;
             }
             catch (Exception ex)

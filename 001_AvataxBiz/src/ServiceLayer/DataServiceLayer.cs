@@ -55,7 +55,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"AdditionalExpenses");
+				var query = @"AdditionalExpenses";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -132,7 +132,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"BusinessPlaces");
+				var query = @"BusinessPlaces";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -342,7 +342,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"BusinessPartnerGroups");
+				var query = @"BusinessPartnerGroups";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -424,10 +424,10 @@ namespace Avatax.Biz.ServiceLayer
 				if (!fr.succeed) return fr;
 
 				var jobj = JObject.Parse(fr.returnObject.ToString());
-				var ret = jobj["value"] as JArray;
+				var rows = jobj["value"] as JArray;
 				// LawsSet from the first row becomes the localization. An empty result gives ""
 				// rather than a failure.
-				if (ret.Count > 0) fr.SetSucceed(ret[0]["LawsSet"]);
+				if (rows.Count > 0) fr.SetSucceed(rows[0]["LawsSet"]);
 				else fr.SetSucceed("");
 				
 				return fr;
@@ -448,7 +448,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"SalesTaxAuthoritiesTypes");
+				var query = @"SalesTaxAuthoritiesTypes";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -461,7 +461,7 @@ namespace Avatax.Biz.ServiceLayer
 					staTypes.Add(int.Parse(item["Numerator"].ToString()), item["Name"].ToString());
 				}
 				
-				query = string.Format(@"SalesTaxCodes");
+				query = @"SalesTaxCodes";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -507,7 +507,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"VatGroups");
+				var query = @"VatGroups";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -539,7 +539,7 @@ namespace Avatax.Biz.ServiceLayer
 			
 			try
 			{
-				var query = string.Format(@"Dimensions?$filter=IsActive eq 'tYES'");
+				var query = @"Dimensions?$filter=IsActive eq 'tYES'";
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;
 				
@@ -623,7 +623,7 @@ namespace Avatax.Biz.ServiceLayer
 			{
 				// This crossjoins partners with their address sub-collection, so each result row
 				// is one partner paired with one of its addresses.
-				query = string.Format(@"$crossjoin(BusinessPartners,BusinessPartners/BPAddresses)?$expand=BusinessPartners($select=CardCode, CardName, CardType, GroupCode),BusinessPartners/BPAddresses($select=AddressName, Street, Block, ZipCode, City, County, Country, State, TaxCode, AddressType, RowNum, BPCode, TaasEnabled, U_VALRABEX_ENTITYCODE, U_VALRABEX_VALDATE, U_VALRABEX_LAT, U_VALRABEX_LON)");
+				query = @"$crossjoin(BusinessPartners,BusinessPartners/BPAddresses)?$expand=BusinessPartners($select=CardCode, CardName, CardType, GroupCode),BusinessPartners/BPAddresses($select=AddressName, Street, Block, ZipCode, City, County, Country, State, TaxCode, AddressType, RowNum, BPCode, TaasEnabled, U_VALRABEX_ENTITYCODE, U_VALRABEX_VALDATE, U_VALRABEX_LAT, U_VALRABEX_LON)";
 		
 		
 				// This clause has no trailing " and ". Each optional clause below starts with "
@@ -648,7 +648,7 @@ namespace Avatax.Biz.ServiceLayer
 				// address validated on 2024-01-02 is excluded.
 				if (filters.NotValidatedSince != DateTime.MinValue) filterQuery += string.Format(" and (BusinessPartners/BPAddresses/U_VALRABEX_VALDATE le '{0}' or BusinessPartners/BPAddresses/U_VALRABEX_VALDATE eq null) ", filters.NotValidatedSince.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 				
-				query  += filterQuery + string.Format(@"&$orderby=BusinessPartners/CardCode desc");
+				query  += filterQuery + @"&$orderby=BusinessPartners/CardCode desc";
 				
 				fr = await Methods.Get(global::Avatax.Biz.Globals.settings.ServiceLayer, global::Avatax.Biz.Globals.serviceLayerSession, query: query);
 				if (!fr.succeed) return fr;

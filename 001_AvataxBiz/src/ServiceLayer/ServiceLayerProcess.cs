@@ -254,7 +254,6 @@ namespace Avatax.Biz.ServiceLayer
 
                 fr = await DataServiceLayer.CompanyInfoGet();
                 if (!fr.succeed) { run.SetResultError(fr.error); return fr; }
-                SapCompanyInfoModel sapCompanyInfo = fr.returnObject as SapCompanyInfoModel;
                 Valrabex.AvataxLogic.Globals.SapCompanyLocalization = Valrabex.AvataxLogic.Globals.CompanyLocalization.COMPANY_LOCALIZATION_OTHER;
 
                 // The freight cache must be loaded before lines and expenses are copied. A load
@@ -537,7 +536,6 @@ namespace Avatax.Biz.ServiceLayer
 
                     processingDocs.Add(doc);
                     bool isHeader = doc == firstDoc;
-                    bool multipleDocs = !isHeader;
                     baseDocument = new DocGenBaseDocModelServiceLayer()
                     {
                         BaseDocEntry = doc.BaseDocEntry,
@@ -630,13 +628,13 @@ namespace Avatax.Biz.ServiceLayer
                         false, false, true, false, false, false, "1", true, true);
                     if (!fr.succeed)
                     {
-                        bool valRes = false;
+                        bool isWarning = false;
                         bool valBool;
                         // A returnObject that parses as true marks the failure as a warning. The
                         // documents are then recorded as succeeded with the warning text. In both
                         // cases the method returns here, before down payments or posting.
-                        if (fr.returnObject != null && Boolean.TryParse(fr.returnObject.ToString(), out valBool)) valRes = valBool;
-                        if (!valRes) processingDocs.ForEach(x => x.SetResultError($"Error calculating taxes: {fr.error}"));
+                        if (fr.returnObject != null && Boolean.TryParse(fr.returnObject.ToString(), out valBool)) isWarning = valBool;
+                        if (!isWarning) processingDocs.ForEach(x => x.SetResultError($"Error calculating taxes: {fr.error}"));
                         else
                         {
                             processingDocs.ForEach(x => x.Status = DocGenRunDocModel.DocGenRunDocStatus.Succeed);
@@ -657,13 +655,10 @@ namespace Avatax.Biz.ServiceLayer
                 fr = await DocGenWizardServiceLayer.CopyDownPayments(process, targetParams, targetDoc);
                 if (!fr.succeed)
                 {
-                    if (!fr.succeed)
-                    {
-                        processingDocs.ForEach(x => x.SetResultError($"Error copying Down Payments: {fr.error}"));
-                        run.UpdateDocumentStats();
-                        fr.SetSucceed();
-                        return fr;
-                    }
+                    processingDocs.ForEach(x => x.SetResultError($"Error copying Down Payments: {fr.error}"));
+                    run.UpdateDocumentStats();
+                    fr.SetSucceed();
+                    return fr;
                 }
 
 
@@ -672,7 +667,7 @@ namespace Avatax.Biz.ServiceLayer
                 if (process.AddCaption)
                     targetDoc["Comments"] = $"By AvaTax DGW. {targetDoc["Comments"].ToString()}";
                 else
-                    targetDoc["Comments"] = $"{targetDoc["Comments"].ToString()}";
+                    targetDoc["Comments"] = targetDoc["Comments"].ToString();
                 // Comments longer than 254 characters are cut to their first 253. For example, a
                 // 300-character text keeps 253 characters.
                 if (targetDoc["Comments"] != null && targetDoc["Comments"].Type != JTokenType.Null)
@@ -700,11 +695,11 @@ namespace Avatax.Biz.ServiceLayer
                 // and date.
                 processingDocs.ForEach(x => x.TargetDocEntry = int.Parse(newDocJson["DocEntry"].ToString()));
                 processingDocs.ForEach(x => x.TargetDocNum = int.Parse(newDocJson["DocNum"].ToString()));
-                DateTime dd;
+                DateTime targetDocDate;
                 // The target date is set only when the returned DocDate parses. Otherwise the
                 // earlier value stays.
-                if (DateTime.TryParse(newDocJson["DocDate"].ToString(), out dd))
-                    processingDocs.ForEach(x => x.TargetDocDate = dd);
+                if (DateTime.TryParse(newDocJson["DocDate"].ToString(), out targetDocDate))
+                    processingDocs.ForEach(x => x.TargetDocDate = targetDocDate);
                 processingDocs.ForEach(x => x.Draft = run.Params.Draft);
                 processingDocs.ForEach(x => x.UpdateResult());
 
@@ -736,12 +731,12 @@ namespace Avatax.Biz.ServiceLayer
                             false, false, false, false, false, "", true, true);
                         if (!fr.succeed)
                         {
-                            bool valRes = false;
+                            bool isWarning = false;
                             bool valBool;
-                            if (fr.returnObject != null && Boolean.TryParse(fr.returnObject.ToString(), out valBool)) valRes = valBool;
+                            if (fr.returnObject != null && Boolean.TryParse(fr.returnObject.ToString(), out valBool)) isWarning = valBool;
                             // As with tax calculation, a true returnObject means a warning. The
                             // documents count as processed with the warning text attached.
-                            if (!valRes) processingDocs.ForEach(x => x.SetResultError($"Error posting to AvaTax: {fr.error}"));
+                            if (!isWarning) processingDocs.ForEach(x => x.SetResultError($"Error posting to AvaTax: {fr.error}"));
                             else
                             {
                                 processingDocs.ForEach(x => x.Status = DocGenRunDocModel.DocGenRunDocStatus.Succeed);
