@@ -73,34 +73,34 @@ namespace Avatax.Biz
             // Importing into a fresh document matters: the "//" paths below search from the
             // document root, and in the original document they would return the first row's values
             // for every row.
-            XmlNode aux = doc.ImportNode(node, true);
+            XmlNode copiedNode = doc.ImportNode(node, true);
 
             Id = "";
-            BPCode = aux.SelectSingleNode("//*[local-name()='CardCode']").InnerText;
-            BPName = aux.SelectSingleNode("//*[local-name()='CardName']").InnerText;
-            GroupName = aux.SelectSingleNode("//*[local-name()='GroupName']").InnerText;
-            AddressName = aux.SelectSingleNode("//*[local-name()='Address']").InnerText;
-            Street = aux.SelectSingleNode("//*[local-name()='Street']").InnerText;
-            Block = aux.SelectSingleNode("//*[local-name()='Block']").InnerText;
-            ZipCode = aux.SelectSingleNode("//*[local-name()='ZipCode']").InnerText;
-            City = aux.SelectSingleNode("//*[local-name()='City']").InnerText;
-            County = aux.SelectSingleNode("//*[local-name()='County']").InnerText;
-            Country = aux.SelectSingleNode("//*[local-name()='Country']").InnerText;
-            State = aux.SelectSingleNode("//*[local-name()='State']").InnerText;
-            TaxCode = aux.SelectSingleNode("//*[local-name()='TaxCode']").InnerText;
+            BPCode = copiedNode.SelectSingleNode("//*[local-name()='CardCode']").InnerText;
+            BPName = copiedNode.SelectSingleNode("//*[local-name()='CardName']").InnerText;
+            GroupName = copiedNode.SelectSingleNode("//*[local-name()='GroupName']").InnerText;
+            AddressName = copiedNode.SelectSingleNode("//*[local-name()='Address']").InnerText;
+            Street = copiedNode.SelectSingleNode("//*[local-name()='Street']").InnerText;
+            Block = copiedNode.SelectSingleNode("//*[local-name()='Block']").InnerText;
+            ZipCode = copiedNode.SelectSingleNode("//*[local-name()='ZipCode']").InnerText;
+            City = copiedNode.SelectSingleNode("//*[local-name()='City']").InnerText;
+            County = copiedNode.SelectSingleNode("//*[local-name()='County']").InnerText;
+            Country = copiedNode.SelectSingleNode("//*[local-name()='Country']").InnerText;
+            State = copiedNode.SelectSingleNode("//*[local-name()='State']").InnerText;
+            TaxCode = copiedNode.SelectSingleNode("//*[local-name()='TaxCode']").InnerText;
             // The DIServer column names differ from the service-layer ones (Address, AdresType,
             // LineNum, TaaSEnbl); a missing element throws.
-            AddressType = aux.SelectSingleNode("//*[local-name()='AdresType']").InnerText;
-            RowNum = Convert.ToInt32(aux.SelectSingleNode("//*[local-name()='LineNum']").InnerText);
-            TaasEnabled = aux.SelectSingleNode("//*[local-name()='TaaSEnbl']").InnerText;
-            U_VALRABEX_ENTITYCODE = aux.SelectSingleNode("//*[local-name()='U_VALRABEX_ENTITYCODE']").InnerText;
-            U_VALRABEX_LAT = aux.SelectSingleNode("//*[local-name()='U_VALRABEX_LAT']").InnerText;
-            U_VALRABEX_LON = aux.SelectSingleNode("//*[local-name()='U_VALRABEX_LON']").InnerText;
+            AddressType = copiedNode.SelectSingleNode("//*[local-name()='AdresType']").InnerText;
+            RowNum = Convert.ToInt32(copiedNode.SelectSingleNode("//*[local-name()='LineNum']").InnerText);
+            TaasEnabled = copiedNode.SelectSingleNode("//*[local-name()='TaaSEnbl']").InnerText;
+            U_VALRABEX_ENTITYCODE = copiedNode.SelectSingleNode("//*[local-name()='U_VALRABEX_ENTITYCODE']").InnerText;
+            U_VALRABEX_LAT = copiedNode.SelectSingleNode("//*[local-name()='U_VALRABEX_LAT']").InnerText;
+            U_VALRABEX_LON = copiedNode.SelectSingleNode("//*[local-name()='U_VALRABEX_LON']").InnerText;
 
             DateTime fecha;
             // DIServer dates come as compact yyyyMMdd, for example 20240131, unlike the dashed
             // service-layer form.
-            if (DateTime.TryParseExact(aux.SelectSingleNode("//*[local-name()='U_VALRABEX_VALDATE']").InnerText, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out fecha))
+            if (DateTime.TryParseExact(copiedNode.SelectSingleNode("//*[local-name()='U_VALRABEX_VALDATE']").InnerText, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out fecha))
             {
                 U_VALRABEX_VALDATE = fecha;
             }
@@ -130,7 +130,7 @@ namespace Avatax.Biz
 
                 // Success is reported even when no document matches the Id, because the returned
                 // item is not checked.
-                AddressValidationItem item = col.FindOneAndUpdate(f, u);
+                col.FindOneAndUpdate(f, u);
                 fr.SetSucceed();
                 return fr;
             }
@@ -169,7 +169,7 @@ namespace Avatax.Biz
                     .Set(x => x.ValidLatitude, ValidLatitude)
                     .Set(x => x.ValidLongitude, ValidLongitude);
 
-                AddressValidationItem item = col.FindOneAndUpdate(f, u);
+                col.FindOneAndUpdate(f, u);
                 fr.SetSucceed();
                 return fr;
             }
@@ -201,7 +201,7 @@ namespace Avatax.Biz
                     .Set(x => x.Status, ValidationStatus.Error)
                     .Set(x => x.Result, error);
 
-                AddressValidationItem item = col.FindOneAndUpdate(f, u);
+                col.FindOneAndUpdate(f, u);
                 fr.SetSucceed();
                 return fr;
             }
@@ -236,7 +236,7 @@ namespace Avatax.Biz
 
                 // Matching zero documents still counts as success; the matched count is not
                 // checked.
-                UpdateResult result = col.UpdateMany(f, u);
+                col.UpdateMany(f, u);
                 fr.SetSucceed();
                 return fr;
             }
@@ -267,7 +267,7 @@ namespace Avatax.Biz
                     .Set(x => x.Status, ValidationStatus.Pending)
                     .Set(x => x.Result, "");
 
-                UpdateResult result = col.UpdateMany(f, u);
+                col.UpdateMany(f, u);
                 fr.SetSucceed();
                 return fr;
             }

@@ -58,8 +58,8 @@ namespace Avatax.Biz
                 fr = DataDIServer.SapCompanyInfoGetDIServer();
                 if (!fr.succeed) return fr;
 
-                var sapCompANYInfo = fr.returnObject as SapCompanyInfoModel;
-                return DataDIServer.BusinessPartnerAddressesGet(sess, sapCompANYInfo, filters);
+                var sapCompanyInfo = fr.returnObject as SapCompanyInfoModel;
+                return DataDIServer.BusinessPartnerAddressesGet(sess, sapCompanyInfo, filters);
             }
             catch (Exception ex)
             {
@@ -152,7 +152,7 @@ namespace Avatax.Biz
                     return fr;
                 }
 
-                item.JsonReq = $"{avataxResponse.address.ToString()}";
+                item.JsonReq = avataxResponse.address.ToString();
                 // Any message from the service, whatever its severity, marks the item as an error.
                 // Only error-severity summaries are added to Result, each with a leading space.
                 if (avataxResponse.messages != null && avataxResponse.messages.Count > 0)
@@ -170,7 +170,7 @@ namespace Avatax.Biz
                 if (avataxResponse.validatedAddresses.Count() == 0)
                 {
                     item.Status = AddressValidationItemModel.ValidationStatus.Error;
-                    item.Result = $"No valid address returned from Avalara";
+                    item.Result = "No valid address returned from Avalara";
                     fr.SetSucceed(item);
                     return fr;
                 }

@@ -121,8 +121,7 @@ namespace Avatax.Biz
                 
                 // AvataxSettings.Get returns an ExpandoObject whose Settings member holds the
                 // settings object.
-                var res = fr.returnObject as System.Dynamic.ExpandoObject;
-                dynamic d = res;
+                dynamic d = fr.returnObject as System.Dynamic.ExpandoObject;
                 AvataxSettings avataxSettings = d.Settings as AvataxSettings;
 
                 fr = Auth.Login();

@@ -1,13 +1,12 @@
 using System;
 using System.Reflection;
 using Avalara.AvaTax.RestClient;
-using AvaTaxRefreshGlobals = Avalara.AvaTax.RestClient.Globals;
 using Valrabex.Common;
 using Valrabex.AvataxLogic.Models;
 
 namespace Avatax.Biz
 {
-    // Avatax Class
+    // AvataxCommon Class
     // Common functions for AvaTax data integration.
 
     public class AvataxCommon

@@ -41,7 +41,7 @@ namespace Avatax.Biz
         static FunctionResult ChooseFromListDIServer()
         {
             FunctionResult r = new FunctionResult();
-            List<Models.BusinessPartneCflModel> bpLst = new List<Models.BusinessPartneCflModel>();
+            List<Models.BusinessPartnerCflModel> bpLst = new List<Models.BusinessPartnerCflModel>();
             try
             {
                 r = DIServer.Auth.Login();
@@ -56,7 +56,7 @@ namespace Avatax.Biz
                 XmlDocument doc = (XmlDocument)r.returnObject;
                 XmlNodeList rows = doc.SelectNodes("//*[local-name()='row']");
                 foreach (XmlNode row in rows)
-                    bpLst.Add(new Models.BusinessPartneCflModel { CardCode = row.SelectSingleNode(".//*[local-name()='CardCode']").InnerText, CardName = row.SelectSingleNode(".//*[local-name()='CardName']").InnerText });
+                    bpLst.Add(new Models.BusinessPartnerCflModel { CardCode = row.SelectSingleNode(".//*[local-name()='CardCode']").InnerText, CardName = row.SelectSingleNode(".//*[local-name()='CardName']").InnerText });
 
                 r.SetSucceed(bpLst);
                 return r;

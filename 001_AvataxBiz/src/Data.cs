@@ -64,17 +64,17 @@ namespace Avatax.Biz
         {
             var fr = new FunctionResult();
             var groups = new List<BpGroupModel>();
-            Session de = null;
+            Session session = null;
             try
             {
                 // The session from this login is logged out in the finally block.
                 fr = Auth.Login();
                 if (!fr.succeed) return fr;
 
-                de = fr.returnObject as Session;
-                string xml = DbQueries.Get(de.DataBaseType, "BpGroupsGet");
+                session = fr.returnObject as Session;
+                string xml = DbQueries.Get(session.DataBaseType, "BpGroupsGet");
 
-                fr = Methods.Query(de, xml);
+                fr = Methods.Query(session, xml);
                 if (!fr.succeed) return fr;
 
                 var xr = fr.returnObject as XmlDocument;
@@ -106,7 +106,7 @@ namespace Avatax.Biz
             }
             finally
             {
-                Auth.Logout(de);
+                Auth.Logout(session);
             }
         }
 
@@ -191,25 +191,25 @@ namespace Avatax.Biz
 
         public static FunctionResult AdditionalExpensesGetDiServer()
         {
-            var s = new FunctionResult();
+            var fr = new FunctionResult();
 
             try
             {
-                s = Auth.Login();
-                if (!s.succeed) return s;
+                fr = Auth.Login();
+                if (!fr.succeed) return fr;
 
-                var de = s.returnObject as Session;
-                s = DataDIServer.AdditionalExpensesGetAll(de);
+                var session = fr.returnObject as Session;
+                fr = DataDIServer.AdditionalExpensesGetAll(session);
                 // Logout runs only when the fetch returns normally; an exception skips it and
                 // leaves the session open.
-                Auth.Logout(de);
-                return s;
+                Auth.Logout(session);
+                return fr;
             }
             catch (Exception e)
             {
                 Common.Log.Error(e);
-                s.SetFailed(e);
-                return s;
+                fr.SetFailed(e);
+                return fr;
             }
         }
 

@@ -176,7 +176,7 @@ namespace Avatax.Biz
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRunDocuments);
                 if (!fr.succeed)
                     return fr;
-                IMongoCollection<DocGenRunDoc> dar = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
+                IMongoCollection<DocGenRunDoc> col = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
 
                 // Every update is matched by Id, so the instance must already have the Id of a
                 // stored record. The constructors set Id to an empty string, and that value
@@ -186,7 +186,7 @@ namespace Avatax.Biz
                     .Set("Status", this.Status);
                 // The returned document is not used. Success means only that the call did not
                 // throw, even if no record matched the filter.
-                var result = dar.FindOneAndUpdate<DocGenRunDoc>(filter, update);
+                col.FindOneAndUpdate<DocGenRunDoc>(filter, update);
 
                 fr.SetSucceed();
                 return fr;
@@ -210,7 +210,7 @@ namespace Avatax.Biz
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRunDocuments);
                 if (!fr.succeed)
                     return fr;
-                IMongoCollection<DocGenRunDoc> dar = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
+                IMongoCollection<DocGenRunDoc> col = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
 
                 var filter = Builders<DocGenRunDoc>.Filter.Eq(x => x.Id, this.Id);
                 // This writes the status, draft flag, result text and every target-document field
@@ -225,7 +225,7 @@ namespace Avatax.Biz
                     .Set("TargetDocNum", this.TargetDocNum)
                     .Set("TaxTotal", this.TaxTotal);
 
-                var result = dar.FindOneAndUpdate<DocGenRunDoc>(filter, update);
+                col.FindOneAndUpdate<DocGenRunDoc>(filter, update);
 
                 fr.SetSucceed();
                 return fr;
@@ -245,7 +245,7 @@ namespace Avatax.Biz
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRunDocuments);
                 if (!fr.succeed)
                     return fr;
-                IMongoCollection<DocGenRunDoc> dar = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
+                IMongoCollection<DocGenRunDoc> col = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
                 // The in-memory Status is kept in line with the stored value so that callers
                 // holding this instance see Error without reloading.
                 this.Status = DocGenRunDocStatus.Error;
@@ -253,7 +253,7 @@ namespace Avatax.Biz
                 var update = Builders<DocGenRunDoc>.Update
                     .Set(x => x.Status, DocGenRunDocStatus.Error)
                     .Set(x => x.Result, error);
-                var result = dar.FindOneAndUpdate<DocGenRunDoc>(filter, update);
+                col.FindOneAndUpdate<DocGenRunDoc>(filter, update);
 
                 fr.SetSucceed();
                 return fr;
@@ -274,14 +274,14 @@ namespace Avatax.Biz
                 fr = MongoCollections.GetCollection(MongoCollections.dbColEnum.docGenRunDocuments);
                 if (!fr.succeed)
                     return fr;
-                IMongoCollection<DocGenRunDoc> dar = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
+                IMongoCollection<DocGenRunDoc> col = (IMongoCollection<DocGenRunDoc>)fr.returnObject;
                 var filter = Builders<DocGenRunDoc>.Filter.Eq(x => x.Id, this.Id);
                 // Only the tax fields are written. Status is not part of this update, so the
                 // stored status stays whatever it was.
                 var update = Builders<DocGenRunDoc>.Update
                     .Set("TaxResult", taxCalculation.Result)
                     .Set("TaxSucceed", taxCalculation.Succeed);
-                var result = dar.FindOneAndUpdate<DocGenRunDoc>(filter, update);
+                col.FindOneAndUpdate<DocGenRunDoc>(filter, update);
 
                 fr.SetSucceed();
                 return fr;
@@ -316,7 +316,7 @@ namespace Avatax.Biz
                     .Set("Result", "");
                 // UpdateMany with no matches is not an error. The run statistics are still
                 // recalculated afterwards.
-                var result = mcol.UpdateMany(filter, update);
+                mcol.UpdateMany(filter, update);
 
                 // fr is reused here, so a failure to load the run is overwritten by the SetSucceed
                 // below. The reset counts as successful even when the statistics are not
@@ -360,7 +360,7 @@ namespace Avatax.Biz
                     .Set("TaxResult", "")
                     .Set("TaxSucceed", false)
                     .Set("Result", "");
-                var result = mcol.UpdateMany(filter, update);
+                mcol.UpdateMany(filter, update);
 
                 fr = DocGenRun.GetOne(runId);
                 if(fr.succeed)

@@ -10,7 +10,7 @@ using MongoDB.Bson;
 namespace Avatax.Biz
 {
     // MongoDB Connection
-    // Connect with MongoDB and returns a Collection
+    // Connect with MongoDB and returns the database
     public static class Mongo
     {
 

@@ -2,8 +2,7 @@ using System;
 using Valrabex.Common;
 using MongoDB.Driver;
 using MongoDB.Bson;
-using Valrabex.AvataxLogic.Models
-    ;
+using Valrabex.AvataxLogic.Models;
 
 namespace Avatax.Biz
 {
@@ -103,7 +102,7 @@ namespace Avatax.Biz
             try
             {
                 IMongoDatabase db;
-                if (!Mongo.GetConnection(out db, out string error)) { fr.SetFailed(error); return fr; };
+                if (!Mongo.GetConnection(out db, out string error)) { fr.SetFailed(error); return fr; }
 
                 // Dropping deletes the whole collection and its documents, and it cannot be
                 // undone.

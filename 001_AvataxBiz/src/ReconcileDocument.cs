@@ -117,32 +117,32 @@ namespace Avatax.Biz
         {
             // The node is copied into a new XmlDocument so that the "//" XPath queries search only
             // the copy and not the node's original owner document.
-            XmlNode node1 = new XmlDocument().ImportNode(node, true);
+            XmlNode copiedNode = new XmlDocument().ImportNode(node, true);
             Id = Guid.NewGuid().ToString();
             // local-name() matches elements regardless of their XML namespace prefix. A missing
             // element makes SelectSingleNode return null, and reading InnerText then throws.
-            DocEntry = Convert.ToInt32(node1.SelectSingleNode("//*[local-name()='DocEntry']").InnerText);    
-            DocNum = Convert.ToInt32(node1.SelectSingleNode("//*[local-name()='DocNum']").InnerText);
-            DocDate = DateTime.ParseExact(node1.SelectSingleNode("//*[local-name()='DocDate']").InnerText, "yyyyMMdd", CultureInfo.InvariantCulture);
+            DocEntry = Convert.ToInt32(copiedNode.SelectSingleNode("//*[local-name()='DocEntry']").InnerText);    
+            DocNum = Convert.ToInt32(copiedNode.SelectSingleNode("//*[local-name()='DocNum']").InnerText);
+            DocDate = DateTime.ParseExact(copiedNode.SelectSingleNode("//*[local-name()='DocDate']").InnerText, "yyyyMMdd", CultureInfo.InvariantCulture);
             try
             {
-                DocDueDate = DateTime.ParseExact(node1.SelectSingleNode("//*[local-name()='DocDueDate']").InnerText, "yyyyMMdd", CultureInfo.InvariantCulture);
+                DocDueDate = DateTime.ParseExact(copiedNode.SelectSingleNode("//*[local-name()='DocDueDate']").InnerText, "yyyyMMdd", CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
                 DocDueDate = DocDate;
             }
-            DocSapStatus = node1.SelectSingleNode("//*[local-name()='DocStatus']").InnerText;
+            DocSapStatus = copiedNode.SelectSingleNode("//*[local-name()='DocStatus']").InnerText;
             // The comparison is case-insensitive here, while the JSON path compares only against
-            // an exact "Y".
-            SAPCancelled = node1.SelectSingleNode("//*[local-name()='Canceled']").InnerText.ToUpper() == "Y";
-            CardCode = node1.SelectSingleNode("//*[local-name()='CardCode']").InnerText;
-            CardName = node1.SelectSingleNode("//*[local-name()='CardName']").InnerText;
-            GroupName = node1.SelectSingleNode("//*[local-name()='GroupName']").InnerText;
-            SAPTotalAmount = Convert.ToDouble(node1.SelectSingleNode("//*[local-name()='DocTotal']").InnerText);
-            SAPTaxTotal = Convert.ToDouble(node1.SelectSingleNode("//*[local-name()='U_VALRABEX_TAXSATAX']").InnerText);
-            Comments = node1.SelectSingleNode("//*[local-name()='Comments']").InnerText;
-            switch (node1.SelectSingleNode("//*[local-name()='ObjType']").InnerText)
+            // an exact "tYES".
+            SAPCancelled = copiedNode.SelectSingleNode("//*[local-name()='Canceled']").InnerText.ToUpper() == "Y";
+            CardCode = copiedNode.SelectSingleNode("//*[local-name()='CardCode']").InnerText;
+            CardName = copiedNode.SelectSingleNode("//*[local-name()='CardName']").InnerText;
+            GroupName = copiedNode.SelectSingleNode("//*[local-name()='GroupName']").InnerText;
+            SAPTotalAmount = Convert.ToDouble(copiedNode.SelectSingleNode("//*[local-name()='DocTotal']").InnerText);
+            SAPTaxTotal = Convert.ToDouble(copiedNode.SelectSingleNode("//*[local-name()='U_VALRABEX_TAXSATAX']").InnerText);
+            Comments = copiedNode.SelectSingleNode("//*[local-name()='Comments']").InnerText;
+            switch (copiedNode.SelectSingleNode("//*[local-name()='ObjType']").InnerText)
             {
                 case "13":
                     DocType = Valrabex.AvataxLogic.Models.Enums.SapDocType.Invoice;
@@ -175,7 +175,7 @@ namespace Avatax.Biz
                 IMongoCollection<ReconcileDocument> col = (IMongoCollection<ReconcileDocument>)fResult.returnObject;
                 var filter = Builders<ReconcileDocument>.Filter.Eq(x => x.Id, Id);
                 var update = Builders<ReconcileDocument>.Update.Set(x => x.Status, Status);
-                var obj = col.FindOneAndUpdate(filter, update);
+                col.FindOneAndUpdate(filter, update);
                 fResult.SetSucceed();
                 return fResult;
             }
@@ -202,7 +202,7 @@ namespace Avatax.Biz
                 IMongoCollection<ReconcileDocument> col = (IMongoCollection<ReconcileDocument>)fResult.returnObject;
                 var filter = Builders<ReconcileDocument>.Filter.Eq(x => x.Id, Id);
                 var update = Builders<ReconcileDocument>.Update.Set(x => x.Status, Status).Set(x => x.Result, Result);
-                var obj = col.FindOneAndUpdate(filter, update);
+                col.FindOneAndUpdate(filter, update);
                 fResult.SetSucceed();
                 return fResult;
             }
@@ -233,7 +233,7 @@ namespace Avatax.Biz
                 var update = Builders<ReconcileDocument>.Update.Set(x => x.Status, ReconcileDocStatus.Error)
                                                                 .Set(x => x.RefreshTs, DateTime.Now)
                                                                 .Set(x => x.Result, error);
-                var obj = col.FindOneAndUpdate(filter, update);
+                col.FindOneAndUpdate(filter, update);
                 fResult.SetSucceed();
                 return fResult;
             }
@@ -262,7 +262,7 @@ namespace Avatax.Biz
                 Status = ReconcileDocStatus.Reconciled;
                 double total = SAPTaxTotal;
                 // When the document is cancelled, the stored ERP amount's sign is flipped before
-                // comparing it with Avatax. For example, a stored -100 on a cancelled invoice is
+                // comparing it with Avatax. For example, a cancelled credit memo stored as -100 is
                 // compared as 100.
                 if (SAPCancelled) total *= -1;
                 // This is an exact equality check on doubles, so even a rounding difference in the
@@ -303,7 +303,7 @@ namespace Avatax.Biz
                 var filter = Builders<ReconcileDocument>.Filter.Eq(x => x.JobId, jobId) & Builders<ReconcileDocument>.Filter.Eq(x => x.Status, ReconcileDocStatus.Error);
                 var update = Builders<ReconcileDocument>.Update.Set(x => x.Status, ReconcileDocStatus.None)
                                                                 .Set(x => x.Result, "");
-                var obj = col.UpdateMany(filter, update);
+                col.UpdateMany(filter, update);
                 fResult.SetSucceed();
                 return fResult;
             }

@@ -7,7 +7,6 @@ using Valrabex.AvataxLogic.Models.Enums;
 using Valrabex.Common;
 using Valrabex.ServiceLayer;
 using Valrabex.ServiceLayer.Models;
-using Avatax.Biz;
 using Avatax.Biz.Models;
 using MongoDB.Driver;
 using Newtonsoft.Json;
@@ -269,7 +268,7 @@ namespace Avatax.Biz
 
                 // Upsert creates the Id "1" document when it does not exist yet.
                 var opts = new ReplaceOptions {IsUpsert = true};
-                var res = collection.ReplaceOne(filter, data,opts);
+                collection.ReplaceOne(filter, data,opts);
 
                 // Clears the cached Service Layer session so the next connection logs in with the
                 // new settings.

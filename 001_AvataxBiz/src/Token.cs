@@ -93,14 +93,14 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<Token> col = (IMongoCollection<Token>)r.returnObject;
                 var filter = Builders<Token>.Filter.Eq("_id", id);
-                var finded = col.Find(filter);
-                if (finded.CountDocuments() < 1)
+                var found = col.Find(filter);
+                if (found.CountDocuments() < 1)
                 {
                     r.SetFailed("Session not found");
                     return r;
                 }
 
-                Token token = finded.First();
+                Token token = found.First();
 
                 filter = Builders<Token>.Filter.Eq("sub", token.sub) & Builders<Token>.Filter.Ne("_id", token.id);
                 DeleteResult xxx = col.DeleteMany(filter);
@@ -125,13 +125,13 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<Token> col = (IMongoCollection<Token>)r.returnObject;
                 var filter = Builders<Token>.Filter.Eq("_id", id);
-                var finded = col.Find(filter);
-                if (finded.CountDocuments() < 1)
+                var found = col.Find(filter);
+                if (found.CountDocuments() < 1)
                 {
                     r.SetFailed("Session not found");
                     return r;
                 }
-                Token token = finded.FirstOrDefault();
+                Token token = found.FirstOrDefault();
                 r.SetSucceed(token);
                 return r;
             }

@@ -52,8 +52,7 @@ namespace Avatax.Biz
                 if (!r.succeed)
                     return r;
                 var filter = Builders<User>.Filter.Eq("_id", Id);
-                long fee = col.Find(filter).CountDocuments();
-                if (fee > 0)
+                if (col.Find(filter).CountDocuments() > 0)
                 {
                     r.SetFailed(string.Format(Lang.Translate("userAlreadyExists", token.lng), this.Id));
                     return r;
@@ -119,13 +118,13 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<User> col = (IMongoCollection<User>)r.returnObject;
                 var filter = Builders<User>.Filter.Eq("_id", id);
-                var finded = col.Find(filter);
-                if (finded.CountDocuments() < 1)
+                var found = col.Find(filter);
+                if (found.CountDocuments() < 1)
                 {
                     r.SetFailed(string.Format(Lang.Translate("userNotFound", token.lng), id));
                     return r;
                 }
-                User user = finded.FirstOrDefault();
+                User user = found.FirstOrDefault();
                 user.Password = "";
                 r.SetSucceed(user);
                 return r;
@@ -147,13 +146,13 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<User> col = (IMongoCollection<User>)r.returnObject;
                 var filter = Builders<User>.Filter.Eq("_id", id.ToLower());
-                var finded = col.Find(filter);
-                if (finded.CountDocuments() < 1)
+                var found = col.Find(filter);
+                if (found.CountDocuments() < 1)
                 {
                     r.SetFailed(string.Format(Lang.Translate("userNotFound", token.lng), id));
                     return r;
                 }
-                User user = finded.FirstOrDefault();
+                User user = found.FirstOrDefault();
                 user.Password = "";
                 r.SetSucceed(user);
                 return r;
@@ -175,13 +174,13 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<User> col = (IMongoCollection<User>)r.returnObject;
                 var filter = Builders<User>.Filter.Eq("_id", id.ToLower());
-                var finded = col.Find(filter);
-                if (finded.CountDocuments() < 1)
+                var found = col.Find(filter);
+                if (found.CountDocuments() < 1)
                 {
                     r.SetFailed("Invalid User Password combination");
                     return r;
                 }
-                User user = finded.FirstOrDefault();
+                User user = found.FirstOrDefault();
                 r.SetSucceed(user);
                 return r;
             }
@@ -203,22 +202,22 @@ namespace Avatax.Biz
                     return r;
                 IMongoCollection<User> col = (IMongoCollection<User>)r.returnObject;
                 var filter = Builders<User>.Filter.Eq("_id", token.sub);
-                var finded = col.Find(filter);
-                if (finded.CountDocuments() < 1)
+                var found = col.Find(filter);
+                if (found.CountDocuments() < 1)
                 {
                     r.SetFailed(string.Format(Lang.Translate("userNotFound", token.lng), token.sub));
                     return r;
                 }
-                var user = finded.FirstOrDefault();
+                var user = found.FirstOrDefault();
                 if (user.Password != Security.Crypt.GetHash(password.ToLower(), Security.Crypt.HashType.SHA1, true))
                 {
-                    r.SetFailed(string.Format(Lang.Translate("wrongActualPassword", token.lng)));
+                    r.SetFailed(Lang.Translate("wrongActualPassword", token.lng));
                     return r;
                 }
                 user.Password = Security.Crypt.GetHash(newPassword.ToLower(), Security.Crypt.HashType.SHA1, true);
                 filter = Builders<User>.Filter.Eq("_id", user.Id);
                 var update = Builders<User>.Update.Set("Password", user.Password);
-                var result = col.UpdateOne(filter, update);
+                col.UpdateOne(filter, update);
                 r.SetSucceed();
                 return r;
             }
@@ -263,17 +262,17 @@ namespace Avatax.Biz
                 if (id != "")
                     filter = filter & Builders<User>.Filter.Regex("_id", new BsonRegularExpression("/" + System.Text.RegularExpressions.Regex.Escape(id ?? "") + "/"));
                 filter = filter & Builders<User>.Filter.Ne("Roles", "admin");
-                var finded = col.Find(filter);
-                Console.WriteLine(finded);
+                var found = col.Find(filter);
+                Console.WriteLine(found);
                 SortDefinition<User> sortDescending = Builders<User>.Sort.Descending("_id");
-                var aggregation = col.Find(filter)
+                var query = col.Find(filter)
                                      .Sort(sortDescending);
                 if (skip > 0)
-                    aggregation = aggregation.Skip(skip);
+                    query = query.Skip(skip);
                 if (limit > 0)
-                    aggregation = aggregation.Limit(limit);
+                    query = query.Limit(limit);
                 ProjectionDefinition<User> projection = Builders<User>.Projection.Exclude("Password").Exclude("Roles");
-                List<User> users = aggregation.Project<User>(projection).ToList();
+                List<User> users = query.Project<User>(projection).ToList();
                 r.SetSucceed(users);
                 return r;
             }

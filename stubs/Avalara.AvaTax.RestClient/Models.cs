@@ -26,12 +26,6 @@ namespace Avalara.AvaTax.RestClient
         }
     }
 
-    /// <summary>Kept for callers that alias it (AvataxCommon.cs); holds nothing the stand-in needs.</summary>
-    public static class Globals
-    {
-        public const string StandInName = "Local AvaTax stand-in (in-process)";
-    }
-
     // ---------------- Requests ----------------
 
     public class AddressLocationInfo : AvaTaxModelBase

@@ -117,7 +117,7 @@ namespace Avatax.Biz.Logic
             }
             catch (Exception exc)
             {
-                global::Avatax.Biz.Common.Log.Error(exc);
+                Common.Log.Error(exc);
                 result.SetFailed(exc);
                 return result;
             }

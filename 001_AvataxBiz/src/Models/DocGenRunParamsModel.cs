@@ -63,8 +63,8 @@ namespace Avatax.Biz.Models
         {
             TargetDocType                    = SapDocType.SalesOrder;
             TargetDocSeries                  = "";
-            // DateTime.Now is read once per construction, so the three default dates can differ by
-            // a tick and reflect the local clock, not UTC.
+            // DateTime.Now is read for each of the three default dates, so they can differ by a
+            // tick and reflect the local clock, not UTC.
             PostingDate                      = DateTime.Now;
             PostingDateMode                  = DocDateModeType.none;
             DocDueDateMode                   = DocDueDateModeType.none;

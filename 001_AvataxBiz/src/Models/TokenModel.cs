@@ -9,6 +9,9 @@ namespace Avatax.Biz.Models
     {
         public string       id      { get; set; }           //unique across server
         public string       sub     { get; set; }           //the user id
+        /// <summary>
+        /// Roles is left null when the payload has no roles claim.
+        /// </summary>
         public List<string> roles   { get; set; }
         /// <summary>
         /// Compare against the current Unix time in seconds, not milliseconds; a value of zero is
@@ -18,9 +21,6 @@ namespace Avatax.Biz.Models
         public string       ip      { get; set; }           //of requester
         public string       lng     { get; set; }           //default language
         public string       bkv     { get; set; }           //base knowledge version to compare for client cache
-        /// <summary>
-        /// Roles is left null when the payload has no roles claim.
-        /// </summary>
         public string       src     { get; set; }           //pk or lt
     }
 }

@@ -1,9 +1,6 @@
 using Valrabex.Common;
-using Avatax.Biz.Security;
 using MongoDB.Driver;
 using System;
-using Security = Avatax.Biz.Security;
-using Models = Avatax.Biz.Models;
 
 namespace Avatax.Biz.Security
 {
