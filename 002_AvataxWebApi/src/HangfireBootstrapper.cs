@@ -65,19 +65,17 @@ namespace Avatax.WebApi
         _backgroundJobServer = new BackgroundJobServer();
 
         App.log.Info("Scheduling Hangfire Job for tax calculation");
-        var docGenProccesor = new Avatax.Biz.Logic.Processor(null);
+        var docGenProcessor = new Avatax.Biz.Logic.Processor(null);
         // The same identifiers update the schedules in place on every start instead of adding
         // duplicates; each job runs every minute.
-        RecurringJob.AddOrUpdate("Document processing", () => docGenProccesor.Process(), Cron.Minutely);
+        RecurringJob.AddOrUpdate("Document processing", () => docGenProcessor.Process(), Cron.Minutely);
 
         App.log.Info("Scheduling Hangfire Job for automatic tax calculation craetion");
         var autoDocGenProcessor = new Avatax.Biz.AutoDocGenRun();
-        RecurringJob.AddOrUpdate("Automatic Jobs processing", () => 
-        autoDocGenProcessor.Process(), Cron.Minutely);
+        RecurringJob.AddOrUpdate("Automatic Jobs processing", () => autoDocGenProcessor.Process(), Cron.Minutely);
 
         App.log.Info("Scheduling Hangfire Job for address validation");
-        RecurringJob.AddOrUpdate("Address validation processing", ()=> 
-        AddressValidationJob.ProcessJobs(), Cron.Minutely);
+        RecurringJob.AddOrUpdate("Address validation processing", () => AddressValidationJob.ProcessJobs(), Cron.Minutely);
 
         App.log.Info("Scheduling Hangfire Job for reconcile jobs");
         RecurringJob.AddOrUpdate("Reconcile processing", () => ReconcileJob.ProcessJobs(), Cron.Minutely);

@@ -87,7 +87,6 @@ namespace Avatax.WebApi
                 {
                   try
                   {
-                    var responseBody = task.Result.Content;
                     App.log.Info(string.Format("RESPONSE STATUS: [{0}]", task.Result.StatusCode.ToString()));
                     App.log.Info("------");
                     App.log.Info("");

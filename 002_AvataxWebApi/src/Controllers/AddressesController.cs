@@ -93,7 +93,6 @@ namespace Avatax.WebApi.Controllers
         }
         async Task<IHttpActionResult> AddressValidate(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -102,9 +101,9 @@ namespace Avatax.WebApi.Controllers
                 if (json["item"] == null)
                     return Ok(WireData.GetInvalidRequest(string.Format(Lang.Translate("parameterMissing", lng), "item")));
                 AddressValidationItem item = JsonConvert.DeserializeObject<AddressValidationItem>(json["item"].ToString());
-                // The null settings and null client are passed explicitly as typed nulls, so the
-                // resolver gets no preloaded settings or connection from here.
-                FunctionResult fr = await Addresses.AvataxResolveAddress(item, (AvataxSettings)null, (AvaTaxClient)null);
+                // No settings and no client are passed, so the resolver gets no preloaded settings
+                // or connection from here.
+                FunctionResult fr = await Addresses.AvataxResolveAddress(item, null, null);
                 wd.value = fr.returnObject;
                 wd.succeed = fr.succeed;
                 wd.error = fr.error;
@@ -147,7 +146,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Delete(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -173,7 +171,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Find(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -231,7 +228,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult GetOneWithItems(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -255,7 +251,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult ItemsGet(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -332,7 +327,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult SaveJobWithItems(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -365,7 +359,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Schedule(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -378,7 +371,7 @@ namespace Avatax.WebApi.Controllers
                 // schedule come from the client's copy.
                 AddressValidationJob item = JsonConvert.DeserializeObject<AddressValidationJob>(json["item"].ToString());
                 fr = AddressValidationJob.Schedule(sessionToken, item);
-                // Unlike Save, Schedule and Stop return the business layer's result object in
+                // Unlike SaveJobWithItems, Schedule and Stop return the business layer's result object in
                 // value, not a plain true.
                 wd.value = fr.returnObject;
                 wd.succeed = fr.succeed;
@@ -395,7 +388,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Stop(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)

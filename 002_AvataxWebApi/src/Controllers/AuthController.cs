@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace Avatax.WebApi.Controllers
 {
   /// <summary>
-  /// Sign-in and token refresh; the only controller that needs no bearer token.
+  /// Sign-in and token refresh; like ping and echo, it needs no bearer token.
   /// </summary>
   public class AuthController : ApiController
   {

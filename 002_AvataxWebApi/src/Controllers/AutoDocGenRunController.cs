@@ -90,7 +90,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Add(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -120,7 +119,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Duplicate(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -145,7 +143,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Find(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -172,7 +169,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult GetOne(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -196,7 +192,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Save(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -222,7 +217,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Delete(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)

@@ -75,8 +75,6 @@ namespace Avatax.WebApi.Controllers
 
     private async Task<IHttpActionResult> CalculateDocumentTax(JObject json)
     {
-      JObject values = json;
-
       try
       {
         if (json["params"] == null)

@@ -72,7 +72,6 @@ namespace Avatax.WebApi.Controllers
         }
         async Task<IHttpActionResult> Get(JObject json)
         {
-            var values = json;
             try
             {
                 // Get needs no parameters; the settings come back in value.
@@ -92,7 +91,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult Save(JObject json)
         {
-            var values = json;
             try
             {
                 if (json["params"] == null)
@@ -120,7 +118,6 @@ namespace Avatax.WebApi.Controllers
         }
         IHttpActionResult TestConnection(JObject json)
         {
-            var values = json;
             try
             {
                 // The test result goes into value as returned; succeed and error come from the

@@ -34,7 +34,7 @@ namespace Avatax.WebApi.Controllers
         /// when the body has no lng.
         /// </summary>
         private string lng;
-        [HttpPostAttribute]
+        [HttpPost]
         public async Task<IHttpActionResult> Post()
         {
             // Must be created before any early return below, because the catch block and every
@@ -125,13 +125,12 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult Add(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
                     return Ok(WireData.GetInvalidRequest(string.Format(Lang.Translate("parameterMissing", lng), "params")));
-                // params is re-parsed from its string form, so it must itself be a JSON object; a
-                // string or array value throws and lands in the catch.
+                // params is re-parsed from its string form, so it must be a JSON object or a string
+                // holding one; any other value throws and lands in the catch.
                 json = JObject.Parse(json["params"].ToString());
                 if (json["item"] == null)
                     return Ok(WireData.GetInvalidRequest(string.Format(Lang.Translate("parameterMissing", lng), "item")));
@@ -159,7 +158,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult Duplicate(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -183,7 +181,6 @@ namespace Avatax.WebApi.Controllers
         //Find method used for search functionality
         private IHttpActionResult Find(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -220,7 +217,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult GetOne(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -244,7 +240,6 @@ namespace Avatax.WebApi.Controllers
         }
         private IHttpActionResult GetOneWithDocuments(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -268,7 +263,6 @@ namespace Avatax.WebApi.Controllers
         }
         private IHttpActionResult GetOneWithDocumentsStats(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -296,7 +290,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult SaveWithDocuments(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 Common.Log.Info("Received request for SaveWithDocuments");
@@ -329,7 +322,6 @@ namespace Avatax.WebApi.Controllers
         }
         private IHttpActionResult Save(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -359,7 +351,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult Schedule(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -385,7 +376,6 @@ namespace Avatax.WebApi.Controllers
         }
         private IHttpActionResult Stop(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -414,7 +404,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult Delete(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -443,7 +432,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult DocumentsGet(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -473,7 +461,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult DocumentsResetOnError(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)
@@ -496,11 +483,11 @@ namespace Avatax.WebApi.Controllers
             }
         }
         /// <summary>
-        /// Same contract as DocumentsResetOnError, targeting the pending state instead.
+        /// Same contract as DocumentsResetOnError, but every document of the run goes back to
+        /// Pending, whatever its status.
         /// </summary>
         private IHttpActionResult DocumentsResetToPending(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)

@@ -20,7 +20,7 @@ namespace Avatax.WebApi.Controllers
         private WireData wd;
         private Token sessionToken;
         private string lng;
-        [HttpPostAttribute]
+        [HttpPost]
         public async Task<IHttpActionResult> Post()
         {
             wd = new WireData();

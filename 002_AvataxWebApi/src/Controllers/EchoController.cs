@@ -9,7 +9,7 @@ namespace Avatax.WebApi.Controllers
         #region Controller Methods
 
         /// <summary>
-        /// This is a response for the HTTP Post method, every time this method is called a service is called too
+        /// Returns the request body unchanged, with no token check and no service call
         /// </summary>
         [HttpPost]
         public async Task<IHttpActionResult> Post()

@@ -24,4 +24,5 @@ namespace Avatax.WebApi.Controllers {
             wd.value = "API active";
             return Ok(wd);
         }
-    } }
+    }
+}

@@ -196,11 +196,11 @@ namespace Avatax.WebApi.Controllers
         }
 
         /// <summary>
-        /// Reset the status of the item to New if the status is Error.
+        /// Reset the status of the job's documents in Error to None.
         /// </summary>
         /// <param name="json">
         /// Must contain the following values in params
-        ///         id - Id of the Reconcile document.        
+        ///         id - Id of the Reconcile job.        
         /// </param>
         private IHttpActionResult DocumentsResetOnError(JObject json)
         {
@@ -473,7 +473,7 @@ namespace Avatax.WebApi.Controllers
         /// <param name="json">
         /// Must contain the following values in params
         ///     string jobId - ID of the job
-        ///     string mode - Match or Selected
+        ///     string mode - Reconcile or Adjust
         ///     string documentIds - List of documents keys as json string
         /// </param>
         private IHttpActionResult Reconcile(JObject json)

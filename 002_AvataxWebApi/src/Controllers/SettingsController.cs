@@ -19,7 +19,7 @@ namespace Avatax.WebApi.Controllers
         private WireData wd;
         private Token sessionToken;
         private string lng;
-        [HttpPostAttribute]
+        [HttpPost]
         public async Task<IHttpActionResult> Post()
         {
             wd = new WireData();
@@ -173,7 +173,6 @@ namespace Avatax.WebApi.Controllers
         //GET: global settings available to all users.
         private IHttpActionResult Get(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 FunctionResult fr = Biz.Settings.Get();
@@ -196,7 +195,6 @@ namespace Avatax.WebApi.Controllers
         /// </summary>
         private IHttpActionResult Save(JObject json)
         {
-            var rjson = json; //make a copy
             try
             {
                 if (json["params"] == null)

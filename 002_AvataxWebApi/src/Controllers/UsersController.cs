@@ -89,8 +89,8 @@ namespace Avatax.WebApi.Controllers {
                     return Ok(WireData.GetInvalidRequest(String.Format(Lang.Translate("parameterMissing", lng), "params")));
                 }
                 // "params" is turned back into text and parsed again as its own object. If
-                // "params" is not a JSON object, this throws, and the catch puts the exception
-                // message into the envelope.
+                // "params" is neither a JSON object nor a string holding one, this throws, and the
+                // catch puts the exception message into the envelope.
                 json = JObject.Parse(json["params"].ToString());
                 if (json["item"] == null) {
                     return Ok(WireData.GetInvalidRequest(String.Format(Lang.Translate("parameterMissing", lng), "item")));
