@@ -2054,8 +2054,8 @@ namespace Avatax.Biz.DIServer
                         DataDIServer.SetNodeValue(taxExpenseLine, "Remarks", "");
                     }
                 }
-                // taxExpenseLine refers to the last excluded expense seen. The whole tax is added onto that
-                // line rather than creating a new one.
+                // taxExpenseLine refers to the last excluded expense seen. The whole tax is added onto
+                // that line rather than creating a new one.
                 if (found)
                 {
                     DataDIServer.SetNodeValue(taxExpenseLine, taxLiableField, avataxSettings.AvataxTaxCode);
